@@ -6,6 +6,35 @@ namespace Sony.PelraVia.DWX.Updater
 {
     internal class CEthernetUpdate
     {
+        enum BUFFER_SIZE
+        {
+            SIZE_32BYTE = Constant.cEEPROM_PAGE_SIZE,
+            SIZE_256BYTE = Constant.cRM_CPU_PAGE_SIZE,
+            SIZE_1024BYTE = Constant.cMAIN_CPU_PAGE_SIZE_ETHER,
+        }
+
+        enum CPU_NO
+        {
+            No1 = Constant.cTARGET_ETHERNET_CONNECT,
+        }
+
+        enum CPU_TYPE
+        {
+            TYPE_RM = Constant.cTYPE_RM_CPU,
+        }
+
+        enum CTL_CODE
+        {
+            RX_BOOT_VER_SIZE = Constant.cMAX_VER_STRING_LENGTH,
+        }
+
+        enum DATA_INDEX
+        {
+            CTL_RX_MAIN_DATE = Constant.cPACKET_MAIN_CPU_VERSION,
+            CTL_RX_RM_DATE = Constant.cPACKET_REMOTE_CPU_VERSION,
+            CTL_RX_FPGA_DATE = Constant.cPACKET_FPGA_VERSION,
+        }
+
         CEthernet Ether;
         CEthernetCommand ECmd;
         CProgressBar ProgressBar;

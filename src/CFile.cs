@@ -10,6 +10,42 @@ namespace Sony.PelraVia.DWX.Updater
     /// </summary>
     internal class CFile
     {
+        // 接続方式 (Manageファイルの Connect)
+        public enum connectType
+        {
+            USB = Constant.cTARGET_USB_CONNECT,
+            ETHER = Constant.cTARGET_ETHERNET_CONNECT,
+        }
+
+        // 機種 (Manageファイルの DeviceType)、DWM は MakeCpuData の RM-CPU
+        public enum deviceType
+        {
+            DWT = Constant.cKIND_MODEL_TX,
+            DWR = Constant.cKIND_MODEL_RX,
+            DWM = Constant.cTYPE_RM_CPU,
+            DWMHST = Constant.cKIND_MODEL_MIC,
+            UTX = Constant.cKIND_MODEL_UTX,
+            URX = Constant.cKIND_MODEL_URX,
+        }
+
+        public enum FPGAEraseMode
+        {
+            BulkErase = Constant.cFPGA_BULK_ERASE,
+            SectorErase = Constant.cFPGA_SECTOR_ERASE,
+        }
+
+        public enum ForceMode
+        {
+            NO = Constant.cFILE_FORCE_IS_FALSE,
+            YES = Constant.cFILE_FORCE_IS_TRUE,
+        }
+
+        public enum WriteFileType
+        {
+            FILETYPE_BINARY = Constant.cFILE_FORMAT_BIN,
+            FILETYPE_TEXT = Constant.cFILE_FORMAT_TXT,
+        }
+
         private CAesDecrypt Decrypt = new CAesDecrypt( );
         private readonly string AppFolder = System.Environment.GetFolderPath( System.Environment.SpecialFolder.LocalApplicationData );
         private readonly string Developer = "Sony";

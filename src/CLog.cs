@@ -9,6 +9,21 @@ namespace Sony.PelraVia.DWX.Updater
     /// </summary>
     class CLog
     {
+        // ログ種別 (tagSetting.ini の logType)
+        public enum LOG_TYPE_DEFINE
+        {
+            NONE = 0,
+            NORMAL = 1,
+            DETAIL = 2,
+        }
+
+        // 接続方式
+        enum connect_def
+        {
+            USB = Constant.cTARGET_USB_CONNECT,
+            ETHERNET = Constant.cTARGET_ETHERNET_CONNECT,
+        }
+
         #region テキストログ
 
         CFile CFile = new CFile();

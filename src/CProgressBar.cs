@@ -16,6 +16,9 @@ namespace Sony.PelraVia.DWX.Updater
 	{
 		mainForm MainForm;	// メインフォーム
 
+		public const int BAR_NORMAL = Constant.cSTYLE_BLOCKS;		// 通常表示
+		public const int BAR_INFINITY = Constant.cSTYLE_MARQUEE;	// 終了時間不明
+
 		/// <summary>
 		/// コンストラクタ。
 		/// </summary>

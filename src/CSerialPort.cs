@@ -58,7 +58,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 
 				PortClose();	// COM PortをCloseする
-				Tim.SoftWait((double)1);	// 1ms本当は待ち時間とかを調べたらもっとはやくなるかもしれない
+				Tim.SoftWait(1);	// TimWait の 1 秒単位で待つ
 			}//ループ
 
 			MainForm.serialPort.BaudRate = 38400;			// ボーレートの値を38400bpsにする

@@ -629,5 +629,34 @@ namespace Sony.PelraVia.DWX.Updater
             }
             return returnData;
         }
+
+        /// <summary>
+        /// パッケージの DeviceType
+        /// </summary>
+        public static class LANGUAGE_PACKAGE_TYPE
+        {
+            public const short TRANSMIT_PACKAGE = Constant.cKIND_MODEL_TX;
+            public const short RECEIVE_PACKAGE = Constant.cKIND_MODEL_RX;
+            public const short TRANSMIT_PACKAGE_DP = Constant.cKIND_MODEL_MIC;
+            public const short TRANSMIT_PACKAGE_UWP = Constant.cKIND_MODEL_UTX;
+            public const short RECEIVE_PACKAGE_UWP = Constant.cKIND_MODEL_URX;
+        }
+
+        public enum REQ_VER_TYPE
+        {
+            TYPE_SYSTEM = Constant.cCMD_USB_READ_MAIN_VERSION,
+        }
+
+        public enum SERIAL_READ_MODE
+        {
+            NORMAL_READ = Constant.cUSB_GET_SN_COMMAND,
+        }
+
+        public enum PROGRESS_BAR_MODE
+        {
+            BLOCK = Constant.cSTYLE_BLOCKS,
+            CONTINUES = Constant.cSTYLE_CONTINUOUTS,
+            MARQUEE = Constant.cSTYLE_MARQUEE,
+        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 
 
-using Sony.PelraVia.DWX.Updater.FileIo;
 
 namespace Sony.PelraVia.DWX.Updater
 {

@@ -355,13 +355,13 @@ namespace Sony.PelraVia.DWX.Updater
                     }
 
                     string s_mainCpuVersion = "0";
-                    if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.MainCPU, ref s_mainCpuVersion) == true)
+                    if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.MainCPU, ref s_mainCpuVersion) == true)
                     {
                         s_dateCode.mainCpuNum = s_mainCpuVersion.Replace("\0", "").Trim();
                     }
 
                     string s_bootCpuVersion = "0";
-                    if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.BootCPU, ref s_bootCpuVersion) == true)
+                    if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.BootCPU, ref s_bootCpuVersion) == true)
                     {
                         s_dateCode.bootCpu = s_bootCpuVersion.Replace("\0", "").Trim();
                     }
@@ -531,7 +531,7 @@ namespace Sony.PelraVia.DWX.Updater
                     }
 
                     // Channel Planの更新後にDestinationのBandとOUT LevelのBandが一致しているかをチェック
-                    if (checkBandcodeAndDestination(config.deviceType, target.comPort, ref pErrCode) == false)
+                    if (checkBandcodeAndDestination((byte)config.deviceType, target.comPort, ref pErrCode) == false)
                     {
                         throw new DWXUpdaterException();
                     }
@@ -672,18 +672,18 @@ namespace Sony.PelraVia.DWX.Updater
                 }
                 else if (config.deviceType == CConstant.CTargetDeviceType.RX)
                 {
-                    if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.MainCPU, ref d_version) == true)
+                    if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.MainCPU, ref d_version) == true)
                     {
                         dateCode.mainCpu = d_version.Replace("\0", "").Trim();
                     }
                 }
 
-                if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.RmCPU, ref d_version) == true)
+                if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.RmCPU, ref d_version) == true)
                 {
                     dateCode.rmCpu = d_version.Replace("\0", "").Trim();
                 }
 
-                if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.FPGA, ref d_version) == true)
+                if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.FPGA, ref d_version) == true)
                 {
                     dateCode.fpga = d_version.Replace("\0", "").Trim();
                 }
@@ -1025,7 +1025,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     // カレントのMainCPU１次バージョンの読み出し
                     string s_readBuffer = "0";
-                    if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.MainCPU, ref s_readBuffer) == true)
+                    if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.MainCPU, ref s_readBuffer) == true)
                     {
                         s_dateCode.mainCpuNum = s_readBuffer.Replace("\0", "").Trim();
                     }
@@ -1206,7 +1206,7 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         // カレントのBoot-Loaderバージョンの読み出し
                         string s_readBuffer = "0";
-                        if (UsbCommand.SubReadVersion((short)CConstant.ContentsIndex.BootCPU, ref s_readBuffer) == true)
+                        if (UsbCommand.SubReadVersion((byte)CConstant.ContentsIndex.BootCPU, ref s_readBuffer) == true)
                         {
                             s_dateCode.bootCpu = s_readBuffer.Replace("\0", "").Trim();
                         }

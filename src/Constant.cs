@@ -44,6 +44,15 @@ namespace Sony.PelraVia.DWX.Updater
         WRITE_ERROR,
     }
 
+    // 受信状態 (GVar.ComStatus)
+    public enum COM_STATUS
+    {
+        COM_WAIT = cSTATUS_WAIT,
+        COM_ACK = cSTATUS_ACK,
+        COM_NAK = cSTATUS_NAK,
+        COM_TIMEOUT = cSTATUS_TIMEOUT,
+    }
+
     // ---------------------------------------
     // Key定義-Buttonの決定
     // ---------------------------------------

@@ -79,6 +79,75 @@ namespace Sony.PelraVia.DWX.Updater
         public IPAddress ipAddr;
         public IPAddress maskAddr;
     }
+    /* パッケージ設定情報構造体 (Manageファイルの内容) */
+    public struct DWXConfigurations
+    {
+        public uint pkgFormat;
+        public string deviceName;
+        public short connectType;
+        public short deviceType;
+        public string version;
+        public int port;
+        public string productId;
+        public byte modelCode;
+        public string dateCode;
+        public short fpgaEraseMode;
+        public short fpgaSectorSize;
+        public byte mainCpuSectorAreaStart;
+        public byte mainCpuSectorAreaEnd;
+        public short getSerialMode;
+        public ushort getSerialEEPAddr;
+        public short getSerialEEPLength;
+        public string pkgFWList;
+        public string pkgCHList;
+        public short force;
+        public bool isFarmwareEncryption;
+        public string[] encryptionTarget;
+
+        public void Initialize()
+        {
+            this = new DWXConfigurations();
+            deviceName = version = productId = dateCode = pkgFWList = pkgCHList = "";
+            connectType = deviceType = Constant.cCONFIG_DEFAULT_VALUE;
+            modelCode = Constant.cCONFIG_DEFAULT_VALUE;
+            fpgaEraseMode = Constant.cFPGA_ERASE_DEFAULT;
+            encryptionTarget = new string[0];
+        }
+    }
+    /* 書き込みデータ構造体 */
+    public struct RomData
+    {
+        public byte[] data;
+        public int size;
+        public int address;
+        public byte checkSum;
+
+        public void Initialize(int n)
+        {
+            data = new byte[n];
+            size = n;
+            address = 0;
+            checkSum = 0;
+        }
+    }
+    /* デバイス情報構造体 */
+    public struct DeviceInfo
+    {
+        public string deviceName;
+        public string comPort;
+        public IPAddress ipAddress;
+        public string version;
+        public string serialNum;
+        public string state;
+
+        public void Initialize()
+        {
+            deviceName = comPort = "";
+            ipAddress = null;
+            version = serialNum = Constant.cDEVICEINFO_TEMPORARY;
+            state = null;
+        }
+    }
     /* ファイルハッシュ */
     struct FileHash
     {
@@ -131,6 +200,8 @@ namespace Sony.PelraVia.DWX.Updater
         er_TerminatedDuringUpdating = 0x000030,
         er_VerificationFailed = 0x000031,
         er_CommunicationError = 0x000040,
+        er_NoUploadResponce = 0x000041,
+        er_NoEraseResponce = 0x000042,
         noError = 0x0000FF
     };
     /* タイマーID */

@@ -4,6 +4,23 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 {
     public class UWPDefine
     {
+        // CPU_SECTOR パラメータの並び
+        public enum DATACOUNT
+        {
+            SECTOR_START = 0,
+            SECTOR_SIZE,
+            PAGE_SIZE,
+            BOOT_AREA,
+            ERASE_ENABLE,
+        }
+
+        // RFE2P_SECTOR パラメータの並び
+        public enum RFE2P
+        {
+            START_ADDRS = 0,
+            END_ADDRS,
+        }
+
         // 改行コード
         public const string CRLF = "\r\n";
         public const string CR   = "\r";
@@ -312,7 +329,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         /// <param name="intMsg"></param>
         /// <returns></returns>
         static public DialogResult SubMsg(
-            MSG intMsg, string strMsg)
+            MSG intMsg, string strMsg = "")
         {
             // ret is handed to messageForm. The two confirmation prompts set it to 2, and every
             // other message passes 0.
