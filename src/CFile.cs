@@ -1402,11 +1402,10 @@ namespace Sony.PelraVia.DWX.Updater
                 for ( int i = 0 ; i < fileList.Length ; i++ )
                 {
                     string[] data = fileList[ i ].Split( splitMark , System.StringSplitOptions.None );
-                    // This assumes at least three pieces and tests only the third from last.
-                    // Example: "X_Hash_V1.txt" splits into X, Hash, V1 and an empty piece, so
-                    // "Hash" is tested. A name with fewer pieces throws, which is caught and gives
-                    // false.
-                    if ( System.Text.RegularExpressions.Regex.IsMatch( data[ data.Length - 3 ] , "Hash" ) )
+                    // Only the third piece from last is tested. Example: "X_Hash_V1.txt" splits
+                    // into X, Hash, V1 and an empty piece, so "Hash" is tested. A name with fewer
+                    // pieces (e.g. "FirmwareList.csv") is skipped, so the search goes on.
+                    if ( data.Length >= 3 && System.Text.RegularExpressions.Regex.IsMatch( data[ data.Length - 3 ] , "Hash" ) )
                     {
                         ret = true;
                         pHashFileName = fileList[ i ];
