@@ -741,10 +741,9 @@ namespace Sony.PelraVia.DWX.Updater
             bool ret = false;
             string tmp = "";
             short ByteNum, AddressMode;
-            // Starting at 1 skips the first character of the text. For standard HEX this is the
-            // ':' of the first record only, and every later line keeps its leading ':', which is
+            // Starts at 0 so that the first line keeps its ':' like every later line, which is
             // why the field offsets below begin at 1.
-            long StartIndex = 1;
+            long StartIndex = 0;
             long BackGetSize = 0;
             int HiAddress = 0;
             int downsizedWriteDataSize;
@@ -1003,7 +1002,7 @@ namespace Sony.PelraVia.DWX.Updater
             int HiAddress = 0;
             int LowAddress = 0;
             int LowReadBuf = 0;
-            long StartIndex = 1;
+            long StartIndex = 0;
             long BackGetSize = 0;
             int nAddress;
             byte[] dataSetLine = new byte[ 256 ];
@@ -1260,12 +1259,9 @@ namespace Sony.PelraVia.DWX.Updater
                             }
                             // A final position past the end address is taken to mean that the last
                             // flush created an extra trailing block, so that block is removed.
-                            // Initialize is then called on the new last element, which resets its
-                            // contents.
                             if ( LowAddress > MaxAdrValue )
                             {
                                 System.Array.Resize( ref pData , pData.Length - 1 );
-                                pData[ pData.Length - 1 ].Initialize( 32 );
                             }
                             LowReadBuf = 0;
                             break;
@@ -1743,9 +1739,9 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         if ( devices[ i ].state != "Done" )
                         {
-                            // This always writes ipAddress, even for USB configurations. A null
-                            // ipAddress throws and leaves the file partly written.
-                            sw.WriteLine( config.deviceName + ":" + devices[ i ].ipAddress.ToString( ) + ":" + devices[ i ].version + ":" + devices[ i ].serialNum + ":" + devices[ i ].state );
+                            // The second field is the COM port for USB and the IP address for
+                            // Ethernet, as in WriteBackupFile.
+                            sw.WriteLine( config.deviceName + ":" + ( config.connectType == ( short )connectType.USB ? devices[ i ].comPort : devices[ i ].ipAddress.ToString( ) ) + ":" + devices[ i ].version + ":" + devices[ i ].serialNum + ":" + devices[ i ].state );
                         }
                     }
                 }

@@ -134,7 +134,7 @@ namespace Sony.PelraVia.DWX.Updater
 										}
 									}
 								}
-								else if (UCmd.SubReadSerialNumber_S0xD((byte)config.getSerialEEPAddr, config.getSerialEEPLength, ref serialNumberCount))
+								else if (UCmd.SubReadSerialNumber_S0xD(config.getSerialEEPAddr, config.getSerialEEPLength, ref serialNumberCount))
 								{
 									if (serialNumberCount < 10000000)
 									{

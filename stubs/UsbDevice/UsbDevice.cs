@@ -11,6 +11,7 @@
 //     version  main-CPU version (3/00) and system version (3/3A)                    (1.00)
 //     date, fpga, rm, boot   texts of 3/38, 3/01, 3/02, 5/0D          (version, version, version, 1.01)
 //     serial   serial number (3/03)                                                  (1)
+//     sneep    main-EEPROM address (hex) that also holds the serial, 3 bytes high first (none)
 //     chplan, dest  channel-plan start address (hex) and the destination code (hex)
 //              kept in byte 0 of the page after it (3/09 at chplan+32)               (0240, 01)
 //     key      transfer key, 64 hex digits: encrypted page writes (5/0E, 2/0A) are decrypted
@@ -39,7 +40,7 @@ namespace UsbDevice
     class Device
     {
         public string Port, Pid = "9001", Version = "1.00", Date, Fpga, Rm, Boot = "1.01", Mute, LinkPath;
-        public int Serial = 1, ChPlan = 0x240, Dest = 1;
+        public int Serial = 1, ChPlan = 0x240, Dest = 1, SerialEep = -1;
         public byte[] Key;
         public string DumpDir;
         public bool Trace;
@@ -58,6 +59,7 @@ namespace UsbDevice
         {
             eep[0x09][ChPlan] = 0;                   // directory: no addresses
             eep[0x09][ChPlan + 32] = (byte)Dest;     // destination code
+            if (SerialEep >= 0) new[] { (byte)(Serial >> 16), (byte)(Serial >> 8), (byte)Serial }.CopyTo(mainEep, SerialEep);
         }
 
         public void Run(int fd)
@@ -298,6 +300,7 @@ namespace UsbDevice
                     case "rm": d.Rm = v; break;
                     case "boot": d.Boot = v; break;
                     case "serial": d.Serial = int.Parse(v); break;
+                    case "sneep": d.SerialEep = Convert.ToInt32(v, 16); break;
                     case "chplan": d.ChPlan = Convert.ToInt32(v, 16); break;
                     case "dest": d.Dest = Convert.ToInt32(v, 16); break;
                     case "mute": d.Mute = v.ToUpperInvariant(); break;
