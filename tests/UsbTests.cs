@@ -29,7 +29,7 @@ namespace Tests
             return plan;
         }
 
-        static string Package(string name, string deviceType, string model = "DWT-USB", bool key = false)
+        static string Package(string name, string deviceType, string model = "DWT-USB", bool key = false, string path = null)
         {
             bool rx = deviceType == "DWR";
             var manage = new Dictionary<string, string>
@@ -51,7 +51,7 @@ namespace Tests
                 manage["PKGFWEncryption"] = "On";
                 members[AES256_Converter.KEY_FILE_NAME] = PackageBuilder.Text(Key + "\r\n");
             }
-            string path = Path.Combine(Path.GetTempPath(), "usb-" + name + ".pkg");
+            path = path ?? Path.Combine(Path.GetTempPath(), "usb-" + name + ".pkg");
             PackageBuilder.Build(path, manage, members,
                 new[]
                 {
@@ -106,6 +106,21 @@ namespace Tests
             byte[] eep = usb.Read(port, "eep09");
             Assert.Equal(ChPlan, eep.Skip(0x240).Take(96));
             Assert.All(eep.Take(0x240).Concat(eep.Skip(0x2A0)), b => Assert.Equal(0xFF, b));
+        }
+
+        /// <summary>Writes a TX package for the stand-ins of stubs/start-usb.sh (PID_9001, version 1.10)
+        /// where USB_SAMPLE_PACKAGE says, and beside it what a device holds after the update:
+        /// .cpu.bin, .rm.bin, .fpga.bin (bits reversed, as sent) and .chplan.bin (EEPROM from 0x0240).</summary>
+        [Fact]
+        public void WriteUsbSamplePackage()
+        {
+            string path = Environment.GetEnvironmentVariable("USB_SAMPLE_PACKAGE");
+            if (string.IsNullOrEmpty(path)) return;
+            Package(null, "DWT", path: path);
+            File.WriteAllBytes(path + ".cpu.bin", Padded(Cpu, 0x300));
+            File.WriteAllBytes(path + ".rm.bin", Padded(Rm, 0x200));
+            File.WriteAllBytes(path + ".fpga.bin", UsbStandIns.BitReversed(Padded(Fpga, 0x200)));
+            File.WriteAllBytes(path + ".chplan.bin", ChPlan);
         }
 
         [Fact]
