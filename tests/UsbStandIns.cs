@@ -105,7 +105,7 @@ namespace Tests
         {
             timer.Tick += (s, e) =>
             {
-                if (form.TimTimeout.Interval != 150) form.TimTimeout.Interval = 150;
+                if (form.TimTimeout.Interval != 300) form.TimTimeout.Interval = 300;
                 if (form.TimComportWait.Interval != 20) form.TimComportWait.Interval = 20;
                 if (form.TimUDPBroadcastSend.Interval != 20) form.TimUDPBroadcastSend.Interval = 20;
             };
