@@ -741,10 +741,9 @@ namespace Sony.PelraVia.DWX.Updater
             bool ret = false;
             string tmp = "";
             short ByteNum, AddressMode;
-            // Starting at 1 skips the first character of the text. For standard HEX this is the
-            // ':' of the first record only, and every later line keeps its leading ':', which is
-            // why the field offsets below begin at 1.
-            long StartIndex = 1;
+            // Starting at 0 keeps the ':' of the first record, as every later line keeps its own,
+            // which is why the field offsets below begin at 1.
+            long StartIndex = 0;
             long BackGetSize = 0;
             int HiAddress = 0;
             int downsizedWriteDataSize;
@@ -882,7 +881,7 @@ namespace Sony.PelraVia.DWX.Updater
             string tmp = "";
             string strRsrc;
             short ByteNum, AddressMode;
-            long StartIndex = 1;
+            long StartIndex = 0;
             long BackGetSize = 0;
             int HiAddress = 0;
             int LowAddress = 0;
@@ -1003,7 +1002,7 @@ namespace Sony.PelraVia.DWX.Updater
             int HiAddress = 0;
             int LowAddress = 0;
             int LowReadBuf = 0;
-            long StartIndex = 1;
+            long StartIndex = 0;
             long BackGetSize = 0;
             int nAddress;
             byte[] dataSetLine = new byte[ 256 ];
@@ -1171,7 +1170,7 @@ namespace Sony.PelraVia.DWX.Updater
             string tmp = "";
             short ByteNum, AddressMode;
             string strRsrc;
-            // Unlike the other HEX parsers this starts at 0, so the first line read includes the
+            // Like the other HEX parsers this starts at 0, so the first line read includes the
             // ':' at index 0 and every offset below lines up with it.
             long StartIndex = 0;
             long BackGetSize = 0;
@@ -1260,12 +1259,9 @@ namespace Sony.PelraVia.DWX.Updater
                             }
                             // A final position past the end address is taken to mean that the last
                             // flush created an extra trailing block, so that block is removed.
-                            // Initialize is then called on the new last element, which resets its
-                            // contents.
                             if ( LowAddress > MaxAdrValue )
                             {
                                 System.Array.Resize( ref pData , pData.Length - 1 );
-                                pData[ pData.Length - 1 ].Initialize( 32 );
                             }
                             LowReadBuf = 0;
                             break;

@@ -241,6 +241,7 @@ namespace Sony.PelraVia.DWX.Updater
 						byte[] srlnum_data = new byte[4];
 						serialNumber = 0;
 						strDwxVer = "";
+						deviceList[deviceList.Length - 1].ipAddress = ipArray[i];
 						if (ECmd.CmdReadMainCpuVersion(ref rcvData))
 						{
 							for (int cnt = 0; cnt < rcvData.Length; cnt++)
@@ -250,7 +251,6 @@ namespace Sony.PelraVia.DWX.Updater
 								// afterward.
 								strDwxVer += ((char)rcvData[cnt]).ToString();
 							}
-							deviceList[deviceList.Length - 1].ipAddress = ipArray[i];
 							deviceList[deviceList.Length - 1].version = strDwxVer.Replace("\0", "").Trim();
 						}
 

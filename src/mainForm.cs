@@ -319,7 +319,7 @@ namespace Sony.PelraVia.DWX.Updater
         /// </summary>
         private void FillIpInfo(IPAddress ip)
         {
-            IPInformation[] ipInfo = null;
+            IPInformation[] ipInfo = new IPInformation[1];
             CEthernet ether = new CEthernet(this);
             if (ether.GetNetworkInterface(ref ipInfo) > 0)
             {
