@@ -741,8 +741,8 @@ namespace Sony.PelraVia.DWX.Updater
             bool ret = false;
             string tmp = "";
             short ByteNum, AddressMode;
-            // Starting at 0 keeps the ':' of the first record, as every later line keeps its own,
-            // which is why the field offsets below begin at 1.
+            // Starts at 0 so that the first line keeps its ':' like every later line, which is
+            // why the field offsets below begin at 1.
             long StartIndex = 0;
             long BackGetSize = 0;
             int HiAddress = 0;
