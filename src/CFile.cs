@@ -881,7 +881,7 @@ namespace Sony.PelraVia.DWX.Updater
             string tmp = "";
             string strRsrc;
             short ByteNum, AddressMode;
-            long StartIndex = 1;
+            long StartIndex = 0;
             long BackGetSize = 0;
             int HiAddress = 0;
             int LowAddress = 0;
@@ -1170,7 +1170,7 @@ namespace Sony.PelraVia.DWX.Updater
             string tmp = "";
             short ByteNum, AddressMode;
             string strRsrc;
-            // Unlike the other HEX parsers this starts at 0, so the first line read includes the
+            // Like the other HEX parsers this starts at 0, so the first line read includes the
             // ':' at index 0 and every offset below lines up with it.
             long StartIndex = 0;
             long BackGetSize = 0;
