@@ -247,10 +247,8 @@ namespace Sony.PelraVia.DWX.Updater
             {
                 deviceList = new DeviceInfo[0];
                 deviceListBox.Items.Clear();
-                if (!IsUwp)
-                {
-                    ShowError(err == errCode.noError ? errCode.er_DeviceNotFound : err, false);
-                }
+                // UWP 機種の検索も見つからないときは自分でメッセージを出さないため、ここで表示する
+                ShowError(err == errCode.noError ? errCode.er_DeviceNotFound : err, false);
             }
         }
 
@@ -393,8 +391,8 @@ namespace Sony.PelraVia.DWX.Updater
                     }
                     targets[i].state = ok ? Constant.cDEVICE_STATE_COMPLETE : Constant.cDEVICE_STATE_FAILED;
                     RefreshTargetList();
-                    // UWP 機種は自分でメッセージを表示する
-                    if (!ok && !IsUwp)
+                    // UWP 機種は通信エラーのメッセージを自分で表示する
+                    if (!ok && !(IsUwp && err == errCode.er_CommunicationError))
                     {
                         Cursor = Cursors.Default;
                         if (ShowError(err, true) != DialogResult.OK)

@@ -7,7 +7,7 @@
 // mode; like a real device it then leaves the bus for a short pause and comes back, in boot mode
 // maybe under another product id. It writes what it holds into a dump file when idle.
 // Run: mono UwpDevice.exe --link DIR/COM7 [--pid PID_0A0B] [--boot-pid PID_0A0C] [--version 1.0200]
-//   [--boot-version 1.0200] [--serial 00123456] [--region 01] [--gone 1000] [--dump FILE]
+//   [--boot-version 1.0200] [--serial 00123456] [--region 01] [--gone 1000] [--boot-gone 1000] [--dump FILE]
 //   [--boot] [--stuck-byte 08004005] [--sector 400]
 // --boot starts it in boot mode; --stuck-byte names a flash cell that never takes a programmed
 // value (a failed read-back). The tests compile this file and run the device on a thread.
@@ -32,7 +32,8 @@ namespace StandIns
         public string Pid = "PID_0A0B", BootPid;  // product id in application / boot mode
         public string Version = "1.0200", BootVersion = "1.0200";
         public string Serial = "00123456";        // 8 digits, sent as one byte each
-        public int GoneMilliseconds = 1000;       // absence after ENTER_BOOT / EXIT_BOOT
+        public int GoneMilliseconds = 1000;       // absence after EXIT_BOOT (the program waits about 3 s)
+        public int BootGoneMilliseconds = 1000;   // absence after ENTER_BOOT (the program polls up to 10 s)
         public int SectorSize = 0x400;            // for CPU_FLASH_SECTOR_ERASE
         public int StuckByte = -1;                // flash address that keeps 0xFF
         public string DumpFile;
@@ -77,6 +78,7 @@ namespace StandIns
                     case "--serial": device.Serial = value; break;
                     case "--region": device.Eeprom[0x220] = byte.Parse(value, NumberStyles.HexNumber); break;
                     case "--gone": device.GoneMilliseconds = int.Parse(value); break;
+                    case "--boot-gone": device.BootGoneMilliseconds = int.Parse(value); break;
                     case "--dump": device.DumpFile = Path.GetFullPath(value); break;
                     case "--stuck-byte": device.StuckByte = int.Parse(value, NumberStyles.HexNumber); break;
                     case "--sector": device.SectorSize = int.Parse(value, NumberStyles.HexNumber); break;
@@ -359,7 +361,7 @@ namespace StandIns
             Thread.Sleep(200);
             Detach();
             Mode = mode;
-            Thread.Sleep(GoneMilliseconds);
+            Thread.Sleep(mode == MODE_BOOT ? BootGoneMilliseconds : GoneMilliseconds);
             Attach();
         }
 

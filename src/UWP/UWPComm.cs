@@ -3002,14 +3002,14 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         }
 
         /// <summary>
-        /// GetUseComNo success alone makes this true, even when the port is not in the list, so the
-        /// wait after ENTER_BOOT can end before the port reappears.
+        /// True only when PortName is among the device's ports listed now, so the wait after
+        /// ENTER_BOOT lasts until the port reappears.
         /// </summary>
         private bool fncCheckComNo(string PortName)
         {
             UWPDefine.stPortAndPID[] Com = null;
-            bool FunResult = this.GetUseComNo(ref Com);
-            if (FunResult)
+            bool FunResult = false;
+            if (this.GetUseComNo(ref Com))
             {
                 foreach (UWPDefine.stPortAndPID Port in Com)
                 {
@@ -3394,7 +3394,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             // Each CPU_SECTOR line adds one sector as "start, size, page size,
                             // boot area, erase enable", with the numbers in hex. SizeCpu is never
                             // cleared, so loading twice adds the sectors twice.
-                            this.SizeCpu.AddSector(StartAddress, Size, PageSize, BootArea, Erase);
+                            this.SizeCpu.AddSector(StartAddress, Size, PageSize, Erase, BootArea);
                         }
                         break;
                     case "RFE2P_SECTOR":
