@@ -1,6 +1,7 @@
 // Stand-in for one USB device of package types 6 and 7 (the protocol of src/UWP/UWPComm.cs), for
 // Linux/Mono where no such device is attached. It opens its own pseudo-terminal, links the slave
-// under the COM port name (e.g. ./COM7) and announces the port to the System.Management stand-in,
+// under the COM port name (e.g. ./COM7) and announces the port to the System.Management stand-in
+// (its line in the list file named by PNP_DEVICE_LIST, see stubs/System.Management/PnPEntities.cs),
 // then answers every command of the search and the update: versions, serial number, CPU mode,
 // power, USB update access, region code and RF EEPROM (64 KiB), CPU flash (erase, program, read,
 // also the AES variants, whose data it keeps as received). ENTER_BOOT and EXIT_BOOT switch its
@@ -44,7 +45,6 @@ namespace StandIns
         public readonly byte[] Eeprom = Enumerable.Repeat((byte)0xFF, 0x10000).ToArray();
         public readonly SortedDictionary<int, byte[]> Flash = new SortedDictionary<int, byte[]>();
         public readonly List<int> EepromWrites = new List<int>();
-        public readonly List<byte> Commands = new List<byte>();
 
         int master = -1, slave = -1;
         string slaveName;
@@ -143,13 +143,38 @@ namespace StandIns
         {
             unlink(Link);
             symlink(slaveName, Link);
-            WmiDeviceList.Add(PortName, "USB Serial Device (" + PortName + ")", @"USB\VID_054C&" + CurrentPid + @"\" + PortName);
+            Announce("USB Serial Device (" + PortName + ")\t" + @"USB\VID_054C&" + CurrentPid + @"\" + PortName);
         }
 
         void Detach()
         {
-            WmiDeviceList.Remove(PortName);
+            Announce(null);
             unlink(Link);
+        }
+
+        /// <summary>
+        /// Puts the device's line ("Name TAB DeviceID") into the list file of the System.Management
+        /// stand-in (path in PNP_DEVICE_LIST), or takes it out when line is null.
+        /// </summary>
+        void Announce(string line)
+        {
+            string list = Environment.GetEnvironmentVariable("PNP_DEVICE_LIST");
+            if (list == null)
+            {
+                return;
+            }
+            lock (typeof(UwpDevice))
+            {
+                var lines = File.Exists(list) ? File.ReadAllLines(list).ToList() : new List<string>();
+                lines.RemoveAll(l => l.Contains("(" + PortName + ")\t"));
+                if (line != null)
+                {
+                    lines.Add(line);
+                }
+                // Replaced in one step, so the program never reads a half-written list.
+                File.WriteAllLines(list + "." + PortName, lines);
+                rename(list + "." + PortName, list);
+            }
         }
 
         void Run()
@@ -216,7 +241,6 @@ namespace StandIns
         void Answer(byte[] frame)
         {
             byte command = frame[1];
-            lock (this) Commands.Add(command);
             if (frame[frame.Length - 1] != 0x03 || frame.Sum(b => (int)b) % 256 != 0)
             {
                 Send(command, NAK_CHECKSUM);
@@ -441,28 +465,7 @@ namespace StandIns
         [DllImport("libc", SetLastError = true)] static extern int tcsetattr(int fd, int action, byte[] termios);
         [DllImport("libc", SetLastError = true)] static extern int symlink(string target, string link);
         [DllImport("libc", SetLastError = true)] static extern int unlink(string path);
+        [DllImport("libc", SetLastError = true)] static extern int rename(string from, string to);
         #endregion
-    }
-}
-
-namespace StandIns
-{
-    /// <summary>PLACEHOLDER until the System.Management stand-in lands: "Name TAB DeviceID" lines.</summary>
-    static class WmiDeviceList
-    {
-        static string File { get { return Environment.GetEnvironmentVariable("WMI_DEVICE_LIST"); } }
-
-        public static void Add(string key, string name, string deviceId)
-        {
-            if (File == null) return;
-            Remove(key);
-            System.IO.File.AppendAllText(File, name + "\t" + deviceId + "\n");
-        }
-
-        public static void Remove(string key)
-        {
-            if (File == null || !System.IO.File.Exists(File)) return;
-            System.IO.File.WriteAllLines(File, System.IO.File.ReadAllLines(File).Where(l => !l.Contains("(" + key + ")")).ToArray());
-        }
     }
 }
