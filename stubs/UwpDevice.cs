@@ -247,6 +247,7 @@ namespace StandIns
                 return;
             }
             byte[] p = frame.Skip(4).Take(frame.Length - 6).ToArray();
+            dirty = true;
             bool flashCommand = command >= 0xA1 && command <= 0xA8;
             if (flashCommand && Mode != MODE_BOOT)
             {
@@ -292,7 +293,6 @@ namespace StandIns
                         }
                         Array.Copy(p, 2, Eeprom, p[0] * 256 + p[1], 32);
                         EepromWrites.Add(p[0] * 256 + p[1]);
-                        dirty = true;
                         Send(command, ACK);
                         break;
                     case 0xB1:  // ENTER_BOOT
@@ -315,7 +315,6 @@ namespace StandIns
                         {
                             Flash.Remove(page);
                         }
-                        dirty = true;
                         Send(command, ACK);
                         break;
                     case 0xA1:  // CPU_FLASH_SECTOR_ERASE
@@ -323,7 +322,6 @@ namespace StandIns
                         {
                             Flash.Remove(page);
                         }
-                        dirty = true;
                         Send(command, ACK);
                         break;
                     case 0xA3:
@@ -375,7 +373,6 @@ namespace StandIns
                 }
                 page[a & (PAGE - 1)] = a == StuckByte ? (byte)0xFF : data[i];
             }
-            dirty = true;
             return true;
         }
 

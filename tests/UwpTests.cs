@@ -101,6 +101,46 @@ namespace Tests
             }
         }
 
+        /// <summary>Package of type 6: CPU image and RF EEPROM rows for region 01, parameter file PID_0A0B.</summary>
+        static void WritePackage(string package, string model)
+        {
+            var manage = new Dictionary<string, string>
+            {
+                { "PkgFormat", "5" }, { "Model", model }, { "Connect", "USB" }, { "DeviceType", "UTX" },
+                { "Version", "1.0200" }, { "ProductId", "PID_0A0B" }, { "Force", "0" }, { "PKGFWEncryption", "Off" },
+            };
+            var members = new Dictionary<string, byte[]>
+            {
+                { "PID_0A0B.txt", PackageBuilder.Text(PidFile) },
+                { "PKG_CPU.hex", PackageBuilder.Text(string.Join("\r\n",
+                    Hex(0, 4, new byte[] { 0x08, 0x00 }), Hex(0x4000, 0, Code.Take(16)), Hex(0x4010, 0, Code.Skip(16).Take(16)),
+                    Hex(0x4020, 0, Code.Skip(32)), Hex(0x4300, 0, new byte[] { 0x11 }), Hex(0, 1, new byte[0]))) },
+                { "PKG_RFE2P_01.hex", PackageBuilder.Text(string.Join("\r\n",
+                    Enumerable.Range(0, 4).Select(r => Hex(0x100 + r * 16, 0, RfRows.Skip(r * 16).Take(16))).Concat(new[] { Hex(0, 1, new byte[0]) }))) },
+            };
+            PackageBuilder.Build(package, manage, members,
+                new[] { PackageBuilder.FwRow("PKG_CPU.hex", "CPU", "20240101", "text") },
+                new[] { PackageBuilder.ChRow("PKG_RFE2P_01.hex", "01", "0100", "013F", "V1", "20240101", "text") });
+        }
+
+        /// <summary>One Intel HEX record.</summary>
+        static string Hex(int address, int type, IEnumerable<byte> data)
+        {
+            byte[] record = new[] { (byte)data.Count(), (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
+            return ":" + BitConverter.ToString(record).Replace("-", "") + ((byte)(-record.Sum(b => (int)b))).ToString("X2");
+        }
+
+        /// <summary>Writes the package for stubs/start-uwp.sh where UWP_SAMPLE_PACKAGE says.</summary>
+        [Fact]
+        public void WriteUwpSamplePackage()
+        {
+            string path = Environment.GetEnvironmentVariable("UWP_SAMPLE_PACKAGE");
+            if (!string.IsNullOrEmpty(path))
+            {
+                WritePackage(path, "UTX-SAMPLE");
+            }
+        }
+
         /// <summary>A package, the list file of the System.Management stand-in and the device
         /// stand-in on COM7 in a temporary folder that is the current folder meanwhile.</summary>
         sealed class Rig : IDisposable
@@ -122,23 +162,7 @@ namespace Tests
                 Environment.SetEnvironmentVariable("PNP_DEVICE_LIST", List);
 
                 package = Path.Combine(dir, "test.uwpkg");
-                var manage = new Dictionary<string, string>
-                {
-                    { "PkgFormat", "5" }, { "Model", model }, { "Connect", "USB" }, { "DeviceType", "UTX" },
-                    { "Version", "1.0200" }, { "ProductId", "PID_0A0B" }, { "Force", "0" }, { "PKGFWEncryption", "Off" },
-                };
-                var members = new Dictionary<string, byte[]>
-                {
-                    { "PID_0A0B.txt", PackageBuilder.Text(PidFile) },
-                    { "PKG_CPU.hex", PackageBuilder.Text(string.Join("\r\n",
-                        Hex(0, 4, new byte[] { 0x08, 0x00 }), Hex(0x4000, 0, Code.Take(16)), Hex(0x4010, 0, Code.Skip(16).Take(16)),
-                        Hex(0x4020, 0, Code.Skip(32)), Hex(0x4300, 0, new byte[] { 0x11 }), Hex(0, 1, new byte[0]))) },
-                    { "PKG_RFE2P_01.hex", PackageBuilder.Text(string.Join("\r\n",
-                        Enumerable.Range(0, 4).Select(r => Hex(0x100 + r * 16, 0, RfRows.Skip(r * 16).Take(16))).Concat(new[] { Hex(0, 1, new byte[0]) }))) },
-                };
-                PackageBuilder.Build(package, manage, members,
-                    new[] { PackageBuilder.FwRow("PKG_CPU.hex", "CPU", "20240101", "text") },
-                    new[] { PackageBuilder.ChRow("PKG_RFE2P_01.hex", "01", "0100", "013F", "V1", "20240101", "text") });
+                WritePackage(package, model);
 
                 Device = new UwpDevice(0x01) { Link = Path.Combine(dir, "COM7"), BootVersion = bootVersion, StuckByte = stuckByte };
                 Device.Start();
@@ -155,13 +179,6 @@ namespace Tests
                 form.searchButton.PerformClick();
                 Assert.Single(form.deviceListBox.Items);
                 return form;
-            }
-
-            /// <summary>One Intel HEX record.</summary>
-            static string Hex(int address, int type, IEnumerable<byte> data)
-            {
-                byte[] record = new[] { (byte)data.Count(), (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
-                return ":" + BitConverter.ToString(record).Replace("-", "") + ((byte)(-record.Sum(b => (int)b))).ToString("X2");
             }
 
             public void Dispose()
