@@ -65,10 +65,16 @@ namespace StandIns
         public static void Main(string[] args)
         {
             var device = new UwpDevice(0x01);
-            for (int i = 0; i + 1 < args.Length || (i < args.Length && args[i] == "--boot"); i += 2)
+            for (int i = 0; i < args.Length; i++)
             {
-                string value = args[i] == "--boot" ? null : args[i + 1];
-                switch (args[i])
+                if (args[i] == "--boot")
+                {
+                    device.Mode = MODE_BOOT;
+                    continue;
+                }
+                string option = args[i];
+                string value = i + 1 < args.Length ? args[++i] : "";
+                switch (option)
                 {
                     case "--link": device.Link = Path.GetFullPath(value); break;
                     case "--pid": device.Pid = value; break;
@@ -82,8 +88,7 @@ namespace StandIns
                     case "--dump": device.DumpFile = Path.GetFullPath(value); break;
                     case "--stuck-byte": device.StuckByte = int.Parse(value, NumberStyles.HexNumber); break;
                     case "--sector": device.SectorSize = int.Parse(value, NumberStyles.HexNumber); break;
-                    case "--boot": device.Mode = MODE_BOOT; i--; break;
-                    default: Console.Error.WriteLine("unknown option " + args[i]); return;
+                    default: Console.Error.WriteLine("unknown option " + option); return;
                 }
             }
             if (device.Link == null)

@@ -101,6 +101,26 @@ namespace Tests
             }
         }
 
+        /// <summary>No device of the package's product: the form says so, as for other types.</summary>
+        [Fact]
+        public void SearchWithoutTheDeviceShowsTheFormsError()
+        {
+            using (var rig = new Rig("1.0200", -1))
+            {
+                rig.Device.Dispose();
+                Ui.Run(() =>
+                {
+                    using (var dialogs = new DialogAnswerer())
+                    using (var form = rig.Open())
+                    {
+                        form.searchButton.PerformClick();
+                        Assert.Empty(form.deviceListBox.Items);
+                        Assert.Contains(Sony.PelraVia.DWX.Updater.Properties.Resources.ERROR_MSG_SEARCH, Assert.Single(dialogs.Shown));
+                    }
+                });
+            }
+        }
+
         /// <summary>Package of type 6: CPU image and RF EEPROM rows for region 01, parameter file PID_0A0B.</summary>
         static void WritePackage(string package, string model)
         {
@@ -168,14 +188,21 @@ namespace Tests
                 Device.Start();
             }
 
-            /// <summary>Opens the package and presses Search, as a user would.</summary>
-            public mainForm OpenAndSearch()
+            /// <summary>Opens the package, as a user would.</summary>
+            public mainForm Open()
             {
                 var form = new mainForm();
                 form.Show();
                 form.pathBox.Text = package;
                 form.openButton.PerformClick();
                 Assert.Equal(Constant.cGUI_STATE_SEARCH, form.guiState);
+                return form;
+            }
+
+            /// <summary>Opens the package and presses Search.</summary>
+            public mainForm OpenAndSearch()
+            {
+                mainForm form = Open();
                 form.searchButton.PerformClick();
                 Assert.Single(form.deviceListBox.Items);
                 return form;
