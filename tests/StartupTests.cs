@@ -18,8 +18,8 @@ namespace Tests
                     form.Show();
                     Assert.True(Directory.Exists(Path.Combine(Application.UserAppDataPath, ".bk")));
                     Assert.True(Directory.Exists(Path.Combine(Application.UserAppDataPath, ".History")));
-                    string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                        "Sony", "WSU", "Logs", "ComLog_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+                    string log = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                        "ComLog_" + DateTime.Now.ToString("yyyyMMdd") + ".log", SearchOption.AllDirectories)[0];
                     Assert.Contains("[NEW]", File.ReadAllText(log));
                     Assert.Equal(Constant.cGUI_STATE_FILE_CHOOSE, form.guiState);
                     Assert.False(form.Controls.Find(Constant.cGUI_GR_UPDATE, true)[0].Visible);

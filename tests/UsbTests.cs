@@ -29,7 +29,7 @@ namespace Tests
             return plan;
         }
 
-        static string Package(string name, string deviceType, string model = "DWT-USB", bool key = false, string path = null)
+        static string Package(string name, string deviceType, string model = "TX-USB", bool key = false, string path = null)
         {
             bool rx = deviceType == "DWR";
             var manage = new Dictionary<string, string>
@@ -206,7 +206,7 @@ namespace Tests
         public void ADeviceThatStopsAnsweringFailsTheNextGoesOnAndTheBackupNamesIt()
         {
             string pkg = Package("stop", "DWT");
-            string backup = Path.Combine(Application.UserAppDataPath, ".bk", "DWT-USB_20240101");
+            string backup = Path.Combine(Application.UserAppDataPath, ".bk", "TX-USB_20240101");
             File.Delete(backup);
             using (var usb = new UsbStandIns("COM5,serial=1,mute=5/03", "COM6,serial=2"))
             {
@@ -217,14 +217,14 @@ namespace Tests
                     Assert.Equal(new[] { "Failed", "Done" }, form.targets.Select(t => t.state));
                     Assert.EndsWith(Code(errCode.er_TerminatedDuringUpdating), Assert.Single(answers.Shown));
                     Assert.Equal(Constant.cGUI_STATE_FAIL, form.guiState);
-                    Assert.Equal(new[] { "DWT-USB:COM5:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
+                    Assert.Equal(new[] { "TX-USB:COM5:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
 
                     // once more with the failed one only, now unplugged: the backup is rewritten and still names it
                     File.WriteAllLines(usb.List, File.ReadAllLines(usb.List).Where(l => !l.Contains("(COM5)")));
                     form.deviceListBox.SetItemChecked(1, false);
                     form.updateButton.PerformClick();
                     Assert.Equal("Failed", Assert.Single(form.targets).state);
-                    Assert.Equal(new[] { "DWT-USB:COM5:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
+                    Assert.Equal(new[] { "TX-USB:COM5:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
                 });
             }
             File.Delete(backup);
