@@ -32,11 +32,11 @@ namespace Tests
     {
         /// <summary>Writes the Ethernet package of the tests where SAMPLE_ETHER_PACKAGE says (model code 21,
         /// version 1.30, region 01 at EEPROM 0x120), for trying the program against stubs/EtherDevice.</summary>
-        [Fact]
+        [SampleWriter("SAMPLE_ETHER_PACKAGE")]
         public void WriteSampleEthernetPackage()
         {
             string path = Environment.GetEnvironmentVariable("SAMPLE_ETHER_PACKAGE");
-            if (!string.IsNullOrEmpty(path)) EthernetTests.MakePackage(path);
+            EthernetTests.MakePackage(path);
         }
     }
 

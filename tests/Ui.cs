@@ -58,4 +58,14 @@ namespace Tests
 
         public void Dispose() { timer.Dispose(); }
     }
+
+    /// <summary>Marks a sample-package writer for trying the program by hand: it runs only when its
+    /// environment variable names the file to write, and is skipped otherwise.</summary>
+    sealed class SampleWriterAttribute : FactAttribute
+    {
+        public SampleWriterAttribute(string variable)
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(variable))) Skip = "writes a sample package only when " + variable + " is set";
+        }
+    }
 }

@@ -111,11 +111,10 @@ namespace Tests
         /// <summary>Writes a TX package for the stand-ins of stubs/start-usb.sh (PID_9001, version 1.10)
         /// where USB_SAMPLE_PACKAGE says, and beside it what a device holds after the update:
         /// .cpu.bin, .rm.bin, .fpga.bin (bits reversed, as sent) and .chplan.bin (EEPROM from 0x0240).</summary>
-        [Fact]
+        [SampleWriter("USB_SAMPLE_PACKAGE")]
         public void WriteUsbSamplePackage()
         {
             string path = Environment.GetEnvironmentVariable("USB_SAMPLE_PACKAGE");
-            if (string.IsNullOrEmpty(path)) return;
             Package(null, "DWT", path: path);
             File.WriteAllBytes(path + ".cpu.bin", Padded(Cpu, 0x300));
             File.WriteAllBytes(path + ".rm.bin", Padded(Rm, 0x200));

@@ -151,14 +151,11 @@ namespace Tests
         }
 
         /// <summary>Writes the package for stubs/start-uwp.sh where UWP_SAMPLE_PACKAGE says.</summary>
-        [Fact]
+        [SampleWriter("UWP_SAMPLE_PACKAGE")]
         public void WriteUwpSamplePackage()
         {
             string path = Environment.GetEnvironmentVariable("UWP_SAMPLE_PACKAGE");
-            if (!string.IsNullOrEmpty(path))
-            {
-                WritePackage(path, "UTX-SAMPLE");
-            }
+            WritePackage(path, "UTX-SAMPLE");
         }
 
         /// <summary>A package, the list file of the System.Management stand-in and the device
