@@ -241,6 +241,7 @@ namespace Sony.PelraVia.DWX.Updater
             finally
             {
                 cProgressBar.InitProgressBar();
+                cProgressBar.PutProgressBarMsg("");
                 EndJob();
             }
             if (!ok)
