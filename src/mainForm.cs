@@ -322,7 +322,6 @@ namespace Sony.PelraVia.DWX.Updater
             CEthernet ether = new CEthernet(this);
             if (ether.GetNetworkInterface(ref ipInfo) > 0)
             {
-                GVar.sIpInfo = ipInfo[0];
                 foreach (IPInformation info in ipInfo)
                 {
                     GVar.sIpInfo = info;
