@@ -59,25 +59,6 @@ namespace Tests
             return b;
         }
 
-        /// <summary>Intel HEX, 16-byte records, an optional type 04 first, every line ending in CRLF.</summary>
-        static string Hex(byte[] data, int address, int? upper)
-        {
-            var lines = new List<byte[]>();
-            if (upper != null) lines.Add(new byte[] { 2, 0, 0, 4, (byte)(upper >> 8), (byte)upper });
-            for (int i = 0; i < data.Length; i += 16)
-            {
-                int a = address + i;
-                lines.Add(new byte[] { 16, (byte)(a >> 8), (byte)a, 0 }.Concat(data.Skip(i).Take(16)).ToArray());
-            }
-            lines.Add(new byte[] { 0, 0, 0, 1 });
-            var text = new StringBuilder();
-            foreach (byte[] l in lines)
-            {
-                text.Append(":" + BitConverter.ToString(l).Replace("-", "") + ((byte)-l.Sum(b => b)).ToString("X2") + "\r\n");
-            }
-            return text.ToString();
-        }
-
         internal static string MakePackage(string path = null)
         {
             path = path ?? Path.Combine(Path.GetTempPath(), "wsu-ether-" + Guid.NewGuid().ToString("N") + ".pkg");
@@ -90,11 +71,11 @@ namespace Tests
             };
             var members = new Dictionary<string, byte[]>
             {
-                { "main.hex", PackageBuilder.Text(Hex(MainImage, 0, 2)) },
+                { "main.hex", PackageBuilder.Text(PackageBuilder.Hex(MainImage, 0, 2)) },
                 { "fpga1.rpd", Fpga1Image },
-                { "fpga2.hex", PackageBuilder.Text(Hex(Fpga2Image, 0, 0)) },
-                { "rm.hex", PackageBuilder.Text(Hex(RmImage, 0, null)) },
-                { "chplan.hex", PackageBuilder.Text(Hex(ChPlanImage, 0x100, 0)) },
+                { "fpga2.hex", PackageBuilder.Text(PackageBuilder.Hex(Fpga2Image, 0, 0)) },
+                { "rm.hex", PackageBuilder.Text(PackageBuilder.Hex(RmImage, 0, null)) },
+                { "chplan.hex", PackageBuilder.Text(PackageBuilder.Hex(ChPlanImage, 0x100, 0)) },
             };
             PackageBuilder.Build(path, manage, members,
                 new[]

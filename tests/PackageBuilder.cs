@@ -71,6 +71,23 @@ namespace Tests
             Encrypt(zip, path);
         }
 
+        /// <summary>One Intel HEX record of a type (0 data, 1 end, 4 upper address), without line end.</summary>
+        public static string HexRecord(int address, int type, IEnumerable<byte> data)
+        {
+            byte[] record = new[] { (byte)data.Count(), (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
+            return ":" + BitConverter.ToString(record).Replace("-", "") + ((byte)-record.Sum(b => b)).ToString("X2");
+        }
+
+        /// <summary>Intel HEX text of data from address: a type 04 record first when upper is given,
+        /// 16-byte records, the end record, every line ending in CRLF.</summary>
+        public static string Hex(byte[] data, int address, int? upper = null)
+        {
+            var text = new StringBuilder();
+            if (upper != null) text.Append(HexRecord(0, 4, new[] { (byte)(upper >> 8), (byte)upper }) + "\r\n");
+            for (int i = 0; i < data.Length; i += 16) text.Append(HexRecord(address + i, 0, data.Skip(i).Take(16)) + "\r\n");
+            return text.Append(HexRecord(0, 1, new byte[0]) + "\r\n").ToString();
+        }
+
         /// <summary>UTF-16LE with mark, as StreamReader(..., Encoding.Unicode) reads it.</summary>
         public static byte[] Text(string text)
         {

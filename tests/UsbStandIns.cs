@@ -69,17 +69,7 @@ namespace Tests
         /// <summary>Intel HEX text of data from address (16-byte records, an optional leading 04 record, EOF).</summary>
         public static byte[] Hex(byte[] data, int address, bool linear04 = false)
         {
-            var text = new StringBuilder();
-            if (linear04) text.Append(Record(0, 4, new byte[] { 0, 0 }));
-            for (int i = 0; i < data.Length; i += 16) text.Append(Record(address + i, 0, data.Skip(i).Take(16).ToArray()));
-            text.Append(Record(0, 1, new byte[0]));
-            return PackageBuilder.Text(text.ToString());
-        }
-
-        static string Record(int address, int type, byte[] data)
-        {
-            byte[] bytes = new byte[] { (byte)data.Length, (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
-            return ":" + BitConverter.ToString(bytes).Replace("-", "") + ((byte)-bytes.Sum(b => b)).ToString("X2") + "\r\n";
+            return PackageBuilder.Text(PackageBuilder.Hex(data, address, linear04 ? 0 : (int?)null));
         }
 
         public static byte[] Random(int seed, int length)

@@ -133,21 +133,14 @@ namespace Tests
             {
                 { "PID_0A0B.txt", PackageBuilder.Text(PidFile) },
                 { "PKG_CPU.hex", PackageBuilder.Text(string.Join("\r\n",
-                    Hex(0, 4, new byte[] { 0x08, 0x00 }), Hex(0x4000, 0, Code.Take(16)), Hex(0x4010, 0, Code.Skip(16).Take(16)),
-                    Hex(0x4020, 0, Code.Skip(32)), Hex(0x4300, 0, new byte[] { 0x11 }), Hex(0, 1, new byte[0]))) },
+                    PackageBuilder.HexRecord(0, 4, new byte[] { 0x08, 0x00 }), PackageBuilder.HexRecord(0x4000, 0, Code.Take(16)), PackageBuilder.HexRecord(0x4010, 0, Code.Skip(16).Take(16)),
+                    PackageBuilder.HexRecord(0x4020, 0, Code.Skip(32)), PackageBuilder.HexRecord(0x4300, 0, new byte[] { 0x11 }), PackageBuilder.HexRecord(0, 1, new byte[0]))) },
                 { "PKG_RFE2P_01.hex", PackageBuilder.Text(string.Join("\r\n",
-                    Enumerable.Range(0, 4).Select(r => Hex(0x100 + r * 16, 0, RfRows.Skip(r * 16).Take(16))).Concat(new[] { Hex(0, 1, new byte[0]) }))) },
+                    Enumerable.Range(0, 4).Select(r => PackageBuilder.HexRecord(0x100 + r * 16, 0, RfRows.Skip(r * 16).Take(16))).Concat(new[] { PackageBuilder.HexRecord(0, 1, new byte[0]) }))) },
             };
             PackageBuilder.Build(package, manage, members,
                 new[] { PackageBuilder.FwRow("PKG_CPU.hex", "CPU", "20240101", "text") },
                 new[] { PackageBuilder.ChRow("PKG_RFE2P_01.hex", "01", "0100", "013F", "V1", "20240101", "text") });
-        }
-
-        /// <summary>One Intel HEX record.</summary>
-        static string Hex(int address, int type, IEnumerable<byte> data)
-        {
-            byte[] record = new[] { (byte)data.Count(), (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
-            return ":" + BitConverter.ToString(record).Replace("-", "") + ((byte)(-record.Sum(b => (int)b))).ToString("X2");
         }
 
         /// <summary>Writes the package for stubs/start-uwp.sh where UWP_SAMPLE_PACKAGE says.</summary>
