@@ -102,6 +102,8 @@ namespace Sony.PelraVia.DWX.Updater
                         }
                     }
 
+                    GVar.sPkgSha = this.cFile.GetSha256(filePath);
+
                     // 管理ファイル読込
                     if (!this.cFile.SearchManageFileName(FileList, ref manageFileName))
                     {
@@ -131,8 +133,6 @@ namespace Sony.PelraVia.DWX.Updater
                         }
                         UWPComm.GetInstance(this.MainForm, pConfig).CheckPackageFolder();
                     }
-                    // Taken only once the package is accepted, so a rejected one leaves the open package usable.
-                    GVar.sPkgSha = this.cFile.GetSha256(filePath);
                     retStatus = true;
                 }
                 else

@@ -52,6 +52,7 @@ namespace Sony.PelraVia.DWX.Updater
 				Array.Resize(ref deviceList, pComPortList.Length);
 				for (int i = 0; i < pComPortList.Length; i++)
 				{
+					deviceList[i].Initialize();
 					if (SerialPort.PortOpen(pComPortList[i]))
 					{
 						int serialNumberCount = 0;
@@ -272,6 +273,7 @@ namespace Sony.PelraVia.DWX.Updater
 							}
 						}
 						Array.Resize(ref deviceList, deviceList.Length + 1);
+						deviceList[deviceList.Length - 1].Initialize();
 					}
 					Ether.DisconnectTarget();
 				}

@@ -308,6 +308,7 @@ namespace Sony.PelraVia.DWX.Updater
             // serialPort
             //
             this.serialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(this.serialPort_DataReceived);
+            this.serialPort.ErrorReceived += new System.IO.Ports.SerialErrorReceivedEventHandler(this.serialPort_ErrorReceived);
             //
             // mainForm
             //

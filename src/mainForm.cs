@@ -124,6 +124,28 @@ namespace Sony.PelraVia.DWX.Updater
             BeginInvoke(new MethodInvoker(DrainSerialPort));
         }
 
+        private void serialPort_ErrorReceived(object sender, System.IO.Ports.SerialErrorReceivedEventArgs e)
+        {
+            switch (e.EventType)
+            {
+                case System.IO.Ports.SerialError.RXParity:
+                    GVar.ComStatus = Constant.cSTATUS_PARITY_ERROR;
+                    break;
+                case System.IO.Ports.SerialError.Frame:
+                    GVar.ComStatus = Constant.cSTATUS_FRAMING_ERROR;
+                    break;
+                case System.IO.Ports.SerialError.TXFull:
+                    GVar.ComStatus = Constant.cSTATUS_TX_FULL_ERROR;
+                    break;
+                case System.IO.Ports.SerialError.RXOver:
+                    GVar.ComStatus = Constant.cSTATUS_RX_OVER_ERROR;
+                    break;
+                case System.IO.Ports.SerialError.Overrun:
+                    GVar.ComStatus = Constant.cSTATUS_OVERRUN_ERROR;
+                    break;
+            }
+        }
+
         internal void DrainSerialPort()
         {
             try
@@ -169,6 +191,7 @@ namespace Sony.PelraVia.DWX.Updater
             }
             if (err != errCode.noError)
             {
+                SetGuiState(Constant.cGUI_STATE_FILE_CHOOSE);
                 ShowError(err, false);
                 return;
             }
@@ -327,10 +350,11 @@ namespace Sony.PelraVia.DWX.Updater
                     GVar.sIpInfo = info;
                     if (cButton.CheckIpArea(ip))
                     {
-                        break;
+                        return;
                     }
                 }
             }
+            GVar.sIpInfo = new IPInformation();
         }
         #endregion
 

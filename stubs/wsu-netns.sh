@@ -11,8 +11,8 @@
 # the veth only: 10.77.0.0/31 <-> 10.77.0.1/31, whose computed "broadcast" is the peer (the search
 # finds the device there), and 10.77.1.1/24 <-> 10.77.1.2/24, a network with host addresses
 # between its network and broadcast addresses (the manual Check accepts the device there). The
-# command gets WSU_DEVNS (device namespace), WSU_DEVICE_EXE, WSU_DEVICE_IP (search) and
-# WSU_DEVICE_IP2 (Check), so tests can start stand-ins of their own.
+# command gets WSU_DEVNS (device namespace), WSU_DEVICE_EXE, WSU_DEVICE_IP (search),
+# WSU_DEVICE_IP2 (Check) and WSU_VETH (its own veth), so tests can start stand-ins of their own.
 cd "$(dirname "$0")/.."
 device=""
 if [ "$1" = "--device" ]; then device=$2; shift 2; fi
@@ -46,4 +46,4 @@ if [ -n "$device" ]; then
     [ "$line" = "ready" ] || { echo "device stand-in did not start" >&2; exit 1; }
 fi
 
-ip netns exec $upd env WSU_DEVNS=$dev WSU_DEVICE_EXE="$exe" WSU_DEVICE_IP=10.77.0.1 WSU_DEVICE_IP2=10.77.1.2 "$@"
+ip netns exec $upd env WSU_DEVNS=$dev WSU_VETH=${upd}v WSU_DEVICE_EXE="$exe" WSU_DEVICE_IP=10.77.0.1 WSU_DEVICE_IP2=10.77.1.2 "$@"

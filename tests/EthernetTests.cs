@@ -202,6 +202,43 @@ namespace Tests
         }
 
         [EthernetFact]
+        public void ACheckRefusedOutsideEveryCardLeavesTheNextJudgedByTheCardOfItsAddress()
+        {
+            // a third card address, tried last: a refused Check must not leave its network behind
+            Func<string, int> address = verb =>
+            {
+                var ip = Process.Start("ip", "addr " + verb + " 10.77.2.1/24 dev " + Environment.GetEnvironmentVariable("WSU_VETH"));
+                ip.WaitForExit();
+                return ip.ExitCode;
+            };
+            Assert.Equal(0, address("add"));
+            string package = MakePackage();
+            try
+            {
+                using (new Device(Model, "1.23"))
+                {
+                    Ui.Run(() =>
+                    {
+                        using (var answers = new DialogAnswerer())
+                        using (mainForm form = OpenForm(package))
+                        {
+                            CheckAddress(form, "192.0.2.1");
+                            Assert.EndsWith("|Error code : 0x24", Assert.Single(answers.Shown));
+                            CheckAddress(form, CheckIp);
+                            Assert.Single(answers.Shown);
+                            Assert.Equal(new object[] { CheckIp + "\t: S/N ***** : 1.23" }, form.deviceListBox.CheckedItems.Cast<object>());
+                        }
+                    });
+                }
+            }
+            finally
+            {
+                address("del");
+                File.Delete(package);
+            }
+        }
+
+        [EthernetFact]
         public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone()
         {
             string package = MakePackage();

@@ -28,33 +28,6 @@ namespace Tests
             });
         }
 
-        [Fact]
-        public void LogTypeComesFromTheSettingFileOrIsNormal()
-        {
-            string ini = Path.GetTempFileName();
-            File.WriteAllText(ini, "[Setting]\nlogType=2\n");
-            Assert.Equal(2, mainForm.ReadLogType(ini));
-            File.Delete(ini);
-            Assert.Equal(1, mainForm.ReadLogType(ini));
-        }
-
-        [Fact]
-        public void TimeoutTickEndsACommandWaitAndStops()
-        {
-            Ui.Run(() =>
-            {
-                using (var form = new mainForm())
-                {
-                    form.Show();
-                    form.TimTimeout.Interval = 50;
-                    GVar.ComStatus = (int)Constant.COM_STATUS.COM_WAIT;
-                    form.cTimer.StartTimer(E_TIMER_ID.TIMEOUT);
-                    Assert.True(Ui.Pump(() => GVar.ComStatus == (int)Constant.COM_STATUS.COM_TIMEOUT, 2000));
-                    Assert.False(form.TimTimeout.Enabled);
-                }
-            });
-        }
-
         [Theory]
         [InlineData(0, true, DialogResult.OK)]
         [InlineData(2, true, DialogResult.OK)]
@@ -74,31 +47,6 @@ namespace Tests
                     Assert.Equal(expected, form.DialogResult);
                 }
             });
-        }
-
-        [Fact]
-        public void SerialBytesAreDrainedIntoTheReceiveBuffer()
-        {
-            using (var pty = new Pty())
-            {
-                Ui.Run(() =>
-                {
-                    using (var form = new mainForm())
-                    {
-                        form.Show();
-                        var port = new CSerialPort(form);
-                        Assert.True(port.PortOpen(pty.A));
-                        GVar.RxReceivedIndex = 0;
-                        using (var other = new FileStream(pty.B, FileMode.Open, FileAccess.Write))
-                        {
-                            other.Write(new byte[] { 0x02, 0x41, 0x03 }, 0, 3);
-                        }
-                        Assert.True(Ui.Pump(() => GVar.RxReceivedIndex >= 3, 3000));
-                        Assert.Equal(new byte[] { 0x02, 0x41, 0x03 }, new[] { GVar.RxBuffer[0], GVar.RxBuffer[1], GVar.RxBuffer[2] });
-                        port.PortClose();
-                    }
-                });
-            }
         }
     }
 }

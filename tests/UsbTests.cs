@@ -230,6 +230,26 @@ namespace Tests
         }
 
         [Fact]
+        public void ADeviceListedWithoutItsVersionIsUpdatedAndFailsWithItsCode()
+        {
+            string pkg = Package("noversion", "DWT");
+            using (new UsbStandIns("COM5,version=1.05,serial=1", "COM6,serial=2,mute=3/00"))
+            {
+                WithForm(pkg, (form, answers) =>
+                {
+                    SearchAndCheckAll(form);
+                    Assert.Equal("COM6\t: S/N ***** : *****", form.deviceListBox.Items[1]);
+                    form.updateButton.PerformClick();
+                    Assert.Equal(new[] { "Done", "Failed" }, form.targets.Select(t => t.state));
+                    Assert.EndsWith(Code(errCode.er_TerminatedDuringUpdating), Assert.Single(answers.Shown));
+                    Assert.Equal(Constant.cGUI_STATE_FAIL, form.guiState);
+                    Assert.True(form.searchButton.Enabled && form.updateButton.Enabled);
+                });
+            }
+            File.Delete(Path.Combine(Application.UserAppDataPath, ".bk", "TX-USB_20240101"));
+        }
+
+        [Fact]
         public void UpdateRefusesADeviceNewerThanThePackage()
         {
             string pkg = Package("old", "DWT");
