@@ -60,7 +60,7 @@ namespace Sony.PelraVia.DWX.Updater
         /// <summary>
         /// tagSetting.ini の logType (0:なし 1:通常 2:詳細) を読みます。ファイルがなければ通常。
         /// </summary>
-        internal static short ReadLogType(string iniPath)
+        private static short ReadLogType(string iniPath)
         {
             short logType = (short)CLog.LOG_TYPE_DEFINE.NORMAL;
             if (File.Exists(iniPath))
@@ -146,7 +146,7 @@ namespace Sony.PelraVia.DWX.Updater
             }
         }
 
-        internal void DrainSerialPort()
+        private void DrainSerialPort()
         {
             try
             {
