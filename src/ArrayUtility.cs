@@ -42,9 +42,9 @@ namespace Sony.PelraVia.DWX.Updater
 
             // 2次元配列から1次元ベクタへの変換(単純なコピー)
             int count = 0;
-            for (int i = 0; i < height; i++)
+            for (int i = 0; i < width; i++)
             {
-                for (int j = 0; j < width; j++)
+                for (int j = 0; j < height; j++)
                 {
                     result[count] = src[j, i];
                     count++;
@@ -88,15 +88,15 @@ namespace Sony.PelraVia.DWX.Updater
 
             // 1次元ベクタから2次元配列へのコピー変換(単純なコピー)
             int canceler = 0;
-            for (int yy = 0; yy < height; yy++)
+            for (int xx = 0; xx < width; xx++)
             {
-                for (int xx = 0; xx < width; xx++)
+                for (int yy = 0; yy < height; yy++)
                 {
                     if (canceler >= totalLength)
                     {
                         return result;
                     }
-                    result[xx, yy] = src[canceler];
+                    result[yy, xx] = src[canceler];
                     canceler++;
                 }
             }

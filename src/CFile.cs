@@ -1802,10 +1802,10 @@ namespace Sony.PelraVia.DWX.Updater
         {
             bool ret = false;
             System.DateTime date = System.DateTime.Now;
-            // Dates are compared as yyyyMMdd integers, so one month counts as 100. Example:
-            // 20240315 - 20240110 = 205, which is older than 2 months (200), so the file is
-            // deleted. Differences across a year boundary are larger (20240105 - 20231220 = 8885).
-            int toDay = System.Convert.ToInt32( date.ToString( "yyyyMMdd" ) );
+            // Dates are compared as yyyyMMdd integers with the day the given months ago. Example:
+            // with 2 months on 20240315, a file of 20240110 is older than 20240115, so the file is
+            // deleted; on 20240105 a file of 20231220 is kept.
+            int toDay = System.Convert.ToInt32( date.AddMonths( -month ).ToString( "yyyyMMdd" ) );
             int fileDay;
             string dirPath = Path.Combine( AppFolder , Developer , App , Logs );
 
@@ -1821,7 +1821,7 @@ namespace Sony.PelraVia.DWX.Updater
                             // Substring(7) removes "ComLog_". A name that does not parse as a
                             // number is skipped by the inner catch.
                             fileDay = System.Convert.ToInt32( System.IO.Path.GetFileNameWithoutExtension( path ).Substring( 7 ) );
-                            if ( ( toDay - fileDay ) > ( month * 100 ) )
+                            if ( fileDay < toDay )
                             {
                                 System.IO.File.Delete( path );
                             }

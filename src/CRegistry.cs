@@ -33,8 +33,7 @@ namespace Sony.PelraVia.DWX.Updater
 		/// <returns>デバイスが見つかった場合は true</returns>
 		public bool SearchComNo(String targetProductID, ref String[] pComPortList)
 		{
-			// found becomes true for any matching vendor ID with a PID, even when the PID differs
-			// and no port is added.
+			// found becomes true only when a port with the target PID is added.
 			bool found = false;
 			String deviceName;
 			String deviceID;
@@ -84,11 +83,8 @@ namespace Sony.PelraVia.DWX.Updater
 											// end; for example, "Foo (COM5)" gives "COM5".
 											pComPortList[pComPortList.Length - 1] = deviceName.Substring(indexName + 1).Replace(")", "");
 											Array.Resize(ref pComPortList, pComPortList.Length + 1);
+											found = true;
 										}
-
-										// Set outside the PID comparison, so a unit with a
-										// different PID still makes the search report success.
-										found = true;
 									}
 								}
 							}
@@ -139,8 +135,8 @@ namespace Sony.PelraVia.DWX.Updater
 
 					if (!String.IsNullOrEmpty(deviceName))
 					{
-						// This is a substring match, so "COM1" also matches "COM10".
-						if (deviceName.IndexOf(targetComPort) >= 0)
+						// The port is matched with its brackets, so "COM1" does not match "(COM10)".
+						if (deviceName.IndexOf("(" + targetComPort + ")") >= 0)
 						{
 							portFound = true;
 

@@ -177,6 +177,8 @@ namespace Sony.PelraVia.DWX.Updater
 						SerialPort.PortClose();
 					}
 				}
+				// The entry of a port that did not open stays empty and is not listed.
+				deviceList = Array.FindAll(deviceList, device => device.comPort != null);
 			}
 			else
 			{

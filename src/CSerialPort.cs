@@ -67,8 +67,9 @@ namespace Sony.PelraVia.DWX.Updater
 			MainForm.serialPort.RtsEnable = false;			// nRTS OFF
 			MainForm.serialPort.DtrEnable = false;          // nDTR OFF
 
-			// The DataReceived event is raised only once at least 2 bytes are waiting.
-			MainForm.serialPort.ReceivedBytesThreshold = 2; //受信イベント発生までの受信バイト数（1：1バイト受信要求）
+			// The DataReceived event is raised as soon as 1 byte is waiting, so a reply whose last
+			// piece is a single byte is read too.
+			MainForm.serialPort.ReceivedBytesThreshold = 1; //受信イベント発生までの受信バイト数（1：1バイト受信要求）
 
 			try
 			{

@@ -545,12 +545,13 @@ namespace Sony.PelraVia.DWX.Updater
         {
             int length = inData.Length;
             byte[] byteData = Encoding.UTF8.GetBytes(inData);
+            // A remainder takes one more column, so every byte has its place.
             byte[,] tmpDataA = new byte[
-                length / separate, separate];
+                (length + separate - 1) / separate, separate];
             byte[,] tmpDataB = new byte[
-                separate,length / separate];
+                separate,(length + separate - 1) / separate];
             byte[,] returnData = new byte[
-                separate,length / separate];
+                separate,(length + separate - 1) / separate];
 
             try
             {
@@ -563,7 +564,7 @@ namespace Sony.PelraVia.DWX.Updater
                     //分割個数に割り切れなかった場合はBにデータを格納し
                     //転送順を逆にする
                     //各分割数ごとの余りによって処理を分ける
-                    switch (length % tmpDataA.Length)
+                    switch (length % separate)
                     {
                         case 0:
                             for(int j = 0; j < length; j++)
@@ -586,6 +587,7 @@ namespace Sony.PelraVia.DWX.Updater
                             bflag = true;
                             break;
                         case 3:
+                        default:
                             for (int j = 0; j < length; j++)
                             {
                                 tmpDataA[j / separate, j % separate] = byteData[j];

@@ -85,6 +85,14 @@ namespace Sony.PelraVia.DWX.Updater
                     i++;
                 }
 
+                // Every image is written below, so a package without one is refused before any image
+                // is written.
+                if (mainCpuFlle == 0xFF || rmCpuFile == 0xFF || fpgaFile == 0xFF)
+                {
+                    pErrCode = errCode.er_InvalidPackageFile;
+                    throw new DWXUpdaterException();
+                }
+
 
                 SerialPort.PortClose();
                 ProgressBar.ControlBarStyleProgressBar((ushort)CConstant.CProgressBar.STEP_DOING);
@@ -104,7 +112,7 @@ namespace Sony.PelraVia.DWX.Updater
                                 {
                                     // Picks the first file whose hex destination code equals the
                                     // code read from the device. When none matches, chPlanIndex
-                                    // stays 0xFF.
+                                    // stays 0xFF and the update fails.
                                     if (shimuke == Convert.ToByte(myData.shimukeCode.Replace("0x", "").Trim(), 16))
                                     { //main-cpu formatのshimuke指定あり
                                         chPlanIndex = i;
@@ -194,6 +202,12 @@ namespace Sony.PelraVia.DWX.Updater
                         pErrCode = errCode.er_TerminatedDuringUpdating;
                         throw new DWXUpdaterException();
                     }
+                }
+
+                // No channel plan of the package has the device's destination code.
+                if (chPlanIndex == 0xFF)
+                {
+                    throw new DWXUpdaterException();
                 }
 
                 SerialPort.PortClose();
@@ -410,6 +424,14 @@ namespace Sony.PelraVia.DWX.Updater
                     i++;
                 }
 
+                // Every image is written below, so a package without one is refused before any image
+                // is written.
+                if (mainCpuFlle == 0xFF || rmCpuFile == 0xFF || fpgaFile == 0xFF)
+                {
+                    pErrCode = errCode.er_InvalidPackageFile;
+                    throw new DWXUpdaterException();
+                }
+
                 SerialPort.PortClose();
                 ProgressBar.ControlBarStyleProgressBar((ushort)CConstant.CProgressBar.STEP_DOING);
 
@@ -515,6 +537,12 @@ namespace Sony.PelraVia.DWX.Updater
                     }
                 }
 
+                // No channel plan of the package has the device's destination code.
+                if (chPlanIndex == 0xFF)
+                {
+                    throw new DWXUpdaterException();
+                }
+
                 SerialPort.PortClose();
 
                 getDateCode(config, ref s_dateCode, target.comPort, ref pErrCode);
@@ -605,33 +633,41 @@ namespace Sony.PelraVia.DWX.Updater
             {
                 // Switching out of USB update mode runs whether the update succeeded or failed. It
                 // first waits for the port, because the device may still be restarting.
+                // A failure there fails the update, and the port is still closed and the log ended.
                 if ((CConstant.CTargetChargerType.DWT_B30 == config.deviceName) || (CConstant.CTargetChargerType.DWT_B03R == config.deviceName))
                 {
-                    if (waitComPort(target.comPort, ref pErrCode) != true)
+                    try
                     {
-                        pErrCode = errCode.er_CommunicationError;
-                        Log.LogErrorFunctionUpdate(ref LogInfo, "waitComPort");
-                        Log.LogStateUpdate(ref LogInfo, "failure", false, pErrCode, ProgressBar.getProgressBarValue());
-                        throw new DWXUpdaterException();
+                        if (waitComPort(target.comPort, ref pErrCode) != true)
+                        {
+                            pErrCode = errCode.er_CommunicationError;
+                            Log.LogErrorFunctionUpdate(ref LogInfo, "waitComPort");
+                            Log.LogStateUpdate(ref LogInfo, "failure", false, pErrCode, ProgressBar.getProgressBarValue());
+                            throw new DWXUpdaterException();
+                        }
+
+                        SerialPort.PortClose();
+
+                        if (true != SerialPort.PortOpen(target.comPort))
+                        {
+                            Log.LogErrorFunctionUpdate(ref LogInfo, "UsbUpdate:PortOpen");
+                            pErrCode = errCode.er_TerminatedDuringUpdating;
+                            throw new DWXUpdaterException();
+                        }
+
+                        if (UsbCommand.SubReadUsbUpdate(false) != true)
+                        {
+                            Log.LogErrorFunctionUpdate(ref LogInfo, "UsbUpdate(DISABLE)");
+                            pErrCode = errCode.er_TerminatedDuringUpdating;
+                            throw new DWXUpdaterException();
+                        }
+
+                        SerialPort.PortClose();
                     }
-
-                    SerialPort.PortClose();
-
-                    if (true != SerialPort.PortOpen(target.comPort))
+                    catch (DWXUpdaterException)
                     {
-                        Log.LogErrorFunctionUpdate(ref LogInfo, "UsbUpdate:PortOpen");
-                        pErrCode = errCode.er_TerminatedDuringUpdating;
-                        throw new DWXUpdaterException();
+                        bResult = false;
                     }
-
-                    if (UsbCommand.SubReadUsbUpdate(false) != true)
-                    {
-                        Log.LogErrorFunctionUpdate(ref LogInfo, "UsbUpdate(DISABLE)");
-                        pErrCode = errCode.er_TerminatedDuringUpdating;
-                        throw new DWXUpdaterException();
-                    }
-
-                    SerialPort.PortClose();
 
                 }
 

@@ -29,7 +29,7 @@ namespace Tests
             return plan;
         }
 
-        static string Package(string name, string deviceType, string model = "TX-USB", bool key = false, string path = null)
+        static string Package(string name, string deviceType, string model = "TX-USB", bool key = false, string path = null, string without = null)
         {
             bool rx = deviceType == "DWR";
             var manage = new Dictionary<string, string>
@@ -58,7 +58,7 @@ namespace Tests
                     PackageBuilder.FwRow("CPU.hex", "CPU", "20240101A", "text"),
                     PackageBuilder.FwRow("RM.hex", "RM", "20240101A", "text"),
                     PackageBuilder.FwRow(rx ? "FPGA.hex" : "FPGA.rpd", "FPGA", "20240101A", rx ? "text" : "binary"),
-                },
+                }.Where(row => row.Split(',')[1] != without),
                 new[] { PackageBuilder.ChRow("CH_01.hex", "0x01", "0x0240", "0x029F", "V3", "240101ABC", "text") });
             return path;
         }
@@ -126,7 +126,8 @@ namespace Tests
         public void SearchListsTheDevicesOfThePackagesProductWithVersionAndSerial()
         {
             string pkg = Package("search", "DWT");
-            using (new UsbStandIns("COM5,version=1.05,serial=123456", "COM7,pid=9002,serial=7", "COM6,version=1.06,serial=42"))
+            // COM6 sends the last byte of each reply on its own
+            using (new UsbStandIns("COM5,version=1.05,serial=123456", "COM7,pid=9002,serial=7", "COM6,version=1.06,serial=42,split"))
             {
                 WithForm(pkg, (form, answers) =>
                 {
@@ -207,7 +208,7 @@ namespace Tests
             string pkg = Package("stop", "DWT");
             string backup = Path.Combine(Application.UserAppDataPath, ".bk", "TX-USB_20240101");
             File.Delete(backup);
-            using (var usb = new UsbStandIns("COM5,serial=1,mute=5/03", "COM6,serial=2"))
+            using (var usb = new UsbStandIns("COM1,serial=1,mute=5/03", "COM10,serial=2"))
             {
                 WithForm(pkg, (form, answers) =>
                 {
@@ -216,14 +217,16 @@ namespace Tests
                     Assert.Equal(new[] { "Failed", "Done" }, form.targets.Select(t => t.state));
                     Assert.EndsWith(Code(errCode.er_TerminatedDuringUpdating), Assert.Single(answers.Shown));
                     Assert.Equal(Constant.cGUI_STATE_FAIL, form.guiState);
-                    Assert.Equal(new[] { "TX-USB:COM5:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
+                    Assert.Equal(new[] { "TX-USB:COM1:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
 
-                    // once more with the failed one only, now unplugged: the backup is rewritten and still names it
-                    File.WriteAllLines(usb.List, File.ReadAllLines(usb.List).Where(l => !l.Contains("(COM5)")));
+                    // once more with the failed one only, now unplugged (not taken for COM10): the
+                    // backup is rewritten and still names it
+                    File.WriteAllLines(usb.List, File.ReadAllLines(usb.List).Where(l => !l.Contains("(COM1)")));
                     form.deviceListBox.SetItemChecked(1, false);
                     form.updateButton.PerformClick();
                     Assert.Equal("Failed", Assert.Single(form.targets).state);
-                    Assert.Equal(new[] { "TX-USB:COM5:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
+                    Assert.EndsWith(Code(errCode.er_IllegalComPort), answers.Shown.Last());
+                    Assert.Equal(new[] { "TX-USB:COM1:1.00:000001:Failed" }, File.ReadAllLines(backup, Encoding.Unicode));
                 });
             }
             File.Delete(backup);
@@ -244,6 +247,41 @@ namespace Tests
                     Assert.EndsWith(Code(errCode.er_TerminatedDuringUpdating), Assert.Single(answers.Shown));
                     Assert.Equal(Constant.cGUI_STATE_FAIL, form.guiState);
                     Assert.True(form.searchButton.Enabled && form.updateButton.Enabled);
+                });
+            }
+            File.Delete(Path.Combine(Application.UserAppDataPath, ".bk", "TX-USB_20240101"));
+        }
+
+        [Fact]
+        public void AB30ThatStopsAnsweringFailsAndItsPortIsClosed()
+        {
+            string pkg = Package("b30", "DWT", "DWT-B30");
+            using (new UsbStandIns("COM5,version=1.07,serial=5,mute=5/03"))
+            {
+                WithForm(pkg, (form, answers) =>
+                {
+                    SearchAndCheckAll(form);
+                    form.updateButton.PerformClick();
+                    Assert.Equal("Failed", form.targets[0].state);
+                    Assert.False(form.serialPort.IsOpen);
+                });
+            }
+            File.Delete(Path.Combine(Application.UserAppDataPath, ".bk", "DWT-B30_20240101"));
+        }
+
+        [Fact]
+        public void APackageWithoutAnImageIsRefusedBeforeAnyIsWritten()
+        {
+            string pkg = Package("nofpga", "DWT", without: "FPGA");
+            using (var usb = new UsbStandIns("COM5,serial=3"))
+            {
+                WithForm(pkg, (form, answers) =>
+                {
+                    SearchAndCheckAll(form);
+                    form.updateButton.PerformClick();
+                    Assert.Equal("Failed", form.targets[0].state);
+                    Assert.EndsWith(Code(errCode.er_InvalidPackageFile), Assert.Single(answers.Shown));
+                    Assert.False(usb.Traced("COM5", "5/0C"));
                 });
             }
             File.Delete(Path.Combine(Application.UserAppDataPath, ".bk", "TX-USB_20240101"));

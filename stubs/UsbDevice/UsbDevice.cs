@@ -17,6 +17,7 @@
 //     key      transfer key, 64 hex digits: encrypted page writes (5/0E, 2/0A) are decrypted
 //              and their checksum checked, as a real device does; without it they are kept as sent
 //     mute     TYPE/CMD: from the first such frame on the device answers nothing (e.g. mute=5/03)
+//     split    every reply arrives in two pieces: its last byte 50 ms after the rest
 //   --dir   folder for the COMn links (default: current folder)
 //   --list  list file (default: $PNP_DEVICE_LIST)
 //   --dump  folder where PORT.cpu.bin, .fpga.bin, .rm.bin (flash from address 0 to the last page
@@ -43,7 +44,7 @@ namespace UsbDevice
         public int Serial = 1, ChPlan = 0x240, Dest = 1, SerialEep = -1;
         public byte[] Key;
         public string DumpDir;
-        public bool Trace;
+        public bool Trace, Split;
 
         readonly byte[] mainEep = Blank(0x10000);
         readonly Dictionary<int, byte[]> eep = new Dictionary<int, byte[]> { { 0x09, Blank(0x10000) }, { 0x1D, Blank(0x10000) }, { 0x1F, Blank(0x10000) } };
@@ -73,7 +74,13 @@ namespace UsbDevice
                 byte[] reply = Handle(frame);
                 if (Trace) Console.Error.WriteLine("{0} {1:X}/{2:X2} LEN {3} -> {4}", Port, frame[3], frame[4], frame[1] << 8 | frame[2],
                     muted ? "(mute)" : reply[3] == 'A' ? "A" : "N " + reply[4].ToString("X2"));
-                if (!muted) Native.write(fd, reply, (IntPtr)reply.Length);
+                if (!muted && Split)
+                {
+                    Native.write(fd, reply, (IntPtr)(reply.Length - 1));
+                    Thread.Sleep(50);
+                    Native.write(fd, new[] { reply[reply.Length - 1] }, (IntPtr)1);
+                }
+                else if (!muted) Native.write(fd, reply, (IntPtr)reply.Length);
             }
         }
 
@@ -304,6 +311,7 @@ namespace UsbDevice
                     case "chplan": d.ChPlan = Convert.ToInt32(v, 16); break;
                     case "dest": d.Dest = Convert.ToInt32(v, 16); break;
                     case "mute": d.Mute = v.ToUpperInvariant(); break;
+                    case "split": d.Split = true; break;
                     case "key": d.Key = Enumerable.Range(0, 32).Select(i => Convert.ToByte(v.Substring(2 * i, 2), 16)).ToArray(); break;
                     default: throw new ArgumentException("unknown device option " + kv[0]);
                 }
