@@ -2936,7 +2936,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     NowProgressData = this.HexTable.NewRow();
                     NowProgressData = this.HexTable.Rows[NowProgress + 1];
                     int ColumnIndex = 3;
-                    while (NowProgress < 19)
+                    while (DataCount < E2PData.Length)
                     {
                         E2PData[DataCount] = Convert.ToByte(Convert.ToInt16(NowProgressData[ColumnIndex].ToString(), 16));
                         DataCount++;
