@@ -1047,8 +1047,8 @@ namespace Sony.PelraVia.DWX.Updater
                 try
                 {
                     bool ackReceived = false;
-                    // State 0 means data has arrived. If byte 3 is not ACK, the loop keeps polling
-                    // without a timeout check until the state changes.
+                    // State 0 means data has arrived. A reply whose byte 3 is not ACK ends the wait
+                    // as a failure, since no further reply is received.
                     while (!ackReceived)
                     {
                         switch (GVar.sUdpRcvState)
@@ -1056,6 +1056,8 @@ namespace Sony.PelraVia.DWX.Updater
                             case 0:
                                 if (GVar.sUdpRcvData[3] == CMD_ACK)
                                     ackReceived = true;
+                                else
+                                    throw new Exception("NAK");
                                 break;
 
                             case 1:

@@ -172,12 +172,13 @@ namespace Tests
         [InlineData("300.1.1.1", Model, errCode.er_IllegalIpAddress)]
         [InlineData(".255", Model, errCode.er_ProhibitedIpAddress)]
         [InlineData("192.0.2.1", Model, errCode.er_OutSideLocalArea)]
-        public void CheckAddsAValidAddressAndRefusesOthersWithTheirCodes(string address, string model, errCode expected)
+        [InlineData(null, Model, errCode.er_IllegalIpAddress, "--nak 0B")]   // a device that NAKs the connection request
+        public void CheckAddsAValidAddressAndRefusesOthersWithTheirCodes(string address, string model, errCode expected, string options = "")
         {
             if (address == null) address = CheckIp;
             if (address.StartsWith(".")) address = CheckIp.Substring(0, CheckIp.LastIndexOf('.')) + address;
             string package = MakePackage();
-            using (new Device(model, "1.23"))
+            using (new Device(model, "1.23", options))
             {
                 Ui.Run(() =>
                 {

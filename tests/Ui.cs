@@ -19,8 +19,9 @@ namespace Tests
             Exception error = null;
             var thread = new Thread(() => { try { action(); } catch (Exception e) { error = e; } });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
-            thread.Join();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(5)), "the UI thread hangs");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 

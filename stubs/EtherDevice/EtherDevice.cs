@@ -7,11 +7,12 @@
 //
 //   mono EtherDevice.exe --model 21 --serial 123456 [--version 1.00] [--date 00000000]
 //        [--region 01@120] [--boot "BOOT V1.00 RX"] [--tcp 51000]... [--udp 51010]
-//        [--dump FILE] [--stop-at 05/01]
+//        [--dump FILE] [--stop-at 05/01] [--nak 0B]
 //
 // Without --version the version read is NAKed. --region puts a region code into the EEPROM at a
 // hex address (the channel plan start + 0x20). --stop-at makes the device stop answering (it
-// exits, closing its sockets) when that plain command first arrives in the boot loader.
+// exits, closing its sockets) when that plain command first arrives in the boot loader. --nak
+// NAKs the UDP request with that code (0A or 0B).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +28,7 @@ static class EtherDevice
 
     static byte model;
     static int serial;
-    static string version, date = "00000000", boot = "BOOT V1.00 RX", dumpFile, stopAt;
+    static string version, date = "00000000", boot = "BOOT V1.00 RX", dumpFile, stopAt, nak;
     static bool bootMode;
     static int cfgSelect;
     static readonly SortedDictionary<long, byte[]> main = new SortedDictionary<long, byte[]>();
@@ -60,6 +61,7 @@ static class EtherDevice
                 case "--udp": udpPort = int.Parse(v); break;
                 case "--dump": dumpFile = v; break;
                 case "--stop-at": stopAt = v; break;
+                case "--nak": nak = v; break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
         }
@@ -92,7 +94,7 @@ static class EtherDevice
             if (q[8] != cs >> 8 || q[9] != (cs & 0xFF)) continue;
             // detection: our own address on the side facing the requester; connection: one byte
             byte[] data = q[4] == 0x0A ? LocalAddressFacing(from.Address).GetAddressBytes() : new byte[] { 0 };
-            udp.Send(FactReply(q[0], q[1], ACK, q[4], data, 0), 9 + data.Length, from);
+            udp.Send(FactReply(q[0], q[1], q[4].ToString("X2") == nak ? NAK : ACK, q[4], data, 0), 9 + data.Length, from);
         }
     }
 
