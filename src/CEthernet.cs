@@ -200,10 +200,11 @@ namespace Sony.PelraVia.DWX.Updater
                     switch (iRecvStep)
                     {
                         case 0:
-                            iRecvCount = objNetStream.Read(pRcvData, 0, GET_RCV_SIZE);
+                            iRecvCount = objNetStream.Read(pRcvData, iRecvSum, GET_RCV_SIZE - iRecvSum);
+                            iRecvSum += iRecvCount;
                             // Step 0 waits for a full header. If the read returns fewer bytes, the
-                            // step stays at 0 and the next pass reads again.
-                            if (iRecvCount == GET_RCV_SIZE)
+                            // step stays at 0 and the next pass reads the rest after them.
+                            if (iRecvSum == GET_RCV_SIZE)
                             {
                                 iRecvDt = pRcvData[2] * 256 + pRcvData[3];
                                 // Rejects a declared length that would write past pRcvData.
@@ -212,6 +213,7 @@ namespace Sony.PelraVia.DWX.Updater
                                     tim.StopTimer(E_TIMER_ID.WAIT_FOR_ETHER);
                                     return false;
                                 }
+                                iRecvSum = 0;
                                 iRecvStep = 1;
                             }
                             else
@@ -305,8 +307,9 @@ namespace Sony.PelraVia.DWX.Updater
                     switch (iRecvStep)
                     {
                         case 0:
-                            iRecvCount = objNetStream.Read(pRcvData, 0, 8);
-                            if (iRecvCount == 8)
+                            iRecvCount = objNetStream.Read(pRcvData, iRecvSum, 8 - iRecvSum);
+                            iRecvSum += iRecvCount;
+                            if (iRecvSum == 8)
                             {
                                 iRecvDt = pRcvData[5] * 256 + pRcvData[6];
                                 if (8 + iRecvDt > pRcvData.Length)
@@ -314,6 +317,7 @@ namespace Sony.PelraVia.DWX.Updater
                                     tim.StopTimer(E_TIMER_ID.WAIT_FOR_ETHER);
                                     return false;
                                 }
+                                iRecvSum = 0;
                                 iRecvStep = 1;
                             }
                             else

@@ -239,12 +239,14 @@ namespace Tests
             }
         }
 
-        [EthernetFact]
-        public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone()
+        [EthernetTheory]
+        [InlineData("")]
+        [InlineData("--split 2")]   // every reply header arrives in two TCP segments
+        public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone(string options)
         {
             string package = MakePackage();
             File.Delete(HistoryFile);
-            using (var device = new Device(Model, "1.23"))
+            using (var device = new Device(Model, "1.23", options))
             {
                 Ui.Run(() =>
                 {

@@ -7,12 +7,13 @@
 //
 //   mono EtherDevice.exe --model 21 --serial 123456 [--version 1.00] [--date 00000000]
 //        [--region 01@120] [--boot "BOOT V1.00 RX"] [--tcp 51000]... [--udp 51010]
-//        [--dump FILE] [--stop-at 05/01] [--nak 0B]
+//        [--dump FILE] [--stop-at 05/01] [--nak 0B] [--split 2]
 //
 // Without --version the version read is NAKed. --region puts a region code into the EEPROM at a
 // hex address (the channel plan start + 0x20). --stop-at makes the device stop answering (it
 // exits, closing its sockets) when that plain command first arrives in the boot loader. --nak
-// NAKs the UDP request with that code (0A or 0B).
+// NAKs the UDP request with that code (0A or 0B). --split sends every TCP reply as its first N
+// bytes and, 50 ms later, the rest, so the reply header arrives in two segments.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +30,7 @@ static class EtherDevice
     static byte model;
     static int serial;
     static string version, date = "00000000", boot = "BOOT V1.00 RX", dumpFile, stopAt, nak;
+    static int split;
     static bool bootMode;
     static int cfgSelect;
     static readonly SortedDictionary<long, byte[]> main = new SortedDictionary<long, byte[]>();
@@ -62,6 +64,7 @@ static class EtherDevice
                 case "--dump": dumpFile = v; break;
                 case "--stop-at": stopAt = v; break;
                 case "--nak": nak = v; break;
+                case "--split": split = int.Parse(v); break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
         }
@@ -147,7 +150,8 @@ static class EtherDevice
                     byte[] q = head.Concat(rest).ToArray();
                     byte[] reply;
                     lock (sync) { reply = len == 0 ? Fact(q) : Plain(q); }
-                    s.Write(reply, 0, reply.Length);   // one write, so no header is split
+                    if (split > 0) { s.Write(reply, 0, split); Thread.Sleep(50); }
+                    s.Write(reply, split, reply.Length - split);   // else one write, so no header is split
                 }
             }
             catch (IOException) { }
