@@ -718,9 +718,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
 
-                // The counter is a Byte, so a sectorSize above 255 would loop forever. The bar
-                // assumes 32 sectors: the value reaches 100 at i = 31 and passes it for larger
-                // counts.
+                // The counter is a Byte, so a sectorSize above 255 would loop forever.
                 for (Byte i = 0; i < sectorSize; i++)
                 {
                     //---Erase Sector
@@ -732,7 +730,7 @@ namespace Sony.PelraVia.DWX.Updater
                         Log.LogErrorFunctionUpdate(ref LogInfo, "CmdCfgFlashSectorErase");
                         throw new DWXUpdaterException();
                     }
-                    ProgressBar.SetProgressBarValue((int)i * 100 / 31);
+                    ProgressBar.SetProgressBarValue((int)i * 100 / sectorSize);
                 }
 
                 result = true;

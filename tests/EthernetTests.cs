@@ -59,14 +59,14 @@ namespace Tests
             return b;
         }
 
-        internal static string MakePackage(string path = null)
+        internal static string MakePackage(string path = null, string fpgaErase = "Sector,2")
         {
             path = path ?? Path.Combine(Path.GetTempPath(), "wsu-ether-" + Guid.NewGuid().ToString("N") + ".pkg");
             var manage = new Dictionary<string, string>
             {
                 { "PkgFormat", "1" }, { "Model", "RX-T1" }, { "Connect", "Ethernet" }, { "DeviceType", "DWR" },
                 { "Version", "1.30" }, { "Port", "51000" }, { "ModelCode", "0x" + Model }, { "DateCode", "20240101" },
-                { "FPGAEraseMode", "Sector,2" }, { "MainCpuSectorStart", "0x01" }, { "MainCpuSectorEnd", "0x03" },
+                { "FPGAEraseMode", fpgaErase }, { "MainCpuSectorStart", "0x01" }, { "MainCpuSectorEnd", "0x03" },
                 { "GetSerial", "0" }, { "Force", "0" },
             };
             var members = new Dictionary<string, byte[]>
@@ -242,9 +242,10 @@ namespace Tests
         [EthernetTheory]
         [InlineData("")]
         [InlineData("--split 2")]   // every reply header arrives in two TCP segments
-        public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone(string options)
+        [InlineData("", "Sector,64")]
+        public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone(string options, string fpgaErase = "Sector,2")
         {
-            string package = MakePackage();
+            string package = MakePackage(null, fpgaErase);
             File.Delete(HistoryFile);
             using (var device = new Device(Model, "1.23", options))
             {
