@@ -18,6 +18,7 @@ namespace Sony.PelraVia.DWX.Updater
         private int targetPortNo = 0;
         private static NetworkStream objNetStream = null;
         private static TcpClient objTcpClient = null;
+        private static UdpClient objUdpClient = null;
 
         private const int GET_RCV_SIZE = 4;
         private const int CHECK_SUM_SIZE = 2;
@@ -63,7 +64,9 @@ namespace Sony.PelraVia.DWX.Updater
                 using (Ping png = new Ping())
                 {
                     // A new TcpClient replaces the shared one on every call, even when the ping
-                    // then fails, so IsConnect reports on this attempt only.
+                    // then fails, so IsConnect reports on this attempt only. The one it replaces
+                    // is closed first.
+                    if (objTcpClient != null) objTcpClient.Close();
                     objTcpClient = new TcpClient();
 
                     while (true)
@@ -156,13 +159,13 @@ namespace Sony.PelraVia.DWX.Updater
             int iRecvStep = 0;
             int iRecvSum = 0;
 
-            // These socket timeouts bound each blocking Read and Write. The WAIT_FOR_ETHER timer
-            // bounds the loop as a whole.
-            objTcpClient.SendTimeout = 10000;
-            objTcpClient.ReceiveTimeout = 10000;
-
             try
             {
+                // These socket timeouts bound each blocking Read and Write. The WAIT_FOR_ETHER
+                // timer bounds the loop as a whole.
+                objTcpClient.SendTimeout = 10000;
+                objTcpClient.ReceiveTimeout = 10000;
+
                 objNetStream = objTcpClient.GetStream();
 
                 objNetStream.Write(sendData, 0, sendSize);
@@ -285,11 +288,11 @@ namespace Sony.PelraVia.DWX.Updater
             int iRecvStep = 0;
             int iRecvSum = 0;
 
-            objTcpClient.SendTimeout = 10000;
-            objTcpClient.ReceiveTimeout = 10000;
-
             try
             {
+                objTcpClient.SendTimeout = 10000;
+                objTcpClient.ReceiveTimeout = 10000;
+
                 objNetStream = objTcpClient.GetStream();
 
                 objNetStream.Write(sendData, 0, sendSize);
@@ -464,7 +467,10 @@ namespace Sony.PelraVia.DWX.Updater
             // UDPエンドポイント
             udpState.e = new IPEndPoint(ipAddr, portNum);
 
-            udpState.u = new UdpClient();
+            // The client of the previous request is closed here, which also ends its receive if
+            // no reply came.
+            if (objUdpClient != null) objUdpClient.Close();
+            udpState.u = objUdpClient = new UdpClient();
 
             try
             {
@@ -691,6 +697,7 @@ namespace Sony.PelraVia.DWX.Updater
             try
             {
                 receiveBytes = ucClient.EndReceive(AR, ref ipeEndPoint);
+                tmpIpAddr = ipeEndPoint.Address;
 
                 if (receiveBytes.Length > GVar.sUdpRcvData.Length)
                 {

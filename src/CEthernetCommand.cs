@@ -458,7 +458,7 @@ namespace Sony.PelraVia.DWX.Updater
                     seqNo = incSeqNo(seqNo);
                     ret = true;
                 }
-                else if (parcv[6] == CMD_NAK)
+                else if (parcv[3] == CMD_NAK)
                 {
                     seqNo = incSeqNo(seqNo);
                     ret = false;

@@ -302,8 +302,9 @@ namespace Sony.PelraVia.DWX.Updater
             }
             finally
             {
-                // Runs on every path and leaves the bar in normal mode after the endless style
-                // used during boot entry and reboot.
+                // Runs on every path: closes a connection a failure left open, and leaves the bar
+                // in normal mode after the endless style used during boot entry and reboot.
+                Ether.DisconnectTarget();
                 ProgressBar.StartProgressBar(CProgressBar.BAR_NORMAL);
                 //---Write ($") to MetaFile                
                 Log.EndLog(GVar.LogMode);
