@@ -18,6 +18,7 @@ namespace Sony.PelraVia.DWX.Updater
         private int targetPortNo = 0;
         private static NetworkStream objNetStream = null;
         private static TcpClient objTcpClient = null;
+        private static UdpClient objUdpClient = null;
 
         private const int GET_RCV_SIZE = 4;
         private const int CHECK_SUM_SIZE = 2;
@@ -63,7 +64,9 @@ namespace Sony.PelraVia.DWX.Updater
                 using (Ping png = new Ping())
                 {
                     // A new TcpClient replaces the shared one on every call, even when the ping
-                    // then fails, so IsConnect reports on this attempt only.
+                    // then fails, so IsConnect reports on this attempt only. The one it replaces
+                    // is closed first.
+                    if (objTcpClient != null) objTcpClient.Close();
                     objTcpClient = new TcpClient();
 
                     while (true)
@@ -156,13 +159,13 @@ namespace Sony.PelraVia.DWX.Updater
             int iRecvStep = 0;
             int iRecvSum = 0;
 
-            // These socket timeouts bound each blocking Read and Write. The WAIT_FOR_ETHER timer
-            // bounds the loop as a whole.
-            objTcpClient.SendTimeout = 10000;
-            objTcpClient.ReceiveTimeout = 10000;
-
             try
             {
+                // These socket timeouts bound each blocking Read and Write. The WAIT_FOR_ETHER
+                // timer bounds the loop as a whole.
+                objTcpClient.SendTimeout = 10000;
+                objTcpClient.ReceiveTimeout = 10000;
+
                 objNetStream = objTcpClient.GetStream();
 
                 objNetStream.Write(sendData, 0, sendSize);
@@ -200,10 +203,11 @@ namespace Sony.PelraVia.DWX.Updater
                     switch (iRecvStep)
                     {
                         case 0:
-                            iRecvCount = objNetStream.Read(pRcvData, 0, GET_RCV_SIZE);
+                            iRecvCount = objNetStream.Read(pRcvData, iRecvSum, GET_RCV_SIZE - iRecvSum);
+                            iRecvSum += iRecvCount;
                             // Step 0 waits for a full header. If the read returns fewer bytes, the
-                            // step stays at 0 and the next pass reads again.
-                            if (iRecvCount == GET_RCV_SIZE)
+                            // step stays at 0 and the next pass reads the rest after them.
+                            if (iRecvSum == GET_RCV_SIZE)
                             {
                                 iRecvDt = pRcvData[2] * 256 + pRcvData[3];
                                 // Rejects a declared length that would write past pRcvData.
@@ -212,6 +216,7 @@ namespace Sony.PelraVia.DWX.Updater
                                     tim.StopTimer(E_TIMER_ID.WAIT_FOR_ETHER);
                                     return false;
                                 }
+                                iRecvSum = 0;
                                 iRecvStep = 1;
                             }
                             else
@@ -283,11 +288,11 @@ namespace Sony.PelraVia.DWX.Updater
             int iRecvStep = 0;
             int iRecvSum = 0;
 
-            objTcpClient.SendTimeout = 10000;
-            objTcpClient.ReceiveTimeout = 10000;
-
             try
             {
+                objTcpClient.SendTimeout = 10000;
+                objTcpClient.ReceiveTimeout = 10000;
+
                 objNetStream = objTcpClient.GetStream();
 
                 objNetStream.Write(sendData, 0, sendSize);
@@ -305,8 +310,9 @@ namespace Sony.PelraVia.DWX.Updater
                     switch (iRecvStep)
                     {
                         case 0:
-                            iRecvCount = objNetStream.Read(pRcvData, 0, 8);
-                            if (iRecvCount == 8)
+                            iRecvCount = objNetStream.Read(pRcvData, iRecvSum, 8 - iRecvSum);
+                            iRecvSum += iRecvCount;
+                            if (iRecvSum == 8)
                             {
                                 iRecvDt = pRcvData[5] * 256 + pRcvData[6];
                                 if (8 + iRecvDt > pRcvData.Length)
@@ -314,6 +320,7 @@ namespace Sony.PelraVia.DWX.Updater
                                     tim.StopTimer(E_TIMER_ID.WAIT_FOR_ETHER);
                                     return false;
                                 }
+                                iRecvSum = 0;
                                 iRecvStep = 1;
                             }
                             else
@@ -460,7 +467,10 @@ namespace Sony.PelraVia.DWX.Updater
             // UDPエンドポイント
             udpState.e = new IPEndPoint(ipAddr, portNum);
 
-            udpState.u = new UdpClient();
+            // The client of the previous request is closed here, which also ends its receive if
+            // no reply came.
+            if (objUdpClient != null) objUdpClient.Close();
+            udpState.u = objUdpClient = new UdpClient();
 
             try
             {
@@ -687,6 +697,7 @@ namespace Sony.PelraVia.DWX.Updater
             try
             {
                 receiveBytes = ucClient.EndReceive(AR, ref ipeEndPoint);
+                tmpIpAddr = ipeEndPoint.Address;
 
                 if (receiveBytes.Length > GVar.sUdpRcvData.Length)
                 {

@@ -302,8 +302,9 @@ namespace Sony.PelraVia.DWX.Updater
             }
             finally
             {
-                // Runs on every path and leaves the bar in normal mode after the endless style
-                // used during boot entry and reboot.
+                // Runs on every path: closes a connection a failure left open, and leaves the bar
+                // in normal mode after the endless style used during boot entry and reboot.
+                Ether.DisconnectTarget();
                 ProgressBar.StartProgressBar(CProgressBar.BAR_NORMAL);
                 //---Write ($") to MetaFile                
                 Log.EndLog(GVar.LogMode);
@@ -718,9 +719,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
 
-                // The counter is a Byte, so a sectorSize above 255 would loop forever. The bar
-                // assumes 32 sectors: the value reaches 100 at i = 31 and passes it for larger
-                // counts.
+                // The counter is a Byte, so a sectorSize above 255 would loop forever.
                 for (Byte i = 0; i < sectorSize; i++)
                 {
                     //---Erase Sector
@@ -732,7 +731,7 @@ namespace Sony.PelraVia.DWX.Updater
                         Log.LogErrorFunctionUpdate(ref LogInfo, "CmdCfgFlashSectorErase");
                         throw new DWXUpdaterException();
                     }
-                    ProgressBar.SetProgressBarValue((int)i * 100 / 31);
+                    ProgressBar.SetProgressBarValue((int)i * 100 / sectorSize);
                 }
 
                 result = true;

@@ -59,14 +59,14 @@ namespace Tests
             return b;
         }
 
-        internal static string MakePackage(string path = null)
+        internal static string MakePackage(string path = null, string fpgaErase = "Sector,2")
         {
             path = path ?? Path.Combine(Path.GetTempPath(), "wsu-ether-" + Guid.NewGuid().ToString("N") + ".pkg");
             var manage = new Dictionary<string, string>
             {
                 { "PkgFormat", "1" }, { "Model", "RX-T1" }, { "Connect", "Ethernet" }, { "DeviceType", "DWR" },
                 { "Version", "1.30" }, { "Port", "51000" }, { "ModelCode", "0x" + Model }, { "DateCode", "20240101" },
-                { "FPGAEraseMode", "Sector,2" }, { "MainCpuSectorStart", "0x01" }, { "MainCpuSectorEnd", "0x03" },
+                { "FPGAEraseMode", fpgaErase }, { "MainCpuSectorStart", "0x01" }, { "MainCpuSectorEnd", "0x03" },
                 { "GetSerial", "0" }, { "Force", "0" },
             };
             var members = new Dictionary<string, byte[]>
@@ -172,12 +172,13 @@ namespace Tests
         [InlineData("300.1.1.1", Model, errCode.er_IllegalIpAddress)]
         [InlineData(".255", Model, errCode.er_ProhibitedIpAddress)]
         [InlineData("192.0.2.1", Model, errCode.er_OutSideLocalArea)]
-        public void CheckAddsAValidAddressAndRefusesOthersWithTheirCodes(string address, string model, errCode expected)
+        [InlineData(null, Model, errCode.er_IllegalIpAddress, "--nak 0B")]   // a device that NAKs the connection request
+        public void CheckAddsAValidAddressAndRefusesOthersWithTheirCodes(string address, string model, errCode expected, string options = "")
         {
             if (address == null) address = CheckIp;
             if (address.StartsWith(".")) address = CheckIp.Substring(0, CheckIp.LastIndexOf('.')) + address;
             string package = MakePackage();
-            using (new Device(model, "1.23"))
+            using (new Device(model, "1.23", options))
             {
                 Ui.Run(() =>
                 {
@@ -238,12 +239,15 @@ namespace Tests
             }
         }
 
-        [EthernetFact]
-        public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone()
+        [EthernetTheory]
+        [InlineData("")]
+        [InlineData("--split 2")]   // every reply header arrives in two TCP segments
+        [InlineData("", "Sector,64")]
+        public void UpdateEndsDoneTheDeviceHoldsTheImagesAndTheHistoryLineIsGone(string options, string fpgaErase = "Sector,2")
         {
-            string package = MakePackage();
+            string package = MakePackage(null, fpgaErase);
             File.Delete(HistoryFile);
-            using (var device = new Device(Model, "1.23"))
+            using (var device = new Device(Model, "1.23", options))
             {
                 Ui.Run(() =>
                 {
