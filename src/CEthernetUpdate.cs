@@ -114,6 +114,14 @@ namespace Sony.PelraVia.DWX.Updater
                     updIndex++;
                 }
 
+                // Every image but a second FPGA is written below, so a package without one is
+                // refused before anything is written.
+                if (mainCpu == 255 || rmCpu == 255 || fpga == 255)
+                {
+                    pErrCode = errCode.er_InvalidPackageFile;
+                    throw new DWXUpdaterException();
+                }
+
                 //connect initialize
                 if (Ether.ConnectTarget(config.port, device.ipAddress, ref pErrCode) == false)
                 {
@@ -152,7 +160,7 @@ namespace Sony.PelraVia.DWX.Updater
                 datecode.chPlan = datecodes.Replace("\0", "").Trim();
                 updIndex = 0;
                 // The channel-plan entry whose region code equals the unit's region byte is used.
-                // If none matches, chPlan stays 255 and indexing chPlanFile fails later.
+                // If none matches, chPlan stays 255 and the update fails below.
                 foreach (UpdateFile file in chPlanFile)
                 {
                     // The code may carry a "0x" prefix, and is parsed as hexadecimal; a non-hex
@@ -163,6 +171,11 @@ namespace Sony.PelraVia.DWX.Updater
                         break;
                     }
                     updIndex++;
+                }
+                if (chPlan == 255)
+                {
+                    pErrCode = errCode.er_TerminatedDuringUpdating;
+                    throw new DWXUpdaterException();
                 }
 
                 //---MetaFile保存

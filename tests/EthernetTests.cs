@@ -59,7 +59,7 @@ namespace Tests
             return b;
         }
 
-        internal static string MakePackage(string path = null, string fpgaErase = "Sector,2")
+        internal static string MakePackage(string path = null, string fpgaErase = "Sector,2", string without = null)
         {
             path = path ?? Path.Combine(Path.GetTempPath(), "wsu-ether-" + Guid.NewGuid().ToString("N") + ".pkg");
             var manage = new Dictionary<string, string>
@@ -84,7 +84,7 @@ namespace Tests
                     PackageBuilder.FwRow("fpga1.rpd", "FPGA1", "20240101", "binary"),
                     PackageBuilder.FwRow("fpga2.hex", "FPGA2", "20240101", "text"),
                     PackageBuilder.FwRow("rm.hex", "RM", "20240101", "text"),
-                },
+                }.Where(row => row.Split(',')[1] != without),
                 new[] { PackageBuilder.ChRow("chplan.hex", "0x01", "0100", "013F", "V1", "20240101", "text") });
             return path;
         }
@@ -282,6 +282,31 @@ namespace Tests
                 Assert.False(memory.ContainsKey("eeprom 00000000"));
             }
             Assert.False(File.Exists(HistoryFile) && File.ReadAllText(HistoryFile, Encoding.Unicode).Contains(SearchIp));
+            File.Delete(package);
+        }
+
+        [EthernetFact]
+        public void APackageWithoutAnImageIsRefusedBeforeAnyIsWritten()
+        {
+            string package = MakePackage(without: "RM");
+            File.Delete(HistoryFile);
+            using (var device = new Device(Model, "1.23"))
+            {
+                Ui.Run(() =>
+                {
+                    using (var answers = new DialogAnswerer())
+                    using (mainForm form = OpenForm(package))
+                    {
+                        CheckAddress(form, CheckIp);
+                        form.updateButton.PerformClick();
+                        Assert.Equal(Constant.cDEVICE_STATE_FAILED, form.targets.Single().state);
+                        Assert.EndsWith("|Error code : 0x10", Assert.Single(answers.Shown));
+                        File.Delete(BackupFile(form));
+                    }
+                });
+                Assert.Empty(device.Memory());
+            }
+            File.Delete(HistoryFile);
             File.Delete(package);
         }
 
