@@ -26,7 +26,8 @@ namespace Tests
         /// <summary>Pressing Search lists the stand-in; Update writes the CPU image and the RF
         /// EEPROM rows and ends "Done"; a later Search (the update disposed the UWP instance)
         /// lists it again. The boot loader comes back late and under another product id while a
-        /// second device of the vendor is listed; the boot sector stays as it was.</summary>
+        /// second device of the vendor is listed; the boot sector stays as it was. The RF rows
+        /// before the parameter file's range are neither written nor verified.</summary>
         [Fact]
         public void SearchListsTheDeviceAndUpdateWritesCpuAndRfEeprom()
         {
@@ -67,13 +68,15 @@ namespace Tests
 
         /// <summary>A boot loader older than 1.010: nothing is written, USB access is switched off
         /// again and the form tells why (the UWP code shows no dialog for it). A flash cell that
-        /// does not take its value: the read-back reports it through the UWP dialogs only.</summary>
+        /// does not take its value: the read-back reports it through the UWP dialogs only. A region
+        /// code without a channel plan in the package: nothing is written, the UWP code says so.</summary>
         [Theory]
-        [InlineData("1.0050", -1, new[] { "0x15" })]
-        [InlineData("1.0200", AppStart + 5, new[] { "|Verify error are detected.|", "|Update is faild." })]
-        public void UpdateFails(string bootVersion, int stuckByte, string[] expectedDialogs)
+        [InlineData("1.0050", -1, 0x01, new[] { "0x15" })]
+        [InlineData("1.0200", AppStart + 5, 0x01, new[] { "|Verify error are detected.|", "|Update is faild." })]
+        [InlineData("1.0200", -1, 0x02, new[] { "|This Version does not support.|" })]
+        public void UpdateFails(string bootVersion, int stuckByte, int region, string[] expectedDialogs)
         {
-            using (var rig = new Rig(bootVersion, stuckByte))
+            using (var rig = new Rig(bootVersion, stuckByte, (byte)region))
             {
                 Ui.Run(() =>
                 {
@@ -92,7 +95,7 @@ namespace Tests
                         Assert.Empty(rig.Device.EepromWrites);
                         if (stuckByte < 0)
                         {
-                            Assert.Contains(Sony.PelraVia.DWX.Updater.Properties.Resources.ERROR_MSG_UNAVAILABLE_BOOTVERSION, dialogs.Shown[0]);
+                            if (region == 0x01) Assert.Contains(Sony.PelraVia.DWX.Updater.Properties.Resources.ERROR_MSG_UNAVAILABLE_BOOTVERSION, dialogs.Shown[0]);
                             Assert.Empty(rig.Device.Flash);
                             Assert.False(rig.Device.UsbAccess);
                         }
@@ -121,7 +124,8 @@ namespace Tests
             }
         }
 
-        /// <summary>Package of type 6: CPU image and RF EEPROM rows for region 01, parameter file PID_0A0B.</summary>
+        /// <summary>Package of type 6: CPU image and RF EEPROM rows for region 01 (a row pair before
+        /// the range first), parameter file PID_0A0B.</summary>
         static void WritePackage(string package, string model)
         {
             var manage = new Dictionary<string, string>
@@ -136,7 +140,7 @@ namespace Tests
                     PackageBuilder.HexRecord(0, 4, new byte[] { 0x08, 0x00 }), PackageBuilder.HexRecord(0x4000, 0, Code.Take(16)), PackageBuilder.HexRecord(0x4010, 0, Code.Skip(16).Take(16)),
                     PackageBuilder.HexRecord(0x4020, 0, Code.Skip(32)), PackageBuilder.HexRecord(0x4300, 0, new byte[] { 0x11 }), PackageBuilder.HexRecord(0, 1, new byte[0]))) },
                 { "PKG_RFE2P_01.hex", PackageBuilder.Text(string.Join("\r\n",
-                    Enumerable.Range(0, 4).Select(r => PackageBuilder.HexRecord(0x100 + r * 16, 0, RfRows.Skip(r * 16).Take(16))).Concat(new[] { PackageBuilder.HexRecord(0, 1, new byte[0]) }))) },
+                    Enumerable.Range(-2, 6).Select(r => PackageBuilder.HexRecord(0x100 + r * 16, 0, r < 0 ? RfRows.Take(16) : RfRows.Skip(r * 16).Take(16))).Concat(new[] { PackageBuilder.HexRecord(0, 1, new byte[0]) }))) },
             };
             PackageBuilder.Build(package, manage, members,
                 new[] { PackageBuilder.FwRow("PKG_CPU.hex", "CPU", "20240101", "text") },
@@ -159,7 +163,7 @@ namespace Tests
             public readonly string List;
             readonly string dir, package, oldDirectory, oldList, model;
 
-            public Rig(string bootVersion, int stuckByte)
+            public Rig(string bootVersion, int stuckByte, byte region = 0x01)
             {
                 // A model of its own: the form keeps a backup of failed updates per model.
                 model = "UTX-" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -174,7 +178,7 @@ namespace Tests
                 package = Path.Combine(dir, "test.uwpkg");
                 WritePackage(package, model);
 
-                Device = new UwpDevice(0x01) { Link = Path.Combine(dir, "COM7"), BootVersion = bootVersion, StuckByte = stuckByte };
+                Device = new UwpDevice(region) { Link = Path.Combine(dir, "COM7"), BootVersion = bootVersion, StuckByte = stuckByte };
                 Device.Start();
             }
 

@@ -195,7 +195,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 			 //DSP_FLASH_PAGE_READ
 			 new CmdTable(0x94, 0x00, 0x09),
 			 //DSP_FLASH_GET_CHECKSUM
-			 new CmdTable(0x95, 0x01, 0x0c),
+			 new CmdTable(0x95, 0x00, 0x0c),
 			 //CPU_FLASH_SECTOR_ERASE
 			 new CmdTable(0xa1, 0x00, 0x0a),
 			 //CPU_FLASH_BULK_ERASE
@@ -269,7 +269,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 			 //DSP_FLASH_PAGE_READ
 			 new CmdTable(0x94, 0x00, 0x09),
 			 //DSP_FLASH_GET_CHECKSUM
-			 new CmdTable(0x95, 0x01, 0x0c),
+			 new CmdTable(0x95, 0x00, 0x0c),
 			 //CPU_FLASH_SECTOR_ERASE
 			 new CmdTable(0xa1, 0x00, 0x0a),
 			 //CPU_FLASH_BULK_ERASE
@@ -526,6 +526,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 if (false == this.BootPkgVersionCheck(target, UWPDefine.VERSIONTYPE.BOTH, IsBootMode, ref pErrCode))
                 {
+                    CSub.LogInfo.errorCode = pErrCode;
+                    new CLog().EndLog(GVar.LogMode);
                     return false;
                 }
 
@@ -558,6 +560,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 if (false == this.BootPkgVersionCheck(target, UWPDefine.VERSIONTYPE.BOOT, IsBootMode, ref pErrCode))
                 {
+                    CSub.LogInfo.errorCode = pErrCode;
+                    new CLog().EndLog(GVar.LogMode);
                     return false;
                 }
             }
@@ -1430,7 +1434,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             break;
                         case COMMAND.DSP_FLASH_GET_CHECKSUM:
                             str = string.Format("{0:X}", (GVar.RxBuffer[(int)CmdINDEX.DATA] * 256 + GVar.RxBuffer[(int)CmdINDEX.DATA + 1]));
-                            this.SizeFpga.ChecksumAns = Convert.ToInt32(str, 16);
+                            this.SizeDsp.ChecksumAns = Convert.ToInt32(str, 16);
                             break;
                         case COMMAND.EEP_ROM_READ:
                             for (i = 0; i < E2PVerifyData.Length; i++)
@@ -1768,7 +1772,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         #region subReadFPGA
         private bool subReadFPGA(ref string FileName)
         {
-            UWPDefine.stSectorData[] RomData = new UWPDefine.stSectorData[(this.SizeFpga.Rom / this.SizeFpga.Sector) - 1];
+            UWPDefine.stSectorData[] RomData = new UWPDefine.stSectorData[this.SizeFpga.Rom / this.SizeFpga.Sector];
             for (int i = 0; i < RomData.Length; i++)
             {
                 RomData[i].Initialize(i * this.SizeFpga.Sector, this.SizeFpga.Sector, this.SizeFpga.Page);
@@ -1930,7 +1934,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         #region subReadDSP
         private bool subReadDSP(ref string FileName)
         {
-            UWPDefine.stSectorData[] RomData = new UWPDefine.stSectorData[(this.SizeDsp.Rom / this.SizeDsp.Sector) - 1];
+            UWPDefine.stSectorData[] RomData = new UWPDefine.stSectorData[this.SizeDsp.Rom / this.SizeDsp.Sector];
             for (int i = 0; i < RomData.Length; i++)
             {
                 RomData[i].Initialize(i * this.SizeDsp.Sector, this.SizeDsp.Sector, this.SizeDsp.Page);
@@ -2140,15 +2144,13 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                                     LoopEnd = true;
                                     break;
                                 case (int)(E_RECV_RESULT.RX_RESULT_NAK):
-                                    // RetryCount > 5 can never be true here because the loop stops
-                                    // at 5, so after five NAKs the loop ends and the code
-                                    // continues as if the erase had worked.
-                                    if (RetryCount > 5)
+                                    // The fifth NAK fails the erase.
+                                    RetryCount++;
+                                    if (RetryCount >= 5)
                                     {
                                         this.PortClose();
                                         return false;
                                     }
-                                    RetryCount++;
                                     break;
                                 case (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT):
                                 default:
@@ -2177,12 +2179,12 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             LoopEnd = true;
                             break;
                         case (int)(E_RECV_RESULT.RX_RESULT_NAK):
-                            if (RetryCount > 5)
+                            RetryCount++;
+                            if (RetryCount >= 5)
                             {
                                 this.PortClose();
                                 return false;
                             }
-                            RetryCount++;
                             break;
                         case (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT):
                         default:
@@ -2820,8 +2822,11 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     }
                     Thread.Sleep(1);
                 }
-                // The comparison also runs for out-of-range pairs, comparing the buffers from the
-                // last in-range page again.
+                else
+                {
+                    // A pair outside the range was not read, so there is nothing to compare.
+                    continue;
+                }
                 string ComparisonSource = string.Empty;
                 string ComparisonTarget = string.Empty;
                 // The last two bytes of each 34-byte buffer are left out of the comparison, so
@@ -3039,14 +3044,17 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
         #region ConfirmSimukeCode
         /// <summary>
-        /// Loads the RF EEPROM image for the device's region code. First() throws
-        /// InvalidOperationException when no channel plan matches, so the caller's false branch is
-        /// reached only through exceptions, not a false return.
+        /// Loads the RF EEPROM image for the device's region code. Returns false when no channel
+        /// plan matches it.
         /// </summary>
         private bool ConfirmSimukeCode(string pkgFilePath, byte shimukeCode, UpdateFile[] chPlanFile)
         {
             // シムケコード合致するファイルからrfE2Pファイルを読み込み
-            var updateFile = chPlanFile.Where(x => Convert.ToByte(x.shimukeCode, 16) == shimukeCode).First();
+            var updateFile = chPlanFile.Where(x => Convert.ToByte(x.shimukeCode, 16) == shimukeCode).FirstOrDefault();
+            if (updateFile.fileName == null)
+            {
+                return false;
+            }
             var openFile = new CFile();
             if (openFile.OpenEncryptedFile(pkgFilePath, updateFile.fileName, ref UWPDefine.FirmwareRscTexts.RFE2P) == false)
             {
@@ -3104,31 +3112,33 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             do
             {
                 string val = strRscText[Cnt];
-                short Record = Convert.ToInt16(val.Substring((int)IntelHexINDEX.RECORDTYPE + 1, 2));
+                short Record = Convert.ToInt16(val.Substring((int)IntelHexINDEX.RECORDTYPE, 2));
                 switch (Record)
                 {
                     case 0x04:
-                        UpperAddr = Convert.ToInt32(val.Substring((int)IntelHexINDEX.DATA + 1, 4));
+                        UpperAddr = Convert.ToInt32(val.Substring((int)IntelHexINDEX.DATA, 4), 16) * 0x10000;
                         break;
                     case 0x00:
-                        short ByteCount = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT + 1, 2));
-                        int Address = (int)(UpperAddr + Convert.ToInt32(val.Substring((int)IntelHexINDEX.ADDRESS + 1, 4)));
+                        short ByteCount = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
+                        int Address = (int)(UpperAddr + Convert.ToInt32(val.Substring((int)IntelHexINDEX.ADDRESS, 4), 16));
                         for (int DataCnt = 0; DataCnt < ByteCount; DataCnt++)
                         {
                             int NowAddress = Address + DataCnt;
                             int SetSectorIndex = NowAddress / SectorSize;
                             int SetPageIndex = (NowAddress % SectorSize) / PageSize;
-                            while (SetSectorIndex > RomData.Length)
+                            // Sectors and pages are added in address order up to the one that
+                            // holds the byte, so each index stands for its own address.
+                            while (SetSectorIndex >= RomData.Length)
                             {
                                 Array.Resize<UWPDefine.stSectorData>(ref RomData, RomData.Length + 1);
-                                RomData[SetSectorIndex].SectorStartAddress = SetSectorIndex * SectorSize;
-                                RomData[RomData.Length].AddPage((SetSectorIndex * SectorSize) + (SetPageIndex * PageSize), PageSize);
+                                RomData[RomData.Length - 1].SectorStartAddress = (RomData.Length - 1) * SectorSize;
+                                RomData[RomData.Length - 1].AddPage((RomData.Length - 1) * SectorSize, PageSize);
                             }
-                            while (SetPageIndex > RomData[RomData.Length].PageData.Length)
+                            while (SetPageIndex >= RomData[SetSectorIndex].PageData.Length)
                             {
-                                RomData[RomData.Length].AddPage((SetSectorIndex * SectorSize) + (SetPageIndex * PageSize), PageSize);
+                                RomData[SetSectorIndex].AddPage((SetSectorIndex * SectorSize) + (RomData[SetSectorIndex].PageData.Length * PageSize), PageSize);
                             }
-                            RomData[SetSectorIndex].PageData[SetPageIndex].SendData[NowAddress - ((SetSectorIndex * SectorSize) + (SetPageIndex * PageSize))] = Convert.ToInt16(val.Substring(((int)IntelHexINDEX.OFFSET + 1 + ((int)DataCnt * 2)), 2));
+                            RomData[SetSectorIndex].PageData[SetPageIndex].SendData[NowAddress - ((SetSectorIndex * SectorSize) + (SetPageIndex * PageSize))] = Convert.ToInt16(val.Substring(((int)IntelHexINDEX.OFFSET + ((int)DataCnt * 2)), 2), 16);
                         }
                         break;
                 }
@@ -3359,28 +3369,28 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         }
                         break;
                     case "FPGA_ROM_SIZE":
-                        this.SizeFpga.Rom = (Int32.Parse(Param[1].Trim()) != 0) ? Int32.Parse(Param[1].Trim()) : 0x80000;
+                        this.SizeFpga.Rom = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x80000;
                         break;
                     case "FPGA_SECTOR_SIZE":
-                        this.SizeFpga.Sector = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0x10000;
+                        this.SizeFpga.Sector = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x10000;
                         break;
                     case "FPGA_PAGE_SIZE":
-                        this.SizeFpga.Page = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0x100;
+                        this.SizeFpga.Page = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x100;
                         break;
                     case "FPGA_CHECK_SUM":
-                        this.SizeFpga.Checksum = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0;
+                        this.SizeFpga.Checksum = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0;
                         break;
                     case "DSP_ROM_SIZE":
-                        this.SizeDsp.Rom = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0x100000;
+                        this.SizeDsp.Rom = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x100000;
                         break;
                     case "DSP_SECTOR_SIZE":
-                        this.SizeDsp.Sector = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0x1000;
+                        this.SizeDsp.Sector = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x1000;
                         break;
                     case "DSP_PAGE_SIZE":
-                        this.SizeDsp.Page = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0x070000;
+                        this.SizeDsp.Page = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x100;
                         break;
                     case "DSP_CHECK_SUM":
-                        this.SizeDsp.Checksum = (Int32.Parse(Param[1]) != 0) ? Int32.Parse(Param[1].Trim()) : 0x070000;
+                        this.SizeDsp.Checksum = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x070000;
                         break;
                     case "CPU_SECTOR":
                         ParamData = Param[1].Split(',');

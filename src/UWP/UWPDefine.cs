@@ -38,11 +38,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
         public const int DEF_DSP_ROM_SIZE = 0x100000;
         public const int DEF_DSP_SECTOR_SIZE = 0x1000;
-        /// <summary>
-        /// The DSP page and checksum values match each other and are larger than the DSP sector
-        /// size. Any code that derives counts from them should use these constants as they stand.
-        /// </summary>
-        public const int DEF_DSP_PAGE_SIZE = 0x70000;
+        public const int DEF_DSP_PAGE_SIZE = 0x100;
         public const int DEF_DSP_CHECKSUM = 0x70000;
 
         /// <summary>
@@ -420,13 +416,14 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     throw new DWXUpdaterException();
             }
 
-            messageForm msg = new messageForm(ret);
-
-            msg.FormTitle = strNewMsg;
-            msg.FormMessage = strMessage;
-            // Shown modally. The caller gets the result to tell whether a confirmation was
-            // accepted.
-            return msg.ShowDialog();
+            using (messageForm msg = new messageForm(ret))
+            {
+                msg.FormTitle = strNewMsg;
+                msg.FormMessage = strMessage;
+                // Shown modally. The caller gets the result to tell whether a confirmation was
+                // accepted.
+                return msg.ShowDialog();
+            }
         }
 
 
