@@ -198,7 +198,7 @@ namespace Sony.PelraVia.DWX.Updater
 		public bool SearchEthernetDevice(DWXConfigurations config, ref DeviceInfo[] deviceList, ref errCode pErrCode)
 		{
 			bool ret = false;
-			int drvNo = 0;
+			int tcpPortNo = 0;
 			int portNoUdp = 0;
 			byte model_code=0;
 			int serialNumber;
@@ -212,7 +212,7 @@ namespace Sony.PelraVia.DWX.Updater
 			Array.Resize(ref deviceList, 1);
 
 			//接続可能なTargetの検索
-			if (detectAllEthernetDevice(config, ref ipArray, ref drvNo, ref portNoUdp))
+			if (detectAllEthernetDevice(config, ref ipArray, ref tcpPortNo, ref portNoUdp))
 			{
 				for (int i = 0; i < ipArray.Length; i++)
 				{
@@ -223,7 +223,7 @@ namespace Sony.PelraVia.DWX.Updater
 						// addresses.
 						throw new DWXUpdaterException();
 					}
-					if (!Ether.ConnectTarget(drvNo, ipArray[i], ref pErrCode))
+					if (!Ether.ConnectTarget(tcpPortNo, ipArray[i], ref pErrCode))
 					{
 						pErrCode = errCode.er_IllegalIpAddress;
 						throw new DWXUpdaterException();
@@ -399,15 +399,14 @@ namespace Sony.PelraVia.DWX.Updater
 		{
 			bool Ret = false;
 			byte[] revBuff = new byte[1000];
-			int drvNo = 0;
+			int tcpPortNo = 0;
 			int portNoUdp = 0;
 			byte[] srlnum_data = new byte[4];
 
 			try
 			{
-				// The first value returned is the TCP port, which is used as the driver number for
-				// ConnectTarget.
-				if (!CSub.GetPortNum(config.deviceType, ref drvNo, ref portNoUdp))
+				// The first value returned is the TCP port.
+				if (!CSub.GetPortNum(config.deviceType, ref tcpPortNo, ref portNoUdp))
 				{
 					throw new DWXUpdaterException();
 				}
@@ -416,7 +415,7 @@ namespace Sony.PelraVia.DWX.Updater
 				{
 					throw new DWXUpdaterException();
 				}
-				if (!Ether.ConnectTarget(drvNo, targetDevice.ipAddress, ref pErrCode))
+				if (!Ether.ConnectTarget(tcpPortNo, targetDevice.ipAddress, ref pErrCode))
 				{
 					throw new DWXUpdaterException();
 				}
@@ -454,13 +453,13 @@ namespace Sony.PelraVia.DWX.Updater
 		public bool VersionCheck(IPAddress ipAddr, ref String pVersion, ref byte pModelCode, DWXConfigurations config, ref errCode pErrCode)
 		{
 			bool ret = false;
-			int drvNo = 0;
+			int tcpPortNo = 0;
 			int portNoUdp = 0;
 			byte[] revBuff = new byte[1000];
 
 			try
 			{
-				if (!CSub.GetPortNum(config.deviceType, ref drvNo, ref portNoUdp))
+				if (!CSub.GetPortNum(config.deviceType, ref tcpPortNo, ref portNoUdp))
 				{
 					pErrCode = errCode.er_InvalidPackageFile;
 					throw new DWXUpdaterException();
@@ -471,7 +470,7 @@ namespace Sony.PelraVia.DWX.Updater
 					pErrCode = errCode.er_IllegalIpAddress;
 					throw new DWXUpdaterException();
 				}
-				if (!Ether.ConnectTarget(drvNo, ipAddr, ref pErrCode))
+				if (!Ether.ConnectTarget(tcpPortNo, ipAddr, ref pErrCode))
 				{
 					pErrCode = errCode.er_IllegalIpAddress;
 					throw new DWXUpdaterException();
