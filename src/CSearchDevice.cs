@@ -55,7 +55,7 @@ namespace Sony.PelraVia.DWX.Updater
 					deviceList[i].Initialize();
 					if (SerialPort.PortOpen(pComPortList[i]))
 					{
-						int serialNumberCount = 0;
+						int serialNumber = 0;
 
 						// Success needs only one port that opens; reading the version or serial
 						// may still fail.
@@ -90,14 +90,14 @@ namespace Sony.PelraVia.DWX.Updater
 									deviceList[i].comPort = pComPortList[i];
 									deviceList[i].version = strDwxVer.Replace("\0", "").Trim();
 								}
-								if (UCmd.SubReadSerialNumber(ref serialNumberCount))
+								if (UCmd.SubReadSerialNumber(ref serialNumber))
 								{
 									// Values of 10000000 and above show as "------"; smaller ones
 									// are padded to at least six digits, for example 1234 gives
 									// "001234".
-									if (serialNumberCount < 10000000)
+									if (serialNumber < 10000000)
 									{
-										deviceList[i].serialNum = serialNumberCount.ToString("D6");
+										deviceList[i].serialNum = serialNumber.ToString("D6");
 									}
 									else
 									{
@@ -123,11 +123,11 @@ namespace Sony.PelraVia.DWX.Updater
 								}
 								if (config.getSerialMode == (int)CSub.SERIAL_READ_MODE.NORMAL_READ)
 								{
-									if (UCmd.SubReadSerialNumber(ref serialNumberCount))
+									if (UCmd.SubReadSerialNumber(ref serialNumber))
 									{
-										if (serialNumberCount < 10000000)
+										if (serialNumber < 10000000)
 										{
-											deviceList[i].serialNum = serialNumberCount.ToString("D6");
+											deviceList[i].serialNum = serialNumber.ToString("D6");
 										}
 										else
 										{
@@ -135,11 +135,11 @@ namespace Sony.PelraVia.DWX.Updater
 										}
 									}
 								}
-								else if (UCmd.SubReadSerialNumber_S0xD(config.getSerialEEPAddr, config.getSerialEEPLength, ref serialNumberCount))
+								else if (UCmd.SubReadSerialNumber_S0xD(config.getSerialEEPAddr, config.getSerialEEPLength, ref serialNumber))
 								{
-									if (serialNumberCount < 10000000)
+									if (serialNumber < 10000000)
 									{
-										deviceList[i].serialNum = serialNumberCount.ToString("D6");
+										deviceList[i].serialNum = serialNumber.ToString("D6");
 									}
 									else
 									{
