@@ -50,19 +50,19 @@ namespace Sony.PelraVia.DWX.Updater
         /// <returns>計算結果のチェックサム</returns>
         public static UInt16 MakeCheckSum(byte[] inData)
         {
-            uint tmp = 0x00000000;
+            uint sum = 0x00000000;
 
             // The last two bytes are left out of the sum, because they hold the checksum itself.
             // An array of fewer than two bytes sums nothing and returns 0xFFFF.
             for (int i = 0; i < inData.Length - 2; i++)
             {
-                tmp += inData[i];
+                sum += inData[i];
             }
             // The sum is inverted and only the low 16 bits are kept. For example, bytes 0x01 and
             // 0x02 followed by two checksum bytes give a sum of 3, ~3 = 0xFFFFFFFC, and the result
             // is 0xFFFC.
-            tmp = ~tmp;
-            return ((UInt16)(tmp % 0x00010000));
+            sum = ~sum;
+            return ((UInt16)(sum % 0x00010000));
         }
 
         /// <summary>
