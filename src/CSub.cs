@@ -187,29 +187,29 @@ namespace Sony.PelraVia.DWX.Updater
             //変数宣言
             string tmpIP = null;
             // A null baseIP throws here, outside the try, so the exception reaches the caller.
-            string[] tmp = baseIP.Split(new char[] { '.' });
+            string[] octets = baseIP.Split(new char[] { '.' });
 
             try
             {
-                if (tmp.Length == 4)
+                if (octets.Length == 4)
                 {
-                    for (int i = 0; i < tmp.Length; i++)
+                    for (int i = 0; i < octets.Length; i++)
                     {
                         // Empty octets are rejected before parsing; any failure below makes the
                         // method return null rather than throw.
-                        if (tmp[i] == "")
+                        if (octets[i] == "")
                         {
                             throw new Exception();
                         }
                     }
-                    string tmp2 = Convert.ToInt32(tmp[0]).ToString("D3");
-                    string tmp3 = Convert.ToInt32(tmp[1]).ToString("D3");
-                    string tmp4 = Convert.ToInt32(tmp[2]).ToString("D3");
-                    string tmp5 = Convert.ToInt32(tmp[3]).ToString("D3");
-                    tmpIP = tmp2 +
-                        "." + tmp3 +
-                        "." + tmp4 +
-                        "." + tmp5;
+                    string octet1 = Convert.ToInt32(octets[0]).ToString("D3");
+                    string octet2 = Convert.ToInt32(octets[1]).ToString("D3");
+                    string octet3 = Convert.ToInt32(octets[2]).ToString("D3");
+                    string octet4 = Convert.ToInt32(octets[3]).ToString("D3");
+                    tmpIP = octet1 +
+                        "." + octet2 +
+                        "." + octet3 +
+                        "." + octet4;
                 }
                 else
                 {
