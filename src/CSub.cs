@@ -455,7 +455,7 @@ namespace Sony.PelraVia.DWX.Updater
             String pkgFilePath)
         {
             //一時格納用byte
-            byte[] tmpByte = new byte[16];
+            byte[] block = new byte[16];
 
             //AESのラウンドキーを設定
             if (!AES256_Converter.GetInstance().SetRoundKey(pkgFilePath))
@@ -474,10 +474,10 @@ namespace Sony.PelraVia.DWX.Updater
                 //16Bytes単位にデータを取得
                 for (int j = 0; j < 16; j++)
                 {
-                    tmpByte[j] = writeData[sendIndex].data[i + j];
+                    block[j] = writeData[sendIndex].data[i + j];
                 }
                 //書き込みデータへ暗号化データを書き込む
-                Array.Copy(AES256_Converter.GetInstance().EncConverter(tmpByte),
+                Array.Copy(AES256_Converter.GetInstance().EncConverter(block),
                     0, writeData[sendIndex].data, i, 16);
             }
         }
