@@ -227,7 +227,7 @@ namespace Sony.PelraVia.DWX.Updater
     /// <summary>
     /// Only the high bit is set, so this value cannot clash with any of the grouped codes above.
     /// </summary>
-    public const byte cMSG_UPDATE_COMPLETE = (byte)(0x80);
+    public const byte cMSG_UPDATE_COMPLETE = 0x80;
     /// <summary>
     /// 0xff means "no error". Keep it outside every range used above.
     /// </summary>
@@ -238,16 +238,16 @@ namespace Sony.PelraVia.DWX.Updater
     /*****************************************************
     * 定数定義
     *****************************************************/
-    public const byte cMAIN_CPU = (byte)(0);          // MainCPU
-    public const byte cRM_CPU = (byte)(1);            // RM-CPU
-    public const byte cFPGA = (byte)(2);              // FPGA
-    public const byte cFPGA_1 = (byte)(3);            // FPGA_1
-    public const byte cFPGA_2 = (byte)(4);            // FPGA_2
-    public const byte cCHANNEL_PLAN = (byte)(5);      // 周波数プラン
-    public const byte cCHANNEL_PLAN_RX1 = (byte)(6);  // 周波数プラン RX1
-    public const byte cCHANNEL_PLAN_RX2 = (byte)(7);  // 周波数プラン RX2
-    public const byte cENTER_BOOT_LOADER = (byte)(8); // BOOT_LOADERへの遷移
-    public const byte cENTER_APPLY = (byte)(9);       // APLへの遷移
+    public const byte cMAIN_CPU = 0;          // MainCPU
+    public const byte cRM_CPU = 1;            // RM-CPU
+    public const byte cFPGA = 2;              // FPGA
+    public const byte cFPGA_1 = 3;            // FPGA_1
+    public const byte cFPGA_2 = 4;            // FPGA_2
+    public const byte cCHANNEL_PLAN = 5;      // 周波数プラン
+    public const byte cCHANNEL_PLAN_RX1 = 6;  // 周波数プラン RX1
+    public const byte cCHANNEL_PLAN_RX2 = 7;  // 周波数プラン RX2
+    public const byte cENTER_BOOT_LOADER = 8; // BOOT_LOADERへの遷移
+    public const byte cENTER_APPLY = 9;       // APLへの遷移
     
     /*--共通---------------------------------------------------------------*/
     public const short cMAX_PORT_OPEN = 10;    // ポートオープンリトライ数
@@ -280,22 +280,22 @@ namespace Sony.PelraVia.DWX.Updater
 
     /*--Update--------------------------------------------------------------*/
     // Ethernet/TCP Update Command CPU種別取得
-    public const byte cCMD_ETHER_TCP_READ_SYSTEM_VERSION = (byte)(0x02);  // システムバージョン
-    public const byte cCMD_ETHER_TCP_READ_MODEL_CODE = (byte)(0x01);      // モデルコード取得
-    public const byte cCMD_ETHER_TCP_READ_DEST_CODE = (byte)(0x07);       // 仕向け地取得
+    public const byte cCMD_ETHER_TCP_READ_SYSTEM_VERSION = 0x02;  // システムバージョン
+    public const byte cCMD_ETHER_TCP_READ_MODEL_CODE = 0x01;      // モデルコード取得
+    public const byte cCMD_ETHER_TCP_READ_DEST_CODE = 0x07;       // 仕向け地取得
 
     // UDP Detect
-    public const byte cCMD_ETHER_UDP_DETECT_DEVICE = (byte)(0x0a);
-    public const byte cCMD_ETHER_UDP_CONNECTION_REQ = (byte)(0x0b);
+    public const byte cCMD_ETHER_UDP_DETECT_DEVICE = 0x0a;
+    public const byte cCMD_ETHER_UDP_CONNECTION_REQ = 0x0b;
 
     // MainCPUバージョン取得コマンド
-    public const byte cPACKET_MAIN_CPU_VERSION = (byte)(0x73);
+    public const byte cPACKET_MAIN_CPU_VERSION = 0x73;
    
     // RM_CPUバージョン取得コマンド
-    public const byte cPACKET_REMOTE_CPU_VERSION = (byte)(0x74);
+    public const byte cPACKET_REMOTE_CPU_VERSION = 0x74;
     
     // FPGAバージョン取得コマンド
-    public const byte cPACKET_FPGA_VERSION = (byte)(0x75);
+    public const byte cPACKET_FPGA_VERSION = 0x75;
    
     // 現品ラベル情報
     public const byte cPACKET_SERIAL_NUMBER = 0x92;
@@ -308,133 +308,133 @@ namespace Sony.PelraVia.DWX.Updater
     public const int MAX_SYSVER_STRING_LENGTH = 8;
 
     // Update_Command Kind
-    public const byte cCMD_ETHER_PACKET_KIND = (byte)(0x01);
+    public const byte cCMD_ETHER_PACKET_KIND = 0x01;
     // Update_Command Fact
-    public const byte cCMD_ETHER_PACKET_FACT = (byte)(0x03);
+    public const byte cCMD_ETHER_PACKET_FACT = 0x03;
 
     // CH指定
-    public const byte cPACKET_ETHER_CH0 = (byte)(0x00);
-    public const byte cPACKET_ETHER_CH1 = (byte)(0x01);
+    public const byte cPACKET_ETHER_CH0 = 0x00;
+    public const byte cPACKET_ETHER_CH1 = 0x01;
 
     // ターゲット指定
-    public const byte cTARGET_FPGA_CFG = (byte)(0x01);    // FPGA
-    public const byte cTARGET_RM_FLASH = (byte)(0x02);    // STD_CPU
-    public const byte cTARGET_TEST = (byte)(0x03);
-    public const byte cTARGET_MAIN_CPU = (byte)(0x05);    // Main_CPU
+    public const byte cTARGET_FPGA_CFG = 0x01;    // FPGA
+    public const byte cTARGET_RM_FLASH = 0x02;    // STD_CPU
+    public const byte cTARGET_TEST = 0x03;
+    public const byte cTARGET_MAIN_CPU = 0x05;    // Main_CPU
 
     // 機種取得:ターゲットCPU読出し/書込、型式を示すId
-    public const byte cPACKET_READ = (byte)(0x00);
-    public const byte cPACKET_WRITE = (byte)(0x01);
+    public const byte cPACKET_READ = 0x00;
+    public const byte cPACKET_WRITE = 0x01;
 
     #region FPGAコマンド
     // コマンド種別
-    public const byte cCMD_ETHER_CFG_FLASH_TYPE_READ = (byte)(0x00);
-    public const byte cCMD_ETHER_CFG_FLASH_SECTOR_ERASE = (byte)(0x01);
-    public const byte cCMD_ETHER_CFG_FLASH_BULK_ERASE = (byte)(0x02);
-    public const byte cCMD_ETHER_CFG_FLASH_PAGE_PROGRAM = (byte)(0x03);
-    public const byte cCMD_ETHER_CFG_FLASH_PAGE_READ = (byte)(0x04);
+    public const byte cCMD_ETHER_CFG_FLASH_TYPE_READ = 0x00;
+    public const byte cCMD_ETHER_CFG_FLASH_SECTOR_ERASE = 0x01;
+    public const byte cCMD_ETHER_CFG_FLASH_BULK_ERASE = 0x02;
+    public const byte cCMD_ETHER_CFG_FLASH_PAGE_PROGRAM = 0x03;
+    public const byte cCMD_ETHER_CFG_FLASH_PAGE_READ = 0x04;
     #endregion
 
     #region RM_CPUコマンド
     // コマンド種別
-    public const byte cCMD_ETHER_RM_CPU_TYPE_READ = (byte)(0x00);      // 型取得
-    public const byte cCMD_ETHER_RM_FLASH_BULK_ERASE = (byte)(0x01);   // 一括消去
-    public const byte cCMD_ETHER_RM_FLASH_PAGE_PROGRAM = (byte)(0x02);
-    public const byte cCMD_ETHER_RM_FLASH_PAGE_READ = (byte)(0x03);    // バージョン取得
+    public const byte cCMD_ETHER_RM_CPU_TYPE_READ = 0x00;      // 型取得
+    public const byte cCMD_ETHER_RM_FLASH_BULK_ERASE = 0x01;   // 一括消去
+    public const byte cCMD_ETHER_RM_FLASH_PAGE_PROGRAM = 0x02;
+    public const byte cCMD_ETHER_RM_FLASH_PAGE_READ = 0x03;    // バージョン取得
     #endregion
 
     #region TestCoammndコマンド
-    public const byte cCMD_TEST_READ_MAIN_CPU_VERSION = (byte)(0x00);
-    public const byte cCMD_TEST_READ_RM_CPU_VERSION = (byte)(0x02);
-    public const byte cCMD_TEST_READ_CPU_EEPROM_PAGE = (byte)(0x03);
-    public const byte cCMD_TEST_WRITE_CPU_EEPROM_PAGE = (byte)(0x04);
-    public const byte cCMD_TEST_READ_RX_EEPROM_PAGE = (byte)(0x05);
-    public const byte cCMD_TEST_WRITE_RX_EEPROM_PAGE = (byte)(0x06);
-    public const byte cCMD_TEST_SET_USB_UPDATE = (byte)(0x81);
+    public const byte cCMD_TEST_READ_MAIN_CPU_VERSION = 0x00;
+    public const byte cCMD_TEST_READ_RM_CPU_VERSION = 0x02;
+    public const byte cCMD_TEST_READ_CPU_EEPROM_PAGE = 0x03;
+    public const byte cCMD_TEST_WRITE_CPU_EEPROM_PAGE = 0x04;
+    public const byte cCMD_TEST_READ_RX_EEPROM_PAGE = 0x05;
+    public const byte cCMD_TEST_WRITE_RX_EEPROM_PAGE = 0x06;
+    public const byte cCMD_TEST_SET_USB_UPDATE = 0x81;
     #endregion
 
     #region Main_CPUコマンド
-    public const byte cCMD_MAIN_CPU_FLASH_SECTOR_ERASE = (byte)(0x00);
-    public const byte cCMD_MAIN_CPU_FLASH_PAGE_WRITE = (byte)(0x01);
-    public const byte cCMD_MAIN_CPU_FLASH_PAGE_READ = (byte)(0x02);
-    public const byte cCMD_MAIN_CPU_FLASH_WORD_WRITE = (byte)(0x03);
-    public const byte cCMD_MAIN_CPU_FLASH_WORD_READ = (byte)(0x04);
-    public const byte cCMD_MAIN_CPU_REBOOT_REQUEST = (byte)(0x05);
-    public const byte cCMD_MAIN_CPU_ENTER_SELF_PROGRAM = (byte)(0x06);
-    public const byte cCMD_MAIN_CPU_BOOT_VERSION_INFO = (byte)(0x07);
-    public const byte cCMD_MAIN_CPU_CFG_FLASH_SELECT = (byte)(0x08);
+    public const byte cCMD_MAIN_CPU_FLASH_SECTOR_ERASE = 0x00;
+    public const byte cCMD_MAIN_CPU_FLASH_PAGE_WRITE = 0x01;
+    public const byte cCMD_MAIN_CPU_FLASH_PAGE_READ = 0x02;
+    public const byte cCMD_MAIN_CPU_FLASH_WORD_WRITE = 0x03;
+    public const byte cCMD_MAIN_CPU_FLASH_WORD_READ = 0x04;
+    public const byte cCMD_MAIN_CPU_REBOOT_REQUEST = 0x05;
+    public const byte cCMD_MAIN_CPU_ENTER_SELF_PROGRAM = 0x06;
+    public const byte cCMD_MAIN_CPU_BOOT_VERSION_INFO = 0x07;
+    public const byte cCMD_MAIN_CPU_CFG_FLASH_SELECT = 0x08;
     #endregion
 
     /*--Verify--------------------------------------------------------------*/
     // Ethernet/UDP Update Command CPU種別取得
     // TargetMainCPU Versionチェック
-    public const byte cCMD_ETHER_READ_MAIN_VERSION = (byte)(0x73);
+    public const byte cCMD_ETHER_READ_MAIN_VERSION = 0x73;
 
     // TargetFPGAプログラムバージョン読出し要求
-    public const byte cCMD_ETHER_READ_FPGA_VERSION = (byte)(0x74);
+    public const byte cCMD_ETHER_READ_FPGA_VERSION = 0x74;
 
     // RM-CPUバージョン取得
-    public const byte cCMD_ETHER_READ_RM_VERSION = (byte)(0x75);
+    public const byte cCMD_ETHER_READ_RM_VERSION = 0x75;
 
 
     //USB
     #region 送受信コマンド(Update)
-    public const byte cCMD_USB_STX = (byte)(0x02);
-    public const byte cCMD_USB_TARGET_FPGA_CFG = (byte)(0x01);              // FPGAライト
-    public const byte cCMD_USB_TARGET_RM = (byte)(0x02);                    // 制御CPUライト
-    public const byte cCMD_USB_TARGET_MAIN_CPU = (byte)(0x03);              // メインCPUライト
-    public const byte cCMD_USB_TARGET_SELF_PROGRAMING = (byte)(0x05);       // 自己書き換え
-    public const byte cCMD_READ_MAIN_EEPROM_PAGE = (byte)(0x07);            // メイン制御CPU EEPROMページ読み出し
-    public const byte cCMD_WRITE_MAIN_EEPROM_PAGE = (byte)(0x08);           // メイン制御CPU EEPROMページ書き込み
-    public const byte cCMD_TX_READ_EEPROM_PAGE = (byte)(0x09);              // バンドコード変換用 EEPROM Read
-    public const byte cCMD_TX_WRITE_EEPROM_PAGE = (byte)(0x0A);             // バンドコード変換用 EEPROM Write
-    public const byte cCMD_RX1_READ_EEPROM_PAGE = (byte)(0x1D);             // 無線CPU EEPROMページ読み出し（RX1/4/5）
-    public const byte cCMD_RX1_WRITE_EEPROM_PAGE = (byte)(0x1E);            // 無線CPU EEPROMページ書き込み（RX1/4/5）
-    public const byte cCMD_RX2_READ_EEPROM_PAGE = (byte)(0x1F);             // 無線CPU EEPROMページ読み出し（RX2）
-    public const byte cCMD_RX2_WRITE_EEPROM_PAGE = (byte)(0x20);            // 無線CPU EEPROMページ書き込み（RX2）
+    public const byte cCMD_USB_STX = 0x02;
+    public const byte cCMD_USB_TARGET_FPGA_CFG = 0x01;              // FPGAライト
+    public const byte cCMD_USB_TARGET_RM = 0x02;                    // 制御CPUライト
+    public const byte cCMD_USB_TARGET_MAIN_CPU = 0x03;              // メインCPUライト
+    public const byte cCMD_USB_TARGET_SELF_PROGRAMING = 0x05;       // 自己書き換え
+    public const byte cCMD_READ_MAIN_EEPROM_PAGE = 0x07;            // メイン制御CPU EEPROMページ読み出し
+    public const byte cCMD_WRITE_MAIN_EEPROM_PAGE = 0x08;           // メイン制御CPU EEPROMページ書き込み
+    public const byte cCMD_TX_READ_EEPROM_PAGE = 0x09;              // バンドコード変換用 EEPROM Read
+    public const byte cCMD_TX_WRITE_EEPROM_PAGE = 0x0A;             // バンドコード変換用 EEPROM Write
+    public const byte cCMD_RX1_READ_EEPROM_PAGE = 0x1D;             // 無線CPU EEPROMページ読み出し（RX1/4/5）
+    public const byte cCMD_RX1_WRITE_EEPROM_PAGE = 0x1E;            // 無線CPU EEPROMページ書き込み（RX1/4/5）
+    public const byte cCMD_RX2_READ_EEPROM_PAGE = 0x1F;             // 無線CPU EEPROMページ読み出し（RX2）
+    public const byte cCMD_RX2_WRITE_EEPROM_PAGE = 0x20;            // 無線CPU EEPROMページ書き込み（RX2）
     #endregion
     #region USB-CMD
-    public const byte cCMD_USB_READ_MAIN_VERSION = (byte)(0x00);
-    public const byte cCMD_USB_READ_FPGA_VERSION = (byte)(0x01);
-    public const byte cCMD_USB_READ_RM_VERSION = (byte)(0x02);
-    public const byte cCMD_USB_READ_SELF_PROGRAM_VERSION = (byte)(0x0D);
-    public const byte cCMD_USB_READ_MAIN_VERSION_S0XD = (byte)(0x3A);
-    public const byte cCMD_USB_READ_MAIN_DATE_CODE_TX = (byte)(0x38);       // Szx7～TX用にDateCode読み出し対応
+    public const byte cCMD_USB_READ_MAIN_VERSION = 0x00;
+    public const byte cCMD_USB_READ_FPGA_VERSION = 0x01;
+    public const byte cCMD_USB_READ_RM_VERSION = 0x02;
+    public const byte cCMD_USB_READ_SELF_PROGRAM_VERSION = 0x0D;
+    public const byte cCMD_USB_READ_MAIN_VERSION_S0XD = 0x3A;
+    public const byte cCMD_USB_READ_MAIN_DATE_CODE_TX = 0x38;       // Szx7～TX用にDateCode読み出し対応
     #endregion
 
     #region FPGAコマンド
     //コマンド種別
-    public const byte cCMD_USB_CFG_FLASH_TYPE_READ = (byte)(0x00);
-    public const byte cCMD_USB_CFG_FLASH_SECTOR_ERASE = (byte)(0x01);
-    public const byte cCMD_USB_CFG_FLASH_BULK_ERASE = (byte)(0x02);
-    public const byte cCMD_USB_CFG_FLASH_PAGE_PROGRAM = (byte)(0x03);
-    public const byte cCMD_USB_CFG_FLASH_PAGE_READ = (byte)(0x04);
-    public const byte cCMD_USB_CFG_FLASH_EPCQ_NVR_READ = (byte)(0x05);
-    public const byte cCMD_USB_CFG_FLASH_EPCQ_NVR_PROGRAM = (byte)(0x06);
+    public const byte cCMD_USB_CFG_FLASH_TYPE_READ = 0x00;
+    public const byte cCMD_USB_CFG_FLASH_SECTOR_ERASE = 0x01;
+    public const byte cCMD_USB_CFG_FLASH_BULK_ERASE = 0x02;
+    public const byte cCMD_USB_CFG_FLASH_PAGE_PROGRAM = 0x03;
+    public const byte cCMD_USB_CFG_FLASH_PAGE_READ = 0x04;
+    public const byte cCMD_USB_CFG_FLASH_EPCQ_NVR_READ = 0x05;
+    public const byte cCMD_USB_CFG_FLASH_EPCQ_NVR_PROGRAM = 0x06;
     #endregion
 
     #region RM-CPUコマンド
     //コマンド種別    
-    public const byte cCMD_USB_RM_CPU_TYPE_READ = (byte)(0x00);       // 型番取得
-    public const byte cCMD_USB_RM_FLASH_BULK_ERASE = (byte)(0x02);    // 一括消去
-    public const byte cCMD_USB_RM_FLASH_PAGE_PROGRAM = (byte)(0x03);
-    public const byte cCMD_USB_RM_FLASH_PAGE_READ = (byte)(0x04);     // バージョン取得
+    public const byte cCMD_USB_RM_CPU_TYPE_READ = 0x00;       // 型番取得
+    public const byte cCMD_USB_RM_FLASH_BULK_ERASE = 0x02;    // 一括消去
+    public const byte cCMD_USB_RM_FLASH_PAGE_PROGRAM = 0x03;
+    public const byte cCMD_USB_RM_FLASH_PAGE_READ = 0x04;     // バージョン取得
     //コマンド種別    
-    public const byte cCMD_USB_RM_FLASH_PAGE_PROGRAM_AES = (byte)(0x0a);// ページ書込み(AES)
-    public const byte cCMD_USB_RM_FLASH_FW_TYPE          = (byte)(0x0b);// FW Type取得
+    public const byte cCMD_USB_RM_FLASH_PAGE_PROGRAM_AES = 0x0a;// ページ書込み(AES)
+    public const byte cCMD_USB_RM_FLASH_FW_TYPE          = 0x0b;// FW Type取得
     #endregion
 
     #region 自己書き換え用コマンド
     //コマンド種別    
-    public const byte cCMD_USB_SELF_CPU_TYPE_READ = (byte)(0x00);         // 型番取得
-    public const byte cCMD_USB_SELF_PAGE_ERASE = (byte)(0x01);            // ページ消去
-    public const byte cCMD_USB_SELF_PAGE_WRITE = (byte)(0x03);            // ページ書込み
-    public const byte cCMD_USB_SELF_PAGE_READ = (byte)(0x04 );            // ページ読み出し
-    public const byte cCMD_USB_SELF_REBOOT_REQUEST = (byte)(0x0B);        // 再起動要求
-    public const byte cCMD_USB_SELF_ENTER_SELF_PROGRAM = (byte)(0x0C);    // 自己書き換え状態に遷移
+    public const byte cCMD_USB_SELF_CPU_TYPE_READ = 0x00;         // 型番取得
+    public const byte cCMD_USB_SELF_PAGE_ERASE = 0x01;            // ページ消去
+    public const byte cCMD_USB_SELF_PAGE_WRITE = 0x03;            // ページ書込み
+    public const byte cCMD_USB_SELF_PAGE_READ = 0x04;            // ページ読み出し
+    public const byte cCMD_USB_SELF_REBOOT_REQUEST = 0x0B;        // 再起動要求
+    public const byte cCMD_USB_SELF_ENTER_SELF_PROGRAM = 0x0C;    // 自己書き換え状態に遷移
     //コマンド種別    
-    public const byte cCMD_USB_SELF_PAGE_WRITE_AES     = (byte)(0x0E);    // ページ書込み
-    public const byte cCMD_USB_SELF_PAGE_FW_TYPE       = (byte)(0x0F);    // FW Type取得
+    public const byte cCMD_USB_SELF_PAGE_WRITE_AES     = 0x0E;    // ページ書込み
+    public const byte cCMD_USB_SELF_PAGE_FW_TYPE       = 0x0F;    // FW Type取得
     #endregion
     #endregion
 
