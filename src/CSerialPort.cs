@@ -75,7 +75,7 @@ namespace Sony.PelraVia.DWX.Updater
 			{
 				// The port name must be set before Open so that a port already in use is detected
 				// when opening.
-				MainForm.serialPort.PortName = (String)(portName);	// ポートNoをセット
+				MainForm.serialPort.PortName = portName;	// ポートNoをセット
 
 				//更新ソフト起動時、接続備考を"通常で使用するCOMポートが使用中"の判断を行う
 				//ためOpen前にセットしておく必要がある
