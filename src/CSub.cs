@@ -237,19 +237,19 @@ namespace Sony.PelraVia.DWX.Updater
             // plus 10. Any other type leaves both ref values untouched and returns false.
             switch (deviceType)
             {
-                case 1:
-                    tcpPortNo = 51000;
-                    udpPortNo = 51010;
+                case Constant.cKIND_MODEL_RX:
+                    tcpPortNo = Constant.cGUI_TCP_PORT_RX;
+                    udpPortNo = Constant.cGUI_UDP_PORT_RX;
                     breturn = true;
                     break;
-                case 2:
-                    tcpPortNo = 51003;
-                    udpPortNo = 51013;
+                case Constant.cKIND_MODEL_BC:
+                    tcpPortNo = Constant.cGUI_TCP_PORT_BC;
+                    udpPortNo = Constant.cGUI_UDP_PORT_BC;
                     breturn = true;
                     break;
-                case 3:
-                    tcpPortNo = 51001;
-                    udpPortNo = 51011;
+                case Constant.cKIND_MODEL_RMU:
+                    tcpPortNo = Constant.cGUI_TCP_PORT_RMU;
+                    udpPortNo = Constant.cGUI_UDP_PORT_RMU;
                     breturn = true;
                     break;
                 default:
