@@ -54,7 +54,7 @@ namespace Sony.PelraVia.DWX.Updater
 
             // The last two bytes are left out of the sum, because they hold the checksum itself.
             // An array of fewer than two bytes sums nothing and returns 0xFFFF.
-            for (int i = 0; i < inData.Length - 2; i++)
+            for (int i = 0; i < inData.Length - Constant.cCHECK_SUM_SIZE; i++)
             {
                 sum += inData[i];
             }
