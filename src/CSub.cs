@@ -27,8 +27,8 @@ namespace Sony.PelraVia.DWX.Updater
             // 0x01 becomes 0x80 and 0x03 becomes 0xC0.
             byte[] hantei =
                 {
-                    0x01, 0x02, 0x04, 0x08,
-                    0x10, 0x20, 0x40, 0x80
+                    Constant.BIT_00, Constant.BIT_01, Constant.BIT_02, Constant.BIT_03,
+                    Constant.BIT_04, Constant.BIT_05, Constant.BIT_06, Constant.BIT_07
                 };
             byte outData = 0x00;
 
