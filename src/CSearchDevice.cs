@@ -95,7 +95,7 @@ namespace Sony.PelraVia.DWX.Updater
 									// Values of 10000000 and above show as "------"; smaller ones
 									// are padded to at least six digits, for example 1234 gives
 									// "001234".
-									if (serialNumber < 10000000)
+									if (serialNumber < Constant.cSERIAL_NUM_DISP_MAX_VAL)
 									{
 										deviceList[i].serialNum = serialNumber.ToString("D6");
 									}
@@ -125,7 +125,7 @@ namespace Sony.PelraVia.DWX.Updater
 								{
 									if (UCmd.SubReadSerialNumber(ref serialNumber))
 									{
-										if (serialNumber < 10000000)
+										if (serialNumber < Constant.cSERIAL_NUM_DISP_MAX_VAL)
 										{
 											deviceList[i].serialNum = serialNumber.ToString("D6");
 										}
@@ -137,7 +137,7 @@ namespace Sony.PelraVia.DWX.Updater
 								}
 								else if (UCmd.SubReadSerialNumber_S0xD(config.getSerialEEPAddr, config.getSerialEEPLength, ref serialNumber))
 								{
-									if (serialNumber < 10000000)
+									if (serialNumber < Constant.cSERIAL_NUM_DISP_MAX_VAL)
 									{
 										deviceList[i].serialNum = serialNumber.ToString("D6");
 									}
@@ -264,7 +264,7 @@ namespace Sony.PelraVia.DWX.Updater
 								// BitConverter uses the host byte order, which is little-endian on
 								// Windows.
 								serialNumber = BitConverter.ToInt32(srlnum_data, 0);
-								if (serialNumber < 10000000)
+								if (serialNumber < Constant.cSERIAL_NUM_DISP_MAX_VAL)
 								{
 									deviceList[deviceList.Length - 1].serialNum = serialNumber.ToString("D6");
 								}
@@ -422,7 +422,7 @@ namespace Sony.PelraVia.DWX.Updater
 				if (ECmd.CmdReadSerialNumber(ref srlnum_data))
 				{
 					int serialNumber = BitConverter.ToInt32(srlnum_data, 0);
-					if (serialNumber < 10000000)
+					if (serialNumber < Constant.cSERIAL_NUM_DISP_MAX_VAL)
 					{
 						targetDevice.serialNum = serialNumber.ToString("D6");
 					}
