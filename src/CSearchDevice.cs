@@ -240,7 +240,7 @@ namespace Sony.PelraVia.DWX.Updater
 					{
 						ret = true;
 
-						byte[] rcvData = new byte[8];
+						byte[] rcvData = new byte[Constant.cMAX_SYSVER_STRING_LENGTH];
 						byte[] srlnum_data = new byte[4];
 						serialNumber = 0;
 						strDwxVer = "";
@@ -481,7 +481,7 @@ namespace Sony.PelraVia.DWX.Updater
 					throw new DWXUpdaterException();
 				}
 
-				byte[] rcvData = new byte[8];
+				byte[] rcvData = new byte[Constant.cMAX_SYSVER_STRING_LENGTH];
 				String strDwxVer = "";
 				if (ECmd.CmdReadMainCpuVersion(ref rcvData))
 				{
