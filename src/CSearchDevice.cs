@@ -336,7 +336,7 @@ namespace Sony.PelraVia.DWX.Updater
 				}
 
 				// プログレスバーを開始
-				ProgressBar.StartProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE, Sony.PelraVia.DWX.Updater.Properties.Resources.STR_MSG_PLEASE_WAIT);
+				ProgressBar.StartProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE, Properties.Resources.STR_MSG_PLEASE_WAIT);
 				ProgressBar.ControlVisibleProgressBar(true);
 
 				// 各NICに対して所属しているIPを検索する
