@@ -152,7 +152,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                     // Rejects a last octet of 0 or 255 with its own error code, because that octet
                     // marks the network or broadcast part.
-                    if (C4 == (0) || C4 == (255))
+                    if (C4 == 0 || C4 == 255)
                     {
                         //ネットワーク部またはブロードキャスト部
                         ErrorCode = errCode.er_ProhibitedIpAddress;
