@@ -45,7 +45,7 @@ namespace Sony.PelraVia.DWX.Updater
 				if (!MainForm.serialPort.IsOpen)
 				{
 					// 待ち時間を入れたらなぜかクローズが成功するようになった
-					Tim.ComPortOpenSoftWait(100);	// 100ms本当は待ち時間とかを調べたらもっとはやくなるかもしれない
+					Tim.ComPortOpenSoftWait(Constant.cCOM_PORT_OPEN_WAIT);	// 100ms本当は待ち時間とかを調べたらもっとはやくなるかもしれない
 					break;
 				}
 
@@ -58,7 +58,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 
 				PortClose();	// COM PortをCloseする
-				Tim.SoftWait(1);	// TimWait の 1 秒単位で待つ
+				Tim.SoftWait(Constant.cWAIT_USB_CONNECT);	// TimWait の 1 秒単位で待つ
 			}//ループ
 
 			MainForm.serialPort.BaudRate = 38400;			// ボーレートの値を38400bpsにする
