@@ -54,7 +54,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 			FileList = new string[1];
             bool searched;
-            FileHash[] myHash = new FileHash[1];
+            FileHash[] fileHashes = new FileHash[1];
             string[] csvLines = null;
             string manageFileName = null;
             string hashFileName = null;
@@ -73,20 +73,20 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         throw new DWXUpdaterException();
                     }
-                    if (!this.cFile.ReadHashFile(hashLines,ref myHash))
+                    if (!this.cFile.ReadHashFile(hashLines,ref fileHashes))
                     {
                         throw new DWXUpdaterException();
                     }
                     // マニフェスト比較
-                    for (int i = 0; i < myHash.Length; i++)
+                    for (int i = 0; i < fileHashes.Length; i++)
                     {
                         searched = false;
                         for (int j = 0; j < FileList.Length; j++)
                         {
-                            if (FileList[j] == myHash[i].file)
+                            if (FileList[j] == fileHashes[i].file)
                             {
                                 searched = true;
-                                if (this.cFile.GetSha256(filePath, FileList[j]) == myHash[i].hash)
+                                if (this.cFile.GetSha256(filePath, FileList[j]) == fileHashes[i].hash)
                                 {
                                     break;
                                 }
@@ -169,7 +169,7 @@ namespace Sony.PelraVia.DWX.Updater
 			Array.Resize(ref pDeviceList, 1);
 			pDeviceList[0].Initialize();
 
-			string strComPort;
+			string itemText;
 
             if (config.connectType == 0)
 			{
@@ -181,8 +181,8 @@ namespace Sony.PelraVia.DWX.Updater
 				{
 					for (int i = 0; i < pDeviceList.Length; i++)
 					{
-						strComPort = pDeviceList[i].comPort + "\t: S/N " + pDeviceList[i].serialNum + " : " + pDeviceList[i].version;
-						MainForm.deviceListBox.Items.Add(strComPort, false);
+						itemText = pDeviceList[i].comPort + "\t: S/N " + pDeviceList[i].serialNum + " : " + pDeviceList[i].version;
+						MainForm.deviceListBox.Items.Add(itemText, false);
 					}
                     retStatus = true;
 				}
@@ -197,8 +197,8 @@ namespace Sony.PelraVia.DWX.Updater
 				{
                     for (int i = 0; i < pDeviceList.Length; i++)
                     {
-                        strComPort = pDeviceList[i].ipAddress.ToString() + "\t: S/N " + pDeviceList[i].serialNum + " : " + pDeviceList[i].version;
-                        MainForm.deviceListBox.Items.Add(strComPort, false);
+                        itemText = pDeviceList[i].ipAddress.ToString() + "\t: S/N " + pDeviceList[i].serialNum + " : " + pDeviceList[i].version;
+                        MainForm.deviceListBox.Items.Add(itemText, false);
                     }
                     retStatus = true;
 				}
@@ -283,7 +283,7 @@ namespace Sony.PelraVia.DWX.Updater
 			Version app;     // アプリバージョン
 			Version package; // パッケージバージョン
 
-			byte[] tempStr = null;
+			byte[] versionBytes = null;
 			int tempInt = 0;
 
 			try
@@ -296,10 +296,10 @@ namespace Sony.PelraVia.DWX.Updater
 				}
 				else
 				{
-					tempStr = null;
+					versionBytes = null;
 					app.numVersion = Convert.ToInt32(fixedVersionStr.Substring(0, fixedVersionStr.Length - 1));
-					tempStr = Encoding.ASCII.GetBytes(fixedVersionStr.ToUpper());
-					app.sufVersion = tempStr[tempStr.Length - 1];
+					versionBytes = Encoding.ASCII.GetBytes(fixedVersionStr.ToUpper());
+					app.sufVersion = versionBytes[versionBytes.Length - 1];
 				}
 
 				// パッケージバージョンが有効かどうかを判断
@@ -310,10 +310,10 @@ namespace Sony.PelraVia.DWX.Updater
 				}
 				else
 				{
-					tempStr = null;
+					versionBytes = null;
 					package.numVersion = Convert.ToInt32(fixedPackageVersionStr.Substring(0, fixedPackageVersionStr.Length - 1));
-					tempStr = Encoding.ASCII.GetBytes(fixedPackageVersionStr.ToUpper());
-					package.sufVersion = tempStr[tempStr.Length - 1];
+					versionBytes = Encoding.ASCII.GetBytes(fixedPackageVersionStr.ToUpper());
+					package.sufVersion = versionBytes[versionBytes.Length - 1];
 				}
 
 				// アップデータのバージョンがパッケージのバージョンより新しかったらfalseを返す
