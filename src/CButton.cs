@@ -117,7 +117,7 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         throw new DWXUpdaterException();
                     }
-                    if (pConfig.deviceType == 6 || pConfig.deviceType == 7)
+                    if (pConfig.deviceType == Constant.cKIND_MODEL_UTX || pConfig.deviceType == Constant.cKIND_MODEL_URX)
                     {
                         // Open File
                         string pidFileName = pConfig.productId + ".txt";
@@ -171,7 +171,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 			string itemText;
 
-            if (config.connectType == 0)
+            if (config.connectType == Constant.cTARGET_USB_CONNECT)
 			{
 				if (!this.Search.SearchUsbDevice(config, ref pDeviceList, ref pErrCode))
                 {
@@ -187,7 +187,7 @@ namespace Sony.PelraVia.DWX.Updater
                     retStatus = true;
 				}
 			}
-            else if (config.connectType == 1)
+            else if (config.connectType == Constant.cTARGET_ETHERNET_CONNECT)
 			{
 				if (!this.Search.SearchEthernetDevice(config, ref pDeviceList, ref pErrCode))
                 {
@@ -234,17 +234,17 @@ namespace Sony.PelraVia.DWX.Updater
 
             GVar.ErrMsg = "";
 
-            if (config.connectType == 0)
+            if (config.connectType == Constant.cTARGET_USB_CONNECT)
             {
-                if (config.deviceType == 1)
+                if (config.deviceType == Constant.cKIND_MODEL_RX)
                 {
                     retStatus = UsbUpdate.UpdateUsbRxModel(target,filePath, config, upFilesMetadata,upFilesProductdata, ref pErrCode);
                 }
-                else if (config.deviceType == 0 || config.deviceType == 5)
+                else if (config.deviceType == Constant.cKIND_MODEL_TX || config.deviceType == Constant.cKIND_MODEL_MIC)
                 {
                     retStatus = UsbUpdate.UpdateUsbTxModel(target,filePath, config, upFilesMetadata, upFilesProductdata, ref pErrCode);
                 }
-                else if (config.deviceType == 6 || config.deviceType == 7)
+                else if (config.deviceType == Constant.cKIND_MODEL_UTX || config.deviceType == Constant.cKIND_MODEL_URX)
                 {
                     using (UWPComm uwpTool = UWPComm.GetInstance(this.MainForm, config))
                     {
@@ -256,9 +256,9 @@ namespace Sony.PelraVia.DWX.Updater
                     }
                 }
             }
-            else if (config.connectType == 1)
+            else if (config.connectType == Constant.cTARGET_ETHERNET_CONNECT)
             {
-                if (config.deviceType == 1)
+                if (config.deviceType == Constant.cKIND_MODEL_RX)
                 {
                     retStatus = EtherUpdate.UpdateEthernetRxModel(target,filePath, config, upFilesMetadata,upFilesProductdata, ref pErrCode);
                 }
