@@ -121,8 +121,8 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         // Open File
                         string pidFileName = pConfig.productId + ".txt";
-                        UWP.UWPDefine.FirmwareRscTexts.PID_Data = new string[] { };
-                        if (!this.cFile.OpenEncryptedFile(filePath, pidFileName, ref UWP.UWPDefine.FirmwareRscTexts.PID_Data))
+                        UWPDefine.FirmwareRscTexts.PID_Data = new string[] { };
+                        if (!this.cFile.OpenEncryptedFile(filePath, pidFileName, ref UWPDefine.FirmwareRscTexts.PID_Data))
                         {
                             throw new DWXUpdaterException();
                         }
