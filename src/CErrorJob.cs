@@ -43,12 +43,12 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         visible[0] = Properties.Resources.MSG_FORM_USE_BACKUP_USB;
                         // アップデート失敗してるやつをピックアップ
-                        foreach (DeviceInfo visibleTmp in pTarget)
+                        foreach (DeviceInfo device in pTarget)
                         {
-                            if (visibleTmp.state == "Failed")
+                            if (device.state == "Failed")
                             {
                                 Array.Resize(ref visible, visible.Length + 1);
-                                visible[visible.Length - 1] = "   - S/N : " + visibleTmp.serialNum;
+                                visible[visible.Length - 1] = "   - S/N : " + device.serialNum;
                             }
                         }
 
@@ -73,13 +73,13 @@ namespace Sony.PelraVia.DWX.Updater
                         // 更新できていないやつがあった場合
                         if (visible.Length > 1)
                         {
-                            using (messageForm tmp = new messageForm(0))
+                            using (messageForm message = new messageForm(0))
                             {
-                                tmp.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
-                                tmp.ErrCode = errCode.noError;
-                                tmp.AppendSize = visibleCnt;
-                                tmp.FormMessage = backupMaterial.ToString();
-                                result = tmp.ShowDialog();
+                                message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
+                                message.ErrCode = errCode.noError;
+                                message.AppendSize = visibleCnt;
+                                message.FormMessage = backupMaterial.ToString();
+                                result = message.ShowDialog();
                             }
                             // はい(にする)を押したら
                             if (result == DialogResult.OK)
@@ -96,10 +96,10 @@ namespace Sony.PelraVia.DWX.Updater
                 }
                 else
                 {
-                    DeviceInfo[] tmpDevice = null;   // メソッド内部で使う一時配列
+                    DeviceInfo[] backupDevices = null;   // メソッド内部で使う一時配列
 
                     // バックアップファイルから読み込み
-                    if (!this.CFile.ReadBackupFile(config, ref tmpDevice))
+                    if (!this.CFile.ReadBackupFile(config, ref backupDevices))
                     {
                         throw new DWXUpdaterException();
                     }
@@ -107,18 +107,18 @@ namespace Sony.PelraVia.DWX.Updater
                     try
                     {
                         // IPアドレスが存在していたら
-                        if (!(tmpDevice[0].ipAddress == null))
+                        if (!(backupDevices[0].ipAddress == null))
                         {
-                            using (messageForm tmp = new messageForm(2))
+                            using (messageForm message = new messageForm(2))
                             {
-                                tmp.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
-                                tmp.FormMessage = Properties.Resources.MSG_FORM_USE_BACKUP_ETHER;
-                                result = tmp.ShowDialog();
+                                message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
+                                message.FormMessage = Properties.Resources.MSG_FORM_USE_BACKUP_ETHER;
+                                result = message.ShowDialog();
                             }
                             // はい(にする)を押したら
                             if (result == DialogResult.OK)
                             {
-                                pTarget = tmpDevice;
+                                pTarget = backupDevices;
                                 retStatus = true;
                             }
 
@@ -127,11 +127,11 @@ namespace Sony.PelraVia.DWX.Updater
                             {
                                 // バックアップを削除
                                 this.CFile.DeleteBackupFile(config);
-                                using (messageForm tmp = new messageForm(0))
+                                using (messageForm message = new messageForm(0))
                                 {
-                                    tmp.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
-                                    tmp.FormMessage = Properties.Resources.MSG_FORM_HISTORY;
-                                    result = tmp.ShowDialog();
+                                    message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
+                                    message.FormMessage = Properties.Resources.MSG_FORM_HISTORY;
+                                    result = message.ShowDialog();
                                 }
                             }
                         }
@@ -169,16 +169,16 @@ namespace Sony.PelraVia.DWX.Updater
         /// <returns>バックアップファイルを読み込んだ場合はtrue</returns>
         public bool ReloadBackup(ref DeviceInfo[] pTarget, DWXConfigurations config)
         {
-            bool flg = false;
+            bool loaded = false;
             if (this.CFile.SearchBackupFile(config))
             {
                 if (!this.CFile.ReadBackupFile(config, ref pTarget))
                 {
                     throw new DWXUpdaterException();
                 }
-                flg = true;
+                loaded = true;
             }
-            return flg;
+            return loaded;
         }
         #endregion "メソッド :: バックアップファイルの書込み処理"
 
@@ -289,12 +289,12 @@ namespace Sony.PelraVia.DWX.Updater
         {
             DialogResult retStatus;
 
-            using (messageForm Message = new messageForm(3))
+            using (messageForm message = new messageForm(3))
             {
-                Message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
-                Message.ErrCode = errorCode;
-                Message.FormMessage = GVar.ErrMsg;
-                retStatus = Message.ShowDialog();
+                message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
+                message.ErrCode = errorCode;
+                message.FormMessage = GVar.ErrMsg;
+                retStatus = message.ShowDialog();
             }
             return retStatus;
         }
@@ -309,12 +309,12 @@ namespace Sony.PelraVia.DWX.Updater
         {
             DialogResult retStatus;
 
-            using (messageForm Message = new messageForm(0))
+            using (messageForm message = new messageForm(0))
             {
-                Message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
-                Message.ErrCode = errorCode;
-                Message.FormMessage = GVar.ErrMsg;
-                retStatus = Message.ShowDialog();
+                message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
+                message.ErrCode = errorCode;
+                message.FormMessage = GVar.ErrMsg;
+                retStatus = message.ShowDialog();
             }
             return retStatus;
         }
