@@ -33,7 +33,7 @@ namespace Sony.PelraVia.DWX.Updater
             // バックアップファイルが存在していたら
             if (this.CFile.SearchBackupFile(config))
             {
-                if (config.connectType == 0)
+                if (config.connectType == Constant.cTARGET_USB_CONNECT)
                 {
                     string[] visible = new string[1];   // 表示欄(1行目は固定文章)
                     int visibleCnt = 0;                 // 表示欄の数
@@ -54,9 +54,9 @@ namespace Sony.PelraVia.DWX.Updater
 
                         if (!(visible.Length == 0))
                         {
-                            if (visible.Length > 6)
+                            if (visible.Length > Constant.cMESSAGE_LINE_MAX)
                             {
-                                visibleCnt = 6;
+                                visibleCnt = Constant.cMESSAGE_LINE_MAX;
                                 visible[5] += " +";
                             }
                             else
@@ -73,7 +73,7 @@ namespace Sony.PelraVia.DWX.Updater
                         // 更新できていないやつがあった場合
                         if (visible.Length > 1)
                         {
-                            using (messageForm message = new messageForm(0))
+                            using (messageForm message = new messageForm(Constant.cMESSAGE_STYLE_OK))
                             {
                                 message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
                                 message.ErrCode = errCode.noError;
@@ -109,7 +109,7 @@ namespace Sony.PelraVia.DWX.Updater
                         // IPアドレスが存在していたら
                         if (!(backupDevices[0].ipAddress == null))
                         {
-                            using (messageForm message = new messageForm(2))
+                            using (messageForm message = new messageForm(Constant.cMESSAGE_STYLE_YES_NO))
                             {
                                 message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
                                 message.FormMessage = Properties.Resources.MSG_FORM_USE_BACKUP_ETHER;
@@ -127,7 +127,7 @@ namespace Sony.PelraVia.DWX.Updater
                             {
                                 // バックアップを削除
                                 this.CFile.DeleteBackupFile(config);
-                                using (messageForm message = new messageForm(0))
+                                using (messageForm message = new messageForm(Constant.cMESSAGE_STYLE_OK))
                                 {
                                     message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ALERT;
                                     message.FormMessage = Properties.Resources.MSG_FORM_HISTORY;
@@ -289,7 +289,7 @@ namespace Sony.PelraVia.DWX.Updater
         {
             DialogResult retStatus;
 
-            using (messageForm message = new messageForm(3))
+            using (messageForm message = new messageForm(Constant.cMESSAGE_STYLE_ERROR))
             {
                 message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
                 message.ErrCode = errorCode;
@@ -309,7 +309,7 @@ namespace Sony.PelraVia.DWX.Updater
         {
             DialogResult retStatus;
 
-            using (messageForm message = new messageForm(0))
+            using (messageForm message = new messageForm(Constant.cMESSAGE_STYLE_OK))
             {
                 message.FormTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
                 message.ErrCode = errorCode;
