@@ -52,7 +52,7 @@ namespace Sony.PelraVia.DWX.Updater
                             }
                         }
 
-                        if (!(visible.Length == 0))
+                        if (visible.Length != 0)
                         {
                             if (visible.Length > Constant.cMESSAGE_LINE_MAX)
                             {
@@ -107,7 +107,7 @@ namespace Sony.PelraVia.DWX.Updater
                     try
                     {
                         // IPアドレスが存在していたら
-                        if (!(backupDevices[0].ipAddress == null))
+                        if (backupDevices[0].ipAddress != null)
                         {
                             using (messageForm message = new messageForm(Constant.cMESSAGE_STYLE_YES_NO))
                             {
