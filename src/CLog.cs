@@ -380,7 +380,7 @@ namespace Sony.PelraVia.DWX.Updater
         #region 変数
 
         public CLog() { }
-    }
 
-    #endregion 変数
+        #endregion 変数
+    }
 }
