@@ -308,13 +308,13 @@ namespace Sony.PelraVia.DWX.Updater
         {
             // Uses the 100 ms broadcast timer. For example, 1000 ms gives a target of 10 ticks,
             // and the wait ends after 11 ticks, about 1.1 seconds.
-            int waitSec = waitmSec / 100;
+            int waitTicks = waitmSec / 100;
             ClearTimer(E_TIMER_ID.UDP_BC_SEND);
             StartTimer(E_TIMER_ID.UDP_BC_SEND);
             do
             {
                 Application.DoEvents();
-            } while (waitSec >= GetTimerValue(E_TIMER_ID.UDP_BC_SEND));
+            } while (waitTicks >= GetTimerValue(E_TIMER_ID.UDP_BC_SEND));
 
             // Stopping the timer here leaves it free for its normal broadcast use.
             StopTimer(E_TIMER_ID.UDP_BC_SEND);
