@@ -40,7 +40,7 @@ namespace Sony.PelraVia.DWX.Updater
 			String strVid;
 			Int32 indexVid;
 
-			ManagementClass ManagementClass = new ManagementClass("Win32_PnPEntity");
+			ManagementClass managementClass = new ManagementClass("Win32_PnPEntity");
 
 			try
 			{
@@ -49,7 +49,7 @@ namespace Sony.PelraVia.DWX.Updater
 				ProgressBar.ControlVisibleProgressBar(true);
 
 				//全てのデバイスを走査する
-				foreach (ManagementObject device in ManagementClass.GetInstances()) 
+				foreach (ManagementObject device in managementClass.GetInstances()) 
 				{
 					//デバイス名、DeviceIDを取得
 					deviceName = (String)device.GetPropertyValue("Name");
@@ -100,7 +100,7 @@ namespace Sony.PelraVia.DWX.Updater
 			}
 			finally
 			{
-				ManagementClass.Dispose();
+				managementClass.Dispose();
 			}
 
 			//見つからなかった場合はfalseを返す
@@ -122,12 +122,12 @@ namespace Sony.PelraVia.DWX.Updater
 			String deviceID;
 			String strVid;
 
-			ManagementClass ManagementClass = new ManagementClass("Win32_PnPEntity");
+			ManagementClass managementClass = new ManagementClass("Win32_PnPEntity");
 
 			try
 			{
 				//全てのデバイスを走査する
-				foreach (ManagementObject device in ManagementClass.GetInstances())
+				foreach (ManagementObject device in managementClass.GetInstances())
 				{
 					//デバイス名、DeviceIDを取得
 					deviceName = (String)device.GetPropertyValue("Name");
@@ -179,7 +179,7 @@ namespace Sony.PelraVia.DWX.Updater
 			}
 			finally
 			{
-				ManagementClass.Dispose();
+				managementClass.Dispose();
 			}
 		}
 	}
