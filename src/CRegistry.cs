@@ -45,7 +45,7 @@ namespace Sony.PelraVia.DWX.Updater
 			try
 			{
 				// プログレスバーを開始
-				ProgressBar.StartProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE, Sony.PelraVia.DWX.Updater.Properties.Resources.STR_MSG_PLEASE_WAIT);
+				ProgressBar.StartProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE, Properties.Resources.STR_MSG_PLEASE_WAIT);
 				ProgressBar.ControlVisibleProgressBar(true);
 
 				//全てのデバイスを走査する
