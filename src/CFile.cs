@@ -1678,7 +1678,7 @@ namespace Sony.PelraVia.DWX.Updater
         public bool WriteBackupFile( DeviceInfo[] updateDevices , DWXConfigurations config )
         {
             bool ret = false;
-            bool hasDoneState = false;
+            bool hasPendingDevice = false;
             DeviceInfo[] pTargetDevice = new DeviceInfo[ 1 ];
             pTargetDevice[ 0 ].Initialize( );
             string filePath = getBackupFilePath( config );
@@ -1694,12 +1694,12 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         pTargetDevice[ pTargetDevice.Length - 1 ] = item;
                         System.Array.Resize( ref pTargetDevice , pTargetDevice.Length + 1 );
-                        hasDoneState = true;
+                        hasPendingDevice = true;
                     }
                 }
                 System.Array.Resize( ref pTargetDevice , pTargetDevice.Length - 1 );
 
-                if ( hasDoneState )
+                if ( hasPendingDevice )
                 {
                     //書き込み 
                     using ( System.IO.StreamWriter sw = new StreamWriter( filePath , false , System.Text.Encoding.Unicode ) )
@@ -1805,7 +1805,7 @@ namespace Sony.PelraVia.DWX.Updater
             // Dates are compared as yyyyMMdd integers with the day the given months ago. Example:
             // with 2 months on 20240315, a file of 20240110 is older than 20240115, so the file is
             // deleted; on 20240105 a file of 20231220 is kept.
-            int toDay = System.Convert.ToInt32( date.AddMonths( -month ).ToString( "yyyyMMdd" ) );
+            int limitDay = System.Convert.ToInt32( date.AddMonths( -month ).ToString( "yyyyMMdd" ) );
             int fileDay;
             string dirPath = Path.Combine( AppFolder , Developer , App , Logs );
 
@@ -1821,7 +1821,7 @@ namespace Sony.PelraVia.DWX.Updater
                             // Substring(7) removes "ComLog_". A name that does not parse as a
                             // number is skipped by the inner catch.
                             fileDay = System.Convert.ToInt32( System.IO.Path.GetFileNameWithoutExtension( path ).Substring( 7 ) );
-                            if ( fileDay < toDay )
+                            if ( fileDay < limitDay )
                             {
                                 System.IO.File.Delete( path );
                             }
