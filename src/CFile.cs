@@ -619,7 +619,7 @@ namespace Sony.PelraVia.DWX.Updater
             }
             return ret;
         }
-        private void makeUpdateFileList( ref UpdateFile[] pUpdateFile , string[] csvData , short flag )
+        private void makeUpdateFileList( ref UpdateFile[] pUpdateFile , string[] csvData , short fileFlag )
         {
             //必要なサイズ分確保しておく
             System.Array.Resize( ref pUpdateFile , csvData.Length );
@@ -630,7 +630,7 @@ namespace Sony.PelraVia.DWX.Updater
                 for ( int i = 0 ; i < csvData.Length ; i++ )
                 {
                     string[] data = csvData[ i ].Split( ',' );
-                    if ( flag == 0 ) //Firmware List CSV
+                    if ( fileFlag == 0 ) //Firmware List CSV
                     {
                         pUpdateFile[ i ].fileName = data[ 0 ];
                         pUpdateFile[ i ].target = data[ 1 ];
@@ -644,7 +644,7 @@ namespace Sony.PelraVia.DWX.Updater
                             pUpdateFile[ i ].filetype = ( short )WriteFileType.FILETYPE_TEXT;
                         }
                     }
-                    else if ( flag == 1 )    //Channel Plan List CSV
+                    else if ( fileFlag == 1 )    //Channel Plan List CSV
                     {
                         pUpdateFile[ i ].fileName = data[ 0 ];
                         pUpdateFile[ i ].shimukeCode = data[ 1 ];
@@ -1355,22 +1355,22 @@ namespace Sony.PelraVia.DWX.Updater
         /// <summary>
         /// ハッシュ値ファイルのデータ取得
         /// </summary>
-        /// <param name="fileName"></param>
+        /// <param name="hashLines"></param>
         /// <param name="pFileHash"></param>
         /// <returns></returns>
-        public bool ReadHashFile( string[] fileName , ref FileHash[] pFileHash )
+        public bool ReadHashFile( string[] hashLines , ref FileHash[] pFileHash )
         {
             bool ret = false;
-            System.Array.Resize( ref pFileHash , fileName.Length );
+            System.Array.Resize( ref pFileHash , hashLines.Length );
             string[] splitMark = { "=" , "#" };
 
             try
             {
-                for ( int i = 0 ; i < fileName.Length ; i++ )
+                for ( int i = 0 ; i < hashLines.Length ; i++ )
                 {
-                    if ( fileName[ i ] != null )
+                    if ( hashLines[ i ] != null )
                     {
-                        string[] splitData = fileName[ i ].Replace( " " , "" ).Split( splitMark , System.StringSplitOptions.None );
+                        string[] splitData = hashLines[ i ].Replace( " " , "" ).Split( splitMark , System.StringSplitOptions.None );
                         pFileHash[ i ].file = splitData[ 0 ].Trim( );
                         pFileHash[ i ].hash = splitData[ 1 ].Trim( );
                     }
