@@ -1280,24 +1280,24 @@ namespace Sony.PelraVia.DWX.Updater
         /// HEXファイルの解析
         /// </summary>
         /// <param name="pStrRsrc"></param>
-        /// <param name="tmp"></param>
+        /// <param name="pLine"></param>
         /// <param name="pStartIndex"></param>
         /// <param name="pBackGetSize"></param>
         /// <returns></returns>
-        private bool isReadComplete( ref string pStrRsrc , ref string ptmp , ref long pStartIndex , ref long pBackGetSize )
+        private bool isReadComplete( ref string pStrRsrc , ref string pLine , ref long pStartIndex , ref long pBackGetSize )
         {
             bool ret;
             // The cursor is an index into the normalised text, so callers must have already
-            // replaced CRLF with LF. tmpIndex > 0 treats a newline at index 0 the same as none,
+            // replaced CRLF with LF. lfIndex > 0 treats a newline at index 0 the same as none,
             // and a last line with no trailing newline is never returned, so the final record
             // (usually EOF) must end in LF to be seen.
-            long tmpIndex = pStrRsrc.IndexOf( "\n" , ( int )pStartIndex );
-            pBackGetSize = tmpIndex - pStartIndex + 1;
-            if ( tmpIndex > 0 )
+            long lfIndex = pStrRsrc.IndexOf( "\n" , ( int )pStartIndex );
+            pBackGetSize = lfIndex - pStartIndex + 1;
+            if ( lfIndex > 0 )
             {
                 // The returned line excludes the LF. Example: start 1 and LF at 12 give a size of
                 // 12 and an 11-character line taken from index 1.
-                ptmp = pStrRsrc.Substring( ( int )pStartIndex , ( int )( pBackGetSize - 1 ) );
+                pLine = pStrRsrc.Substring( ( int )pStartIndex , ( int )( pBackGetSize - 1 ) );
                 pStartIndex += pBackGetSize;
                 ret = false;
             }
