@@ -93,12 +93,12 @@ namespace Sony.PelraVia.DWX.Updater
             bool ret = false;
             string strExt = "";
 
-            string[] strCkHiExt = strArchivePath.Split( '.' );
+            string[] pathParts = strArchivePath.Split( '.' );
             try
             {
-                if ( strCkHiExt.Length != 0 )
+                if ( pathParts.Length != 0 )
                 {
-                    strExt = strCkHiExt[ strCkHiExt.Length - 1 ];
+                    strExt = pathParts[ pathParts.Length - 1 ];
                 }
                 // The extension comparison is case-sensitive, so ".PKG" is rejected. Any failure,
                 // including a failed decryption, returns false with no error code.
@@ -1315,8 +1315,8 @@ namespace Sony.PelraVia.DWX.Updater
         {
             try
             {
-                string[] strFolder_M_SCT = { Application.UserAppDataPath };
-                if ( !System.IO.Directory.Exists( Path.Combine( strFolder_M_SCT ) ) )
+                string[] appDataFolder = { Application.UserAppDataPath };
+                if ( !System.IO.Directory.Exists( Path.Combine( appDataFolder ) ) )
                 {
                     System.IO.Directory.CreateDirectory( Application.UserAppDataPath );
                 }
