@@ -578,7 +578,7 @@ namespace Sony.PelraVia.DWX.Updater
         /// <summary>
         /// csvファイルを解凍して展開
         /// </summary>
-        /// <param name="strArchivePath"></param>
+        /// <param name="archivePath"></param>
         /// <param name="pFirmwareFiles"></param>
         /// <param name="pChannelPlanFiles"></param>
         /// <param name="config"></param>
@@ -1085,7 +1085,7 @@ namespace Sony.PelraVia.DWX.Updater
         /// <summary>
         /// FPGA用(バイナリファイル専用)
         /// </summary>
-        /// <param name="strFile"></param>
+        /// <param name="byteFile"></param>
         /// <param name="pData"></param>
         /// <returns></returns>
         public bool FpgaCfgDataRpd( byte[] byteFile , ref RomData[] pData )
