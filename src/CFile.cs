@@ -1182,7 +1182,6 @@ namespace Sony.PelraVia.DWX.Updater
             // 3), parsed in makeUpdateFileList.
             int ChPlanStartAddr = targetFile.startAddress;
             int ChPlanEndAddr = targetFile.endAddress;
-            int MaxAdrValue = targetFile.endAddress;
 
             //書き込み用データ1パケット32バイトの配列
             byte[] dataSetLine = new byte[ 32 ];
@@ -1259,7 +1258,7 @@ namespace Sony.PelraVia.DWX.Updater
                             }
                             // A final position past the end address is taken to mean that the last
                             // flush created an extra trailing block, so that block is removed.
-                            if ( LowAddress > MaxAdrValue )
+                            if ( LowAddress > ChPlanEndAddr )
                             {
                                 System.Array.Resize( ref pData , pData.Length - 1 );
                             }
