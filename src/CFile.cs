@@ -610,8 +610,8 @@ namespace Sony.PelraVia.DWX.Updater
                 // the channel plan list with columns name, region, start (hex), end (hex), Vn
                 // format and date. A bad row stops filling at that row and leaves later entries at
                 // their defaults, and no error is reported.
-                makeUpdateFileList( ref pFirmwareFiles , fwCsvData , 0 );
-                makeUpdateFileList( ref pChannelPlanFiles , chCsvData , 1 );
+                makeUpdateFileList( ref pFirmwareFiles , fwCsvData , Constant.cFILEFLAG_FW );
+                makeUpdateFileList( ref pChannelPlanFiles , chCsvData , Constant.cFILEFLAG_CH );
                 ret = true;
             }
             catch ( System.Exception ex )
@@ -630,12 +630,12 @@ namespace Sony.PelraVia.DWX.Updater
                 for ( int i = 0 ; i < csvData.Length ; i++ )
                 {
                     string[] data = csvData[ i ].Split( ',' );
-                    if ( fileFlag == 0 ) //Firmware List CSV
+                    if ( fileFlag == Constant.cFILEFLAG_FW ) //Firmware List CSV
                     {
-                        pUpdateFile[ i ].fileName = data[ 0 ];
-                        pUpdateFile[ i ].target = data[ 1 ];
-                        pUpdateFile[ i ].dateVersion = data[ 2 ].Trim( );
-                        if ( data[ 3 ] == "binary" )
+                        pUpdateFile[ i ].fileName = data[ Constant.cCSV_COLUMN_FILE_NAME ];
+                        pUpdateFile[ i ].target = data[ Constant.cCSV_COLUMN_TARGET ];
+                        pUpdateFile[ i ].dateVersion = data[ Constant.cCSV_COLUMN_FIRM_DATE_VER ].Trim( );
+                        if ( data[ Constant.cCSV_COLUMN_FIRM_FILETYPE ] == "binary" )
                         {
                             pUpdateFile[ i ].filetype = ( short )WriteFileType.FILETYPE_BINARY;
                         }
@@ -644,16 +644,16 @@ namespace Sony.PelraVia.DWX.Updater
                             pUpdateFile[ i ].filetype = ( short )WriteFileType.FILETYPE_TEXT;
                         }
                     }
-                    else if ( fileFlag == 1 )    //Channel Plan List CSV
+                    else if ( fileFlag == Constant.cFILEFLAG_CH )    //Channel Plan List CSV
                     {
-                        pUpdateFile[ i ].fileName = data[ 0 ];
-                        pUpdateFile[ i ].shimukeCode = data[ 1 ];
-                        pUpdateFile[ i ].startAddress = System.Convert.ToInt32( data[ 2 ] , 16 );
-                        pUpdateFile[ i ].endAddress = System.Convert.ToInt32( data[ 3 ] , 16 );
+                        pUpdateFile[ i ].fileName = data[ Constant.cCSV_COLUMN_FILE_NAME ];
+                        pUpdateFile[ i ].shimukeCode = data[ Constant.cCSV_COLUMN_CH_SHIMUKE ];
+                        pUpdateFile[ i ].startAddress = System.Convert.ToInt32( data[ Constant.cCSV_COLUMN_CH_START_ADDR ] , 16 );
+                        pUpdateFile[ i ].endAddress = System.Convert.ToInt32( data[ Constant.cCSV_COLUMN_CH_END_ADDR ] , 16 );
                         // The format version drops the "V" prefix, so "V3" becomes 3.
-                        pUpdateFile[ i ].formatVersion = System.Convert.ToInt16( ( data[ 4 ].Replace( "V" , "" ) ) );
-                        pUpdateFile[ i ].dateVersion = data[ 5 ].Replace( " " , "" );
-                        if ( data[ 6 ] == "binary" )
+                        pUpdateFile[ i ].formatVersion = System.Convert.ToInt16( ( data[ Constant.cCSV_COLUMN_CH_FORMAT_VER ].Replace( "V" , "" ) ) );
+                        pUpdateFile[ i ].dateVersion = data[ Constant.cCSV_COLUMN_CH_DATE_VER ].Replace( " " , "" );
+                        if ( data[ Constant.cCSV_COLUMN_CH_FILETYPE ] == "binary" )
                         {
                             pUpdateFile[ i ].filetype = ( short )WriteFileType.FILETYPE_BINARY;
                         }
