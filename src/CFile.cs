@@ -304,11 +304,11 @@ namespace Sony.PelraVia.DWX.Updater
                             config.getSerialMode = System.Convert.ToInt16( data[ 1 ] );
                             switch ( config.getSerialMode )
                             {
-                                case 0: //none
+                                case Constant.cUSB_GET_SN_COMMAND: //none
                                     config.getSerialEEPAddr = 0;
                                     config.getSerialEEPLength = 0;
                                     break;
-                                case 1: //from EEP
+                                case Constant.cUSB_GET_SN_MAIN_EEP_1: //from EEP
                                     // Mode 1 needs the EEPROM address in hex (an optional 0x is
                                     // removed) and a decimal length, as in "GetSerial=1,0x0100,8".
                                     config.getSerialEEPAddr = System.Convert.ToUInt16( data[ 2 ].Replace( "0x" , "" ) , 16 );
