@@ -928,8 +928,8 @@ namespace Sony.PelraVia.DWX.Updater
                                 // records outside it are skipped. The test uses the record's start
                                 // address only, so a record that crosses a boundary is judged by
                                 // its first byte.
-                                if ( ( HiAddress * 65536 + LowAddress ) < 0x20000
-                                            || ( HiAddress * 65536 + LowAddress ) > 0xFFFFF )
+                                if ( ( HiAddress * 65536 + LowAddress ) < Constant.cAPL_START_ADDRESS
+                                            || ( HiAddress * 65536 + LowAddress ) > Constant.cAPL_END_ADDRESS )
                                 {
                                     continue;
                                 }
