@@ -888,15 +888,15 @@ namespace Sony.PelraVia.DWX.Updater
             int LowReadBuf = 0;
             int nAddress;
             //CPUリードデータ格納用
-            byte[] dataSetLine = new byte[ 1024 ];
+            byte[] dataSetLine = new byte[ Constant.cMAIN_CPU_PAGE_SIZE_ETHER ];
 
             System.Array.Resize( ref pData , 1 );
-            pData[ pData.Length - 1 ].Initialize( 1024 );
-            pData[ pData.Length - 1 ].size = 1024;
+            pData[ pData.Length - 1 ].Initialize( Constant.cMAIN_CPU_PAGE_SIZE_ETHER );
+            pData[ pData.Length - 1 ].size = Constant.cMAIN_CPU_PAGE_SIZE_ETHER;
 
             //初期値　CPU:FFh
             strRsrc = strFile.Replace( "\r\n" , "\n" );
-            for ( int i = 0 ; i < 1024 ; i++ )
+            for ( int i = 0 ; i < Constant.cMAIN_CPU_PAGE_SIZE_ETHER ; i++ )
             {
                 dataSetLine[ i ] = 0xff;
                 pData[ 0 ].data[ i ] = dataSetLine[ i ];
@@ -937,12 +937,12 @@ namespace Sony.PelraVia.DWX.Updater
                                 // records arrive in ascending, contiguous order. A jump within the
                                 // same 1KB window would leave stale bytes from an earlier record
                                 // in the buffer.
-                                LowReadBuf = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 ) % 1024;
+                                LowReadBuf = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 ) % Constant.cMAIN_CPU_PAGE_SIZE_ETHER;
                                 for ( int i = 0 ; i < ByteNum ; i++ )
                                 {
                                     dataSetLine[ LowReadBuf ] = System.Convert.ToByte( tmp.Substring( 9 + i * 2 , 2 ) , 16 );
                                     LowReadBuf++;
-                                    if ( LowReadBuf == 1024 )
+                                    if ( LowReadBuf == Constant.cMAIN_CPU_PAGE_SIZE_ETHER )
                                     {
                                         LowReadBuf = 0;
                                         //DATA情報を格納
@@ -954,8 +954,8 @@ namespace Sony.PelraVia.DWX.Updater
                                             dataSetLine[ j ] = 0xff;
                                         }
                                         System.Array.Resize( ref pData , pData.Length + 1 );
-                                        pData[ pData.Length - 1 ].Initialize( 1024 );
-                                        pData[ pData.Length - 1 ].size = 1024;
+                                        pData[ pData.Length - 1 ].Initialize( Constant.cMAIN_CPU_PAGE_SIZE_ETHER );
+                                        pData[ pData.Length - 1 ].size = Constant.cMAIN_CPU_PAGE_SIZE_ETHER;
                                     }
                                     LowAddress++;
                                 }
