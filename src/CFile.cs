@@ -1005,14 +1005,14 @@ namespace Sony.PelraVia.DWX.Updater
             long StartIndex = 0;
             long BackGetSize = 0;
             int nAddress;
-            byte[] dataSetLine = new byte[ 256 ];
+            byte[] dataSetLine = new byte[ Constant.cCFG_PAGE_SIZE ];
 
             try
             {
                 //ヘッダー情報もクリアされる
                 System.Array.Resize( ref pData , 1 );
-                pData[ 0 ].Initialize( 256 );
-                pData[ 0 ].size = 256;
+                pData[ 0 ].Initialize( Constant.cCFG_PAGE_SIZE );
+                pData[ 0 ].size = Constant.cCFG_PAGE_SIZE;
                 for ( int i = 0 ; i < pData[ 0 ].data.Length ; i++ )
                 {
                     dataSetLine[ i ] = 255;
@@ -1038,12 +1038,12 @@ namespace Sony.PelraVia.DWX.Updater
                             LowAddress = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 );
                             // Same ascending-record assumption as the CPU parser, with 256-byte
                             // blocks. Example: offset 0x01F0 starts at slot 0xF0.
-                            LowReadBuf = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 ) % 256;
+                            LowReadBuf = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 ) % Constant.cCFG_PAGE_SIZE;
                             for ( int i = 0 ; i < ByteNum ; i++ )
                             {
                                 dataSetLine[ LowReadBuf ] = System.Convert.ToByte( tmp.Substring( 9 + i * 2 , 2 ) , 16 );
                                 LowReadBuf++;
-                                if ( LowReadBuf == 256 )
+                                if ( LowReadBuf == Constant.cCFG_PAGE_SIZE )
                                 {
                                     LowReadBuf = 0;
                                     //DAT情報を格納
@@ -1055,8 +1055,8 @@ namespace Sony.PelraVia.DWX.Updater
                                         dataSetLine[ j ] = 255;
                                     }
                                     System.Array.Resize( ref pData , pData.Length + 1 );
-                                    pData[ pData.Length - 1 ].Initialize( 256 );
-                                    pData[ pData.Length - 1 ].size = 256;
+                                    pData[ pData.Length - 1 ].Initialize( Constant.cCFG_PAGE_SIZE );
+                                    pData[ pData.Length - 1 ].size = Constant.cCFG_PAGE_SIZE;
                                 }
                                 LowAddress++;
                             }
@@ -1097,23 +1097,23 @@ namespace Sony.PelraVia.DWX.Updater
             {
                 // The block count rounds up. Example: 600 bytes give 3 blocks, and the last one
                 // holds 88 bytes followed by FF padding.
-                if ( ( byteFile.Length % 256 ) != 0 )
+                if ( ( byteFile.Length % Constant.cCFG_PAGE_SIZE ) != 0 )
                 {
-                    System.Array.Resize( ref pData , ( byteFile.Length / 256 ) + 1 );
+                    System.Array.Resize( ref pData , ( byteFile.Length / Constant.cCFG_PAGE_SIZE ) + 1 );
                 }
                 else
                 {
-                    System.Array.Resize( ref pData , ( byteFile.Length / 256 ) + 0 );
+                    System.Array.Resize( ref pData , ( byteFile.Length / Constant.cCFG_PAGE_SIZE ) + 0 );
                 }
                 for ( int i = 0 ; i < pData.Length ; i++ )
                 {
-                    pData[ i ].size = 256;
-                    pData[ i ].Initialize( 256 );
+                    pData[ i ].size = Constant.cCFG_PAGE_SIZE;
+                    pData[ i ].Initialize( Constant.cCFG_PAGE_SIZE );
                 }
 
                 do
                 {
-                    byte[] inputByte = new byte[ 256 ];
+                    byte[] inputByte = new byte[ Constant.cCFG_PAGE_SIZE ];
                     int writeSize;
                     if ( endIndex + inputByte.Length <= byteFile.Length )
                     {
