@@ -1184,16 +1184,16 @@ namespace Sony.PelraVia.DWX.Updater
             int ChPlanEndAddr = targetFile.endAddress;
 
             //書き込み用データ1パケット32バイトの配列
-            byte[] dataSetLine = new byte[ 32 ];
+            byte[] dataSetLine = new byte[ Constant.cEEPROM_PAGE_SIZE ];
 
             try
             {
                 //RomData型の配列にリードしたすべてのデータを格納する
                 System.Array.Resize( ref pData , 1 );
-                pData[ 0 ].Initialize( 32 );
-                pData[ 0 ].size = 32;
+                pData[ 0 ].Initialize( Constant.cEEPROM_PAGE_SIZE );
+                pData[ 0 ].size = Constant.cEEPROM_PAGE_SIZE;
 
-                for ( int i = 0 ; i < 32 ; i++ )
+                for ( int i = 0 ; i < Constant.cEEPROM_PAGE_SIZE ; i++ )
                 {
                     dataSetLine[ i ] = 255;
                     pData[ pData.Length - 1 ].data[ i ] = dataSetLine[ i ];
@@ -1224,12 +1224,12 @@ namespace Sony.PelraVia.DWX.Updater
                             }
                             // Blocks are 32 bytes. Example: offset 0x0045 starts at slot 5 of the
                             // block at 0x0040.
-                            LowReadBuf = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 ) % 32;
+                            LowReadBuf = System.Convert.ToInt32( tmp.Substring( 3 , 4 ) , 16 ) % Constant.cEEPROM_PAGE_SIZE;
                             for ( int i = 0 ; i < ByteNum ; i++ )
                             {
                                 dataSetLine[ LowReadBuf ] = System.Convert.ToByte( tmp.Substring( 9 + i * 2 , 2 ) , 16 );
                                 LowReadBuf++;
-                                if ( LowReadBuf == 32 )
+                                if ( LowReadBuf == Constant.cEEPROM_PAGE_SIZE )
                                 {
                                     LowReadBuf = 0;//バッファクリアー
                                     //DAT情報を格納
@@ -1242,8 +1242,8 @@ namespace Sony.PelraVia.DWX.Updater
                                     }
 
                                     System.Array.Resize( ref pData , pData.Length + 1 );
-                                    pData[ pData.Length - 1 ].Initialize( 32 );
-                                    pData[ pData.Length - 1 ].size = 32;
+                                    pData[ pData.Length - 1 ].Initialize( Constant.cEEPROM_PAGE_SIZE );
+                                    pData[ pData.Length - 1 ].size = Constant.cEEPROM_PAGE_SIZE;
                                 }
                                 LowAddress++;
                             }
