@@ -772,7 +772,7 @@ namespace Sony.PelraVia.DWX.Updater
                     switch ( target )
                     {
                         case ( int )deviceType.DWM:
-                            downsizedWriteDataSize = 256;
+                            downsizedWriteDataSize = Constant.cRM_CPU_PAGE_SIZE;
                             break;
                         default:
                             throw new System.Exception( );
