@@ -1452,7 +1452,7 @@ namespace Sony.PelraVia.DWX.Updater
                             // A valid backup row has exactly five ':' fields: device, port,
                             // version, serial and state. An IPv6 address or any extra ':' gives
                             // more fields and the row is ignored.
-                            if ( splitData.Length == 5 )
+                            if ( splitData.Length == Constant.cBACKUP_INDEX_LENGTH )
                             {
                                 isCorrect = true;
                                 //ポート情報
@@ -1461,9 +1461,9 @@ namespace Sony.PelraVia.DWX.Updater
                                     // Substring(0, 3) throws on a port shorter than 3 characters,
                                     // and that exception is not caught by the inner handler, so it
                                     // ends the whole read with false.
-                                    if ( splitData[ 1 ].Substring( 0 , 3 ) == "COM" )
+                                    if ( splitData[ Constant.cBACKUP_INDEX_COMPORT ].Substring( 0 , 3 ) == "COM" )
                                     {
-                                        pTargetDevice[ pTargetDevice.Length - 1 ].comPort = splitData[ 1 ].Trim( );
+                                        pTargetDevice[ pTargetDevice.Length - 1 ].comPort = splitData[ Constant.cBACKUP_INDEX_COMPORT ].Trim( );
                                     }
                                     else
                                     {
@@ -1473,7 +1473,7 @@ namespace Sony.PelraVia.DWX.Updater
                                 else if ( config.connectType == ( int )connectType.ETHER )
                                 {
                                     string okIP = null;
-                                    if ( CSub.CheckIPAddress( CSub.ZeroFillStrIp( splitData[ 1 ] ) , ref okIP , ref err ) )
+                                    if ( CSub.CheckIPAddress( CSub.ZeroFillStrIp( splitData[ Constant.cBACKUP_INDEX_IPADDRESS ] ) , ref okIP , ref err ) )
                                     {
                                         pTargetDevice[ pTargetDevice.Length - 1 ].ipAddress = System.Net.IPAddress.Parse( okIP );
                                     }
@@ -1484,7 +1484,7 @@ namespace Sony.PelraVia.DWX.Updater
                                 }
 
                                 //デバイス名取得
-                                if ( splitData[ 0 ].Trim( ) == config.deviceName )
+                                if ( splitData[ Constant.cBACKUP_INDEX_DEVICE_NAME ].Trim( ) == config.deviceName )
                                 {
                                     pTargetDevice[ pTargetDevice.Length - 1 ].deviceName = config.deviceName;
                                 }
@@ -1493,11 +1493,11 @@ namespace Sony.PelraVia.DWX.Updater
                                     isCorrect = false;
                                 }
                                 //バージョン情報取得
-                                if ( CSub.IsVersion( splitData[ 2 ] , config.version ) )
+                                if ( CSub.IsVersion( splitData[ Constant.cBACKUP_INDEX_VERSION ] , config.version ) )
                                 {
-                                    pTargetDevice[ pTargetDevice.Length - 1 ].version = splitData[ 2 ].Trim( );
+                                    pTargetDevice[ pTargetDevice.Length - 1 ].version = splitData[ Constant.cBACKUP_INDEX_VERSION ].Trim( );
                                 }
-                                else if ( splitData[ 2 ] == "*****" || splitData[ 2 ] == "" )
+                                else if ( splitData[ Constant.cBACKUP_INDEX_VERSION ] == "*****" || splitData[ Constant.cBACKUP_INDEX_VERSION ] == "" )
                                 {
                                     pTargetDevice[ pTargetDevice.Length - 1 ].version = "*****";
                                 }
@@ -1506,11 +1506,11 @@ namespace Sony.PelraVia.DWX.Updater
                                     isCorrect = false;
                                 }
                                 //S/N情報取得
-                                if ( CSub.IsNumber( splitData[ 3 ] ) )
+                                if ( CSub.IsNumber( splitData[ Constant.cBACKUP_INDEX_SERIAL ] ) )
                                 {
-                                    pTargetDevice[ pTargetDevice.Length - 1 ].serialNum = splitData[ 3 ].Trim( );
+                                    pTargetDevice[ pTargetDevice.Length - 1 ].serialNum = splitData[ Constant.cBACKUP_INDEX_SERIAL ].Trim( );
                                 }
-                                else if ( splitData[ 3 ] == "" || splitData[ 3 ] == "*****" || splitData[ 3 ] == "------" )
+                                else if ( splitData[ Constant.cBACKUP_INDEX_SERIAL ] == "" || splitData[ Constant.cBACKUP_INDEX_SERIAL ] == "*****" || splitData[ Constant.cBACKUP_INDEX_SERIAL ] == "------" )
                                 {
                                     pTargetDevice[ pTargetDevice.Length - 1 ].serialNum = "*****";
                                 }
@@ -1519,9 +1519,9 @@ namespace Sony.PelraVia.DWX.Updater
                                     isCorrect = false;
                                 }
                                 //更新状態（上書き途中の個体がないように）
-                                if ( CSub.IsStatus( splitData[ 4 ] ) )
+                                if ( CSub.IsStatus( splitData[ Constant.cBACKUP_INDEX_STATE ] ) )
                                 {
-                                    pTargetDevice[ pTargetDevice.Length - 1 ].state = splitData[ 4 ];
+                                    pTargetDevice[ pTargetDevice.Length - 1 ].state = splitData[ Constant.cBACKUP_INDEX_STATE ];
                                 }
                                 else
                                 {
@@ -1588,16 +1588,16 @@ namespace Sony.PelraVia.DWX.Updater
                     if ( readData[ i ] != null && readData[ i ] != "" )
                     {
                         string[] splitData = readData[ i ].Trim( ).Split( splitMark , System.StringSplitOptions.None );
-                        pTargetDevice[ addNo + i ].deviceName = splitData[ 0 ];
-                        if ( CSub.IsNumber( splitData[ 3 ] ) )
+                        pTargetDevice[ addNo + i ].deviceName = splitData[ Constant.cBACKUP_INDEX_DEVICE_NAME ];
+                        if ( CSub.IsNumber( splitData[ Constant.cBACKUP_INDEX_SERIAL ] ) )
                         {
-                            pTargetDevice[ addNo + i ].serialNum = splitData[ 3 ];
+                            pTargetDevice[ addNo + i ].serialNum = splitData[ Constant.cBACKUP_INDEX_SERIAL ];
                         }
                         else
                         {
                             pTargetDevice[ addNo + i ].serialNum = "*****";
                         }
-                        pTargetDevice[ addNo + i ].state = splitData[ 4 ];
+                        pTargetDevice[ addNo + i ].state = splitData[ Constant.cBACKUP_INDEX_STATE ];
                     }
                 }
                 ret = true;
