@@ -1913,12 +1913,12 @@ namespace Sony.PelraVia.DWX.Updater
                             string[] splitData = readData[ i ].Trim( ).Split( splitMark , System.StringSplitOptions.None );
                             // History lines are joined with "::" as time, serial, device and IP.
                             // The time itself contains ':' but not "::", so the device is field 2.
-                            if ( splitData[ 2 ] == config.deviceName )
+                            if ( splitData[ Constant.cHISTORY_INDEX_DEVICE_NAME ] == config.deviceName )
                             {
                                 string okIP = null;
-                                if ( CSub.CheckIPAddress( CSub.ZeroFillStrIp( splitData[ 3 ] ) , ref okIP , ref err ) )
+                                if ( CSub.CheckIPAddress( CSub.ZeroFillStrIp( splitData[ Constant.cHISTORY_INDEX_IPADDRESS ] ) , ref okIP , ref err ) )
                                 {
-                                    pHistories[ pHistories.Length - 1 ].deviceName = splitData[ 2 ];
+                                    pHistories[ pHistories.Length - 1 ].deviceName = splitData[ Constant.cHISTORY_INDEX_DEVICE_NAME ];
                                     pHistories[ pHistories.Length - 1].ipAddress = okIP;
                                     
                                     System.Array.Resize( ref pHistories , pHistories.Length + 1 );
