@@ -1856,7 +1856,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     // History is capped at about 50 lines. Once there are more than 50, the last
                     // 50 are kept and the new line is added, so the file holds 51 lines.
-                    if ( readData.Length <= 50 )
+                    if ( readData.Length <= Constant.cHISTORY_LENGTH_MAX )
                     {
                         using ( StreamWriter sw = new StreamWriter( filePath , true , System.Text.Encoding.Unicode ) )
                         {
@@ -1868,7 +1868,7 @@ namespace Sony.PelraVia.DWX.Updater
                         //元の情報を50こだけ残して、最新のヒストリーを入力する
                         using ( StreamWriter sw = new StreamWriter( filePath , false , System.Text.Encoding.Unicode ) )
                         {
-                            for ( int i = readData.Length - 50 ; i < readData.Length ; i++ )
+                            for ( int i = readData.Length - Constant.cHISTORY_LENGTH_MAX ; i < readData.Length ; i++ )
                             {
                                 sw.WriteLine( readData[ i ] );
                             }
