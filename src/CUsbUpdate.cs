@@ -1301,15 +1301,15 @@ namespace Sony.PelraVia.DWX.Updater
 
                 bool bEnableChecksum = false;
 
-                bool chargerTypeB30;
+                bool bTargetScrambleOn;
 
-                chargerTypeB30 = false;
+                bTargetScrambleOn = false;
 
                 // 暗号化 または スクランブル時対応
                 // デバイスによってスクランブル有効の仕様が異なる
                 if ((CConstant.CTargetChargerType.DWT_B30 == config.deviceName) || (CConstant.CTargetChargerType.DWT_B03R == config.deviceName))
                 {
-                    chargerTypeB30 = (0 <= s_dateCode.bootCpu.CompareTo("1.01"));
+                    bTargetScrambleOn = (0 <= s_dateCode.bootCpu.CompareTo("1.01"));
 
                 }
 
@@ -1321,7 +1321,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // bootloader supports it (B30/B03R with boot at or above 1.01), the config lists
                 // "CPU" as an encryption target, and the package is encrypted. Otherwise pages are
                 // sent plainly and verified afterwards.
-                if ((chargerTypeB30 && config.encryptionTarget.Contains("CPU")) & bEncrypted)
+                if ((bTargetScrambleOn && config.encryptionTarget.Contains("CPU")) & bEncrypted)
                 {
                     if (UsbCommand.SubReadCheckSumSwitch(5, true) != true)
                     {
