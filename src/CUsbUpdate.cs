@@ -2198,8 +2198,8 @@ namespace Sony.PelraVia.DWX.Updater
             bool[] flag4 = new bool[] { false, false, false, true };
             // Boot at or above 1.01 sets the middle bit, so this value is either 0 or 2.
             int table = Convert.ToInt32((0 <= s_dateCode.bootCpu.CompareTo("1.01"))) << 1;
-            string VER2 = (config.deviceName == CConstant.CTargetChargerType.DWT_B30) ? "1.07" : "1.05";
-            int ver = Convert.ToInt32((0 <= config.version.CompareTo(VER2)));
+            string pkgVersionLimit = (config.deviceName == CConstant.CTargetChargerType.DWT_B30) ? "1.07" : "1.05";
+            int ver = Convert.ToInt32((0 <= config.version.CompareTo(pkgVersionLimit)));
 
             if (s_dateCode.mainCpuNum == null)
             {
@@ -2209,8 +2209,8 @@ namespace Sony.PelraVia.DWX.Updater
             }
             else
             {
-                string VER3 = (config.deviceName == CConstant.CTargetChargerType.DWT_B30) ? "1.07" : "1.05";
-                int main = Convert.ToInt32((0 <= s_dateCode.mainCpuNum.CompareTo(VER3))) << 2;
+                string mainVersionLimit = (config.deviceName == CConstant.CTargetChargerType.DWT_B30) ? "1.07" : "1.05";
+                int main = Convert.ToInt32((0 <= s_dateCode.mainCpuNum.CompareTo(mainVersionLimit))) << 2;
                 result = flag8[main + table + ver];
             }
 
