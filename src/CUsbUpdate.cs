@@ -2197,7 +2197,7 @@ namespace Sony.PelraVia.DWX.Updater
             bool[] flag8 = new bool[] { false, false, false, false, false, false, false, true };
             bool[] flag4 = new bool[] { false, false, false, true };
             // Boot at or above 1.01 sets the middle bit, so this value is either 0 or 2.
-            int table = Convert.ToInt32((0 <= s_dateCode.bootCpu.CompareTo("1.01"))) << 1;
+            int boot = Convert.ToInt32((0 <= s_dateCode.bootCpu.CompareTo("1.01"))) << 1;
             string pkgVersionLimit = (config.deviceName == CConstant.CTargetChargerType.DWT_B30) ? "1.07" : "1.05";
             int ver = Convert.ToInt32((0 <= config.version.CompareTo(pkgVersionLimit)));
 
@@ -2205,13 +2205,13 @@ namespace Sony.PelraVia.DWX.Updater
             {
                 // With no main CPU version, the main bit is dropped. Only boot at or above 1.01
                 // together with a new enough package (index 3) passes.
-                result = flag4[table + ver];
+                result = flag4[boot + ver];
             }
             else
             {
                 string mainVersionLimit = (config.deviceName == CConstant.CTargetChargerType.DWT_B30) ? "1.07" : "1.05";
                 int main = Convert.ToInt32((0 <= s_dateCode.mainCpuNum.CompareTo(mainVersionLimit))) << 2;
-                result = flag8[main + table + ver];
+                result = flag8[main + boot + ver];
             }
 
             return result;
