@@ -2131,15 +2131,15 @@ namespace Sony.PelraVia.DWX.Updater
                 foreach (UpdateFile myData in chPlanFile)
                 {
                     // shimuke指定を確認する
-                    string[] s_var = myData.shimukeCode.Split('/');
-                    byte[] v_var = new byte[s_var.Length];
+                    string[] shimukeTexts = myData.shimukeCode.Split('/');
+                    byte[] shimukeValues = new byte[shimukeTexts.Length];
 
                     // shimuke listの場合
-                    if (v_var.Length == 1)
+                    if (shimukeValues.Length == 1)
                     {
                         // EEPromから読出したshimuke情報が無い場合は、main-cpuからのfirmなので互換として許可する
-                        v_var[0] = Convert.ToByte(s_var[0].Replace("0x", "").Trim(), 16);
-                        if (v_var[0] != destShimuke)
+                        shimukeValues[0] = Convert.ToByte(shimukeTexts[0].Replace("0x", "").Trim(), 16);
+                        if (shimukeValues[0] != destShimuke)
                         {
                             ++i;
                             continue;
@@ -2152,13 +2152,13 @@ namespace Sony.PelraVia.DWX.Updater
                     // shimuke arryの場合
                     else
                     {
-                        for (int j = 0; j < v_var.Length; j++)
+                        for (int j = 0; j < shimukeValues.Length; j++)
                         {
-                            v_var[j] = Convert.ToByte(s_var[j].Replace("0x", "").Trim(), 16);
+                            shimukeValues[j] = Convert.ToByte(shimukeTexts[j].Replace("0x", "").Trim(), 16);
                         }
 
                         // shimuke records comparison
-                        if (CSub.ArrayCompare(v_var, shimukeCode))
+                        if (CSub.ArrayCompare(shimukeValues, shimukeCode))
                         {
                             s_chPlanFile = i;
                             bResult = true;
