@@ -1547,10 +1547,10 @@ namespace Sony.PelraVia.DWX.Updater
                     targetType == (int)CConstant.CTargetDeviceType.RX ||
                     targetType == (int)CConstant.CTargetDeviceType.DUAL_CHARGE)
                 {
-                    byte channelPlanWriteMode = (byte)CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
+                    byte channelPlanTarget = (byte)CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
                     for (int pageData = eepRom.Length - 1; pageData >= 0; pageData--)
                     {
-                        if (!UsbCommand.SubSendWritePageDataForChannelPlan(eepRom, pageData, channelPlanWriteMode))
+                        if (!UsbCommand.SubSendWritePageDataForChannelPlan(eepRom, pageData, channelPlanTarget))
                         {
                             Log.LogErrorFunctionUpdate(ref LogInfo, "SubSendEnterBootLoaderForMainCpu");
                             throw new DWXUpdaterException();
@@ -1590,10 +1590,10 @@ namespace Sony.PelraVia.DWX.Updater
                     targetType == (int)CConstant.CTargetDeviceType.RX ||
                     targetType == (int)CConstant.CTargetDeviceType.DUAL_CHARGE)
                 {
-                    byte channelPlanWriteMode = (byte)CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
+                    byte channelPlanTarget = (byte)CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
                     for (int pageData = 0; pageData < pReadData.Length; pageData++)
                     {
-                        if (!UsbCommand.SubSendReadPageDataForChannelPlan(pageData, channelPlanStartAddr, channelPlanWriteMode, ref pReadData))
+                        if (!UsbCommand.SubSendReadPageDataForChannelPlan(pageData, channelPlanStartAddr, channelPlanTarget, ref pReadData))
                         {
                             Log.LogErrorFunctionUpdate(ref LogInfo, "SubSendReadPageDataForChannelPlan");
                             throw new DWXUpdaterException();
