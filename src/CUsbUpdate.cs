@@ -95,7 +95,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 
                 SerialPort.PortClose();
-                ProgressBar.ControlBarStyleProgressBar((ushort)CConstant.CProgressBar.STEP_DOING);
+                ProgressBar.ControlBarStyleProgressBar(CConstant.CProgressBar.STEP_DOING);
 
                 // Mode check
                 i = 0;
@@ -149,7 +149,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     SerialPort.PortClose();
-                    ProgressBar.SetProgressBarValue((int)CConstant.CProgressBar.ED_MIN);
+                    ProgressBar.SetProgressBarValue(CConstant.CProgressBar.ED_MIN);
                     if (reWriteMainCPU(pkgFilePath, updateFile[mainCpuFlle], config, target.comPort, ref pErrCode, s_dateCode) == false)
                     {
                         throw new DWXUpdaterException();
@@ -300,7 +300,7 @@ namespace Sony.PelraVia.DWX.Updater
                 SerialPort.PortClose();
                 Log.EndLog(GVar.LogMode);
             }
-            ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+            ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
             return bResult;
         }
@@ -433,7 +433,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 SerialPort.PortClose();
-                ProgressBar.ControlBarStyleProgressBar((ushort)CConstant.CProgressBar.STEP_DOING);
+                ProgressBar.ControlBarStyleProgressBar(CConstant.CProgressBar.STEP_DOING);
 
                 // Mode check
                 i = 0;
@@ -482,7 +482,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     SerialPort.PortClose();
-                    ProgressBar.SetProgressBarValue((int)CConstant.CProgressBar.ED_MIN);
+                    ProgressBar.SetProgressBarValue(CConstant.CProgressBar.ED_MIN);
                     if (reWriteMainCPU(pkgFilePath, updateFile[mainCpuFlle], config, target.comPort, ref pErrCode, s_dateCode) == false)
                     {
                         throw new DWXUpdaterException();
@@ -674,7 +674,7 @@ namespace Sony.PelraVia.DWX.Updater
                 SerialPort.PortClose();
                 Log.EndLog(GVar.LogMode);
             }
-            ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+            ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
             return bResult;
         }
@@ -797,7 +797,7 @@ namespace Sony.PelraVia.DWX.Updater
                     readResource[i].Initialize(chPlanSize);
                 }
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
                 Log.LogMethodUpdate(ref LogInfo, "ChannelPlan Read", true);
                 if (readChannelPlan(config, targetFile.startAddress, ref readResource) != true)
@@ -816,7 +816,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // the write; a read or type mismatch leads to a write.
                 if (!compareBuffer(config.deviceType, channelPlanRom, readResource))
                 {
-                    ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                    ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
                     if (true != writeChannelPlan(channelPlanRom, config.deviceType))
                     {
                         Log.LogErrorFunctionUpdate(ref LogInfo, "writeChannelPlan");
@@ -940,7 +940,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // device type.
                 if (config.fpgaEraseMode == CConstant.CFpga.BULK_ERASE)
                 {
-                    ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_BULK);
+                    ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_BULK);
                     if (!eraseFpgaCfg_bulk())
                     {
                         pErrCode = errCode.er_TerminatedDuringUpdating;
@@ -950,7 +950,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
                 else
                 {
-                    ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                    ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
                     if (!eraseFpgaCfg_sector(config))
                     {
                         pErrCode = errCode.er_TerminatedDuringUpdating;
@@ -964,7 +964,7 @@ namespace Sony.PelraVia.DWX.Updater
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
 
                 // ライト
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
                 // Pages go from the last to the first. With 10 pages, the first write shows 10%
                 // and the last shows 100%.
                 for (int rom = fpgaRom.Length - 1; rom >= 0; rom--)
@@ -1031,7 +1031,7 @@ namespace Sony.PelraVia.DWX.Updater
                         throw new DWXUpdaterException();
                     }
                     buffer[0].Initialize(binSize);
-                    if (!this.CFile.MakeCpuData(readData, ref buffer, ref binData, (int)CConstant.NO, CConstant.DataName.DN_RmCPU))
+                    if (!this.CFile.MakeCpuData(readData, ref buffer, ref binData, CConstant.NO, CConstant.DataName.DN_RmCPU))
                     {
                         Log.LogErrorFunctionUpdate(ref LogInfo, "MakeCpuData");
                         pErrCode = errCode.er_InvalidPackageFile;
@@ -1092,7 +1092,7 @@ namespace Sony.PelraVia.DWX.Updater
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
 
                 // ライト
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
                 bool bEnableChecksum = false;
 
@@ -1192,7 +1192,7 @@ namespace Sony.PelraVia.DWX.Updater
                         throw new DWXUpdaterException();
                     }
                     Array.Resize(ref readData[0].data, extent);
-                    if (!this.CFile.MakeCpuData(readDataString, ref readData, ref readBuffer, (int)CConstant.NO, CConstant.DataName.DN_MainCPU))
+                    if (!this.CFile.MakeCpuData(readDataString, ref readData, ref readBuffer, CConstant.NO, CConstant.DataName.DN_MainCPU))
                     {
                         Log.LogErrorFunctionUpdate(ref LogInfo, "MakeCpuData");
                         pErrCode = errCode.er_InvalidPackageFile;
@@ -1209,7 +1209,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
                 Log.LogMethodUpdate(ref LogInfo, "Enter Bootloader", true);
 
@@ -1232,7 +1232,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
                 // FORCEはEEPROM書込みしないのと併せて存在がBoot-Loaderのバージョンをチェックに内包させておく
                 // Boot-Loader　Ver.1.01以降は新しいプロトコルをサポートしている
@@ -1297,7 +1297,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 Log.LogMethodUpdate(ref LogInfo, "MainCPU Write", true);
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
 
                 bool bEnableChecksum = false;
 
@@ -1350,7 +1350,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 Log.LogMethodUpdate(ref LogInfo, "MainCPU Read", true);
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_FINISH);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_FINISH);
                 // ベリファイには暗号化できない(してもBoot-Loader内のリードで正常に複合できない)
                 if (!bEnableChecksum)
                 {
@@ -1387,7 +1387,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 Log.LogMethodUpdate(ref LogInfo, "Reboot", true);
-                ProgressBar.SetProgressBarValue((int)CConstant.CProgressBar.ED_MIN);
+                ProgressBar.SetProgressBarValue(CConstant.CProgressBar.ED_MIN);
 
                 // ブートローダ起動
                 if (UsbCommand.SubSendEnterBootLoaderForMainCpu(9) != true)
@@ -1466,7 +1466,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep);
-                ProgressBar.StartProgressBar((ushort)CConstant.CProgressBar.STEP_BULK);
+                ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_BULK);
 
                 // ブートローダ起動
                 if (UsbCommand.SubSendEnterBootLoaderForMainCpu(8) != true)
@@ -1514,13 +1514,13 @@ namespace Sony.PelraVia.DWX.Updater
             bool bResult;
             UInt16 dataBuff = 0;
 
-            if (flashType == (short)CConstant.CFlash.FLS_SPANSION_EPCQ16A)
+            if (flashType == CConstant.CFlash.FLS_SPANSION_EPCQ16A)
             {
                 if (UsbCommand.SubSendReadEpcqNVR(ref dataBuff) != true)
                 {
                     bResult = false;
                 }
-                else if (dataBuff == (int)CConstant.CFlash.FLS_EPCQ16A_READ_NVR_DEFAULT) { bResult = true; }
+                else if (dataBuff == CConstant.CFlash.FLS_EPCQ16A_READ_NVR_DEFAULT) { bResult = true; }
                 else if (UsbCommand.SubSendWriteEpcqNVR() != true)
                 {
                     bResult = false;
@@ -1543,11 +1543,11 @@ namespace Sony.PelraVia.DWX.Updater
             try
             {
                 // 対象による分岐
-                if (targetType == (int)CConstant.CTargetDeviceType.TX_RX ||
-                    targetType == (int)CConstant.CTargetDeviceType.RX ||
-                    targetType == (int)CConstant.CTargetDeviceType.DUAL_CHARGE)
+                if (targetType == CConstant.CTargetDeviceType.TX_RX ||
+                    targetType == CConstant.CTargetDeviceType.RX ||
+                    targetType == CConstant.CTargetDeviceType.DUAL_CHARGE)
                 {
-                    byte channelPlanTarget = (byte)CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
+                    byte channelPlanTarget = CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
                     for (int pageData = eepRom.Length - 1; pageData >= 0; pageData--)
                     {
                         if (!UsbCommand.SubSendWritePageDataForChannelPlan(eepRom, pageData, channelPlanTarget))
@@ -1586,11 +1586,11 @@ namespace Sony.PelraVia.DWX.Updater
                 short targetType = config.deviceType;
 
                 // 対象による分岐
-                if (targetType == (int)CConstant.CTargetDeviceType.TX_RX ||
-                    targetType == (int)CConstant.CTargetDeviceType.RX ||
-                    targetType == (int)CConstant.CTargetDeviceType.DUAL_CHARGE)
+                if (targetType == CConstant.CTargetDeviceType.TX_RX ||
+                    targetType == CConstant.CTargetDeviceType.RX ||
+                    targetType == CConstant.CTargetDeviceType.DUAL_CHARGE)
                 {
-                    byte channelPlanTarget = (byte)CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
+                    byte channelPlanTarget = CConstant.ChannelPlan.BB_CHPLAN_UNDER_MAIN;
                     for (int pageData = 0; pageData < pReadData.Length; pageData++)
                     {
                         if (!UsbCommand.SubSendReadPageDataForChannelPlan(pageData, channelPlanStartAddr, channelPlanTarget, ref pReadData))
@@ -1628,13 +1628,13 @@ namespace Sony.PelraVia.DWX.Updater
             try
             {
                 // 対象による分岐
-                if (targetType == (int)CConstant.CTargetDeviceType.TX_RX ||
-                    targetType == (int)CConstant.CTargetDeviceType.RX ||
-                    targetType == (int)CConstant.CTargetDeviceType.DUAL_CHARGE)
+                if (targetType == CConstant.CTargetDeviceType.TX_RX ||
+                    targetType == CConstant.CTargetDeviceType.RX ||
+                    targetType == CConstant.CTargetDeviceType.DUAL_CHARGE)
                 {
                     for (int pageData = 0; pageData < readResource.Length; pageData++)
                     {
-                        for (int dataList = 0; dataList < (int)CConstant.ChannelPlan.EEPINFO_EEPSIZE; dataList++)
+                        for (int dataList = 0; dataList < CConstant.ChannelPlan.EEPINFO_EEPSIZE; dataList++)
                         {
                             if (readResource[pageData].data[dataList] != readRomData[pageData].data[dataList])
                             {
@@ -1866,12 +1866,12 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     switch (config.deviceType)
                     {
-                        case (byte)CConstant.CTargetDeviceType.TX_RX:
-                        case (byte)CConstant.CTargetDeviceType.DUAL_CHARGE:
-                            fpgaSectorSize = (short)CConstant.CFpga.SECTOR_ERASE_8;
+                        case CConstant.CTargetDeviceType.TX_RX:
+                        case CConstant.CTargetDeviceType.DUAL_CHARGE:
+                            fpgaSectorSize = CConstant.CFpga.SECTOR_ERASE_8;
                             break;
-                        case (byte)CConstant.CTargetDeviceType.RX:
-                            fpgaSectorSize = (short)CConstant.CFpga.SECTOR_ERASE_32;
+                        case CConstant.CTargetDeviceType.RX:
+                            fpgaSectorSize = CConstant.CFpga.SECTOR_ERASE_32;
                             break;
                         default:
                             throw new DWXUpdaterException();
