@@ -1425,9 +1425,7 @@ namespace Sony.PelraVia.DWX.Updater
                     // B01NI専用　電源が入ったままのUSB Powerのみの場合、BBramにWriteProetectがかかったままで
                     // Readコマンドまでは通る、Writeが出来なくなり、想定外Powerが入ったままだと更新できない
                     // 対応としてDATEのR/W前に解除シーケンス発行
-                    bool bRet;
-                    bRet = UsbCommand.ReleaseWriteProtect(portName);
-                    if (false == bRet)
+                    if (false == UsbCommand.ReleaseWriteProtect(portName))
                     {
                         throw new DWXUpdaterException();
                     }
