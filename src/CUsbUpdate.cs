@@ -45,7 +45,7 @@ namespace Sony.PelraVia.DWX.Updater
             int[] readAdr = new int[1];
             DateCode s_dateCode = new DateCode();
 
-            totalStep = 3;
+            totalStep = Constant.cUPDATE_STEP_USB_RX_INIT;
             GVar.sProgressStep = 0;
 
 
@@ -69,17 +69,17 @@ namespace Sony.PelraVia.DWX.Updater
                     if (myData.target == "CPU")
                     {
                         mainCpuFlle = i;
-                        totalStep += 4;
+                        totalStep += Constant.cUPDATE_STEP_USB_RX_MAIN;
                     }
                     else if (myData.target == "RM")
                     {
                         rmCpuFile = i;
-                        totalStep += 2;
+                        totalStep += Constant.cUPDATE_STEP_USB_RX_RM;
                     }
                     else if (myData.target == "FPGA" || myData.target == "FPGA1" || myData.target == "FPGA2")
                     {
                         fpgaFile = i;
-                        totalStep += 2;
+                        totalStep += Constant.cUPDATE_STEP_USB_RX_FPGA;
                     }
 
                     i++;
@@ -231,7 +231,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 2);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_RX_CHP);
                 }
 
                 Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU, false);
@@ -245,7 +245,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 4);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_RX_MAIN);
                 }
 
                 Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_FPGA, false);
@@ -259,7 +259,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 2);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_RX_FPGA);
                 }
 
                 Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_RM_CPU, false);
@@ -273,7 +273,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 2);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_RX_RM);
                 }
 
                 // Restarts the main CPU through bootloader commands 8 and 9, which is the last
@@ -322,7 +322,7 @@ namespace Sony.PelraVia.DWX.Updater
             int[] readAdr = new int[1];
             DateCode s_dateCode = new DateCode();
 
-            totalStep = 4;
+            totalStep = Constant.cUPDATE_STEP_USB_TX_INIT;
             GVar.sProgressStep = 0;
 
             try
@@ -408,17 +408,17 @@ namespace Sony.PelraVia.DWX.Updater
                     if (myData.target == "CPU")
                     {
                         mainCpuFlle = i;
-                        totalStep += 4;
+                        totalStep += Constant.cUPDATE_STEP_USB_TX_MAIN;
                     }
                     else if (myData.target == "RM")
                     {
                         rmCpuFile = i;
-                        totalStep += 2;
+                        totalStep += Constant.cUPDATE_STEP_USB_TX_RM;
                     }
                     else if (myData.target == "FPGA" || myData.target == "FPGA1" || myData.target == "FPGA2")
                     {
                         fpgaFile = i;
-                        totalStep += 2;
+                        totalStep += Constant.cUPDATE_STEP_USB_TX_FPGA;
                     }
 
                     i++;
@@ -567,7 +567,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 3);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_TX_CHP);
                 }
 
                 Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU, false);
@@ -581,7 +581,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 4);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_TX_MAIN);
                 }
 
                 Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_FPGA, false);
@@ -595,7 +595,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 2);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_TX_FPGA);
                 }
 
                 Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_RM_CPU, false);
@@ -609,7 +609,7 @@ namespace Sony.PelraVia.DWX.Updater
                 else
                 {
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 2);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_USB_TX_RM);
                 }
 
                 if (resetMainCPU(target.comPort, ref pErrCode) == false)
