@@ -1115,7 +1115,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // 暗号化 または スクランブル時対応
                 if ((bTargetScrambleOn && config.encryptionTarget.Contains("RM")) & bEncrypted)
                 {
-                    if (UsbCommand.SubReadCheckSumSwitch((int)CConstant.ContentsIndex.RmCPU, true) != true)
+                    if (UsbCommand.SubReadCheckSumSwitch(Constant.cCMD_USB_TARGET_RM, true) != true)
                     {
                         Log.LogErrorFunctionUpdate(ref LogInfo, "SubReadCheckSumOnOff");
                         pErrCode = errCode.er_TerminatedDuringUpdating;
@@ -1214,7 +1214,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogMethodUpdate(ref LogInfo, "Enter Bootloader", true);
 
                 // ブートローダ起動
-                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(8) != true)
+                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(Constant.cENTER_BOOT_LOADER) != true)
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "MakeCpuData");
                     pErrCode = errCode.er_TerminatedDuringUpdating;
@@ -1323,7 +1323,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // sent plainly and verified afterwards.
                 if ((bTargetScrambleOn && config.encryptionTarget.Contains("CPU")) & bEncrypted)
                 {
-                    if (UsbCommand.SubReadCheckSumSwitch(5, true) != true)
+                    if (UsbCommand.SubReadCheckSumSwitch(Constant.cCMD_USB_TARGET_SELF_PROGRAMING, true) != true)
                     {
                         pErrCode = errCode.er_TerminatedDuringUpdating;
                         Log.LogErrorFunctionUpdate(ref LogInfo, "SubReadCheckSumSwitch");
@@ -1390,7 +1390,7 @@ namespace Sony.PelraVia.DWX.Updater
                 ProgressBar.SetProgressBarValue(CConstant.CProgressBar.ED_MIN);
 
                 // ブートローダ起動
-                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(9) != true)
+                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(Constant.cENTER_APPLY) != true)
                 {
                     pErrCode = errCode.er_TerminatedDuringUpdating;
                     Log.LogErrorFunctionUpdate(ref LogInfo, "SubSendEnterBootLoaderForMainCpu");
@@ -1467,7 +1467,7 @@ namespace Sony.PelraVia.DWX.Updater
                 ProgressBar.StartProgressBar(CConstant.CProgressBar.STEP_BULK);
 
                 // ブートローダ起動
-                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(8) != true)
+                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(Constant.cENTER_BOOT_LOADER) != true)
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "SubSendEnterBootLoaderForMainCpu");
                     pErrCode = errCode.er_TerminatedDuringUpdating;
@@ -1483,7 +1483,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
 
-                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(9) != true)
+                if (UsbCommand.SubSendEnterBootLoaderForMainCpu(Constant.cENTER_APPLY) != true)
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "SubSendEnterBootLoaderForMainCpu");
                     pErrCode = errCode.er_TerminatedDuringUpdating;
