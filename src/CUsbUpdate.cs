@@ -914,7 +914,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
                 // A short wait after opening the port before the first command is sent.
-                Tim.ComPortOpenSoftWait(100);
+                Tim.ComPortOpenSoftWait(Constant.cCOM_PORT_OPEN_WAIT);
 
                 // フラッシュタイプ検出
                 if (UsbCommand.SubSendReadFlashType(ref flashType) != true)
@@ -1679,7 +1679,7 @@ namespace Sony.PelraVia.DWX.Updater
                     ProgressBar.SetProgressBarValue((count * 100) / 10);
                 }
 
-                for (count = 0; count < 10; count++)
+                for (count = 0; count < Constant.cMAX_PORT_OPEN; count++)
                 {
                     SerialPort.PortClose();
                     Tim.StartTimer(E_TIMER_ID.COM_PORT_WAIT);
