@@ -1950,7 +1950,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // Destinationに記載されているバンド情報をEEPROMから読み込む
                 // Destinationはディレクトリ32Byte + 1Page先頭から1Byteの合計0x21Byteだが、BandCodeはディレクトリ末尾のbitしか持っていないため0x20Byte分だけ取ってくる
-                if (UsbCommand.SubPageReadTxMainEepRom(deviceType, 0x0220, ref tmpChPlanEeprom) != true)
+                if (UsbCommand.SubPageReadTxMainEepRom(deviceType, Constant.cTX_EEP_BANDCODE, ref tmpChPlanEeprom) != true)
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "SubPageReadTxMainEepRom");
                     throw new DWXUpdaterException();
@@ -1988,7 +1988,7 @@ namespace Sony.PelraVia.DWX.Updater
                 //DWT-RX01S / DWT-UX01S / DWT-RX01S2 / DWT-RXD1のためだけに、2バンドだけ対応するのではなく3バンド以上にする際に戻すときは忘れないこと
 
                 // 製品の2バンドのバンド情報(テレメ用バンド、テレメOFSET)をEEPから読み込む
-                if (UsbCommand.SubPageReadTxMainEepRom(deviceType, 0x0000, ref tmpChPlanEeprom2) != true)
+                if (UsbCommand.SubPageReadTxMainEepRom(deviceType, Constant.cTX_EEP_DESTINATION, ref tmpChPlanEeprom2) != true)
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "SubPageReadTxMainEepRom");
                     throw new DWXUpdaterException();
