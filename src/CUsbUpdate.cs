@@ -1167,7 +1167,7 @@ namespace Sony.PelraVia.DWX.Updater
             byte[] erasebuffer = new byte[CConstant.ERASE_READ_SIZE];
             RomData[] readData = new RomData[1];
             RomData[] readBuffer = new RomData[1];
-            int extent = 0x100;
+            int extent = Constant.cMAIN_CPU_PAGE_SIZE_USB;
             int i;
             int j = 0;
 
