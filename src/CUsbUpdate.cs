@@ -105,7 +105,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     switch (chPlanFile[0].formatVersion)
                     {
-                        case 3:
+                        case Constant.cCHECK_DEST_V3:
                             if (true == checkDestination(config, chPlanFile[0], ref shimuke, ref s_dateCode.chPlan))
                             {
                                 foreach (UpdateFile myData in chPlanFile)
@@ -131,9 +131,9 @@ namespace Sony.PelraVia.DWX.Updater
                                 pErrCode = errCode.er_TerminatedDuringUpdating;
                                 throw new DWXUpdaterException();
                             }
-                        case 1:
-                        case 2:
-                        case 4:
+                        case Constant.cCHECK_DEST_V1:
+                        case Constant.cCHECK_DEST_V2:
+                        case Constant.cCHECK_DEST_V4:
                             if (SearchChannelPlanFileIndex(config, chPlanFile, readAdr, ref s_dateCode, ref chPlanIndex, ref pErrCode) == true)
                             {
                                 break;
@@ -159,7 +159,7 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         switch (chPlanFile[0].formatVersion)
                         {
-                            case 3:
+                            case Constant.cCHECK_DEST_V3:
                                 if (checkDestination(config, chPlanFile[0], ref shimuke, ref s_dateCode.chPlan) == true)
                                 {
                                     foreach (UpdateFile myData in chPlanFile)
@@ -182,9 +182,9 @@ namespace Sony.PelraVia.DWX.Updater
                                     pErrCode = errCode.er_TerminatedDuringUpdating;
                                     throw new DWXUpdaterException();
                                 }
-                            case 1:
-                            case 2:
-                            case 4:
+                            case Constant.cCHECK_DEST_V1:
+                            case Constant.cCHECK_DEST_V2:
+                            case Constant.cCHECK_DEST_V4:
                                 if (SearchChannelPlanFileIndex(config, chPlanFile, readAdr, ref s_dateCode, ref chPlanIndex, ref pErrCode) == true)
                                 {
                                     break;
@@ -441,7 +441,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     switch (chPlanFile[0].formatVersion)
                     {
-                        case 3:
+                        case Constant.cCHECK_DEST_V3:
                             if (true == checkDestination(config, chPlanFile[0], ref shimuke, ref s_dateCode.chPlan))
                             {
                                 foreach (UpdateFile myData in chPlanFile)
@@ -464,9 +464,9 @@ namespace Sony.PelraVia.DWX.Updater
                                 pErrCode = errCode.er_TerminatedDuringUpdating;
                                 throw new DWXUpdaterException();
                             }
-                        case 1:
-                        case 2:
-                        case 4:
+                        case Constant.cCHECK_DEST_V1:
+                        case Constant.cCHECK_DEST_V2:
+                        case Constant.cCHECK_DEST_V4:
                             if (SearchChannelPlanFileIndex(config, chPlanFile, readAdr, ref s_dateCode, ref chPlanIndex, ref pErrCode) == true)
                             {
                                 break;
@@ -492,7 +492,7 @@ namespace Sony.PelraVia.DWX.Updater
                     {
                         switch (chPlanFile[0].formatVersion)
                         {
-                            case 3:
+                            case Constant.cCHECK_DEST_V3:
                                 if (checkDestination(config, chPlanFile[0], ref shimuke, ref s_dateCode.chPlan) == true)
                                 {
                                     foreach (UpdateFile myData in chPlanFile)
@@ -515,9 +515,9 @@ namespace Sony.PelraVia.DWX.Updater
                                     pErrCode = errCode.er_TerminatedDuringUpdating;
                                     throw new DWXUpdaterException();
                                 }
-                            case 1:
-                            case 2:
-                            case 4:
+                            case Constant.cCHECK_DEST_V1:
+                            case Constant.cCHECK_DEST_V2:
+                            case Constant.cCHECK_DEST_V4:
                                 if (SearchChannelPlanFileIndex(config, chPlanFile, readAdr, ref s_dateCode, ref chPlanIndex, ref pErrCode) == true)
                                 {
                                     break;
