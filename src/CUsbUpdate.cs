@@ -2080,7 +2080,7 @@ namespace Sony.PelraVia.DWX.Updater
                     if (bRet)
                     {
                         // シリアルNoが8桁以上の場合は異常値
-                        if (readSerial < 10000000)
+                        if (readSerial < Constant.cSERIAL_NUM_DISP_MAX_VAL)
                         {
                             // ６桁以下の場合は、先頭に０を付けて文字列化
                             if (readSerial.ToString("D6") != target.serialNum)
