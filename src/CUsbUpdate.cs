@@ -38,10 +38,10 @@ namespace Sony.PelraVia.DWX.Updater
             pErrCode = errCode.noError;
             byte shimuke = 0;
             short i = 0;
-            short mainCpuFlle = 0xFF;
-            short rmCpuFile = 0xFF;
-            short fpgaFile = 0xFF;
-            short chPlanIndex = 0xFF;
+            short mainCpuFlle = Constant.cFILE_INDEX_INITIAL_VAL;
+            short rmCpuFile = Constant.cFILE_INDEX_INITIAL_VAL;
+            short fpgaFile = Constant.cFILE_INDEX_INITIAL_VAL;
+            short chPlanIndex = Constant.cFILE_INDEX_INITIAL_VAL;
             int[] readAdr = new int[1];
             DateCode s_dateCode = new DateCode();
 
@@ -62,7 +62,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // コンフィグとpackage記載の接続先および製品情報のチェック
                 i = 0;
-                // Index 0xFF means that target has not been found yet. When FPGA, FPGA1 and FPGA2
+                // Index cFILE_INDEX_INITIAL_VAL means that target has not been found yet. When FPGA, FPGA1 and FPGA2
                 // all appear, the last one listed wins.
                 foreach (UpdateFile myData in updateFile)
                 {
@@ -87,7 +87,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // Every image is written below, so a package without one is refused before any image
                 // is written.
-                if (mainCpuFlle == 0xFF || rmCpuFile == 0xFF || fpgaFile == 0xFF)
+                if (mainCpuFlle == Constant.cFILE_INDEX_INITIAL_VAL || rmCpuFile == Constant.cFILE_INDEX_INITIAL_VAL || fpgaFile == Constant.cFILE_INDEX_INITIAL_VAL)
                 {
                     pErrCode = errCode.er_InvalidPackageFile;
                     throw new DWXUpdaterException();
@@ -112,7 +112,7 @@ namespace Sony.PelraVia.DWX.Updater
                                 {
                                     // Picks the first file whose hex destination code equals the
                                     // code read from the device. When none matches, chPlanIndex
-                                    // stays 0xFF and the update fails.
+                                    // stays cFILE_INDEX_INITIAL_VAL and the update fails.
                                     if (shimuke == Convert.ToByte(myData.shimukeCode.Replace("0x", "").Trim(), 16))
                                     { //main-cpu formatのshimuke指定あり
                                         chPlanIndex = i;
@@ -205,7 +205,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 // No channel plan of the package has the device's destination code.
-                if (chPlanIndex == 0xFF)
+                if (chPlanIndex == Constant.cFILE_INDEX_INITIAL_VAL)
                 {
                     throw new DWXUpdaterException();
                 }
@@ -315,10 +315,10 @@ namespace Sony.PelraVia.DWX.Updater
             pErrCode = errCode.noError;
             byte shimuke = 0;
             short i = 0;
-            short mainCpuFlle = 0xFF;
-            short rmCpuFile = 0xFF;
-            short fpgaFile = 0xFF;
-            short chPlanIndex = 0xFF;
+            short mainCpuFlle = Constant.cFILE_INDEX_INITIAL_VAL;
+            short rmCpuFile = Constant.cFILE_INDEX_INITIAL_VAL;
+            short fpgaFile = Constant.cFILE_INDEX_INITIAL_VAL;
+            short chPlanIndex = Constant.cFILE_INDEX_INITIAL_VAL;
             int[] readAdr = new int[1];
             DateCode s_dateCode = new DateCode();
 
@@ -426,7 +426,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // Every image is written below, so a package without one is refused before any image
                 // is written.
-                if (mainCpuFlle == 0xFF || rmCpuFile == 0xFF || fpgaFile == 0xFF)
+                if (mainCpuFlle == Constant.cFILE_INDEX_INITIAL_VAL || rmCpuFile == Constant.cFILE_INDEX_INITIAL_VAL || fpgaFile == Constant.cFILE_INDEX_INITIAL_VAL)
                 {
                     pErrCode = errCode.er_InvalidPackageFile;
                     throw new DWXUpdaterException();
@@ -538,7 +538,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 // No channel plan of the package has the device's destination code.
-                if (chPlanIndex == 0xFF)
+                if (chPlanIndex == Constant.cFILE_INDEX_INITIAL_VAL)
                 {
                     throw new DWXUpdaterException();
                 }
