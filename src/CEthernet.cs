@@ -523,7 +523,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 Byte[] receiveBytes = ucClient.EndReceive(AR, ref ipeEndPoint);
 
-                IPAddress tmpIpAddr = ipeEndPoint.Address; 
+                IPAddress senderIpAddr = ipeEndPoint.Address; 
                 // Anything under 7 bytes can't hold the length field, and anything longer than the
                 // shared buffer would overflow it.
                 if ((receiveBytes.Length < 7) || (receiveBytes.Length > GVar.sUdpRcvData.Length))
@@ -549,7 +549,7 @@ namespace Sony.PelraVia.DWX.Updater
                 GVar.sUdpRcvState = UDP_UNI_RCV_IDLE;
                 if (Constant.DebugMode)
                 {
-                    string logStr = string.Format("UDP-Unicast-Recv[{0}]   : ", tmpIpAddr.ToString());
+                    string logStr = string.Format("UDP-Unicast-Recv[{0}]   : ", senderIpAddr.ToString());
 
                     foreach (byte bData in receiveBytes)
                     {
@@ -617,7 +617,7 @@ namespace Sony.PelraVia.DWX.Updater
 
             if (bRet == true)
             {
-                bool bLoop = false;
+                bool bEnd = false;
                 do
                 {
                     Application.DoEvents();
@@ -628,7 +628,7 @@ namespace Sony.PelraVia.DWX.Updater
                             {
                                 tim.StopTimer(E_TIMER_ID.UDP_BC_SEND);
                                 bRet = true;
-                                bLoop = true;
+                                bEnd = true;
                             }
                             else
                             {
@@ -656,7 +656,7 @@ namespace Sony.PelraVia.DWX.Updater
                             {
                                 tim.StopTimer(E_TIMER_ID.UDP_BC_SEND);
                                 bRet = true;
-                                bLoop = true;
+                                bEnd = true;
                             }
                             else
                             {
@@ -664,7 +664,7 @@ namespace Sony.PelraVia.DWX.Updater
                             }
                             break;
                     }
-                } while (bLoop != true);
+                } while (bEnd != true);
             }
             // Closing the client makes any pending receive complete. Its EndReceive then throws
             // inside the callback and is caught there.
@@ -686,7 +686,7 @@ namespace Sony.PelraVia.DWX.Updater
             UdpClient ucClient = ((UDPState)(AR.AsyncState)).u;
             IPEndPoint ipeEndPoint = ((UDPState)(AR.AsyncState)).e;
             Byte[] receiveBytes;
-            IPAddress tmpIpAddr = ipeEndPoint.Address;
+            IPAddress senderIpAddr = ipeEndPoint.Address;
 
             ushort rcvSize;
             ushort hCheckSum;
@@ -697,7 +697,7 @@ namespace Sony.PelraVia.DWX.Updater
             try
             {
                 receiveBytes = ucClient.EndReceive(AR, ref ipeEndPoint);
-                tmpIpAddr = ipeEndPoint.Address;
+                senderIpAddr = ipeEndPoint.Address;
 
                 if (receiveBytes.Length > GVar.sUdpRcvData.Length)
                 {
@@ -719,11 +719,11 @@ namespace Sony.PelraVia.DWX.Updater
                     if ((rcvSize >= RcvIPData.Length) &&
                         (rcvSize + 7 + CHECK_SUM_SIZE <= receiveBytes.Length))
                     {
-                        ushort tmpVar = (ushort)((GVar.sUdpRcvData[rcvSize + 7] * 256) + GVar.sUdpRcvData[rcvSize + 8]);
+                        ushort rcvCheckSum = (ushort)((GVar.sUdpRcvData[rcvSize + 7] * 256) + GVar.sUdpRcvData[rcvSize + 8]);
                         // The checksum covers the whole header and payload, which is bytes 0
                         // through 6 + rcvSize.
                         hCheckSum = calcCheckSum_Ether(GVar.sUdpRcvData, 0, (7 + rcvSize));
-                        if (tmpVar == hCheckSum)
+                        if (rcvCheckSum == hCheckSum)
                         {
                             for (int cnt = 0; cnt < RcvIPData.Length; cnt++)
                             {
@@ -747,7 +747,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 if (Constant.DebugMode)
                 {
-                    string logStr = string.Format("UDP-Broadcast-Recv[{0}]   : ", tmpIpAddr.ToString());
+                    string logStr = string.Format("UDP-Broadcast-Recv[{0}]   : ", senderIpAddr.ToString());
 
                     foreach (byte bData in receiveBytes)
                     {
@@ -772,21 +772,21 @@ namespace Sony.PelraVia.DWX.Updater
         private UInt16 calcCheckSum_Ether(Byte[] bData, int startAddr, int calcSize)
         {
             // Ethernetパケットチェックサム計算（Ｇ機種）
-            int tmpDt = 0;
+            int sum = 0;
             ushort fcs;
 
             for (int num = startAddr; num <= (calcSize - 1); num++)
             {
-                tmpDt += bData[num];
-                if (tmpDt >= 0x10000)
+                sum += bData[num];
+                if (sum >= 0x10000)
                 {
-                    tmpDt -= 0x10000;
+                    sum -= 0x10000;
                 }
             }
 
-            // Subtraction binds tighter than &, so this computes (0x10000 − tmpDt) & 0xffff.
-            tmpDt = 0x10000 - tmpDt & 0xffff & 0xffff;
-            fcs = (ushort)tmpDt;
+            // Subtraction binds tighter than &, so this computes (0x10000 − sum) & 0xffff.
+            sum = 0x10000 - sum & 0xffff & 0xffff;
+            fcs = (ushort)sum;
 
             return fcs;
         }
