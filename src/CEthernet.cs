@@ -773,7 +773,6 @@ namespace Sony.PelraVia.DWX.Updater
         {
             // Ethernetパケットチェックサム計算（Ｇ機種）
             int sum = 0;
-            ushort fcs;
 
             for (int num = startAddr; num <= (calcSize - 1); num++)
             {
@@ -786,9 +785,8 @@ namespace Sony.PelraVia.DWX.Updater
 
             // Subtraction binds tighter than &, so this computes (0x10000 − sum) & 0xffff.
             sum = 0x10000 - sum & 0xffff & 0xffff;
-            fcs = (ushort)sum;
 
-            return fcs;
+            return (ushort)sum;
         }
 
         /// <summary>
