@@ -89,7 +89,7 @@ namespace Sony.PelraVia.DWX.Updater
                         else
                         {
                             // There are six pings in all: the first plus five retries, with
-                            // SoftWait(2) between them. The sixth failure ends the loop.
+                            // SoftWait(Constant.cWAIT_ETHER_CONNECT) between them. The sixth failure ends the loop.
                             if ( RetryCount >= 5 )
                             {
                                 pErrCode = errCode.er_CommunicationError;
@@ -99,7 +99,7 @@ namespace Sony.PelraVia.DWX.Updater
                                 throw new DWXUpdaterException();
                             }
                             RetryCount++;
-                            tim.SoftWait(2);
+                            tim.SoftWait(Constant.cWAIT_ETHER_CONNECT);
                         }
                     }
                     bRet = true;
@@ -163,8 +163,8 @@ namespace Sony.PelraVia.DWX.Updater
             {
                 // These socket timeouts bound each blocking Read and Write. The WAIT_FOR_ETHER
                 // timer bounds the loop as a whole.
-                objTcpClient.SendTimeout = 10000;
-                objTcpClient.ReceiveTimeout = 10000;
+                objTcpClient.SendTimeout = Constant.cTCP_SEND_TIMEOUT;
+                objTcpClient.ReceiveTimeout = Constant.cTCP_RCV_TIMEOUT;
 
                 objNetStream = objTcpClient.GetStream();
 
@@ -228,12 +228,12 @@ namespace Sony.PelraVia.DWX.Updater
                             // The payload can arrive in pieces. Each Read asks only for the bytes
                             // still missing and writes them after the header, so the count never
                             // goes past the declared length.
-                            iRecvCount = objNetStream.Read(pRcvData, 4 + iRecvSum, iRecvDt - iRecvSum );
+                            iRecvCount = objNetStream.Read(pRcvData, GET_RCV_SIZE + iRecvSum, iRecvDt - iRecvSum );
                             iRecvSum += iRecvCount;
                             if( ( iRecvSum) == ( iRecvDt ) )
                             {
                                 // The reported size includes the 4 header bytes.
-                                pRcvSize = 4 + iRecvDt;
+                                pRcvSize = GET_RCV_SIZE + iRecvDt;
                                 bRet = true;
                             }
                             else
@@ -290,8 +290,8 @@ namespace Sony.PelraVia.DWX.Updater
 
             try
             {
-                objTcpClient.SendTimeout = 10000;
-                objTcpClient.ReceiveTimeout = 10000;
+                objTcpClient.SendTimeout = Constant.cTCP_SEND_TIMEOUT;
+                objTcpClient.ReceiveTimeout = Constant.cTCP_RCV_TIMEOUT;
 
                 objNetStream = objTcpClient.GetStream();
 
@@ -709,8 +709,8 @@ namespace Sony.PelraVia.DWX.Updater
                     GVar.sUdpRcvData.SetValue(receiveBytes[cnt], cnt);
                 }
                 if ((receiveBytes.Length >= 7) &&
-                    (GVar.sUdpRcvData[3] == 65) &&
-                    (GVar.sUdpRcvData[4] == 10))
+                    (GVar.sUdpRcvData[3] == Constant.cRCV_ACK) &&
+                    (GVar.sUdpRcvData[4] == Constant.cCMD_ETHER_UDP_DETECT_DEVICE))
                 {
                     // The payload length is in bytes 5 and 6, high byte first. The payload starts
                     // at byte 7, and the checksum sits right after it.
