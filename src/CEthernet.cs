@@ -784,7 +784,7 @@ namespace Sony.PelraVia.DWX.Updater
             }
 
             // Subtraction binds tighter than &, so this computes (0x10000 − sum) & 0xffff.
-            sum = 0x10000 - sum & 0xffff & 0xffff;
+            sum = 0x10000 - sum & 0xffff;
 
             return (ushort)sum;
         }
