@@ -543,7 +543,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 for (int cnt = 0; cnt < receiveBytes.Length; cnt++)
                 {
-                    GVar.sUdpRcvData.SetValue(receiveBytes[cnt], cnt);
+                    GVar.sUdpRcvData[cnt] = receiveBytes[cnt];
                 }
 
                 GVar.sUdpRcvState = UDP_UNI_RCV_IDLE;
@@ -706,7 +706,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 for (int cnt = 0; cnt < receiveBytes.Length; cnt++)
                 {
-                    GVar.sUdpRcvData.SetValue(receiveBytes[cnt], cnt);
+                    GVar.sUdpRcvData[cnt] = receiveBytes[cnt];
                 }
                 if ((receiveBytes.Length >= 7) &&
                     (GVar.sUdpRcvData[3] == Constant.cRCV_ACK) &&
@@ -881,7 +881,7 @@ namespace Sony.PelraVia.DWX.Updater
                 int i;
                 for (i = 0; i < adapter.Length; i++)
                 {
-                    NetworkInterface adap = (NetworkInterface)adapter.GetValue(i);
+                    NetworkInterface adap = adapter[i];
 
                     // 動作していて 自局/トンネル以外のインタフェース
                     if((adap.OperationalStatus == OperationalStatus.Up) && 
