@@ -330,15 +330,15 @@ namespace Sony.PelraVia.DWX.Updater
         {
             bool result = false;
             int commandPortNumber = 0;
-            int tempValue = 0;
+            int udpPortNumber = 0;
             byte[] SendResult = new byte[1000];
             string datecodes = "";
             try
             {
-                if (CSub.GetPortNum(config.deviceType, ref commandPortNumber, ref tempValue) == false)
+                if (CSub.GetPortNum(config.deviceType, ref commandPortNumber, ref udpPortNumber) == false)
                     throw new DWXUpdaterException();
 
-                if (ECmd.CmdUdpConnectionRequest(ipAddress, tempValue, ref SendResult) == false)
+                if (ECmd.CmdUdpConnectionRequest(ipAddress, udpPortNumber, ref SendResult) == false)
                 {
                     throw new DWXUpdaterException();
                 }
@@ -503,7 +503,7 @@ namespace Sony.PelraVia.DWX.Updater
             RomData[] tmpWriteData = new RomData[1];
             RomData[] tmpReadData = { new RomData() };
             // Pages here are 8 times 32 bytes.
-            int sectorSize = (int)BUFFER_SIZE.SIZE_32BYTE * 8;
+            int pageSize = (int)BUFFER_SIZE.SIZE_32BYTE * 8;
             try
             {
                 //---Select ConfigFlash
@@ -523,7 +523,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // filetype values other than 0 or 1 leave just this single initialised page, which
                 // is then written as is.
-                tmpWriteData[0].Initialize(sectorSize);
+                tmpWriteData[0].Initialize(pageSize);
 
                 if (targetFile.filetype == 0)
                 {
@@ -587,7 +587,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 for (int i = 0; i < tmpReadData.Length; i++)
                 {
-                    Array.Resize(ref tmpReadData[i].data, sectorSize);
+                    Array.Resize(ref tmpReadData[i].data, pageSize);
                     tmpReadData[i].address = tmpWriteData[i].address;
                 }
 
@@ -1523,7 +1523,7 @@ namespace Sony.PelraVia.DWX.Updater
         {
             bool result = false;
             int commandPortNumber = 0;
-            int tempValue = 0;
+            int udpPortNumber = 0;
             byte[] SendResult = new byte[1000];
             byte[] snBuffer = new byte[4];
             int intsn;
@@ -1531,7 +1531,7 @@ namespace Sony.PelraVia.DWX.Updater
 
             try
             {
-                if (CSub.GetPortNum(config.deviceType, ref commandPortNumber, ref tempValue) == false)
+                if (CSub.GetPortNum(config.deviceType, ref commandPortNumber, ref udpPortNumber) == false)
                     throw new DWXUpdaterException();
 
                 // Placeholder serial strings skip the serial check entirely and count as a match;
@@ -1545,7 +1545,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // A failure to reach the unit here is not treated as a wrong device: result is set
                 // true before leaving, so only a serial read that succeeds and differs yields
                 // er_IllegalDevice.
-                if (ECmd.CmdUdpConnectionRequest(ipAddress, tempValue, ref SendResult) == false)
+                if (ECmd.CmdUdpConnectionRequest(ipAddress, udpPortNumber, ref SendResult) == false)
                 {
                     result = true;
                     throw new DWXUpdaterException();
