@@ -744,7 +744,7 @@ namespace Sony.PelraVia.DWX.Updater
                         Log.LogErrorFunctionUpdate(ref LogInfo, "CmdCfgFlashSectorErase");
                         throw new DWXUpdaterException();
                     }
-                    ProgressBar.SetProgressBarValue((int)i * 100 / sectorSize);
+                    ProgressBar.SetProgressBarValue(i * 100 / sectorSize);
                 }
 
                 result = true;
@@ -1172,7 +1172,7 @@ namespace Sony.PelraVia.DWX.Updater
                         throw new DWXUpdaterException();
                     }
 
-                    ProgressBar.SetProgressBarValue((int)i * 100 / writeData.Length);
+                    ProgressBar.SetProgressBarValue(i * 100 / writeData.Length);
                 }
                 result = true;
             }
@@ -1199,7 +1199,7 @@ namespace Sony.PelraVia.DWX.Updater
                         Log.LogErrorFunctionUpdate(ref LogInfo, "CmdTestReadRxEepromPage");
                         throw new DWXUpdaterException();
                     }
-                    ProgressBar.SetProgressBarValue((int)i * 100 / ptReadData.Length);
+                    ProgressBar.SetProgressBarValue(i * 100 / ptReadData.Length);
                 }
                 result = true;
             }
