@@ -74,7 +74,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // stepped stages, erase, write, read and verify, so a skipped part advances the
                 // bar by 4 to keep the total reachable. Example: CPU, RM and FPGA give 6 + 12 = 18
                 // steps.
-                totalStep = 6;
+                totalStep = Constant.cUPDATE_STEP_ETHER_RX_INIT;
 
                 //---最終デバイスの確認処理 　シリアル番号一致チェック
                 if (UpdateEtherFinalDeviceCheck(device, config, ref pErrCode) == false)
@@ -94,22 +94,22 @@ namespace Sony.PelraVia.DWX.Updater
                     if (file.target == "CPU")
                     {
                         mainCpu = updIndex;
-                        totalStep += 4;
+                        totalStep += Constant.cUPDATE_STEP_ETHER_RX_MAIN;
                     }
                     else if (file.target == "RM")
                     {
                         rmCpu = updIndex;
-                        totalStep += 4;
+                        totalStep += Constant.cUPDATE_STEP_ETHER_RX_RM;
                     }
                     else if (file.target == "FPGA" || file.target == "FPGA1")
                     {
                         fpga = updIndex;
-                        totalStep += 4;
+                        totalStep += Constant.cUPDATE_STEP_ETHER_RX_FPGA1;
                     }
                     else if (file.target == "FPGA2")
                     {
                         fpga2 = updIndex;
-                        totalStep += 4;
+                        totalStep += Constant.cUPDATE_STEP_ETHER_RX_FPGA2;
                     }
                     updIndex++;
                 }
@@ -199,7 +199,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     //---Write [skip] to MetaFile
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 4);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_ETHER_RX_MAIN);
                 }
 
                 // update channel plan
@@ -218,7 +218,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     //---Write [skip] to MetaFile
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 4);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_ETHER_RX_CHP);
                 }
 
 
@@ -257,7 +257,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                     if (fpga2 == 255)
                     {
-                        ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 4);
+                        ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_ETHER_RX_FPGA1);
                     }
                     else
                     {
@@ -279,7 +279,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     //---Write [skip] to MetaFile
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
-                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, 4);
+                    ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_ETHER_RX_RM);
                 }
 
                 // reset request
