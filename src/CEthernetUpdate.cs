@@ -61,11 +61,11 @@ namespace Sony.PelraVia.DWX.Updater
             Byte shimuke = new byte();
             DateCode datecode = new DateCode();
             string datecodes = "";
-            Int16 mainCpu = 255;
-            Int16 rmCpu = 255;
-            Int16 fpga = 255;
-            Int16 fpga2 = 255;
-            Int16 chPlan = 255;
+            Int16 mainCpu = Constant.cFILE_INDEX_INITIAL_VAL;
+            Int16 rmCpu = Constant.cFILE_INDEX_INITIAL_VAL;
+            Int16 fpga = Constant.cFILE_INDEX_INITIAL_VAL;
+            Int16 fpga2 = Constant.cFILE_INDEX_INITIAL_VAL;
+            Int16 chPlan = Constant.cFILE_INDEX_INITIAL_VAL;
 
             try
             {
@@ -116,7 +116,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // Every image but a second FPGA is written below, so a package without one is
                 // refused before anything is written.
-                if (mainCpu == 255 || rmCpu == 255 || fpga == 255)
+                if (mainCpu == Constant.cFILE_INDEX_INITIAL_VAL || rmCpu == Constant.cFILE_INDEX_INITIAL_VAL || fpga == Constant.cFILE_INDEX_INITIAL_VAL)
                 {
                     pErrCode = errCode.er_InvalidPackageFile;
                     throw new DWXUpdaterException();
@@ -172,7 +172,7 @@ namespace Sony.PelraVia.DWX.Updater
                     }
                     updIndex++;
                 }
-                if (chPlan == 255)
+                if (chPlan == Constant.cFILE_INDEX_INITIAL_VAL)
                 {
                     pErrCode = errCode.er_TerminatedDuringUpdating;
                     throw new DWXUpdaterException();
@@ -188,7 +188,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // With force 0 a part is rewritten only when the date version read from the unit
                 // differs from the package; a version that could not be read stays at its default
                 // and differs from a filled-in package version.
-                if (config.force == 1 ||  (config.force == 0 && datecode.mainCpu != updateFile[mainCpu].dateVersion))
+                if (config.force == Constant.cFILE_FORCE_IS_TRUE ||  (config.force == Constant.cFILE_FORCE_IS_FALSE && datecode.mainCpu != updateFile[mainCpu].dateVersion))
                 {
                     if (updateMainCpu(pkgFilePath, updateFile[mainCpu], config, ref pErrCode) == false)
                     {
@@ -207,7 +207,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // The channel plan is also forced when the main CPU date could not be read, even
                 // with force 0.
-                if (config.force == 1 || datecode.mainCpu == null || (config.force == 0 && datecode.chPlan != chPlanFile[chPlan].dateVersion))
+                if (config.force == Constant.cFILE_FORCE_IS_TRUE || datecode.mainCpu == null || (config.force == Constant.cFILE_FORCE_IS_FALSE && datecode.chPlan != chPlanFile[chPlan].dateVersion))
                 {
                     if (updateChannelPlan(pkgFilePath, chPlanFile[chPlan], config, ref pErrCode) == false)
                     {
@@ -227,24 +227,24 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // The second FPGA is skipped or written together with the first, judged only by
                 // the first FPGA's date; when both are skipped the bar moves 8 steps.
-                if (config.force == 1 || (config.force == 0 && datecode.fpga != updateFile[fpga].dateVersion))
+                if (config.force == Constant.cFILE_FORCE_IS_TRUE || (config.force == Constant.cFILE_FORCE_IS_FALSE && datecode.fpga != updateFile[fpga].dateVersion))
                 {
-                    // With a single FPGA file no flash selection is sent (255). With two, flash 1
+                    // With a single FPGA file no flash selection is sent. With two, flash 1
                     // and then flash 2 are selected and written in that order.
-                    if (fpga2 == 255)
+                    if (fpga2 == Constant.cFILE_INDEX_INITIAL_VAL)
                     {
-                        if (updateFPGA(255, pkgFilePath, updateFile[fpga], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
+                        if (updateFPGA(Constant.cCFG_FLASH_ONLY_ONE, pkgFilePath, updateFile[fpga], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
                         {
                             throw new DWXUpdaterException();
                         }
                     }
                     else
                     {
-                        if (updateFPGA(1, pkgFilePath, updateFile[fpga], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
+                        if (updateFPGA(Constant.cCFG_FLASH_A, pkgFilePath, updateFile[fpga], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
                         {
                             throw new DWXUpdaterException();
                         }
-                        if (updateFPGA(2, pkgFilePath, updateFile[fpga2], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_2, config, ref pErrCode) == false)
+                        if (updateFPGA(Constant.cCFG_FLASH_B, pkgFilePath, updateFile[fpga2], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_2, config, ref pErrCode) == false)
                         {
                             throw new DWXUpdaterException();
                         }
@@ -255,7 +255,7 @@ namespace Sony.PelraVia.DWX.Updater
                     //---Write [skip] to MetaFile
                     Log.LogStateUpdate(ref LogInfo, "skip", true, pErrCode);
 
-                    if (fpga2 == 255)
+                    if (fpga2 == Constant.cFILE_INDEX_INITIAL_VAL)
                     {
                         ProgressBar.IncProgressStep(ref GVar.sProgressStep, totalStep, Constant.cUPDATE_STEP_ETHER_RX_FPGA1);
                     }
@@ -268,7 +268,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // update rm
                 Log.LogMethodUpdate(ref LogInfo, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_RM_CPU, false);
 
-                if (config.force == 1 || (config.force == 0 && datecode.rmCpu != updateFile[rmCpu].dateVersion))
+                if (config.force == Constant.cFILE_FORCE_IS_TRUE || (config.force == Constant.cFILE_FORCE_IS_FALSE && datecode.rmCpu != updateFile[rmCpu].dateVersion))
                 {
                     if (updateRmCpu(pkgFilePath, updateFile[rmCpu], ref pErrCode) == false)
                     {
@@ -507,7 +507,7 @@ namespace Sony.PelraVia.DWX.Updater
             try
             {
                 //---Select ConfigFlash
-                if ((targetFpga != 255) && (selectConfigFlash(targetFpga) == false))
+                if ((targetFpga != Constant.cCFG_FLASH_ONLY_ONE) && (selectConfigFlash(targetFpga) == false))
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "selectConfigFlash");
 
@@ -525,7 +525,7 @@ namespace Sony.PelraVia.DWX.Updater
                 // is then written as is.
                 tmpWriteData[0].Initialize(pageSize);
 
-                if (targetFile.filetype == 0)
+                if (targetFile.filetype == Constant.cFILE_FORMAT_BIN)
                 {
                     byte[] bin = null;
                     if (CFile.OpenEncryptedBinaryFile(pkgFilePath, targetFile.fileName, ref bin) == false)
@@ -544,7 +544,7 @@ namespace Sony.PelraVia.DWX.Updater
                         throw new DWXUpdaterException();
                     }
                 }
-                else if (targetFile.filetype == 1)
+                else if (targetFile.filetype == Constant.cFILE_FORMAT_TXT)
                 {
                     if (CFile.OpenEncryptedTextFile(pkgFilePath, targetFile.fileName, ref strData) == false)
                     {
@@ -596,7 +596,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // Sector erase is used only when it is chosen and a sector count is given;
                 // anything else falls back to a bulk erase.
-                if (config.fpgaEraseMode == 1 && config.fpgaSectorSize != 0)
+                if (config.fpgaEraseMode == Constant.cFPGA_SECTOR_ERASE && config.fpgaSectorSize != 0)
                 {
                     //---Erase Configration SectorMode
                     if (eraseFpgaCfg_sector(config.fpgaSectorSize) == false)
@@ -833,7 +833,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
 
-                if (targetFile.filetype == 1)
+                if (targetFile.filetype == Constant.cFILE_FORMAT_TXT)
                 {
                     if (CFile.OpenEncryptedTextFile(pkgFilePath, targetFile.fileName, ref strData) == false)
                     {
@@ -1042,7 +1042,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
 
-                if (targetFile.filetype == 1)
+                if (targetFile.filetype == Constant.cFILE_FORMAT_TXT)
                 {
                     if (CFile.OpenEncryptedTextFile(pkgFilePath, targetFile.fileName, ref strData) == false)
                     {
@@ -1251,7 +1251,7 @@ namespace Sony.PelraVia.DWX.Updater
                     throw new DWXUpdaterException();
                 }
 
-                if (targetFile.filetype == 1)
+                if (targetFile.filetype == Constant.cFILE_FORMAT_TXT)
                 {
                     if (CFile.OpenEncryptedTextFile(pkgFilePath, targetFile.fileName, ref strData) == false)
                     {
