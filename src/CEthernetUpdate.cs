@@ -406,7 +406,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Ether.DisconnectTarget();
 
                 //9秒待つ
-                Tim.SoftWait(9);
+                Tim.SoftWait(Constant.cWAIT_ETHER_BOOT_REBOOT);
 
                 ProgressBar.ControlBarStyleProgressBar(CProgressBar.BAR_INFINITY);
 
@@ -444,7 +444,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 Ether.DisconnectTarget();
 
-                Tim.SoftWait(3);
+                Tim.SoftWait(Constant.cWAIT_ETHER_APP_REBOOT);
 
                 result = true;
             }
@@ -472,7 +472,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 // The ten bytes used here fit within one 32-byte page.
                 readRomData[0].Initialize((int)BUFFER_SIZE.SIZE_32BYTE);
-                readRomData[0].address = startAddress + 0x20;
+                readRomData[0].address = startAddress + Constant.cEEPROM_PAGE_SIZE;
                 if (ECmd.CmdTestReadRxEepromPage(ref readRomData[0]) == false)
                 {
                     Log.LogErrorFunctionUpdate(ref LogInfo, "CmdTestReadRxEepromPage");
@@ -1565,7 +1565,7 @@ namespace Sony.PelraVia.DWX.Updater
                     intsn = BitConverter.ToInt32(snBuffer, 0);
                     // Values of 10000000 or more never match, so result stays false and
                     // er_IllegalDevice is reported.
-                    if (intsn < 10000000)
+                    if (intsn < Constant.cSERIAL_NUM_DISP_MAX_VAL)
                     {
                         // "D6" pads to at least six digits, so 1234 becomes "001234"; a
                         // seven-digit value keeps all seven digits.
