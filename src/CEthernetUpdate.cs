@@ -52,7 +52,6 @@ namespace Sony.PelraVia.DWX.Updater
             Ether = new CEthernet(Form);
         }
 
-        //UpdateEthernetModelノード
         public bool UpdateEthernetRxModel(DeviceInfo device, string pkgFilePath, DWXConfigurations config, UpdateFile[] updateFile, UpdateFile[] chPlanFile, ref errCode pErrCode)
         {
             bool result = false;
@@ -324,7 +323,7 @@ namespace Sony.PelraVia.DWX.Updater
             }
             return result;
         }
-        // nodeget date
+        // get date
         private bool getDateCode(DWXConfigurations config,
             ref DateCode dateCode, System.Net.IPAddress ipAddress, ref errCode pErrCode)
         {
@@ -376,7 +375,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node001
         private bool BootEntryJob(int portNo, System.Net.IPAddress ipAddress, ref errCode pErrCode)
         {
             bool result = false;
@@ -423,7 +421,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node011
         private bool rebootJob()
         {
             bool result = false;
@@ -452,7 +449,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node020
         private bool checkDestination(UpdateFile chPlanFile, ref Byte pShimukeCode, ref string pDatecode, ref errCode pErrCode)
         {
             bool result = false;
@@ -494,7 +490,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node012
         private bool updateFPGA(byte targetFpga, string pkgFilePath, UpdateFile targetFile, string message,
                 DWXConfigurations config, ref errCode pErrCode)
         {
@@ -676,7 +671,6 @@ namespace Sony.PelraVia.DWX.Updater
             return(ECmd.CmdCfgFlashTypeRead());
         }
 
-        // node018
         private bool eraseFpgaCfg_bulk()
         {
             bool result = false;
@@ -713,7 +707,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node018
         private bool eraseFpgaCfg_sector(Int16 sectorSize)
         {
             bool result = false;
@@ -755,7 +748,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node018 ptBuffer
         private bool writeFpgaCfg(RomData[] writeData, string strMsg)
         {
             bool result = false;
@@ -783,7 +775,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node018 ptBuffer
         private bool readFpgaCfg(ref RomData[] ptReadData, string strMsg)
         {
             bool result = false;
@@ -811,13 +802,11 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node018
         private bool selectConfigFlash(Byte Target)
         {
             return (ECmd.CmdMainCpuSelectCfgFlash(Target));
         }
 
-        // node013
         private bool updateRmCpu(string pkgFilePath, UpdateFile targetFile, ref errCode pErrCode)
         {
             bool result = false;
@@ -928,7 +917,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node013
         private bool eraseRmCpu(string strMsg)
         {
             bool result = false;
@@ -967,7 +955,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node013 ptBuffer
         private bool writeRmCpu(RomData[] writeData)
         {
             bool result = false;
@@ -995,7 +982,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node013 ptBuffer
         private bool readRmCpu(ref RomData[] ptReadData)
         {
             bool result = false;
@@ -1025,7 +1011,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node014
         private bool updateChannelPlan(string pkgFilePath, UpdateFile targetFile,
                 DWXConfigurations config, ref errCode pErrCode)
         {
@@ -1209,7 +1194,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node014
         private bool compareBuffer(RomData[] readResource, RomData[] readRomData)
         {
             bool result = false;
@@ -1234,7 +1218,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node015
         private bool updateMainCpu(string pkgFilePath, UpdateFile targetFile, DWXConfigurations config, ref errCode pErrCode)
         {
             bool result = false;
@@ -1348,7 +1331,6 @@ namespace Sony.PelraVia.DWX.Updater
 
         }
 
-        // node015
         private bool eraseMainCpuAplArea(byte startSectorArea, byte endSectorArea)
         {
             bool result = false;
@@ -1383,7 +1365,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node015  ptWriteBuffer
         private bool writeMainCpuAplArea(RomData[] writeData)
         {
             bool result = false;
@@ -1413,7 +1394,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        // node015  ptReadBuffer
         private bool readMainCpuAplArea(ref RomData[] ptReadData)
         {
             bool result = false;
@@ -1443,7 +1423,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        //node015
         private bool checkTarget()
         {
             bool result = false;
@@ -1518,7 +1497,6 @@ namespace Sony.PelraVia.DWX.Updater
             return result;
         }
 
-        //node009
         private bool UpdateEtherFinalDeviceCheck(DeviceInfo target, DWXConfigurations config, ref errCode pErrCode)
         {
             bool result = false;
