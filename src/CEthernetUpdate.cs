@@ -57,7 +57,7 @@ namespace Sony.PelraVia.DWX.Updater
             bool result = false;
             pErrCode = errCode.noError;
             Int16 updIndex;
-            Byte shimuke = new byte();
+            Byte shimuke = 0;
             DateCode datecode = new DateCode();
             string datecodes = "";
             Int16 mainCpu = Constant.cFILE_INDEX_INITIAL_VAL;
