@@ -587,7 +587,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 //---Erase
-                Log.LogMethodUpdate(ref LogInfo, ("FPGA Erase"), true);
+                Log.LogMethodUpdate(ref LogInfo, "FPGA Erase", true);
 
                 // Sector erase is used only when it is chosen and a sector count is given;
                 // anything else falls back to a bulk erase.
@@ -618,7 +618,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Write
-                Log.LogMethodUpdate(ref LogInfo, ("FPGA Write"), true);
+                Log.LogMethodUpdate(ref LogInfo, "FPGA Write", true);
 
                 if (writeFpgaCfg(tmpWriteData, message) == false)
                 {
@@ -645,7 +645,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Compare
-                Log.LogMethodUpdate(ref LogInfo, ("Verify"), true);
+                Log.LogMethodUpdate(ref LogInfo, "Verify", true);
                 if (verifyData(tmpWriteData, tmpReadData, message) == false)
                 {
                     //---verify
@@ -854,7 +854,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 //---Erase
-                Log.LogMethodUpdate(ref LogInfo, ("RmCPU Erase"), true);
+                Log.LogMethodUpdate(ref LogInfo, "RmCPU Erase", true);
 
                 if (eraseRmCpu(Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_RM_CPU) == false)
                 {
@@ -868,7 +868,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Write
-                Log.LogMethodUpdate(ref LogInfo, ("RmCPU Write"), true);
+                Log.LogMethodUpdate(ref LogInfo, "RmCPU Write", true);
 
                 if (writeRmCpu(ptWriteData) == false)
                 {
@@ -882,7 +882,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Read
-                Log.LogMethodUpdate(ref LogInfo, ("RmCPU Read"), true);
+                Log.LogMethodUpdate(ref LogInfo, "RmCPU Read", true);
 
                 if (readRmCpu(ref readRomData) == false)
                 {
@@ -896,7 +896,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Compare
-                Log.LogMethodUpdate(ref LogInfo, ("Verify"), true);
+                Log.LogMethodUpdate(ref LogInfo, "Verify", true);
                 if (verifyData(ptWriteData, readRomData, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_RM_CPU) == false)
                 {
                     //---verify
@@ -1064,7 +1064,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 //---Read
-                Log.LogMethodUpdate(ref LogInfo, ("ChannelPlan Read"), true);
+                Log.LogMethodUpdate(ref LogInfo, "ChannelPlan Read", true);
 
                 if (readChannelPlan(ref readRomData) == false)
                 {
@@ -1077,7 +1077,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Compare
-                Log.LogMethodUpdate(ref LogInfo, ("ChannelPlan Write"), false);
+                Log.LogMethodUpdate(ref LogInfo, "ChannelPlan Write", false);
                 if (compareBuffer(tmpWriteData, readRomData) == false)
                 {
                     // The pending "ChannelPlan Write" entry is flushed before writing, so the log
@@ -1096,7 +1096,7 @@ namespace Sony.PelraVia.DWX.Updater
                     Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                     //---Read
-                    Log.LogMethodUpdate(ref LogInfo, ("ChannelPlan Read"), true);
+                    Log.LogMethodUpdate(ref LogInfo, "ChannelPlan Read", true);
                     if (readChannelPlan(ref readRomData) == false)
                     {
                         pErrCode = errCode.er_TerminatedDuringUpdating;
@@ -1107,7 +1107,7 @@ namespace Sony.PelraVia.DWX.Updater
                     Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                     //---Compare
-                    Log.LogMethodUpdate(ref LogInfo, ("Verify"), true);
+                    Log.LogMethodUpdate(ref LogInfo, "Verify", true);
 
                     if (verifyData(tmpWriteData, readRomData, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_CH_PLAN) == false)
                     {
@@ -1264,7 +1264,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 //---Erase
-                Log.LogMethodUpdate(ref LogInfo, ("MainCPU Erase"), true);
+                Log.LogMethodUpdate(ref LogInfo, "MainCPU Erase", true);
 
                 // The boot area is outside this range and stays intact, which lets the unit reboot
                 // into boot mode if the update fails.
@@ -1280,7 +1280,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Write
-                Log.LogMethodUpdate(ref LogInfo, ("MainCPU Write"), true);
+                Log.LogMethodUpdate(ref LogInfo, "MainCPU Write", true);
 
                 if (writeMainCpuAplArea(ptWriteData) == false)
                 {
@@ -1294,7 +1294,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Read
-                Log.LogMethodUpdate(ref LogInfo, ("MainCPU Read"), true);
+                Log.LogMethodUpdate(ref LogInfo, "MainCPU Read", true);
 
                 if (readMainCpuAplArea(ref readRomData) == false)
                 {
@@ -1308,7 +1308,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.LogStateUpdate(ref LogInfo, "success", true, pErrCode);
 
                 //---Compare
-                Log.LogMethodUpdate(ref LogInfo, ("Verify"), true);
+                Log.LogMethodUpdate(ref LogInfo, "Verify", true);
                 if (verifyData(ptWriteData, readRomData, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU) == false)
                 {
                     //---verify
