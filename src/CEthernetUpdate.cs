@@ -1213,7 +1213,7 @@ namespace Sony.PelraVia.DWX.Updater
             }
             catch (DWXUpdaterException)
             {
-                Log.LogErrorFunctionUpdate(ref LogInfo, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                Log.LogErrorFunctionUpdate(ref LogInfo, MethodBase.GetCurrentMethod().Name);
             }
             return result;
         }
