@@ -182,7 +182,7 @@ namespace Sony.PelraVia.DWX.Updater
                 Log.WriteLog_DateCode(datecode, LogInfo, GVar.LogMode);
 
                 // update mainCPU
-                Log.LogMethodUpdate(ref LogInfo, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU, false);
+                Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU, false);
 
                 // With force 0 a part is rewritten only when the date version read from the unit
                 // differs from the package; a version that could not be read stays at its default
@@ -202,7 +202,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 // update channel plan
-                Log.LogMethodUpdate(ref LogInfo, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_CH_PLAN, false);
+                Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_CH_PLAN, false);
 
                 // The channel plan is also forced when the main CPU date could not be read, even
                 // with force 0.
@@ -222,7 +222,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 
                 // update fpga
-                Log.LogMethodUpdate(ref LogInfo, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA, false);
+                Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_FPGA, false);
 
                 // The second FPGA is skipped or written together with the first, judged only by
                 // the first FPGA's date; when both are skipped the bar moves 8 steps.
@@ -232,18 +232,18 @@ namespace Sony.PelraVia.DWX.Updater
                     // and then flash 2 are selected and written in that order.
                     if (fpga2 == Constant.cFILE_INDEX_INITIAL_VAL)
                     {
-                        if (updateFPGA(Constant.cCFG_FLASH_ONLY_ONE, pkgFilePath, updateFile[fpga], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
+                        if (updateFPGA(Constant.cCFG_FLASH_ONLY_ONE, pkgFilePath, updateFile[fpga], Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
                         {
                             throw new DWXUpdaterException();
                         }
                     }
                     else
                     {
-                        if (updateFPGA(Constant.cCFG_FLASH_A, pkgFilePath, updateFile[fpga], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
+                        if (updateFPGA(Constant.cCFG_FLASH_A, pkgFilePath, updateFile[fpga], Properties.Resources.UPDATE_MSG_TYPE_FPGA_1, config, ref pErrCode) == false)
                         {
                             throw new DWXUpdaterException();
                         }
-                        if (updateFPGA(Constant.cCFG_FLASH_B, pkgFilePath, updateFile[fpga2], Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_FPGA_2, config, ref pErrCode) == false)
+                        if (updateFPGA(Constant.cCFG_FLASH_B, pkgFilePath, updateFile[fpga2], Properties.Resources.UPDATE_MSG_TYPE_FPGA_2, config, ref pErrCode) == false)
                         {
                             throw new DWXUpdaterException();
                         }
@@ -265,7 +265,7 @@ namespace Sony.PelraVia.DWX.Updater
                 }
 
                 // update rm
-                Log.LogMethodUpdate(ref LogInfo, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_RM_CPU, false);
+                Log.LogMethodUpdate(ref LogInfo, Properties.Resources.UPDATE_MSG_TYPE_RM_CPU, false);
 
                 if (config.force == Constant.cFILE_FORCE_IS_TRUE || (config.force == Constant.cFILE_FORCE_IS_FALSE && datecode.rmCpu != updateFile[rmCpu].dateVersion))
                 {
@@ -856,7 +856,7 @@ namespace Sony.PelraVia.DWX.Updater
                 //---Erase
                 Log.LogMethodUpdate(ref LogInfo, "RmCPU Erase", true);
 
-                if (eraseRmCpu(Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_RM_CPU) == false)
+                if (eraseRmCpu(Properties.Resources.UPDATE_MSG_TYPE_RM_CPU) == false)
                 {
                     pErrCode = errCode.er_TerminatedDuringUpdating;
                     //---Write [failure] to MetaFile
@@ -897,7 +897,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 //---Compare
                 Log.LogMethodUpdate(ref LogInfo, "Verify", true);
-                if (verifyData(ptWriteData, readRomData, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_RM_CPU) == false)
+                if (verifyData(ptWriteData, readRomData, Properties.Resources.UPDATE_MSG_TYPE_RM_CPU) == false)
                 {
                     //---verify
                     pErrCode = errCode.er_VerificationFailed;
@@ -1109,7 +1109,7 @@ namespace Sony.PelraVia.DWX.Updater
                     //---Compare
                     Log.LogMethodUpdate(ref LogInfo, "Verify", true);
 
-                    if (verifyData(tmpWriteData, readRomData, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_CH_PLAN) == false)
+                    if (verifyData(tmpWriteData, readRomData, Properties.Resources.UPDATE_MSG_TYPE_CH_PLAN) == false)
                     {
                         //---verify
                         pErrCode = errCode.er_VerificationFailed;
@@ -1309,7 +1309,7 @@ namespace Sony.PelraVia.DWX.Updater
 
                 //---Compare
                 Log.LogMethodUpdate(ref LogInfo, "Verify", true);
-                if (verifyData(ptWriteData, readRomData, Sony.PelraVia.DWX.Updater.Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU) == false)
+                if (verifyData(ptWriteData, readRomData, Properties.Resources.UPDATE_MSG_TYPE_MAIN_CPU) == false)
                 {
                     //---verify
                     pErrCode = errCode.er_VerificationFailed;
