@@ -515,7 +515,7 @@ namespace Sony.PelraVia.DWX.Updater
             byte[] parcv = new byte[50];
             int cmdSize = pacmd.Length;
             int rcvSize = 0;
-            long rAdr = ptWriteData.address;
+            long wAdr = ptWriteData.address;
 
             // Create Command Packet
             pacmd[0] = 0x01;
@@ -524,8 +524,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[3] = (byte)((cmdSize - 4) % 256);
             pacmd[4] = 0x03;
             pacmd[5] = 0x06;
-            pacmd[6] = (byte)(rAdr / 0x0100);
-            pacmd[7] = (byte)(rAdr % 0x0100);
+            pacmd[6] = (byte)(wAdr / 0x0100);
+            pacmd[7] = (byte)(wAdr % 0x0100);
 
             for (int i = 0; i < 32; i++)
                 pacmd[8 + i] = ptWriteData.data[i];
@@ -977,7 +977,7 @@ namespace Sony.PelraVia.DWX.Updater
         /// Uses the checksummed frame but sends it with SendEthernetPacket. On ACK it copies from
         /// reply byte 3 onward, which includes the ACK byte itself.
         /// </summary>
-        public bool CmdReadDestinationCode(ref Byte[] pVer)
+        public bool CmdReadDestinationCode(ref Byte[] pDestCode)
         {
             bool ret = false;
             byte[] pacmd = new byte[10];
@@ -1003,9 +1003,9 @@ namespace Sony.PelraVia.DWX.Updater
             {
                 if (parcv[3] == CMD_ACK)
                 {
-                    int count = boundedCount(rcvSize - 3, parcv.Length, 3, pVer.Length);
+                    int count = boundedCount(rcvSize - 3, parcv.Length, 3, pDestCode.Length);
                     for (int i = 0; i < count; i++)
-                        pVer[i] = parcv[3 + i];
+                        pDestCode[i] = parcv[3 + i];
 
                     seqNo = incSeqNo(seqNo);
                     ret = true;
