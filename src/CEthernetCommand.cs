@@ -70,7 +70,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             // For a 6-byte packet the length is 2, sent as 0x00, 0x02.
             pacmd[2] = (byte)((cmdSize - 4) / 256);
@@ -101,7 +101,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -134,7 +134,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -167,7 +167,7 @@ namespace Sony.PelraVia.DWX.Updater
             long wAdr = twriteData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -207,7 +207,7 @@ namespace Sony.PelraVia.DWX.Updater
             long rAdr = ptReadData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -249,7 +249,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -278,7 +278,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -310,7 +310,7 @@ namespace Sony.PelraVia.DWX.Updater
             long wAdr = twriteData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -349,7 +349,7 @@ namespace Sony.PelraVia.DWX.Updater
             long rAdr = ptReadData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -391,7 +391,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -432,7 +432,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x03;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_FACT;
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
@@ -479,7 +479,7 @@ namespace Sony.PelraVia.DWX.Updater
             long rAdr = ptReadData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -518,7 +518,7 @@ namespace Sony.PelraVia.DWX.Updater
             long wAdr = ptWriteData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -557,7 +557,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -591,7 +591,7 @@ namespace Sony.PelraVia.DWX.Updater
             byte[] pacmd = new byte[cmdSize];
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -634,7 +634,7 @@ namespace Sony.PelraVia.DWX.Updater
             long rAdr = ptReadData.address;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -676,7 +676,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -704,7 +704,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -736,7 +736,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -773,7 +773,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // Transfer Start code
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // Transfer Start code
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
@@ -808,7 +808,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
@@ -846,7 +846,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
@@ -891,7 +891,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x03;           // DESTNAITION
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_FACT;           // DESTNAITION
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
@@ -940,7 +940,7 @@ namespace Sony.PelraVia.DWX.Updater
             if ((target >= 0x73) && (target <= 0x75))
             {
                 // Create Command Packet
-                pacmd[0] = 0x03;            // DESTNAITION
+                pacmd[0] = Constant.cCMD_ETHER_PACKET_FACT;            // DESTNAITION
                 pacmd[1] = seqNo;
                 pacmd[2] = 0x00;
                 pacmd[3] = 0x00;
@@ -986,7 +986,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;           // DESTNAITION
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;           // DESTNAITION
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
@@ -1029,7 +1029,7 @@ namespace Sony.PelraVia.DWX.Updater
             int rcvSize = 0;
 
             // Create Command Packet
-            pacmd[0] = 0x01;        // DESTNAITION
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // DESTNAITION
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x01;
@@ -1105,7 +1105,7 @@ namespace Sony.PelraVia.DWX.Updater
             int cmdSize = pacmd.Length;
             int rcvSize = 0x00;
 
-            pacmd[0] = 0x01;        // DESTNAITION
+            pacmd[0] = Constant.cCMD_ETHER_PACKET_KIND;        // DESTNAITION
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x01;
