@@ -75,8 +75,8 @@ namespace Sony.PelraVia.DWX.Updater
             // For a 6-byte packet the length is 2, sent as 0x00, 0x02.
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x01;
-            pacmd[5] = 0x00;
+            pacmd[4] = Constant.cTARGET_FPGA_CFG;
+            pacmd[5] = Constant.cCMD_ETHER_CFG_FLASH_TYPE_READ;
 
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
             {
@@ -105,8 +105,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x01;
-            pacmd[5] = 0x01;
+            pacmd[4] = Constant.cTARGET_FPGA_CFG;
+            pacmd[5] = Constant.cCMD_ETHER_CFG_FLASH_SECTOR_ERASE;
             pacmd[6] = sectorNo;
             pacmd[7] = 0x00;
             pacmd[8] = 0x00;
@@ -138,8 +138,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x01;
-            pacmd[5] = 0x02;
+            pacmd[4] = Constant.cTARGET_FPGA_CFG;
+            pacmd[5] = Constant.cCMD_ETHER_CFG_FLASH_BULK_ERASE;
 
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
             {
@@ -171,8 +171,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x01;
-            pacmd[5] = 0x03;
+            pacmd[4] = Constant.cTARGET_FPGA_CFG;
+            pacmd[5] = Constant.cCMD_ETHER_CFG_FLASH_PAGE_PROGRAM;
             // Splits a 24-bit address into three big-endian bytes. Example: 0x012345 becomes 0x01,
             // 0x23, 0x45. Any bits above 24 are lost in the byte cast.
             pacmd[6] = (byte)(wAdr / 0x010000);
@@ -211,8 +211,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x01;
-            pacmd[5] = 0x04;
+            pacmd[4] = Constant.cTARGET_FPGA_CFG;
+            pacmd[5] = Constant.cCMD_ETHER_CFG_FLASH_PAGE_READ;
             pacmd[6] = (byte)(rAdr / 0x010000);
             rAdr = rAdr % 0x010000;
             pacmd[7] = (byte)(rAdr / 0x0100);
@@ -253,8 +253,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x02;
-            pacmd[5] = 0x00;
+            pacmd[4] = Constant.cTARGET_RM_FLASH;
+            pacmd[5] = Constant.cCMD_ETHER_RM_CPU_TYPE_READ;
 
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
             {
@@ -282,8 +282,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x02;
-            pacmd[5] = 0x01;
+            pacmd[4] = Constant.cTARGET_RM_FLASH;
+            pacmd[5] = Constant.cCMD_ETHER_RM_FLASH_BULK_ERASE;
 
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
             {
@@ -314,8 +314,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x02;
-            pacmd[5] = 0x02;
+            pacmd[4] = Constant.cTARGET_RM_FLASH;
+            pacmd[5] = Constant.cCMD_ETHER_RM_FLASH_PAGE_PROGRAM;
             pacmd[6] = (byte)(wAdr / 0x010000);
             wAdr = wAdr % 0x010000;
             pacmd[7] = (byte)(wAdr / 0x0100);
@@ -353,8 +353,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x02;
-            pacmd[5] = 0x03;
+            pacmd[4] = Constant.cTARGET_RM_FLASH;
+            pacmd[5] = Constant.cCMD_ETHER_RM_FLASH_PAGE_READ;
             pacmd[6] = (byte)(rAdr / 0x010000);
             rAdr = rAdr % 0x010000;
             pacmd[7] = (byte)(rAdr / 0x0100);
@@ -395,8 +395,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x03;
-            pacmd[5] = 0x00;
+            pacmd[4] = Constant.cTARGET_TEST;
+            pacmd[5] = Constant.cCMD_TEST_READ_MAIN_CPU_VERSION;
 
             // Send CMD, Receive ACK/NAK
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
@@ -483,8 +483,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x03;
-            pacmd[5] = 0x05;
+            pacmd[4] = Constant.cTARGET_TEST;
+            pacmd[5] = Constant.cCMD_TEST_READ_RX_EEPROM_PAGE;
             pacmd[6] = (byte)(rAdr / 0x0100);
             pacmd[7] = (byte)(rAdr % 0x0100);
 
@@ -522,8 +522,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x03;
-            pacmd[5] = 0x06;
+            pacmd[4] = Constant.cTARGET_TEST;
+            pacmd[5] = Constant.cCMD_TEST_WRITE_RX_EEPROM_PAGE;
             pacmd[6] = (byte)(wAdr / 0x0100);
             pacmd[7] = (byte)(wAdr % 0x0100);
 
@@ -561,8 +561,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x00;        // Sector Erase
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_FLASH_SECTOR_ERASE;        // Sector Erase
             pacmd[6] = sectorArea;  // Erase sector index
 
             // Send CMD, Receive ACK/NAK
@@ -595,8 +595,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x01;        // Page Write
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_FLASH_PAGE_WRITE;        // Page Write
             // Splits a 32-bit address into four big-endian bytes. Example: 0x01234567 becomes
             // 0x01, 0x23, 0x45, 0x67.
             pacmd[6] = (byte)(wAdr / 0x01000000);
@@ -638,8 +638,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x02;        // Page Read
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_FLASH_PAGE_READ;        // Page Read
             pacmd[6] = (byte)(rAdr / 0x01000000);
             rAdr = rAdr % 0x01000000;
             pacmd[7] = (byte)(rAdr / 0x010000);
@@ -680,8 +680,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x05;        // Reboot request
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_REBOOT_REQUEST;        // Reboot request
             
             // Send CMD, Receive ACK/NAK
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
@@ -708,8 +708,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x06;        // Self Program
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_ENTER_SELF_PROGRAM;        // Self Program
 
             // Send CMD, Receive ACK/NAK
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
@@ -740,8 +740,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x07;        // Boot driver version request
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_BOOT_VERSION_INFO;        // Boot driver version request
 
             // Send CMD, Receive ACK/NAK
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
@@ -777,8 +777,8 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;       // Sequence No
             pacmd[2] = (byte)((cmdSize - 4) / 256);
             pacmd[3] = (byte)((cmdSize - 4) % 256);
-            pacmd[4] = 0x05;        // MAIN_CPU-FLASH
-            pacmd[5] = 0x08;        // Select CFG Flash
+            pacmd[4] = Constant.cTARGET_MAIN_CPU;        // MAIN_CPU-FLASH
+            pacmd[5] = Constant.cCMD_MAIN_CPU_CFG_FLASH_SELECT;        // Select CFG Flash
             pacmd[6] = Target;
 
             // Send CMD, Receive ACK/NAK
@@ -812,7 +812,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
-            pacmd[4] = 0x01;        // MODEL_CODE
+            pacmd[4] = Constant.cCMD_ETHER_TCP_READ_MODEL_CODE;        // MODEL_CODE
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
             pacmd[7] = 0xFF;
@@ -850,7 +850,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
-            pacmd[4] = 0x02;        // Main CPU Version
+            pacmd[4] = Constant.cCMD_ETHER_TCP_READ_SYSTEM_VERSION;        // Main CPU Version
             pacmd[5] = 0x00;        // SIZE_H
             pacmd[6] = 0x01;        // SIZE_L
             pacmd[7] = 0xFF;
@@ -895,7 +895,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
-            pacmd[4] = 0x92;        // SERIAL_NUMBER
+            pacmd[4] = Constant.cPACKET_SERIAL_NUMBER;        // SERIAL_NUMBER
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
             pacmd[7] = 0xFF;
@@ -990,7 +990,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x00;
-            pacmd[4] = 0x07;        // DESTINATION
+            pacmd[4] = Constant.cCMD_ETHER_TCP_READ_DEST_CODE;        // DESTINATION
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
             pacmd[7] = 0xFF;
@@ -1033,7 +1033,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x01;
-            pacmd[4] = 0x0B;        // USER_TEST
+            pacmd[4] = Constant.cCMD_ETHER_UDP_CONNECTION_REQ;        // USER_TEST
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
             pacmd[7] = 0xFF;
@@ -1109,7 +1109,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[1] = seqNo;
             pacmd[2] = 0x00;
             pacmd[3] = 0x01;
-            pacmd[4] = 0x0A;        // USER_TEST
+            pacmd[4] = Constant.cCMD_ETHER_UDP_DETECT_DEVICE;        // USER_TEST
             // cmdSize - 9 gives a size field of 1, matching the fixed 0x00, 0x01 used by the other
             // factory frames.
             pacmd[5] = (byte)((cmdSize - 9) / 0x100);
