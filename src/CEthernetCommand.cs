@@ -439,7 +439,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[4] = target;      // MACHINE VERSION
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             // The checksum is computed while bytes 8–9 are still zero from allocation, so it must
             // run before they are filled in.
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
@@ -815,7 +815,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[4] = Constant.cCMD_ETHER_TCP_READ_MODEL_CODE;        // MODEL_CODE
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
             pacmd[8] = (byte)((CheckSum) / 0x100);
             pacmd[9] = (byte)((CheckSum) % 0x100);
@@ -853,7 +853,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[4] = Constant.cCMD_ETHER_TCP_READ_SYSTEM_VERSION;        // Main CPU Version
             pacmd[5] = 0x00;        // SIZE_H
             pacmd[6] = 0x01;        // SIZE_L
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
             pacmd[8] = (byte)((CheckSum) / 0x100);
             pacmd[9] = (byte)((CheckSum) % 0x100);
@@ -898,7 +898,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[4] = Constant.cPACKET_SERIAL_NUMBER;        // SERIAL_NUMBER
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
             pacmd[8] = (byte)((CheckSum) / 0x100);
             pacmd[9] = (byte)((CheckSum) % 0x100);
@@ -947,7 +947,7 @@ namespace Sony.PelraVia.DWX.Updater
                 pacmd[4] = target;
                 pacmd[5] = 0x00;
                 pacmd[6] = 0x01;
-                pacmd[7] = 0xFF;
+                pacmd[7] = Constant.cDATA_DUMMY;
                 ushort CheckSum = CSub.MakeCheckSum(pacmd);
                 pacmd[8] = (byte)((CheckSum) / 0x100);
                 pacmd[9] = (byte)((CheckSum) % 0x100);
@@ -993,7 +993,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[4] = Constant.cCMD_ETHER_TCP_READ_DEST_CODE;        // DESTINATION
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
             pacmd[8] = (byte)((CheckSum) / 0x100);
             pacmd[9] = (byte)((CheckSum) % 0x100);
@@ -1036,7 +1036,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[4] = Constant.cCMD_ETHER_UDP_CONNECTION_REQ;        // USER_TEST
             pacmd[5] = 0x00;
             pacmd[6] = 0x01;
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
             pacmd[8] = (byte)((CheckSum) / 0x100);
             pacmd[9] = (byte)((CheckSum) % 0x100);
@@ -1114,7 +1114,7 @@ namespace Sony.PelraVia.DWX.Updater
             // factory frames.
             pacmd[5] = (byte)((cmdSize - 9) / 0x100);
             pacmd[6] = (byte)((cmdSize - 9) % 0x100);
-            pacmd[7] = 0xFF;
+            pacmd[7] = Constant.cDATA_DUMMY;
             ushort CheckSum = CSub.MakeCheckSum(pacmd);
             pacmd[8] = (byte)((CheckSum) / 0x100);
             pacmd[9] = (byte)((CheckSum) % 0x100);
