@@ -650,8 +650,7 @@ namespace Sony.PelraVia.DWX.Updater
             // Send CMD, Receive ACK/NAK
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
             {
-                // 0x41 is the same value as CMD_ACK.
-                if (parcv[6] == 0x41)
+                if (parcv[6] == CMD_ACK)
                 {
                     ptReadData.size = boundedCount(rcvSize - 7, parcv.Length, 7, ptReadData.data.Length);
                     for (int i = 0; i < ptReadData.size; i++)
@@ -1047,20 +1046,20 @@ namespace Sony.PelraVia.DWX.Updater
                 try
                 {
                     bool ackReceived = false;
-                    // State 0 means data has arrived. A reply whose byte 3 is not ACK ends the wait
+                    // Idle means data has arrived. A reply whose byte 3 is not ACK ends the wait
                     // as a failure, since no further reply is received.
                     while (!ackReceived)
                     {
                         switch (GVar.sUdpRcvState)
                         {
-                            case 0:
+                            case Constant.cUDP_UNI_RCV_IDLE:
                                 if (GVar.sUdpRcvData[3] == CMD_ACK)
                                     ackReceived = true;
                                 else
                                     throw new Exception("NAK");
                                 break;
 
-                            case 1:
+                            case Constant.cUDP_UNI_PEND_RCV:
                                 // Pumps window messages so the UDP receive path and the timer can
                                 // run while this loop waits on the UI thread.
                                 Application.DoEvents();
