@@ -180,7 +180,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[7] = (byte)(wAdr / 0x0100);
             pacmd[8] = (byte)(wAdr % 0x0100);
 
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < Constant.cCFG_PAGE_SIZE; i++)
                 pacmd[9 + i] = twriteData.data[i];
 
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
@@ -321,7 +321,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[7] = (byte)(wAdr / 0x0100);
             pacmd[8] = (byte)(wAdr % 0x0100);
 
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < Constant.cRM_CPU_PAGE_SIZE; i++)
                 pacmd[9 + i] = twriteData.data[i];
 
             if (Ethernet.SendEthernetPacket(pacmd, cmdSize, ref parcv, ref rcvSize))
@@ -495,7 +495,7 @@ namespace Sony.PelraVia.DWX.Updater
                 {
                     // Analize Data
                     ptReadData.size = rcvSize - 7;
-                    for (int i = 0; i < 32; i++)
+                    for (int i = 0; i < Constant.cEEPROM_PAGE_SIZE; i++)
                         ptReadData.data[i] = parcv[7 + i];
 
                     seqNo = incSeqNo(seqNo);
@@ -527,7 +527,7 @@ namespace Sony.PelraVia.DWX.Updater
             pacmd[6] = (byte)(wAdr / 0x0100);
             pacmd[7] = (byte)(wAdr % 0x0100);
 
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < Constant.cEEPROM_PAGE_SIZE; i++)
                 pacmd[8 + i] = ptWriteData.data[i];
 
             // Send CMD, Receive ACK/NAK
@@ -936,7 +936,7 @@ namespace Sony.PelraVia.DWX.Updater
 
             // Only targets 0x73–0x75 are sent. Any other target returns false without sending
             // anything or changing the sequence number.
-            if ((target >= 0x73) && (target <= 0x75))
+            if ((target >= Constant.cPACKET_MAIN_CPU_VERSION) && (target <= Constant.cPACKET_FPGA_VERSION))
             {
                 // Create Command Packet
                 pacmd[0] = Constant.cCMD_ETHER_PACKET_FACT;            // DESTNAITION
