@@ -712,7 +712,7 @@ namespace Sony.PelraVia.DWX.Updater
 			return e;
 		}
 
-		public bool SubSendPageDataForRM(RomData[] fpgaRomData, int sendIndex, string pkgFilePath, bool encFlg)
+		public bool SubSendPageDataForRM(RomData[] rmRomData, int sendIndex, string pkgFilePath, bool encFlg)
 		{
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[266];
@@ -729,7 +729,7 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[4] = 0x0A;						/* コマンド	- 暗号化有り	*/
 				// Encryption runs on the RomData entry before its data and checkSum are copied, so
 				// the frame carries the encrypted bytes.
-				CSub.Encryption(fpgaRomData, sendIndex, pkgFilePath);
+				CSub.Encryption(rmRomData, sendIndex, pkgFilePath);
 			}
 			else
 			{
@@ -745,20 +745,20 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[index++] = 1;					/* 暗号化有り区別			*/
 			}
 
-			string hexAdr = string.Format("{0:x6}", fpgaRomData[sendIndex].address);				/* Address					*/
+			string hexAdr = string.Format("{0:x6}", rmRomData[sendIndex].address);				/* Address					*/
 			sbyDst[index++] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);			/* Address[23:16]			*/
 			sbyDst[index++] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);			/* Address[15:8]			*/
 			sbyDst[index++] = System.Convert.ToByte(hexAdr.Substring(4, 2), 16);			/* Address[7:0]				*/
 
 
-			for (int i = 0; i < fpgaRomData[sendIndex].data.Length; i++)
+			for (int i = 0; i < rmRomData[sendIndex].data.Length; i++)
 			{
-				sbyDst[i + index] = fpgaRomData[sendIndex].data[i];
+				sbyDst[i + index] = rmRomData[sendIndex].data[i];
 			}
 
 			if (encFlg)
 			{
-				sbyDst[265] = fpgaRomData[sendIndex].checkSum;
+				sbyDst[265] = rmRomData[sendIndex].checkSum;
 			}
 
 			/********************************/
@@ -1001,7 +1001,7 @@ namespace Sony.PelraVia.DWX.Updater
 		}
 
 		//メインCPUフラッシュページ消去
-		public UsbReceive SubErasePageDataForMainCpu(int pageTopAdr)
+		public UsbReceive SubErasePageDataForMainCpu(int pageNo)
 		{
 			UsbReceive		e			= UsbReceive.NG;
 			byte[]			sbyDst		= new byte[8];
@@ -1012,9 +1012,9 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
 			sbyDst[3] = 5;											/* コマンドタイプ			*/
 			sbyDst[4] = 0x01;										/* コマンド					*/
-			// The argument is a page number, and 256 bytes make a page. Page 0x12 gives address
+			// 256 bytes make a page. Page 0x12 gives address
 			// 0x001200, sent as 00 12 00.
-			string hexAdr = string.Format("{0:x6}", pageTopAdr * 256);				/* Address					*/
+			string hexAdr = string.Format("{0:x6}", pageNo * 256);				/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);			/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);			/* Address[15:8]			*/
 			sbyDst[7] = System.Convert.ToByte(hexAdr.Substring(4, 2), 16);			/* Address[7:0]				*/
@@ -1051,7 +1051,7 @@ namespace Sony.PelraVia.DWX.Updater
 			return e;
 		}
 
-		public bool SubReadPageDataForMainCpu_ErasePage(int sendIndex, ref byte[] pErasePage)
+		public bool SubReadPageDataForMainCpu_ErasePage(int pageNo, ref byte[] pErasePage)
 		{
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[8];
@@ -1061,9 +1061,9 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[2] = 0x05;											/* コマンド長(下位)			*/
 			sbyDst[3] = 5;												/* コマンドタイプ			*/
 			sbyDst[4] = 0x04;											/* コマンド					*/
-			// sendIndex is a page number here, not an array index. Index 3 reads address 0x000300,
+			// Page 3 reads address 0x000300,
 			// and 256 bytes are copied from RxBuffer[4].
-			string hexAdr = string.Format("{0:x6}", sendIndex * 256);					/* Address					*/
+			string hexAdr = string.Format("{0:x6}", pageNo * 256);					/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);				/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);				/* Address[15:8]			*/
 			sbyDst[7] = System.Convert.ToByte(hexAdr.Substring(4, 2), 16);				/* Address[7:0]				*/
