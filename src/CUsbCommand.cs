@@ -30,9 +30,9 @@ namespace Sony.PelraVia.DWX.Updater
 			Tim			= new CTimer(Form);
 		}
 
-		/// <descriptionary>
+		/// <summary>
 		/// TXメインEEPROM読み出し
-		/// </descriptionary>
+		/// </summary>
 		/// <param name="type">責コマンドタイプ</param>
 		/// <param name="s_readAddress">読み出しアドレス</param>
 		/// <param name="pData">読み出しデータ(戻り値)</param>
@@ -85,9 +85,9 @@ namespace Sony.PelraVia.DWX.Updater
 			return e;
 		}
 
-		/// <descriptionary>
+		/// <summary>
 		/// メインEEPROM読み出し
-		/// </descriptionary>
+		/// </summary>
 		/// <param name="s_readAddress">読み出しアドレス</param>
 		/// <param name="pData">読み出しデータ(戻り値)</param>
 		/// <returns>OKorNG</returns>
@@ -127,9 +127,9 @@ namespace Sony.PelraVia.DWX.Updater
 			return e;
 		}
 
-		/// <descriptionary>
+		/// <summary>
 		/// メインEEPROM書込み
-		/// </descriptionary>
+		/// </summary>
 		/// <param name="writeAdr">書込みアドレス</param>
 		/// <param name="writeData">書込みデータ</param>
 		/// <returns>OKorNG</returns>
@@ -169,9 +169,9 @@ namespace Sony.PelraVia.DWX.Updater
 			return e;
 		}
 
-		/// <descriptionary>
+		/// <summary>
 		/// メインEEPROM書込み
-		/// </descriptionary>
+		/// </summary>
 		/// <param name="writeAdr">書込みアドレス</param>
 		/// <param name="writeData">書込みデータ</param>
 		/// <returns>OKorNG</returns>
@@ -211,9 +211,9 @@ namespace Sony.PelraVia.DWX.Updater
 			return e;
 		}
 
-		///<descriptionary>
+		///<summary>
 		/// チャンネルプランEEPROM指定先頭アドレス読み出し
-		///</descriptionary>
+		///</summary>
 		///<param name="type"></param>
 		///<param name="srcAdr"></param>
 		///<param name="pReadAdr"></param>
