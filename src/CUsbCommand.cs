@@ -42,10 +42,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool		e				= false;
 			byte[]	sbyDst			= new byte[7];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 4;				/* コマンド長(下位)			*/
-			sbyDst[3] = 3;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 
 			switch (type)
 			{
@@ -97,10 +97,10 @@ namespace Sony.PelraVia.DWX.Updater
 			byte[]	sbyDst			= new byte[7];
 
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 4;			/* コマンド長(下位)			*/
-			sbyDst[3] = 3;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;			/* コマンドタイプ			*/
 			sbyDst[4] = 7;			/* コマンド				*/
 
 			// Low byte first: address 0x1234 goes out as 34 12. SubPageWriteMainEepRom uses the
@@ -138,10 +138,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool		e				= false;
 			byte[]	sbyDst			= new byte[15];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 12;				/* コマンド長(下位)			*/
-			sbyDst[3] = 3;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			sbyDst[4] = 8;				/* コマンド			*/
 
 			sbyDst[5] = (byte)(writeAdr % 256);				/* eepRom Address	*/
@@ -181,10 +181,10 @@ namespace Sony.PelraVia.DWX.Updater
 			byte[]	sbyDst			= new byte[15];
 
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 12;				/* コマンド長(下位)			*/
-			sbyDst[3] = 3;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			sbyDst[4] = 8;				/* コマンド			*/
 
 			// High byte first, unlike SubPageWriteMainEepRom; address 0x1234 goes out as 12 34.
@@ -223,10 +223,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool		e				= false;
 			byte[]	sbyDst			= new byte[7];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 4;				/* コマンド長(下位)			*/
-			sbyDst[3] = 3;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			switch (type)
 			{
 				case 0:
@@ -281,10 +281,10 @@ namespace Sony.PelraVia.DWX.Updater
 
 			try
 			{
-				sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+				sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 				sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 				sbyDst[2] = 4;				/* コマンド長(下位)			*/
-				sbyDst[3] = 3;				/* コマンドタイプ			*/
+				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 				switch (type)
 				{
 				case 0:
@@ -349,10 +349,10 @@ namespace Sony.PelraVia.DWX.Updater
 
 			try
 			{
-				sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+				sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 				sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 				sbyDst[2] = 4;				/* コマンド長(下位)			*/
-				sbyDst[3] = 3;				/* コマンドタイプ			*/
+				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 				switch (type)
 				{
 				case 0:
@@ -414,10 +414,10 @@ namespace Sony.PelraVia.DWX.Updater
 
 			try
 			{
-				sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+				sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 				sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 				sbyDst[2] = 4;				/* コマンド長(下位)			*/
-				sbyDst[3] = 3;				/* コマンドタイプ			*/
+				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 				switch (type)
 				{
 				case 0:
@@ -471,10 +471,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[8];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 5;				/* コマンド長(下位)			*/
-			sbyDst[3] = 1;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;				/* コマンドタイプ			*/
 			sbyDst[4] = 0x01;			/* コマンド					*/
 			sbyDst[5] = (byte)SectorNumber;	/* Address[7:0]				*/
 			sbyDst[6] = 0x00;			/* Address[15:8]			*/
@@ -499,10 +499,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[5];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
-			sbyDst[3] = 0x01;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
 			sbyDst[4] = 0x02;			/* コマンド					*/
 
 			clearRxBuffer();
@@ -525,12 +525,12 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[256 + 8];
 
-			sbyDst[0] = 0x02;										/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			// 0x0105 = 261 counts type, command, 3 address bytes and 256 data bytes; with the 3
 			// header bytes the frame is 264.
 			sbyDst[1] = 0x01;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
-			sbyDst[3] = 0x01;										/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;										/* コマンドタイプ			*/
 			sbyDst[4] = 0x03;										/* コマンド					*/
 			// x6 formats the address as six hex digits. 0x012345 gives "012345", sent as bytes 01
 			// 23 45, most significant first.
@@ -583,10 +583,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[5];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
-			sbyDst[3] = 0x01;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
 			sbyDst[4] = 0x00;			/* コマンド					*/
 
 			clearRxBuffer();
@@ -638,10 +638,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[5];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
-			sbyDst[3] = 0x01;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
 			sbyDst[4] = 0x05;			/* コマンド					*/
 
 			clearRxBuffer();
@@ -665,10 +665,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[7];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x04;			/* コマンド長(下位)			*/
-			sbyDst[3] = 0x01;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
 			sbyDst[4] = 0x06;			/* コマンド					*/
 			// The value written is fixed, not taken from a parameter.
 			sbyDst[5] = 0xEF;			/* NVRデータ(上位)			*/
@@ -693,10 +693,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[5];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
-			sbyDst[3] = 0x02;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_RM;			/* コマンドタイプ			*/
 			sbyDst[4] = 0x00;			/* コマンド					*/
 
 			clearRxBuffer();
@@ -717,10 +717,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[266];
 
-			sbyDst[0] = 0x02;							/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;							/* コマンド開始コード		*/
 			sbyDst[1] = 0x01;							/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;							/* コマンド長(下位)			*/
-			sbyDst[3] = 0x02;							/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_RM;							/* コマンドタイプ			*/
 			if (encFlg)
 			{
 				// Encrypted frames add a flag byte and a trailing checksum, so the length becomes
@@ -782,10 +782,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[5];
 
-			sbyDst[0] = 0x02;			/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;			/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
-			sbyDst[3] = 0x02;			/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_RM;			/* コマンドタイプ			*/
 			sbyDst[4] = 0x02;			/* コマンド					*/
 
 			clearRxBuffer();
@@ -806,10 +806,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[40];
 
-			sbyDst[0] = 0x02;										/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 34;											/* コマンド長(下位)			*/
-			sbyDst[3] = 3;											/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;											/* コマンドタイプ			*/
 			switch (target)
 			{
 				case 5:
@@ -866,10 +866,10 @@ namespace Sony.PelraVia.DWX.Updater
 			// are copied into pReadEep[index].data.
 			int				begginAdr	= startAdr + (index * 32);
 
-			sbyDst[0] = 0x02;										/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x04;										/* コマンド長(下位)			*/
-			sbyDst[3] = 3;											/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;											/* コマンドタイプ			*/
 			switch (target)
 			{
 				case 5:
@@ -912,10 +912,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[256 + 8 + 2];
 
-			sbyDst[0] = 0x02;							/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;							/* コマンド開始コード		*/
 			sbyDst[1] = 0x01;							/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;							/* コマンド長(下位)			*/
-			sbyDst[3] = 0x05;							/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;							/* コマンドタイプ			*/
 			if (encFlg)
 			{
 				// Same layout as SubSendPageDataForRM: the flag byte and checksum raise the length
@@ -971,10 +971,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[8];
 
-			sbyDst[0] = 0x02;										/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
-			sbyDst[3] = 5;											/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;											/* コマンドタイプ			*/
 			sbyDst[4] = 0x04;										/* コマンド					*/
 			string hexAdr = string.Format("{0:x6}", readFlashRom[sendIndex].address);		/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);			/* Address[23:16]			*/
@@ -1007,10 +1007,10 @@ namespace Sony.PelraVia.DWX.Updater
 			byte[]			sbyDst		= new byte[8];
 			int				errcount	= 0;
 
-			sbyDst[0] = 0x02;										/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
-			sbyDst[3] = 5;											/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;											/* コマンドタイプ			*/
 			sbyDst[4] = 0x01;										/* コマンド					*/
 			// 256 bytes make a page. Page 0x12 gives address
 			// 0x001200, sent as 00 12 00.
@@ -1056,10 +1056,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[8];
 
-			sbyDst[0] = 0x02;											/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;											/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;											/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;											/* コマンド長(下位)			*/
-			sbyDst[3] = 5;												/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;												/* コマンドタイプ			*/
 			sbyDst[4] = 0x04;											/* コマンド					*/
 			// Page 3 reads address 0x000300,
 			// and 256 bytes are copied from RxBuffer[4].
@@ -1092,10 +1092,10 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[5];
 
-			sbyDst[0] = 0x02;										/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;										/* コマンド長(下位)			*/
-			sbyDst[3] = 0x05;										/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;										/* コマンドタイプ			*/
 			// Only modes 8 and 9 map to a command; any other mode returns false without sending.
 			switch (mode)
 			{
@@ -1133,7 +1133,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 			try
 			{
-				sbyDst[0] = 0x02;				/* コマンド開始コード		*/
+				sbyDst[0] = Constant.cCMD_USB_STX;				/* コマンド開始コード		*/
 				sbyDst[1] = 0x00;				/* コマンド長(上位)			*/
 				sbyDst[2] = 0x02;				/* コマンド長(下位)			*/
 
@@ -1141,11 +1141,11 @@ namespace Sony.PelraVia.DWX.Updater
 				// with the target as the command.
 				if (target == 0x0D)
 				{
-					sbyDst[3] = 5;				/* コマンドタイプ			*/
+					sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;				/* コマンドタイプ			*/
 				}
 				else
 				{
-					sbyDst[3] = 0x03;			/* コマンドタイプ			*/
+					sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;			/* コマンドタイプ			*/
 				}
 				sbyDst[4] = target;				/* コマンド					*/
 
@@ -1176,10 +1176,10 @@ namespace Sony.PelraVia.DWX.Updater
 
 			pDateVersion = null;
 
-			sbyDst[0] = 0x02;				/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;				/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;				/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;				/* コマンド長(下位)			*/
-			sbyDst[3] = 0x03;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			sbyDst[4] = 0x38;				/* コマンド					*/
 
 			clearRxBuffer();
@@ -1206,10 +1206,10 @@ namespace Sony.PelraVia.DWX.Updater
 
 			pVersion = null;
 
-			sbyDst[0] = 0x02;				/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;				/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;				/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;				/* コマンド長(下位)			*/
-			sbyDst[3] = 0x03;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			sbyDst[4] = 0x3A;				/* コマンド					*/
 
 			clearRxBuffer();
@@ -1237,10 +1237,10 @@ namespace Sony.PelraVia.DWX.Updater
 			byte[]			sbyDst		= new byte[5];
 			byte[]			sbySrv		= new byte[4];
 
-			sbyDst[0] = 0x02;				/* コマンド開始コード		*/
+			sbyDst[0] = Constant.cCMD_USB_STX;				/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;				/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;				/* コマンド長(下位)			*/
-			sbyDst[3] = 0x03;				/* コマンドタイプ			*/
+			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			sbyDst[4] = 0x03;				/* コマンド					*/
 
 			clearRxBuffer();
@@ -1618,10 +1618,10 @@ namespace Sony.PelraVia.DWX.Updater
 					throw new DWXUpdaterException();
 				}
 
-				sbyDst[0] = 0x02;		/* コマンド開始コード		*/
+				sbyDst[0] = Constant.cCMD_USB_STX;		/* コマンド開始コード		*/
 				sbyDst[1] = 0x00;		/* コマンド長(上位)			*/
 				sbyDst[2] = 0x03;		/* コマンド長(下位)			*/
-				sbyDst[3] = 0x03;		/* コマンドタイプ			*/
+				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;		/* コマンドタイプ			*/
 				sbyDst[4] = 0x00;		/* コマンド					*/
 				// The command sends a fixed data byte; length 3 covers type, command and this
 				// byte.
@@ -1653,10 +1653,10 @@ namespace Sony.PelraVia.DWX.Updater
 			// A disable is sent only if an enable was sent earlier in this instance. Otherwise the
 			// method returns true without talking to the device.
 			if (UsbUpdate || UsbUpdateEnableDone) {
-				sbyDst[0] = 0x02;		/* コマンド開始コード		*/
+				sbyDst[0] = Constant.cCMD_USB_STX;		/* コマンド開始コード		*/
 				sbyDst[1] = 0x00;		/* コマンド長(上位)			*/
 				sbyDst[2] = 0x03;		/* コマンド長(下位)			*/
-				sbyDst[3] = 0x03;		/* コマンドタイプ			*/
+				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;		/* コマンドタイプ			*/
 				sbyDst[4] = 0x81;		/* コマンド					*/
 				if (UsbUpdate) {
 					sbyDst[5] = 1;		/* USBアップデートを有効に設定　	*/
@@ -1692,7 +1692,7 @@ namespace Sony.PelraVia.DWX.Updater
 			bool			e			= false;
 			byte[]			sbyDst		= new byte[6];
 
-			sbyDst[0] = 0x02;			// コマンド開始コード	
+			sbyDst[0] = Constant.cCMD_USB_STX;			// コマンド開始コード	
 			sbyDst[1] = 0x00;			// コマンド長(上位)		
 			sbyDst[2] = 0x03;			// コマンド長(下位)		
 			sbyDst[3] = target;			// コマンドタイプ		
