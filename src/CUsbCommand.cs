@@ -51,10 +51,10 @@ namespace Sony.PelraVia.DWX.Updater
 			{
 				case 0:
 				case 5:
-					sbyDst[4] = 9;		/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;		/* コマンド					*/
 					break;
 				case 1:
-					sbyDst[4] = 29;		/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_RX1_READ_EEPROM_PAGE;		/* コマンド					*/
 					break;
 				default:
 					return e;
@@ -101,7 +101,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 4;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;			/* コマンドタイプ			*/
-			sbyDst[4] = 7;			/* コマンド				*/
+			sbyDst[4] = Constant.cCMD_READ_MAIN_EEPROM_PAGE;			/* コマンド				*/
 
 			// Low byte first: address 0x1234 goes out as 34 12. SubPageWriteMainEepRom uses the
 			// same order; SubPageWriteMainEepRom2 sends high first.
@@ -142,7 +142,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 12;				/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
-			sbyDst[4] = 8;				/* コマンド			*/
+			sbyDst[4] = Constant.cCMD_WRITE_MAIN_EEPROM_PAGE;				/* コマンド			*/
 
 			sbyDst[5] = (byte)(writeAdr % 256);				/* eepRom Address	*/
 			sbyDst[6] = (byte)(writeAdr / 256);				/* eepRom Address	*/
@@ -185,7 +185,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 12;				/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
-			sbyDst[4] = 8;				/* コマンド			*/
+			sbyDst[4] = Constant.cCMD_WRITE_MAIN_EEPROM_PAGE;				/* コマンド			*/
 
 			// High byte first, unlike SubPageWriteMainEepRom; address 0x1234 goes out as 12 34.
 			sbyDst[5] = (byte)(writeAdr / 256);			/* eepRom Address	*/
@@ -232,7 +232,7 @@ namespace Sony.PelraVia.DWX.Updater
 				case 0:
 				case 1:
 				case 5:
-					sbyDst[4] = 9;		/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;		/* コマンド					*/
 					break;
 				default:
 					return e;
@@ -290,7 +290,7 @@ namespace Sony.PelraVia.DWX.Updater
 				case 0:
 				case 1:
 				case 5:
-					sbyDst[4] = 9;			/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;			/* コマンド					*/
 					break;
 				default:
 					return e;
@@ -358,7 +358,7 @@ namespace Sony.PelraVia.DWX.Updater
 				case 0:
 				case 1:
 				case 5:
-					sbyDst[4] = 9;			/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;			/* コマンド					*/
 					break;
 				default:
 					throw new DWXUpdaterException();
@@ -423,7 +423,7 @@ namespace Sony.PelraVia.DWX.Updater
 				case 0:
 				case 1:
 				case 5:
-					sbyDst[4] = 9;			/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;			/* コマンド					*/
 					break;
 				default:
 					throw new DWXUpdaterException();
@@ -475,7 +475,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 5;				/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;				/* コマンドタイプ			*/
-			sbyDst[4] = 0x01;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_CFG_FLASH_SECTOR_ERASE;			/* コマンド					*/
 			sbyDst[5] = (byte)SectorNumber;	/* Address[7:0]				*/
 			sbyDst[6] = 0x00;			/* Address[15:8]			*/
 			sbyDst[7] = 0x00;			/* Address[23:16]			*/
@@ -503,7 +503,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
-			sbyDst[4] = 0x02;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_CFG_FLASH_BULK_ERASE;			/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -531,7 +531,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x01;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;										/* コマンドタイプ			*/
-			sbyDst[4] = 0x03;										/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_CFG_FLASH_PAGE_PROGRAM;										/* コマンド					*/
 			// x6 formats the address as six hex digits. 0x012345 gives "012345", sent as bytes 01
 			// 23 45, most significant first.
 			string hexAdr = string.Format("{0:x6}", fpgaRomData[SendIndex].address);				/* Address					*/
@@ -587,7 +587,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
-			sbyDst[4] = 0x00;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_CFG_FLASH_TYPE_READ;			/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -642,7 +642,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
-			sbyDst[4] = 0x05;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_CFG_FLASH_EPCQ_NVR_READ;			/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -669,7 +669,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x04;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_FPGA_CFG;			/* コマンドタイプ			*/
-			sbyDst[4] = 0x06;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_CFG_FLASH_EPCQ_NVR_PROGRAM;			/* コマンド					*/
 			// The value written is fixed, not taken from a parameter.
 			sbyDst[5] = 0xEF;			/* NVRデータ(上位)			*/
 			sbyDst[6] = 0x8F;			/* NVRデータ(下位)			*/
@@ -697,7 +697,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_RM;			/* コマンドタイプ			*/
-			sbyDst[4] = 0x00;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_RM_CPU_TYPE_READ;			/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -726,14 +726,14 @@ namespace Sony.PelraVia.DWX.Updater
 				// Encrypted frames add a flag byte and a trailing checksum, so the length becomes
 				// 0x0107 = 263 and the frame 266 bytes. The checksum sits at index 265.
 				sbyDst[2] += 2;
-				sbyDst[4] = 0x0A;						/* コマンド	- 暗号化有り	*/
+				sbyDst[4] = Constant.cCMD_USB_RM_FLASH_PAGE_PROGRAM_AES;						/* コマンド	- 暗号化有り	*/
 				// Encryption runs on the RomData entry before its data and checkSum are copied, so
 				// the frame carries the encrypted bytes.
 				CSub.Encryption(rmRomData, sendIndex, pkgFilePath);
 			}
 			else
 			{
-				sbyDst[4] = 0x03;						/* コマンド					*/
+				sbyDst[4] = Constant.cCMD_USB_RM_FLASH_PAGE_PROGRAM;						/* コマンド					*/
 			}
 
 			int index = 5;
@@ -786,7 +786,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;			/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;			/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_RM;			/* コマンドタイプ			*/
-			sbyDst[4] = 0x02;			/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_RM_FLASH_BULK_ERASE;			/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -813,13 +813,13 @@ namespace Sony.PelraVia.DWX.Updater
 			switch (target)
 			{
 				case 5:
-					sbyDst[4] = 10;									/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_WRITE_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				case 6:
-					sbyDst[4] = 30;									/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_RX1_WRITE_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				case 7:
-					sbyDst[4] = 32;									/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_RX2_WRITE_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				default:
 					return e;
@@ -873,13 +873,13 @@ namespace Sony.PelraVia.DWX.Updater
 			switch (target)
 			{
 				case 5:
-					sbyDst[4] = 9;									/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				case 6:
-					sbyDst[4] = 29;									/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_RX1_READ_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				case 7:
-					sbyDst[4] = 31;									/* コマンド					*/
+					sbyDst[4] = Constant.cCMD_RX2_READ_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				default:
 					return e;
@@ -921,12 +921,12 @@ namespace Sony.PelraVia.DWX.Updater
 				// Same layout as SubSendPageDataForRM: the flag byte and checksum raise the length
 				// from 261 to 263, with the checksum at index 265.
 				sbyDst[2] += 2;
-				sbyDst[4] = 0x0E;						/* コマンド	- 暗号化有り	*/
+				sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_WRITE_AES;						/* コマンド	- 暗号化有り	*/
 				CSub.Encryption(writeData, sendIndex, pkgFilePath);
 			}
 			else
 			{
-				sbyDst[4] = 0x03;						/* コマンド					*/
+				sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_WRITE;						/* コマンド					*/
 			}
 
 			int index = 5;
@@ -975,7 +975,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;											/* コマンドタイプ			*/
-			sbyDst[4] = 0x04;										/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_READ;										/* コマンド					*/
 			string hexAdr = string.Format("{0:x6}", readFlashRom[sendIndex].address);		/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);			/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);			/* Address[15:8]			*/
@@ -1011,7 +1011,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;											/* コマンドタイプ			*/
-			sbyDst[4] = 0x01;										/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_ERASE;										/* コマンド					*/
 			// 256 bytes make a page. Page 0x12 gives address
 			// 0x001200, sent as 00 12 00.
 			string hexAdr = string.Format("{0:x6}", pageNo * 256);				/* Address					*/
@@ -1060,7 +1060,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;											/* コマンド長(上位)			*/
 			sbyDst[2] = 0x05;											/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;												/* コマンドタイプ			*/
-			sbyDst[4] = 0x04;											/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_READ;											/* コマンド					*/
 			// Page 3 reads address 0x000300,
 			// and 256 bytes are copied from RxBuffer[4].
 			string hexAdr = string.Format("{0:x6}", pageNo * 256);					/* Address					*/
@@ -1096,14 +1096,14 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;										/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;										/* コマンドタイプ			*/
-			// Only modes 8 and 9 map to a command; any other mode returns false without sending.
+			// Only boot-loader and application modes map to a command; others return false without sending.
 			switch (mode)
 			{
-				case 8:
-					sbyDst[4] = 0x0C;								/* コマンド-上位コブラ		*/
+				case Constant.cENTER_BOOT_LOADER:
+					sbyDst[4] = Constant.cCMD_USB_SELF_ENTER_SELF_PROGRAM;								/* コマンド-上位コブラ		*/
 					break;
-				case 9:
-					sbyDst[4] = 0x0B;								/* コマンド-下位コブラ		*/
+				case Constant.cENTER_APPLY:
+					sbyDst[4] = Constant.cCMD_USB_SELF_REBOOT_REQUEST;								/* コマンド-下位コブラ		*/
 					break;
 				default:
 					return e;
@@ -1180,7 +1180,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;				/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;				/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
-			sbyDst[4] = 0x38;				/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_READ_MAIN_DATE_CODE_TX;				/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -1210,7 +1210,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[1] = 0x00;				/* コマンド長(上位)			*/
 			sbyDst[2] = 0x02;				/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
-			sbyDst[4] = 0x3A;				/* コマンド					*/
+			sbyDst[4] = Constant.cCMD_USB_READ_MAIN_VERSION_S0XD;				/* コマンド					*/
 
 			clearRxBuffer();
 
@@ -1657,7 +1657,7 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[1] = 0x00;		/* コマンド長(上位)			*/
 				sbyDst[2] = 0x03;		/* コマンド長(下位)			*/
 				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;		/* コマンドタイプ			*/
-				sbyDst[4] = 0x81;		/* コマンド					*/
+				sbyDst[4] = Constant.cCMD_TEST_SET_USB_UPDATE;		/* コマンド					*/
 				if (UsbUpdate) {
 					sbyDst[5] = 1;		/* USBアップデートを有効に設定　	*/
 					UsbUpdateEnableDone = true;
