@@ -49,11 +49,11 @@ namespace Sony.PelraVia.DWX.Updater
 
 			switch (type)
 			{
-				case 0:
-				case 5:
+				case Constant.cKIND_MODEL_TX:
+				case Constant.cKIND_MODEL_MIC:
 					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;		/* コマンド					*/
 					break;
-				case 1:
+				case Constant.cKIND_MODEL_RX:
 					sbyDst[4] = Constant.cCMD_RX1_READ_EEPROM_PAGE;		/* コマンド					*/
 					break;
 				default:
@@ -229,9 +229,9 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 			switch (type)
 			{
-				case 0:
-				case 1:
-				case 5:
+				case Constant.cKIND_MODEL_TX:
+				case Constant.cKIND_MODEL_RX:
+				case Constant.cKIND_MODEL_MIC:
 					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;		/* コマンド					*/
 					break;
 				default:
@@ -287,9 +287,9 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 				switch (type)
 				{
-				case 0:
-				case 1:
-				case 5:
+				case Constant.cKIND_MODEL_TX:
+				case Constant.cKIND_MODEL_RX:
+				case Constant.cKIND_MODEL_MIC:
 					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;			/* コマンド					*/
 					break;
 				default:
@@ -310,7 +310,7 @@ namespace Sony.PelraVia.DWX.Updater
 				{
 					// Only channel plan version 3 is accepted. Other versions throw, are caught,
 					// and return false with pDateCode unchanged.
-					if (chPlanV == 3)
+					if (chPlanV == Constant.cCHECK_DEST_V3)
 					{
 						pDstSts = GVar.RxBuffer[4];
 					}
@@ -355,9 +355,9 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 				switch (type)
 				{
-				case 0:
-				case 1:
-				case 5:
+				case Constant.cKIND_MODEL_TX:
+				case Constant.cKIND_MODEL_RX:
+				case Constant.cKIND_MODEL_MIC:
 					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;			/* コマンド					*/
 					break;
 				default:
@@ -380,9 +380,9 @@ namespace Sony.PelraVia.DWX.Updater
 					// returns false.
 					switch (chPlanV)
 					{
-					case 1:
-					case 2:
-					case 4:
+					case Constant.cCHECK_DEST_V1:
+					case Constant.cCHECK_DEST_V2:
+					case Constant.cCHECK_DEST_V4:
 						pBandCode = GVar.RxBuffer[5];
 						break;
 					default:
@@ -420,9 +420,9 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;				/* コマンドタイプ			*/
 				switch (type)
 				{
-				case 0:
-				case 1:
-				case 5:
+				case Constant.cKIND_MODEL_TX:
+				case Constant.cKIND_MODEL_RX:
+				case Constant.cKIND_MODEL_MIC:
 					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;			/* コマンド					*/
 					break;
 				default:
@@ -542,10 +542,10 @@ namespace Sony.PelraVia.DWX.Updater
 			// DWN-S01はｼﾌﾄ無し。
 			switch (type)
 			{
-			case 0:
-			case 1:
-			case 5:
-				// Types 0, 1 and 5 pass each byte through CSub.ChangeMsbLsb; other types send the
+			case Constant.cKIND_MODEL_TX:
+			case Constant.cKIND_MODEL_RX:
+			case Constant.cKIND_MODEL_MIC:
+				// TX, RX and MIC types pass each byte through CSub.ChangeMsbLsb; other types send the
 				// data as is.
 				for (int i = 0; i <= fpgaRomData[SendIndex].data.Length - 1; i++)
 				{
@@ -812,13 +812,13 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;											/* コマンドタイプ			*/
 			switch (target)
 			{
-				case 5:
+				case Constant.cCHANNEL_PLAN:
 					sbyDst[4] = Constant.cCMD_TX_WRITE_EEPROM_PAGE;									/* コマンド					*/
 					break;
-				case 6:
+				case Constant.cCHANNEL_PLAN_RX1:
 					sbyDst[4] = Constant.cCMD_RX1_WRITE_EEPROM_PAGE;									/* コマンド					*/
 					break;
-				case 7:
+				case Constant.cCHANNEL_PLAN_RX2:
 					sbyDst[4] = Constant.cCMD_RX2_WRITE_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				default:
@@ -872,13 +872,13 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;											/* コマンドタイプ			*/
 			switch (target)
 			{
-				case 5:
+				case Constant.cCHANNEL_PLAN:
 					sbyDst[4] = Constant.cCMD_TX_READ_EEPROM_PAGE;									/* コマンド					*/
 					break;
-				case 6:
+				case Constant.cCHANNEL_PLAN_RX1:
 					sbyDst[4] = Constant.cCMD_RX1_READ_EEPROM_PAGE;									/* コマンド					*/
 					break;
-				case 7:
+				case Constant.cCHANNEL_PLAN_RX2:
 					sbyDst[4] = Constant.cCMD_RX2_READ_EEPROM_PAGE;									/* コマンド					*/
 					break;
 				default:
@@ -1699,10 +1699,10 @@ namespace Sony.PelraVia.DWX.Updater
 			// Only targets 2 and 5 set a command byte; any other target sends command 0.
 			switch (target)
 			{
-				case 0x02:
+				case Constant.cCMD_USB_TARGET_RM:
 					sbyDst[4] = 0x0B;		// コマンド  -- ライドモジュール
 					break;
-				case 0x05:
+				case Constant.cCMD_USB_TARGET_SELF_PROGRAMING:
 					sbyDst[4] = 0x0F;		// コマンド  -- マスタ
 					break;
 			}
