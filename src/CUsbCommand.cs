@@ -1025,7 +1025,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 			// Only NG and TIMEOUT are retried, up to 10 sends; ACK or NAK ends the loop at once.
 			// The port is closed only when every attempt failed.
-			while (errcount < 10)
+			while (errcount < Constant.cMAX_SEND_RETRY)
 			{
 				e = fncSendBinary_erasePage(ref sbyDst);
 				if (e == UsbReceive.ACK)
@@ -1139,7 +1139,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 				// Target 0x0D is a type-5 command; every other version target is sent as type 3
 				// with the target as the command.
-				if (target == 0x0D)
+				if (target == Constant.cCMD_USB_READ_SELF_PROGRAM_VERSION)
 				{
 					sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;				/* コマンドタイプ			*/
 				}
@@ -1380,11 +1380,11 @@ namespace Sony.PelraVia.DWX.Updater
 
 							switch (GVar.RxBuffer[3])
 							{
-								case 0x41:		// 'A' : ACK
+								case Constant.cRCV_ACK:		// 'A' : ACK
 									GVar.ComStatus		= (int)Constant.COM_STATUS.COM_ACK;
 									GVar.RxReceivedIndex	= 0;
 									continue;
-								case 0x4E:		// 'N' : NAK
+								case Constant.cRCV_NAK:		// 'N' : NAK
 									GVar.ComStatus		= (int)Constant.COM_STATUS.COM_NAK;
 									GVar.RxReceivedIndex	= 0;
 									continue;
@@ -1441,7 +1441,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 			try
 			{
-				while (errorCnt < 10)
+				while (errorCnt < Constant.cMAX_SEND_RETRY)
 				{
 					// The loop polls shared state (RxBuffer, RxReceivedIndex, ComStatus), which
 					// the form's serial and timer events fill in. DoEvents lets those handlers run
@@ -1500,13 +1500,13 @@ namespace Sony.PelraVia.DWX.Updater
 
 								switch (GVar.RxBuffer[3])
 								{
-									case 0x41:		// 'A' : ACK
+									case Constant.cRCV_ACK:		// 'A' : ACK
 										GVar.ComStatus			= (int)Constant.COM_STATUS.COM_ACK;
 										GVar.RxReceivedIndex	= 0;
 										// Inside do-while, continue jumps to the loop condition.
 										// ComStatus is no longer COM_WAIT there, so the wait ends.
 										continue;
-									case 0x4E:		// 'N' : NAK
+									case Constant.cRCV_NAK:		// 'N' : NAK
 										GVar.ComStatus			= (int)Constant.COM_STATUS.COM_NAK;
 										GVar.RxReceivedIndex	= 0;
 										continue;
@@ -1528,15 +1528,15 @@ namespace Sony.PelraVia.DWX.Updater
 							// initRxIndex resets only the indexes, not RxBuffer.
 							initRxIndex();
 							// リードプロ対策（リードプロ設定不許可の応答を現状無視するための対策です）
-							if ((bin[3] == 5) && (bin[4] == 0x0D) && (GVar.RxBuffer[4] == 0x02)) {
+							if ((bin[3] == Constant.cCMD_USB_TARGET_SELF_PROGRAMING) && (bin[4] == Constant.cCMD_USB_READ_SELF_PROGRAM_VERSION) && (GVar.RxBuffer[4] == Constant.cSTATUS_USB_NAK_UNKNOWN_COMMAND)) {
 								rRSlt = UsbReceive.ACK;
 								for (int i = 0; i < 8; i++) {
 									GVar.RxBuffer[4 + i] = 0x00;
 								}
 							}
 							// USBアップデート禁止フラグ対策
-							if ((bin[3] == 3) && (bin[4] == 0x81)) {
-								if ((GVar.RxBuffer[4] == 0x02) || (GVar.RxBuffer[4] == 0x01)) {
+							if ((bin[3] == Constant.cCMD_USB_TARGET_MAIN_CPU) && (bin[4] == Constant.cCMD_TEST_SET_USB_UPDATE)) {
+								if ((GVar.RxBuffer[4] == Constant.cSTATUS_USB_NAK_UNKNOWN_COMMAND) || (GVar.RxBuffer[4] == Constant.cSTATUS_USB_NAK_UNKNOWN_TARGET)) {
 									rRSlt = UsbReceive.ACK;
 									UsbUpdateEnableDone = false;
 								}
