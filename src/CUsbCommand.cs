@@ -597,33 +597,33 @@ namespace Sony.PelraVia.DWX.Updater
 			}
 			else
 			{
-				flashType = 0;
-				// flashType stays 0 for any unrecognised maker or device byte; 2, 3 and 4 mark the
-				// recognised parts.
-				if (GVar.RxBuffer[4] == 0x20)			//製品コード
+				flashType = Constant.cFLASH_TYPE_UNKNOWN;
+				// flashType stays unknown for any unrecognised maker or device byte; EPCS, EPCQ and
+				// Winbond mark the recognised parts.
+				if (GVar.RxBuffer[4] == Constant.cFLASH_M_ID_ALTERA)			//製品コード
 				{
-					if (GVar.RxBuffer[5] == 0xba)			//NUMONYX製(AT25F128A-SSHB)
+					if (GVar.RxBuffer[5] == Constant.cFLASH_MEM_TYPE_EPCQ)			//NUMONYX製(AT25F128A-SSHB)
 					{
-						flashType = 3;
+						flashType = Constant.cFLASH_ALTERA_EPCQ;
 					}
-					else if (GVar.RxBuffer[5] == 0x20)     //NUMONYX製(M25PE16-VMW6TG)
+					else if (GVar.RxBuffer[5] == Constant.cFLASH_MEM_TYPE_EPCS)     //NUMONYX製(M25PE16-VMW6TG)
 					{
-						flashType = 2;
+						flashType = Constant.cFLASH_ALTERA_EPCS;
 					}
 					else
 					{
-						flashType = 0;
+						flashType = Constant.cFLASH_TYPE_UNKNOWN;
 					}
 				}
-				else if (GVar.RxBuffer[4] == 0xEF)     //WINBOND製
+				else if (GVar.RxBuffer[4] == Constant.cFLASH_M_ID_WINBOND)     //WINBOND製
 				{
-					if (GVar.RxBuffer[5] == 0xBA)         //W25Q128JVSIQ
+					if (GVar.RxBuffer[5] == Constant.cFLASH_MEM_TYPE_WINBOND)         //W25Q128JVSIQ
 					{
-						flashType = 4;
+						flashType = Constant.cFLASH_ALTERA_WINBOND;
 					}
 					else
 					{
-						flashType = 0;
+						flashType = Constant.cFLASH_TYPE_UNKNOWN;
 					}
 				}
 
