@@ -1659,10 +1659,10 @@ namespace Sony.PelraVia.DWX.Updater
 				sbyDst[3] = Constant.cCMD_USB_TARGET_MAIN_CPU;		/* コマンドタイプ			*/
 				sbyDst[4] = Constant.cCMD_TEST_SET_USB_UPDATE;		/* コマンド					*/
 				if (UsbUpdate) {
-					sbyDst[5] = 1;		/* USBアップデートを有効に設定　	*/
+					sbyDst[5] = Constant.cUSB_UPDATE_ENABLE;		/* USBアップデートを有効に設定　	*/
 					UsbUpdateEnableDone = true;
 				} else {
-					sbyDst[5] = 0;		/* USBアップデートを無効に設定　	*/
+					sbyDst[5] = Constant.cUSB_UPDATE_DISABLE;		/* USBアップデートを無効に設定　	*/
 					UsbUpdateEnableDone = false;
 				}
 
@@ -1708,9 +1708,9 @@ namespace Sony.PelraVia.DWX.Updater
 			}
 
 			if (CheckSumFlg)
-				sbyDst[5] = 0x01;		// ON
+				sbyDst[5] = Constant.cCHECK_SUM_ON;		// ON
 			else
-				sbyDst[5] = 0x00;		// OFF
+				sbyDst[5] = Constant.cCHECK_SUM_OFF;		// OFF
 
 
 			clearRxBuffer();
