@@ -320,9 +320,9 @@ namespace Sony.PelraVia.DWX.Updater
 					}
 					// Nine date-code characters from RxBuffer[6..14] are appended to pDateCode,
 					// not assigned, so the caller should pass an empty string.
-					for (int i = 0; i < 9; i++)
+					for (int i = 0; i < Constant.cCHPLAN_DATECODE_LENGTH; i++)
 					{
-						pDateCode += ((char)GVar.RxBuffer[6 + i]).ToString();
+						pDateCode += ((char)GVar.RxBuffer[Constant.cCHPLAN_USB_DATECODE_START + i]).ToString();
 					}
 					e = true;
 				}
@@ -443,18 +443,18 @@ namespace Sony.PelraVia.DWX.Updater
 				{
 					// The date code (RxBuffer[6..14]) and the destination name (RxBuffer[15..23])
 					// are appended to the ref strings. Name bytes of 0xFF are skipped as padding.
-					for (int i = 6; i < 15; i++)
+					for (int i = Constant.cCHPLAN_USB_DATECODE_START; i < Constant.cCHPLAN_USB_DESTNAME_START; i++)
 					{
 						pDateCode += ((char)GVar.RxBuffer[i]).ToString();
 					}
-					for (int i = 15; i < 24; i++)
+					for (int i = Constant.cCHPLAN_USB_DESTNAME_START; i < 24; i++)
 					{
 						if (GVar.RxBuffer[i] != 0xFF)
 						{
 							pDestName += ((char)GVar.RxBuffer[i]).ToString();
 						}
 					}
-					pBandblockCode = GVar.RxBuffer[4];
+					pBandblockCode = GVar.RxBuffer[Constant.cCHPLAN_USB_BAND_BLOCK_CODE];
 					e = true;
 				}
 			}
@@ -864,7 +864,7 @@ namespace Sony.PelraVia.DWX.Updater
 
 			// Channel plan pages are 32 bytes long. Index 2 reads from startAdr + 64, and 32 bytes
 			// are copied into pReadEep[index].data.
-			int				begginAdr	= startAdr + (index * 32);
+			int				begginAdr	= startAdr + (index * Constant.cEEPROM_PAGE_SIZE);
 
 			sbyDst[0] = Constant.cCMD_USB_STX;										/* コマンド開始コード		*/
 			sbyDst[1] = 0x00;										/* コマンド長(上位)			*/
@@ -897,7 +897,7 @@ namespace Sony.PelraVia.DWX.Updater
 			}
 			else
 			{
-				for (int i = 0; i < 32; i++)
+				for (int i = 0; i < Constant.cEEPROM_PAGE_SIZE; i++)
 				{
 					pReadEep[index].data[i] = GVar.RxBuffer[4 + i];
 				}
@@ -1014,7 +1014,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_ERASE;										/* コマンド					*/
 			// 256 bytes make a page. Page 0x12 gives address
 			// 0x001200, sent as 00 12 00.
-			string hexAdr = string.Format("{0:x6}", pageNo * 256);				/* Address					*/
+			string hexAdr = string.Format("{0:x6}", pageNo * Constant.cMAIN_CPU_PAGE_SIZE_USB);				/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);			/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);			/* Address[15:8]			*/
 			sbyDst[7] = System.Convert.ToByte(hexAdr.Substring(4, 2), 16);			/* Address[7:0]				*/
@@ -1063,7 +1063,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_READ;											/* コマンド					*/
 			// Page 3 reads address 0x000300,
 			// and 256 bytes are copied from RxBuffer[4].
-			string hexAdr = string.Format("{0:x6}", pageNo * 256);					/* Address					*/
+			string hexAdr = string.Format("{0:x6}", pageNo * Constant.cMAIN_CPU_PAGE_SIZE_USB);					/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);				/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);				/* Address[15:8]			*/
 			sbyDst[7] = System.Convert.ToByte(hexAdr.Substring(4, 2), 16);				/* Address[7:0]				*/
@@ -1078,7 +1078,7 @@ namespace Sony.PelraVia.DWX.Updater
 			}
 			else
 			{
-				for (int i = 0; i < 256; i++)
+				for (int i = 0; i < Constant.cMAIN_CPU_PAGE_SIZE_USB; i++)
 				{
 					pErasePage[i] = GVar.RxBuffer[4 + i];
 				}
