@@ -867,7 +867,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         {
             Int16 retryCount = 0;
 
-            int RetCode = 6;
+            int RetCode = (int)E_RECV_RESULT.RX_RESULT_TIMEOUT;
             while (retryCount < MaxRetry)
             {
                 bool loop = false;
@@ -902,7 +902,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     }
 
                     retryCount++;
-                    RetCode = 6;
+                    RetCode = (int)E_RECV_RESULT.RX_RESULT_TIMEOUT;
                     continue;
                 }
 
@@ -993,7 +993,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 switch (GVar.ComStatus)
                 {
                     case (int)stComStatus.RxEventFin:
-                        RetCode = 3;
+                        RetCode = (int)E_RECV_RESULT.RX_RESULT_SUCCSESS;
                         this.Tim.StopTimer(E_TIMER_ID.WAIT);
                         // Resetting the expected length keeps late bytes from being taken as the
                         // end of a new frame.
@@ -1001,7 +1001,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         loop = true;
                         break;
                     case (int)stComStatus.RxEventNak:
-                        RetCode = 4;
+                        RetCode = (int)E_RECV_RESULT.RX_RESULT_NAK;
                         this.Tim.StopTimer(E_TIMER_ID.WAIT);
                         GVar.ReadRequestByteCount = uint.MaxValue;
                         loop = true;
@@ -1078,7 +1078,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             // written for a command must fit exactly: the checksum goes at Index and ETX at Index
             // + 1, which must be the last byte.
             byte[] FlashData = new byte[ComTable[CommandTypeIndex, (int)SendCommand].Length];
-            int RetCode = 6;
+            int RetCode = (int)E_RECV_RESULT.RX_RESULT_TIMEOUT;
 
             #region Variable set
             int Index;
@@ -1392,8 +1392,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 #region Receive
             switch (RetResult)
             {
-                case 3:
-                    RetCode = 3;
+                case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
+                    RetCode = (int)E_RECV_RESULT.RX_RESULT_SUCCSESS;
                     switch (SendCommand)
                     {
                         case COMMAND.FPGA_FLASH_PAGE_READ:
@@ -1493,17 +1493,17 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             break;
                     }
                     break;
-                case 4:
-                    RetCode = 4;
+                case (int)E_RECV_RESULT.RX_RESULT_NAK:
+                    RetCode = (int)E_RECV_RESULT.RX_RESULT_NAK;
                     // For USB_UPDATE_ENABLE the device's 0x83 (not supported) NAK is counted as
                     // success, so devices without that command still pass.
                     if ((SendCommand == COMMAND.USB_UPDATE_ENABLE) && (GVar.RxBuffer[(int)CmdINDEX.ACK_NAK] == 0x83))
                     {
-                        RetCode = 3;
+                        RetCode = (int)E_RECV_RESULT.RX_RESULT_SUCCSESS;
                     }
                     break;
-                case 6:
-                    RetCode = 6;
+                case (int)E_RECV_RESULT.RX_RESULT_TIMEOUT:
+                    RetCode = (int)E_RECV_RESULT.RX_RESULT_TIMEOUT;
                     break;
             }
 
@@ -1996,13 +1996,13 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             int RetCode = this.fncSendCommand(COMMAND.REQUEST_SERIAL_NUMBER_READ, 0, 0, ref FlashRomData);
             switch (RetCode)
             {
-                case 3:
+                case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
                     FunResult = true;
                     int idx = this.StrSerialNumber.Length - 6;
                     SerialNo = this.StrSerialNumber.Substring(idx, (this.StrSerialNumber.Length - idx));
                     break;
-                case 4:
-                case 6:
+                case (int)E_RECV_RESULT.RX_RESULT_NAK:
+                case (int)E_RECV_RESULT.RX_RESULT_TIMEOUT:
                     this.PortClose();
                     return FunResult;
             }
@@ -2031,8 +2031,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             int RetCode = this.fncSendCommand(COMMAND.REQUEST_SERIAL_NUMBER_READ, 0, 0, ref FlashRomData);
             switch (RetCode)
             {
-                case 4:
-                case 6:
+                case (int)E_RECV_RESULT.RX_RESULT_NAK:
+                case (int)E_RECV_RESULT.RX_RESULT_TIMEOUT:
                     this.PortClose();
                     return FunResult;
                 default:
@@ -2041,11 +2041,11 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     RetCode = this.fncSendCommand(COMMAND.REQUEST_SERIAL_NUMBER_WRITE, 0, 0, ref FlashRomData);
                     switch (RetCode)
                     {
-                        case 3:
+                        case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
                             FunResult = true;
                             break;
-                        case 4:
-                        case 6:
+                        case (int)E_RECV_RESULT.RX_RESULT_NAK:
+                        case (int)E_RECV_RESULT.RX_RESULT_TIMEOUT:
                             this.StrSerialNumber = TempSerial;
                             this.PortClose();
                             return FunResult;
@@ -2992,11 +2992,11 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             int RetCode = this.fncSendCommand(COMMAND.USB_UPDATE_ENABLE, 0, 0, ref FlashRomData);
             switch (RetCode)
             {
-                case 3:
+                case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
                     FunResult = true;
                     break;
-                case 4:
-                case 6:
+                case (int)E_RECV_RESULT.RX_RESULT_NAK:
+                case (int)E_RECV_RESULT.RX_RESULT_TIMEOUT:
                     this.UsbAccessEnable = BefAccessValue;
                     this.PortClose();
                     return FunResult;
