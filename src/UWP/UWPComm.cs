@@ -1595,8 +1595,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         {
                             this.Tim.StopTimer(E_TIMER_ID.WAIT);
                             FunResult = false;
-                            // The loop ends here even when the port never reappears, so MaxRetry
-                            // never allows a second ENTER_BOOT.
+                            // The loop ends here even when the port never reappears, so
+                            // CHANGE_MODE_RETRY never allows a second ENTER_BOOT.
                             LoopEnd = true;//Retryの仕様が不備の可能性あり
                         }
                         RetryCount++;
@@ -1609,7 +1609,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         break;
                 }
             }
-            while ((LoopEnd == false) && ((RetryCount < MaxRetry)));
+            while ((LoopEnd == false) && ((RetryCount < CHANGE_MODE_RETRY)));
             this.ProgressBar.ControlBarStyleProgressBar(2);
             return FunResult;
         }
@@ -2146,7 +2146,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                                 case (int)(E_RECV_RESULT.RX_RESULT_NAK):
                                     // The fifth NAK fails the erase.
                                     RetryCount++;
-                                    if (RetryCount >= 5)
+                                    if (RetryCount >= CPU_ERASE_RETRY)
                                     {
                                         this.PortClose();
                                         return false;
@@ -2157,7 +2157,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                                     this.PortClose();
                                     return false;
                             }
-                        } while ((LoopEnd == false) && (RetryCount < 5));
+                        } while ((LoopEnd == false) && (RetryCount < CPU_ERASE_RETRY));
                     }
                 }
             }
@@ -2180,7 +2180,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             break;
                         case (int)(E_RECV_RESULT.RX_RESULT_NAK):
                             RetryCount++;
-                            if (RetryCount >= 5)
+                            if (RetryCount >= CPU_ERASE_RETRY)
                             {
                                 this.PortClose();
                                 return false;
@@ -2190,7 +2190,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         default:
                             return false;
                     }
-                } while ((LoopEnd == false) && (RetryCount < 5));
+                } while ((LoopEnd == false) && (RetryCount < CPU_ERASE_RETRY));
             }
             this.ProgressBar.ControlBarStyleProgressBar(2);
             this.ProgressBar.IncProgressStep(ref this.CurrentStep, this.TotalStep);
@@ -2257,7 +2257,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                                 LoopEnd = true;
                                 break;
                             case (int)(E_RECV_RESULT.RX_RESULT_NAK):
-                                if (RetryCount > 5)
+                                if (RetryCount > CPU_ERASE_RETRY)
                                 {
                                     this.PortClose();
                                     return false;
@@ -2463,7 +2463,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 if (FunResult == false)
                 {
                     RetryCount++;
-                    if (RetryCount > 5)
+                    if (RetryCount > CHANGE_MODE_RETRY)
                     {
                         LoopEnd = true;
                         break;
