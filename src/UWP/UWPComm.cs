@@ -1155,7 +1155,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     break;
                 case COMMAND.FPGA_FLASH_BULK_ERASE:
                 case COMMAND.DSP_FLASH_BULK_ERASE:
-                    MainForm.TimWait.Interval = TIMEOUT_USB_DETECT;
+                    MainForm.TimWait.Interval = TIMEOUT_BULK_ERASE;
                     break;
                 case COMMAND.FPGA_FLASH_GET_CHECKSUM:
                     FlashData[Index] = 0;
@@ -1642,7 +1642,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             this.ProgressBar.SetProgressBarValue(0);
             ProgressBar.SetProgressBarMaximum(RomData.Length);
             this.ProgressBar.ControlBarStyleProgressBar(3);
-            MainForm.TimWait.Interval = TIMEOUT_USB_DETECT;
+            MainForm.TimWait.Interval = TIMEOUT_BULK_ERASE;
             if (this.fncSendCommand(COMMAND.FPGA_FLASH_BULK_ERASE, 0, 0, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
             {
                 if (UWPMsg.SubMsg(UWPMsg.MSG.FAIL) == DialogResult.OK)
