@@ -1497,7 +1497,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     RetCode = (int)E_RECV_RESULT.RX_RESULT_NAK;
                     // For USB_UPDATE_ENABLE the device's 0x83 (not supported) NAK is counted as
                     // success, so devices without that command still pass.
-                    if ((SendCommand == COMMAND.USB_UPDATE_ENABLE) && (GVar.RxBuffer[(int)CmdINDEX.ACK_NAK] == 0x83))
+                    if ((SendCommand == COMMAND.USB_UPDATE_ENABLE) && (GVar.RxBuffer[(int)CmdINDEX.ACK_NAK] == DEF_NAK_NOTSUPPORT))
                     {
                         RetCode = (int)E_RECV_RESULT.RX_RESULT_SUCCSESS;
                     }
