@@ -498,7 +498,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
             ProgressBar.ControlVisibleProgressBar(true);
             ProgressBar.SetProgressBarValue(0);
-            ProgressBar.ControlBarStyleProgressBar(3);
+            ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
             ProgressBar.IncProgressStep(ref CurrentStep, TotalStep);
 
 
@@ -1549,7 +1549,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     return FunResult;
                 }
                 this.writeLabel(ContentAlignment.TopLeft, "Enter firmware update mode...");
-                this.ProgressBar.ControlBarStyleProgressBar(3);
+                this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
 
                 //Mode変更が必要かを確認
                 if (this.fncSendCommand(COMMAND.REQUEST_CPU_MODE, 0, 0, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
@@ -1610,7 +1610,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
             while ((LoopEnd == false) && ((RetryCount < CHANGE_MODE_RETRY)));
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             return FunResult;
         }
         #endregion
@@ -1641,7 +1641,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             this.writeLabel(ContentAlignment.TopLeft, "FPGA Update : Erasing old data ...");
             this.ProgressBar.SetProgressBarValue(0);
             ProgressBar.SetProgressBarMaximum(RomData.Length);
-            this.ProgressBar.ControlBarStyleProgressBar(3);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
             MainForm.TimWait.Interval = TIMEOUT_BULK_ERASE;
             if (this.fncSendCommand(COMMAND.FPGA_FLASH_BULK_ERASE, 0, 0, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
             {
@@ -1654,7 +1654,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
 
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             this.writeLabel(ContentAlignment.TopLeft, "FPGA Update : Writing new data ...");
             int Length = 0;
             foreach (UWPDefine.stSectorData SectorData in RomData)
@@ -1836,7 +1836,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             this.writeLabel(ContentAlignment.TopLeft, "DSP Update : Erasing old data ...");
             this.ProgressBar.SetProgressBarValue(0);
             ProgressBar.SetProgressBarMaximum(RomData.Length);
-            this.ProgressBar.ControlBarStyleProgressBar(3);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
             if (this.fncSendCommand(COMMAND.DSP_FLASH_BULK_ERASE, 0, 0, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
             {
                 if (UWPMsg.SubMsg(UWPMsg.MSG.FAIL) == DialogResult.OK)
@@ -1848,7 +1848,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
 
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             this.writeLabel(ContentAlignment.TopLeft, "DSP Update : Writing new data ...");
             bool FunResult = true;
             int Length = 0;
@@ -2125,7 +2125,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 this.ProgressBar.SetProgressBarValue(0);
                 ProgressBar.SetProgressBarMaximum(TotalPage);
-                this.ProgressBar.ControlBarStyleProgressBar(3);
+                this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
                 for (int SectorCnt = 0; SectorCnt < RomData.Length; SectorCnt++)
                 {
                     if ((((this.SizeCpu.Sector[this.SizeCpu.GetSectorIndex(RomData[SectorCnt].SectorStartAddress)].BootArea) == true) && (RomData[SectorCnt].PageData != null) && (RomData[SectorCnt].PageData.Length != 0)))
@@ -2165,7 +2165,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 this.ProgressBar.SetProgressBarValue(0);
                 ProgressBar.SetProgressBarMaximum(RomData.Length);
-                this.ProgressBar.ControlBarStyleProgressBar(3);
+                this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
                 int RetryCount = 0;
                 bool LoopEnd = false;
                 do
@@ -2192,7 +2192,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     }
                 } while ((LoopEnd == false) && (RetryCount < CPU_ERASE_RETRY));
             }
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             this.ProgressBar.IncProgressStep(ref this.CurrentStep, this.TotalStep);
 
             #endregion
@@ -2427,7 +2427,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 return FunResult;
             }
             this.writeLabel(ContentAlignment.TopLeft, "Exit from firmware update mode ...");
-            this.ProgressBar.ControlBarStyleProgressBar(3);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.MARQUEE);
             bool LoopEnd = false;
             do
             {
@@ -2474,7 +2474,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             while (LoopEnd == false);
             this.PortClose();
             this.TimerStartAndWait(TIMEOUT_MODE_CHANGE);
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
 
             return FunResult;
         }
@@ -2653,7 +2653,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
             this.ProgressBar.SetProgressBarValue(0);
             this.ProgressBar.SetProgressBarMaximum(0);
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             this.writeLabel(ContentAlignment.TopLeft, "RF E2P Update : Writing new data ...");
             this.ProgressBar.IncProgressStep(ref this.CurrentStep, this.TotalStep);
             string[] E2PArray = new string[100];
@@ -2752,7 +2752,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
             this.ProgressBar.SetProgressBarValue(0);
             this.ProgressBar.SetProgressBarMaximum(0);
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             writeLabel(ContentAlignment.TopLeft, "RF E2P Verify : Reading data ...");
             this.ProgressBar.IncProgressStep(ref this.CurrentStep, this.TotalStep);
 
@@ -2890,7 +2890,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             }
             this.ProgressBar.SetProgressBarValue(0);
             this.ProgressBar.SetProgressBarMaximum(0);
-            this.ProgressBar.ControlBarStyleProgressBar(2);
+            this.ProgressBar.ControlBarStyleProgressBar((int)CSub.PROGRESS_BAR_MODE.CONTINUES);
             this.writeLabel(ContentAlignment.TopLeft, "RF E2P Only Read : Reading data ...");
             string[] E2PArray = new string[100];
             DataRow NowProgressData;
