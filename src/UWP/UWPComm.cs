@@ -1230,7 +1230,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 case COMMAND.CPU_FLASH_PAGE_PROGRAM_AES:
                     // The leading 1 is a fixed extra parameter byte that both AES commands carry
                     // before the address.
-                    FlashData[Index] = (byte)((1) & 0xff);
+                    FlashData[Index] = (byte)UWPDefine.AES256ENCRYTION.ON;
                     Index++;
                     FlashData[Index] = (byte)((RomData[SectorIndex].PageData[PageIndex].PageStartAddress & 0xff000000) / 0x1000000);
                     Index++;
@@ -1275,7 +1275,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     MainForm.TimWait.Interval = TIMEOUT_GENERAL;
                     break;
                 case COMMAND.CPU_FLASH_PAGE_READ_AES:
-                    FlashData[Index] = (byte)((1) & 0xff);
+                    FlashData[Index] = (byte)UWPDefine.AES256ENCRYTION.ON;
                     Index++;
                     FlashData[Index] = (byte)((RomData[SectorIndex].PageData[PageIndex].PageStartAddress & 0xff000000) / 0x1000000);
                     Index++;
