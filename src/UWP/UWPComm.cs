@@ -3325,7 +3325,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             this.ModelName = string.Empty;
             this.SizeFpga.Checksum = 0x070000;
             this.SizeFpga.ChecksumAns = 0x070000;
-            this.SizeDsp.Checksum = 0x070000;
+            this.SizeDsp.Checksum = UWPDefine.DEF_DSP_CHECKSUM;
             this.SizeDsp.ChecksumAns = 0x070000;
 
             int Cnt = 0;
@@ -3369,28 +3369,28 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         }
                         break;
                     case "FPGA_ROM_SIZE":
-                        this.SizeFpga.Rom = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x80000;
+                        this.SizeFpga.Rom = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_FPGA_ROM_SIZE;
                         break;
                     case "FPGA_SECTOR_SIZE":
-                        this.SizeFpga.Sector = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x10000;
+                        this.SizeFpga.Sector = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_FPGA_SECTOR_SIZE;
                         break;
                     case "FPGA_PAGE_SIZE":
-                        this.SizeFpga.Page = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x100;
+                        this.SizeFpga.Page = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_FPGA_PAGE_SIZE;
                         break;
                     case "FPGA_CHECK_SUM":
-                        this.SizeFpga.Checksum = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0;
+                        this.SizeFpga.Checksum = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_FPGA_CHECKSUM;
                         break;
                     case "DSP_ROM_SIZE":
-                        this.SizeDsp.Rom = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x100000;
+                        this.SizeDsp.Rom = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_DSP_ROM_SIZE;
                         break;
                     case "DSP_SECTOR_SIZE":
-                        this.SizeDsp.Sector = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x1000;
+                        this.SizeDsp.Sector = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_DSP_SECTOR_SIZE;
                         break;
                     case "DSP_PAGE_SIZE":
-                        this.SizeDsp.Page = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x100;
+                        this.SizeDsp.Page = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_DSP_PAGE_SIZE;
                         break;
                     case "DSP_CHECK_SUM":
-                        this.SizeDsp.Checksum = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : 0x070000;
+                        this.SizeDsp.Checksum = (Convert.ToInt32(Param[1].Trim(), 16) != 0) ? Convert.ToInt32(Param[1].Trim(), 16) : UWPDefine.DEF_DSP_CHECKSUM;
                         break;
                     case "CPU_SECTOR":
                         ParamData = Param[1].Split(',');
