@@ -3237,20 +3237,20 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
                 // The record type is parsed as decimal; this works only for the types 00 and 04
                 // handled below.
-                short Record = Convert.ToInt16(val.Substring(7, 2));
+                short Record = Convert.ToInt16(val.Substring((int)IntelHexINDEX.RECORDTYPE, 2));
                 switch (Record)
                 {
                     case 0x04:
-                        UpperAddr = Convert.ToInt32(val.Substring(9, 4), 16) * 0x10000;
+                        UpperAddr = Convert.ToInt32(val.Substring((int)IntelHexINDEX.DATA, 4), 16) * 0x10000;
                         break;
                     case 0x00:
-                        short ByteCount = Convert.ToInt16(val.Substring(1, 2), 16);
-                        int Address = UpperAddr + Convert.ToInt32(val.Substring(3, 4), 16);
+                        short ByteCount = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
+                        int Address = UpperAddr + Convert.ToInt32(val.Substring((int)IntelHexINDEX.ADDRESS, 4), 16);
                         for (int DataCnt = 0; DataCnt < ByteCount; DataCnt++)
                         {
                             int NowAddress = Address + DataCnt;
                             int SetSectorIndex = SizeInfo.GetSectorIndex(NowAddress);
-                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, (byte)Convert.ToByte(val.Substring((9 + (DataCnt * 2)), 2), 16));
+                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, (byte)Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + (DataCnt * 2)), 2), 16));
                         }
                         break;
                 }
@@ -3454,21 +3454,21 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 if (val.Length == 43)
                 {
                     NewCol = WriteTable.NewRow();
-                    NewCol[0] = val.Substring(3, 4);
-                    NewCol[1] = val.Substring(3, 2);
-                    NewCol[2] = val.Substring(5, 2);
-                    int CheckSum = Convert.ToInt16(val.Substring(1, 2), 16);
-                    CheckSum += Convert.ToInt16(val.Substring(3, 2), 16);
-                    CheckSum += Convert.ToInt16(val.Substring(5, 2), 16);
-                    int ByteCount = Convert.ToInt16(val.Substring(1, 2), 16);
+                    NewCol[0] = val.Substring((int)IntelHexINDEX.ADDRESS, 4);
+                    NewCol[1] = val.Substring((int)IntelHexINDEX.ADDRESS_MSB, 2);
+                    NewCol[2] = val.Substring((int)IntelHexINDEX.ADDRESS_LSB, 2);
+                    int CheckSum = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
+                    CheckSum += Convert.ToInt16(val.Substring((int)IntelHexINDEX.ADDRESS_MSB, 2), 16);
+                    CheckSum += Convert.ToInt16(val.Substring((int)IntelHexINDEX.ADDRESS_LSB, 2), 16);
+                    int ByteCount = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
                     for (int DataCnt = 0; DataCnt < ((ByteCount * 2) + 1); DataCnt += 2)
                     {
                         if (RecordNum == (ByteCount + 3))
                         {
-                            NewCol[RecordNum + 1] = val.Substring((9 + DataCnt), 2);
+                            NewCol[RecordNum + 1] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
                             break;
                         }
-                        NewCol[RecordNum] = val.Substring((9 + DataCnt), 2);
+                        NewCol[RecordNum] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
                         CheckSum += Convert.ToInt16((string)NewCol[(int)RecordNum], 16);
                         RecordNum++;
                     }
