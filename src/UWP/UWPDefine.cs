@@ -329,7 +329,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         {
             // ret is handed to messageForm. The two confirmation prompts set it to 2, and every
             // other message passes 0.
-            short ret = 0;
+            short ret = Constant.cMESSAGE_STYLE_OK;
             string strNewMsg, strMessage;
 
             // Error title by default. Informational and confirmation messages replace it with the
@@ -343,7 +343,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     strMessage = "Unable to connect to Wireless Microphone." + System.Environment.NewLine + "Please be sure of the USB connection.";
                     break;
                 case MSG.PREMIT_SEND:
-                    ret = 2;
+                    ret = Constant.cMESSAGE_STYLE_YES_NO;
                     strNewMsg = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
                     strMessage = "Are you sure you want to write data?";
                     break;
@@ -373,7 +373,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     strMessage = "Detected device is not match with selected package.";
                     break;
                 case MSG.PREMIT_READ:
-                    ret = 2;
+                    ret = Constant.cMESSAGE_STYLE_YES_NO;
                     strNewMsg = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
                     strMessage = "Are you sure you want to read data?";
                     break;
