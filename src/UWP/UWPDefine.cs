@@ -327,9 +327,9 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         static public DialogResult SubMsg(
             MSG intMsg, string strMsg = "")
         {
-            // ret is handed to messageForm. The two confirmation prompts set it to 2, and every
-            // other message passes 0.
-            short ret = Constant.cMESSAGE_STYLE_OK;
+            // style is handed to messageForm. The two confirmation prompts set it to YES_NO, and
+            // every other message passes OK.
+            short style = Constant.cMESSAGE_STYLE_OK;
             string strNewMsg, strMessage;
 
             // Error title by default. Informational and confirmation messages replace it with the
@@ -343,7 +343,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     strMessage = "Unable to connect to Wireless Microphone." + System.Environment.NewLine + "Please be sure of the USB connection.";
                     break;
                 case MSG.PREMIT_SEND:
-                    ret = Constant.cMESSAGE_STYLE_YES_NO;
+                    style = Constant.cMESSAGE_STYLE_YES_NO;
                     strNewMsg = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
                     strMessage = "Are you sure you want to write data?";
                     break;
@@ -373,7 +373,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     strMessage = "Detected device is not match with selected package.";
                     break;
                 case MSG.PREMIT_READ:
-                    ret = Constant.cMESSAGE_STYLE_YES_NO;
+                    style = Constant.cMESSAGE_STYLE_YES_NO;
                     strNewMsg = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
                     strMessage = "Are you sure you want to read data?";
                     break;
@@ -416,7 +416,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     throw new DWXUpdaterException();
             }
 
-            using (messageForm msg = new messageForm(ret))
+            using (messageForm msg = new messageForm(style))
             {
                 msg.FormTitle = strNewMsg;
                 msg.FormMessage = strMessage;
