@@ -334,7 +334,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
             // Error title by default. Informational and confirmation messages replace it with the
             // application name.
-            strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.MSG_FORM_TITLE_ERROR;
+            strTitle = Properties.Resources.MSG_FORM_TITLE_ERROR;
 
             // メッセージを取り扱い
             switch (intMsg)
@@ -344,11 +344,11 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     break;
                 case MSG.PREMIT_SEND:
                     style = Constant.cMESSAGE_STYLE_YES_NO;
-                    strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
+                    strTitle = Properties.Resources.STR_APP_NAME;
                     strMessage = "Are you sure you want to write data?";
                     break;
                 case MSG.COMPLETE_SEND:  // 07/11/06: ライト完了のメッセージ処理を追加()
-                    strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
+                    strTitle = Properties.Resources.STR_APP_NAME;
                     strMessage = "Update is successfull.";
                     break;
                 case MSG.FAIL:
@@ -374,22 +374,22 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     break;
                 case MSG.PREMIT_READ:
                     style = Constant.cMESSAGE_STYLE_YES_NO;
-                    strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
+                    strTitle = Properties.Resources.STR_APP_NAME;
                     strMessage = "Are you sure you want to read data?";
                     break;
                 case MSG.COMPLETE_READ:
-                    strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
+                    strTitle = Properties.Resources.STR_APP_NAME;
                     strMessage = "Read rom data is complete." + System.Environment.NewLine + "Raed data are saved into the app folder.";
                     break;
                 case MSG.VERIFY_ERROR:
                     strMessage = "Verify error are detected.";
                     break;
                 case MSG.CAUTION_WRITING_BOOT:
-	                strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
+	                strTitle = Properties.Resources.STR_APP_NAME;
                     strMessage = "Boot Writing functions was chosen. Please be careful.";
                     break;
                 case MSG.DISPLAY_MICOM_VERSION:
-                    strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;
+                    strTitle = Properties.Resources.STR_APP_NAME;
                     // strMsg is read only by the version display and the RF E2P verify cases.
                     // Every other case ignores it.
                     strMessage = "Version : " + strMsg;
@@ -401,7 +401,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     strMessage = "With the boot mode, it is impossible to read a version." + System.Environment.NewLine + "Please update firmware.";
                     break;
                 case MSG.MSG_SERIAL_WRITE_COMPLETE:
-                    strTitle = Sony.PelraVia.DWX.Updater.Properties.Resources.STR_APP_NAME;   
+                    strTitle = Properties.Resources.STR_APP_NAME;   
                     strMessage = "Writing serial number is complete.";
                     break;
                 case MSG.MSG_ENCRYPTION_TRANSFER_SET_ERROR:
