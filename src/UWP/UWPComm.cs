@@ -433,7 +433,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
         private ushort CurrentStep;
 
-        readonly ushort TotalStep = (ushort)13;
+        readonly ushort TotalStep = 13;
 
         private bool IsForceUpdate;
 
@@ -1313,15 +1313,15 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     MainForm.TimWait.Interval = TIMEOUT_GENERAL;
                     break;
                 case COMMAND.USER_SET_POWER_OFF:
-                    FlashData[Index] = (byte)0x00;
+                    FlashData[Index] = 0x00;
                     Index++;
                     break;
                 // USER_GET_SIMUKE_CODE uses the same code as EEP_ROM_READ (0xcb) with fixed
                 // address 0x02 0x20. The first data byte of the reply is taken as the code.
                 case COMMAND.USER_GET_SIMUKE_CODE:
-                    FlashData[Index] = (byte)0x02;
+                    FlashData[Index] = 0x02;
                     Index++;
-                    FlashData[Index] = (byte)0x20;
+                    FlashData[Index] = 0x20;
                     Index++;
                     MainForm.TimWait.Interval = TIMEOUT_GENERAL;
                     break;
@@ -1669,7 +1669,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 for (int PageCnt = 0; PageCnt < RomData[SectorCnt].PageData.Length; PageCnt++)
                 {
-                    ProgressMonitor = "    0x" + string.Format("{0:X8}", (Int32)RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
+                    ProgressMonitor = "    0x" + string.Format("{0:X8}", RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
                     this.writeLabel(ContentAlignment.TopLeft, "FPGA Update : Writing new data ..." + ProgressMonitor);
                     if (this.fncSendCommand(COMMAND.FPGA_FLASH_PAGE_PROGRAM, SectorCnt, PageCnt, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
                     {
@@ -1697,7 +1697,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 {
                     for (int PageCnt = 0; PageCnt < RomData[SectorCnt].PageData.Length; PageCnt++)
                     {
-                        ProgressMonitor2 = "    0x" + string.Format("{0:X8}", (Int32)RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
+                        ProgressMonitor2 = "    0x" + string.Format("{0:X8}", RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
                         this.writeLabel(ContentAlignment.TopLeft, "FPGA Update : Verify data ..." + ProgressMonitor2);
                         this.TimerStartAndWait(TIMEOUT_MODE_CHANGE);
                         if (this.fncSendCommand(COMMAND.FPGA_FLASH_PAGE_READ, SectorCnt, PageCnt, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
@@ -1795,7 +1795,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 for (int PageCnt = 0; PageCnt < RomData[SectorCnt].PageData.Length; PageCnt++)
                 {
-                    string ProgressMonitor = "    0x" + string.Format("{0:X8}", (Int32)RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
+                    string ProgressMonitor = "    0x" + string.Format("{0:X8}", RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
                     this.writeLabel(ContentAlignment.TopLeft, "FPGA Read : Read data ..." + ProgressMonitor);
                     if (this.fncSendCommand(COMMAND.FPGA_FLASH_PAGE_READ, SectorCnt, PageCnt, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
                     {
@@ -1862,7 +1862,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 for (int PageCnt = 0; PageCnt < RomData[SectorCnt].PageData.Length; PageCnt++)
                 {
-                    string ProgressMonitor = "    0x" + string.Format("{0:X8}", (Int32)RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
+                    string ProgressMonitor = "    0x" + string.Format("{0:X8}", RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
                     this.writeLabel(ContentAlignment.TopLeft, "DSP Update : Writing new data ..." + ProgressMonitor);
                     if (this.fncSendCommand(COMMAND.DSP_FLASH_PAGE_PROGRAM, SectorCnt, PageCnt, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
                     {
@@ -1885,7 +1885,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 for (int PageCnt = 0; PageCnt < RomData[SectorCnt].PageData.Length; PageCnt++)
                 {
-                    string ProgressMonitor2 = "    0x" + string.Format("{0:X8}", (Int32)RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
+                    string ProgressMonitor2 = "    0x" + string.Format("{0:X8}", RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
                     this.writeLabel(ContentAlignment.TopLeft, "DSP Update : Verify data ..." + ProgressMonitor2);
                     if (this.fncSendCommand(COMMAND.DSP_FLASH_PAGE_READ, SectorCnt, PageCnt, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
                     {
@@ -1957,7 +1957,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 for (int PageCnt = 0; PageCnt < RomData[SectorCnt].PageData.Length; PageCnt++)
                 {
-                    string ProgressMonitor = "    0x" + string.Format("{0:X8}", (Int32)RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
+                    string ProgressMonitor = "    0x" + string.Format("{0:X8}", RomData[SectorCnt].PageData[PageCnt].PageStartAddress);
                     this.writeLabel(ContentAlignment.TopLeft, "DSP Read : Read data ..." + ProgressMonitor);
                     if (this.fncSendCommand(COMMAND.DSP_FLASH_PAGE_READ, SectorCnt, PageCnt, ref RomData) == (int)(E_RECV_RESULT.RX_RESULT_TIMEOUT))
                     {
@@ -2595,7 +2595,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             switch (this.fncSendCommand(COMMAND.USER_GET_SIMUKE_CODE, 0, 0, ref RomData))
             {
                 case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
-                    shimukeCode = (byte)this.SimukeCode;
+                    shimukeCode = this.SimukeCode;
                     FunResult = true;
                     break;
                 default:
@@ -3120,7 +3120,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         break;
                     case 0x00:
                         short ByteCount = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
-                        int Address = (int)(UpperAddr + Convert.ToInt32(val.Substring((int)IntelHexINDEX.ADDRESS, 4), 16));
+                        int Address = UpperAddr + Convert.ToInt32(val.Substring((int)IntelHexINDEX.ADDRESS, 4), 16);
                         for (int DataCnt = 0; DataCnt < ByteCount; DataCnt++)
                         {
                             int NowAddress = Address + DataCnt;
@@ -3138,7 +3138,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             {
                                 RomData[SetSectorIndex].AddPage((SetSectorIndex * SectorSize) + (RomData[SetSectorIndex].PageData.Length * PageSize), PageSize);
                             }
-                            RomData[SetSectorIndex].PageData[SetPageIndex].SendData[NowAddress - ((SetSectorIndex * SectorSize) + (SetPageIndex * PageSize))] = Convert.ToInt16(val.Substring(((int)IntelHexINDEX.OFFSET + ((int)DataCnt * 2)), 2), 16);
+                            RomData[SetSectorIndex].PageData[SetPageIndex].SendData[NowAddress - ((SetSectorIndex * SectorSize) + (SetPageIndex * PageSize))] = Convert.ToInt16(val.Substring(((int)IntelHexINDEX.OFFSET + (DataCnt * 2)), 2), 16);
                         }
                         break;
                 }
@@ -3173,7 +3173,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         {
                             int NowAddress = Address + DataCnt;
                             int SetSectorIndex = SizeInfo.GetSectorIndex(NowAddress);
-                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, (byte)Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + ((int)DataCnt * 2)), 2), 16));
+                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + (DataCnt * 2)), 2), 16));
                         }
                         break;
                     case "S2":
@@ -3183,7 +3183,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         {
                             int NowAddress = Address + DataCnt;
                             int SetSectorIndex = SizeInfo.GetSectorIndex(NowAddress);
-                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, (byte)Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + 2 + ((int)DataCnt * 2)), 2), 16));
+                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + 2 + (DataCnt * 2)), 2), 16));
                         }
                         break;
                     case "S3":
@@ -3193,7 +3193,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         {
                             int NowAddress = Address + DataCnt;
                             int SetSectorIndex = SizeInfo.GetSectorIndex(NowAddress);
-                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, (byte)Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + 4 + ((int)DataCnt * 2)), 2), 16));
+                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + 4 + (DataCnt * 2)), 2), 16));
                         }
                         break;
                 }
@@ -3250,7 +3250,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         {
                             int NowAddress = Address + DataCnt;
                             int SetSectorIndex = SizeInfo.GetSectorIndex(NowAddress);
-                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, (byte)Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + (DataCnt * 2)), 2), 16));
+                            RomData[SetSectorIndex].AddData(NowAddress, SizeInfo.Sector[SetSectorIndex].PageSize, Convert.ToByte(val.Substring(((int)IntelHexINDEX.DATA + (DataCnt * 2)), 2), 16));
                         }
                         break;
                 }
@@ -3469,7 +3469,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                             break;
                         }
                         NewCol[RecordNum] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
-                        CheckSum += Convert.ToInt16((string)NewCol[(int)RecordNum], 16);
+                        CheckSum += Convert.ToInt16((string)NewCol[RecordNum], 16);
                         RecordNum++;
                     }
                     WriteTable.Rows.Add(NewCol);
