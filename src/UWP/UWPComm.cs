@@ -1993,8 +1993,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
             UWPDefine.stSectorData[] FlashRomData = new UWPDefine.stSectorData[1];
-            int RetCode = this.fncSendCommand(COMMAND.REQUEST_SERIAL_NUMBER_READ, 0, 0, ref FlashRomData);
-            switch (RetCode)
+            switch (this.fncSendCommand(COMMAND.REQUEST_SERIAL_NUMBER_READ, 0, 0, ref FlashRomData))
             {
                 case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
                     FunResult = true;
@@ -2447,9 +2446,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     break;
                 }
 
-                int RetResult;
-                RetResult = this.fncSendCommand(COMMAND.EXIT_BOOT, 0, 0, ref RomData);
-                switch (RetResult)
+                switch (this.fncSendCommand(COMMAND.EXIT_BOOT, 0, 0, ref RomData))
                 {
                     case (int)(E_RECV_RESULT.RX_RESULT_SUCCSESS):
                         LoopEnd = true;
@@ -2989,8 +2986,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             bool BefAccessValue = this.UsbAccessEnable;
             this.UsbAccessEnable = UsbAccess;
 
-            int RetCode = this.fncSendCommand(COMMAND.USB_UPDATE_ENABLE, 0, 0, ref FlashRomData);
-            switch (RetCode)
+            switch (this.fncSendCommand(COMMAND.USB_UPDATE_ENABLE, 0, 0, ref FlashRomData))
             {
                 case (int)E_RECV_RESULT.RX_RESULT_SUCCSESS:
                     FunResult = true;
