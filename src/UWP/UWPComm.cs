@@ -517,7 +517,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
 
-            bool Flg;
+            bool IsSimukeMatched;
             byte Simu = 0;
             // In application mode both versions can be read and the region code must match a
             // package channel plan before flashing. In boot mode only the boot loader answers, so
@@ -531,16 +531,16 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     return false;
                 }
 
-                Flg = false;
+                IsSimukeMatched = false;
                 if (this.subGetSimukeCode(ref Simu))
                 {
                     if (this.ConfirmSimukeCode(pkgFilePath, Simu, chPlanFile))
                     {
-                        Flg = true;
+                        IsSimukeMatched = true;
                     }
                 }
 
-                if (Flg == false)
+                if (IsSimukeMatched == false)
                 {
                     this.SetUsbAccessEnable(target.comPort, false);
                     if (UWPMsg.SubMsg(UWPMsg.MSG.DOES_NOT_SUPPORT) == DialogResult.OK)
@@ -631,12 +631,12 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
 
-            Flg = false;
+            IsSimukeMatched = false;
             if (this.subGetSimukeCode(ref Simu))
             {
                 if (this.ConfirmSimukeCode(pkgFilePath, Simu, chPlanFile))
                 {
-                    Flg = true;
+                    IsSimukeMatched = true;
                 }
             }
             else
@@ -653,7 +653,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
 
-            if (Flg == false)
+            if (IsSimukeMatched == false)
             {
                 this.SetUsbAccessEnable(target.comPort, false);
                 if (UWPMsg.SubMsg(UWPMsg.MSG.DOES_NOT_SUPPORT) == DialogResult.OK)
@@ -671,7 +671,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
 
             // The RF EEPROM is written only when the package holds RF data, the PID file gave a
             // sector and the region code matched.
-            if ((UWPDefine.FirmwareRscTexts.RFE2P.Length > 0) && (this.SizeRFE2P.SectorEndAddress != 0) && (Flg == true))
+            if ((UWPDefine.FirmwareRscTexts.RFE2P.Length > 0) && (this.SizeRFE2P.SectorEndAddress != 0) && (IsSimukeMatched == true))
             {
                 this.ProgressBar.IncProgressStep(ref this.CurrentStep, this.TotalStep);
                 if (false == this.subWriteE2P())
@@ -689,7 +689,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                 }
             }
 
-            if ((UWPDefine.FirmwareRscTexts.RFE2P.Length > 0) && (this.SizeRFE2P.SectorStartAddress != 0) && (this.SizeRFE2P.SectorEndAddress != 0) && (Flg == true))
+            if ((UWPDefine.FirmwareRscTexts.RFE2P.Length > 0) && (this.SizeRFE2P.SectorStartAddress != 0) && (this.SizeRFE2P.SectorEndAddress != 0) && (IsSimukeMatched == true))
             {
                 this.ProgressBar.IncProgressStep(ref this.CurrentStep, this.TotalStep);
                 if (false == this.subReadE2P())
