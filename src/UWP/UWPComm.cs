@@ -3444,15 +3444,15 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             int Cnt = 0;
             do
             {
-                DataRow NewCol;
+                DataRow NewRow;
                 string val = strRscText[Cnt];
                 short RecordNum = 3;
                 if (val.Length == 43)
                 {
-                    NewCol = WriteTable.NewRow();
-                    NewCol[0] = val.Substring((int)IntelHexINDEX.ADDRESS, 4);
-                    NewCol[1] = val.Substring((int)IntelHexINDEX.ADDRESS_MSB, 2);
-                    NewCol[2] = val.Substring((int)IntelHexINDEX.ADDRESS_LSB, 2);
+                    NewRow = WriteTable.NewRow();
+                    NewRow[0] = val.Substring((int)IntelHexINDEX.ADDRESS, 4);
+                    NewRow[1] = val.Substring((int)IntelHexINDEX.ADDRESS_MSB, 2);
+                    NewRow[2] = val.Substring((int)IntelHexINDEX.ADDRESS_LSB, 2);
                     int CheckSum = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
                     CheckSum += Convert.ToInt16(val.Substring((int)IntelHexINDEX.ADDRESS_MSB, 2), 16);
                     CheckSum += Convert.ToInt16(val.Substring((int)IntelHexINDEX.ADDRESS_LSB, 2), 16);
@@ -3461,14 +3461,14 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     {
                         if (RecordNum == (ByteCount + 3))
                         {
-                            NewCol[RecordNum + 1] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
+                            NewRow[RecordNum + 1] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
                             break;
                         }
-                        NewCol[RecordNum] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
-                        CheckSum += Convert.ToInt16((string)NewCol[RecordNum], 16);
+                        NewRow[RecordNum] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
+                        CheckSum += Convert.ToInt16((string)NewRow[RecordNum], 16);
                         RecordNum++;
                     }
-                    WriteTable.Rows.Add(NewCol);
+                    WriteTable.Rows.Add(NewRow);
                 }
                 Cnt++;
             }
