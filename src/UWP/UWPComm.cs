@@ -3446,7 +3446,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 DataRow NewRow;
                 string val = strRscText[Cnt];
-                short RecordNum = 3;
+                short ColumnIndex = 3;
                 if (val.Length == 43)
                 {
                     NewRow = WriteTable.NewRow();
@@ -3459,14 +3459,14 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                     int ByteCount = Convert.ToInt16(val.Substring((int)IntelHexINDEX.BYTECOUNT, 2), 16);
                     for (int DataCnt = 0; DataCnt < ((ByteCount * 2) + 1); DataCnt += 2)
                     {
-                        if (RecordNum == (ByteCount + 3))
+                        if (ColumnIndex == (ByteCount + 3))
                         {
-                            NewRow[RecordNum + 1] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
+                            NewRow[ColumnIndex + 1] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
                             break;
                         }
-                        NewRow[RecordNum] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
-                        CheckSum += Convert.ToInt16((string)NewRow[RecordNum], 16);
-                        RecordNum++;
+                        NewRow[ColumnIndex] = val.Substring(((int)IntelHexINDEX.DATA + DataCnt), 2);
+                        CheckSum += Convert.ToInt16((string)NewRow[ColumnIndex], 16);
+                        ColumnIndex++;
                     }
                     WriteTable.Rows.Add(NewRow);
                 }
