@@ -3429,7 +3429,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         /// <summary>
         /// Builds HexTable from the RF EEPROM Intel HEX lines. Only 43-character lines are kept,
         /// which are 16-byte data records. Column 0 holds the 4-digit hex address and columns 1-2
-        /// its two bytes; data bytes fill columns 3-18 and the record checksum goes in column 19.
+        /// its two bytes; data bytes fill columns 3-18 and the record checksum goes in column 20.
         /// </summary>
         private bool fncFileOpenRFE2P(string[] strRscText)
         {
