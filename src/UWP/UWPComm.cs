@@ -2660,8 +2660,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             AddressMin = this.SizeRFE2P.SectorStartAddress;
             AdressMax = this.SizeRFE2P.SectorEndAddress;
 
-            int c = Convert.ToInt32(this.HexTable.Rows[0][0].ToString(), 16);
-            int c1 = Convert.ToInt32(this.HexTable.Rows[this.HexTable.Rows.Count - 1][0].ToString(), 16);
+            int FirstAddress = Convert.ToInt32(this.HexTable.Rows[0][0].ToString(), 16);
+            int LastAddress = Convert.ToInt32(this.HexTable.Rows[this.HexTable.Rows.Count - 1][0].ToString(), 16);
 
             // Each table row holds 16 data bytes, so two rows cover one 32-byte EEPROM page and
             // the loops step by 2. An odd row count makes Rows[NowProgress + 1] throw.
@@ -2760,8 +2760,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             Address = AdressMax = AddressMin = 0;
             AddressMin = this.SizeRFE2P.SectorStartAddress;
             AdressMax = this.SizeRFE2P.SectorEndAddress;
-            int c = Convert.ToInt32(this.HexTable.Rows[0][0].ToString(), 16);
-            int c1 = Convert.ToInt32(this.HexTable.Rows[this.HexTable.Rows.Count - 1][0].ToString(), 16);
+            int FirstAddress = Convert.ToInt32(this.HexTable.Rows[0][0].ToString(), 16);
+            int LastAddress = Convert.ToInt32(this.HexTable.Rows[this.HexTable.Rows.Count - 1][0].ToString(), 16);
 
             for (int NowProgress = 0; NowProgress < this.HexTable.Rows.Count; NowProgress += 2)
             {
@@ -2897,8 +2897,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             Address = AdressMax = AddressMin = 0;
             AddressMin = this.SizeRFE2P.SectorStartAddress;
             AdressMax = this.SizeRFE2P.SectorEndAddress;
-            int c = Convert.ToInt32(this.HexTable.Rows[0][0].ToString(), 16);
-            int c1 = Convert.ToInt32(this.HexTable.Rows[this.HexTable.Rows.Count - 1][0].ToString(), 16);
+            int FirstAddress = Convert.ToInt32(this.HexTable.Rows[0][0].ToString(), 16);
+            int LastAddress = Convert.ToInt32(this.HexTable.Rows[this.HexTable.Rows.Count - 1][0].ToString(), 16);
             for (int NowProgress = 0; NowProgress < this.HexTable.Rows.Count; NowProgress += 2)
             {
                 Address = Convert.ToInt32(this.HexTable.Rows[NowProgress][0].ToString(), 16);
