@@ -2241,9 +2241,8 @@ namespace Sony.PelraVia.DWX.Updater.UWP
                         continue;
                     }
 
-                    // This erase loop has no upper bound on NAKs apart from the RetryCount > 5
-                    // exit. After the erase, WriteSectorCnt is unchanged, so the same sector is
-                    // programmed again.
+                    // After the erase, WriteSectorCnt is unchanged, so the same sector is
+                    // programmed again; a page that keeps being NAKed repeats this without limit.
                     int RetryCount = 0;
                     bool LoopEnd = false;
                     do
