@@ -37,9 +37,9 @@ namespace Sony.PelraVia.DWX.Updater.UWP
         private bool GetUseComNo(ref UWPDefine.stPortAndPID[] Com)
         {
             List<UWPDefine.stPortAndPID> list = new List<UWPDefine.stPortAndPID>();
-            using (ManagementClass ManagementClass = new ManagementClass("Win32_PnPEntity"))
+            using (ManagementClass managementClass = new ManagementClass("Win32_PnPEntity"))
             {
-                foreach (ManagementObject device in ManagementClass.GetInstances())
+                foreach (ManagementObject device in managementClass.GetInstances())
                 {
                     string deviceName = (string)device.GetPropertyValue("Name");
                     string deviceID = (string)device.GetPropertyValue("DeviceID");
