@@ -2105,7 +2105,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             // Sector 0 is used when none matches.
             for (int SectorCnt = 0; SectorCnt < RomData.Length; SectorCnt++)
             {
-                if (!((this.SizeCpu.Sector[this.SizeCpu.GetSectorIndex(RomData[SectorCnt].SectorStartAddress)].BootArea) == true) &&
+                if (((this.SizeCpu.Sector[this.SizeCpu.GetSectorIndex(RomData[SectorCnt].SectorStartAddress)].BootArea) != true) &&
                     ((this.SizeCpu.Sector[this.SizeCpu.GetSectorIndex(RomData[SectorCnt].SectorStartAddress)].EraseEnable) == true))
                 {
                     EraseSector = SectorCnt;
