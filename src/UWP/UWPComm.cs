@@ -383,7 +383,7 @@ namespace Sony.PelraVia.DWX.Updater.UWP
             {
                 if (MainForm.serialPort.IsOpen == false)
                 {
-                    Tim.ComPortOpenSoftWait(100);
+                    Tim.ComPortOpenSoftWait(Constant.cCOM_PORT_OPEN_WAIT);
                     break;
                 }
                 cnt++;
