@@ -1012,8 +1012,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[2] = 0x05;										/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;											/* コマンドタイプ			*/
 			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_ERASE;										/* コマンド					*/
-			// 256 bytes make a page. Page 0x12 gives address
-			// 0x001200, sent as 00 12 00.
+			// 256 bytes make a page. Page 0x12 gives address 0x001200, sent as 00 12 00.
 			string hexAdr = string.Format("{0:x6}", pageNo * Constant.cMAIN_CPU_PAGE_SIZE_USB);				/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);			/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);			/* Address[15:8]			*/
@@ -1061,8 +1060,7 @@ namespace Sony.PelraVia.DWX.Updater
 			sbyDst[2] = 0x05;											/* コマンド長(下位)			*/
 			sbyDst[3] = Constant.cCMD_USB_TARGET_SELF_PROGRAMING;												/* コマンドタイプ			*/
 			sbyDst[4] = Constant.cCMD_USB_SELF_PAGE_READ;											/* コマンド					*/
-			// Page 3 reads address 0x000300,
-			// and 256 bytes are copied from RxBuffer[4].
+			// Page 3 reads address 0x000300, and 256 bytes are copied from RxBuffer[4].
 			string hexAdr = string.Format("{0:x6}", pageNo * Constant.cMAIN_CPU_PAGE_SIZE_USB);					/* Address					*/
 			sbyDst[5] = System.Convert.ToByte(hexAdr.Substring(0, 2), 16);				/* Address[23:16]			*/
 			sbyDst[6] = System.Convert.ToByte(hexAdr.Substring(2, 2), 16);				/* Address[15:8]			*/
